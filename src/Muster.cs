@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace CinematicOverhaul
+{
+    /// <summary>
+    /// Advance is the default value.
+    /// </summary>
+    public enum SquadOrder { Advance, Flank, Hold, Charge, FallBack, Engage }
+    public enum UnitRole { Melee, Ranged, Artillery }
+}
