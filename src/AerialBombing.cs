@@ -474,7 +474,7 @@ namespace CinematicOverhaul
         // The run, fixed now: every release and where it falls.
         private Run PlanRun()
         {
-            Cfg59.BombTarget mode = Cfg59.BombTargetE != null ? Cfg59.BombTargetE.Value : Cfg59.BombTarget.Crowd;
+            Cfg59.BombTarget mode = Cfg59.BombTargetE != null ? Cfg59.BombTargetE.Value : Cfg59.BombTarget.Units;
             float spread = Cfg59.BombSpread;
             Vector3 target; bool unitTarget = mode == Cfg59.BombTarget.Units;
             if (!PickTarget(mode, spread, out target))
@@ -683,7 +683,7 @@ namespace CinematicOverhaul
         private bool PickCrowd(float spread, out Vector3 target)
         {
             target = Vector3.zero;
-            Cfg59.BombTeam team = Cfg59.BombTeamE != null ? Cfg59.BombTeamE.Value : Cfg59.BombTeam.Both;
+            Cfg59.BombTeam team = Cfg59.BombTeamE != null ? Cfg59.BombTeamE.Value : Cfg59.BombTeam.Any;
             List<OverhaulUnit> all = OverhaulUnit.All;
             List<OverhaulUnit> alive = new List<OverhaulUnit>(all.Count);
             for (int i = 0; i < all.Count; i++)

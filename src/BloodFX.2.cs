@@ -775,7 +775,7 @@ namespace CinematicOverhaul
             d.color.a = Mathf.Clamp(0.4f + bloodLevel * 0.55f, 0.35f, 0.95f);
             // Only surfaces that map to a known plane join the fluid sheet. Others stay plain
             // quads.
-            if (PlaneOf(normal) >= 0) { d.fluid = true; d.fk = FluidKind.Drag; }
+            if (PlaneOf(normal) >= 0) { d.fluid = true; d.fk = FluidKindOf(Kind.Smear); }
             Commit(d);
         }
 
@@ -801,6 +801,188 @@ namespace CinematicOverhaul
             d.color = DecalTint(0.7f, 0.95f);
             d.color.a = UnityEngine.Random.Range(0.75f, 0.95f);
             Commit(d);
+        }
+        // A burst of blood where a limb comes off: a spurt and spatter thrown along dir, and
+        // heavy gouts landing under the cut a moment later.
+        public void GoreBurst(Vector3 point, Vector3 dir, float power)
+        {
+            if (power <= 0f || !EnsureReady()) return;
+            if (dir.sqrMagnitude < 0.0001f) dir = Vector3.up;
+            dir.Normalize();
+            // Power 1 gives frac 0.45; the spurt saturates at power 2.2.
+            float frac = Mathf.Clamp(power * 0.45f, 0.1f, 1f);
+            Spurt(point, dir, dir, frac, false);
+            Spatter(point, dir, frac, HitKind.Heavy, Mathf.Clamp(power, 0.6f, 1.6f));
+            if (SurfacesOff || pending.Count >= 700) return;
+            if (!GroundBelow(point + Vector3.up * 0.1f, 3f, out Vector3 g, out Vector3 n)) return;
+            int gouts = Mathf.Clamp(Mathf.RoundToInt(1f + power * 1.5f), 1, 4);
+            float fall = Mathf.Sqrt(2f * Mathf.Max(0.05f, point.y - g.y) / Gravity);
+            for (int i = 0; i < gouts; i++)
+            {
+                Vector2 off = UnityEngine.Random.insideUnitCircle * 0.25f * Mathf.Clamp(power, 0.5f, 1.5f);
+                Vector3 at = g + new Vector3(dir.x, 0f, dir.z) * 0.15f + new Vector3(off.x, 0f, off.y);
+                // Each gout is re-planted on the real surface; gouts past an edge are dropped.
+                if (!SurfaceRay(at + n * 0.3f, -n, 0.6f, out RaycastHit hit)) continue;
+                pending.Add(new PendingSplat
+                {
+                    at = Time.time + fall * UnityEngine.Random.Range(0.9f, 1.3f),
+                    point = hit.point, normal = hit.normal,
+                    velocity = dir * 1.5f + Vector3.down * 3f,
+                    size = Mathf.Clamp(0.16f * power, 0.1f, 0.4f) * UnityEngine.Random.Range(0.7f, 1.2f),
+                    kind = i == 0 ? Kind.Crown : Kind.Blob,
+                });
+            }
+        }
+
+        // A bloody mass hitting a surface: one splat shaped by how it struck, and a few droplets
+        // thrown ahead of it along the surface.
+        public void ImpactSplat(Vector3 p, Vector3 n, Vector3 vel, float size)
+        {
+            if (size <= 0f || !EnsureReady() || SurfacesOff || decalsThisFrame >= 300) return;
+            if (n.sqrMagnitude < 0.01f) n = Vector3.up;
+            n.Normalize();
+            Vector3 slide = Vector3.ProjectOnPlane(vel, n);
+            float along = slide.magnitude;
+            // Sliding impacts streak, straight ones crown or spread round.
+            Kind k = along > 3f ? Kind.Directional : UnityEngine.Random.value < 0.45f ? Kind.Crown : Kind.Radial;
+            Splat(p, n, vel, size, k);
+            int drops = Mathf.Clamp(Mathf.RoundToInt(size * 8f + vel.magnitude * 0.2f), 0, 5);
+            Vector3 fwd = along > 0.1f ? slide / along : Vector3.ProjectOnPlane(UnityEngine.Random.onUnitSphere, n).normalized;
+            Vector3 side = Vector3.Cross(n, fwd);
+            for (int i = 0; i < drops; i++)
+            {
+                Vector3 sp = p + fwd * size * UnityEngine.Random.Range(0.7f, 2.2f)
+                    + side * size * UnityEngine.Random.Range(-1f, 1f) + n * 0.15f;
+                if (!SurfaceRay(sp, -n, 0.3f, out RaycastHit hit)) continue;
+                Splat(hit.point, hit.normal, vel, size * UnityEngine.Random.Range(0.12f, 0.3f), Kind.Spatter);
+            }
+        }
+
+        // A keyed drag: each call continues the key's smear from where it last left off. With
+        // SmearRibbons it extends one continuous ribbon, otherwise it lays smear stamps.
+        public void SmearPoint(object key, Vector3 p, Vector3 n, float width, float amount)
+        {
+            if (key == null || !EnsureReady() || !Cfg.Smears.Value || SurfacesOff) return;
+            // A dry body leaves nothing, and ends the drag.
+            if (amount <= 0.02f) { EndSmear(key); return; }
+            if (n.sqrMagnitude < 0.01f) n = Vector3.up;
+            n.Normalize();
+            float now = Time.time;
+            // A drag not fed for over a second is a new one.
+            if (anchorTime.TryGetValue(key, out float seen) && now - seen > 1f) EndSmear(key);
+            anchorTime[key] = now;
+            if (Cfg.SmearRibbons.Value) { RibbonPoint(key, p, n, width, amount); return; }
+            if (!quadAnchors.TryGetValue(key, out Vector3 a) || (p - a).sqrMagnitude > 1f)
+            {
+                quadAnchors[key] = p;
+                return;
+            }
+            // A stamp is laid once the drag has moved at least half the smear's width.
+            if ((p - a).sqrMagnitude < width * width * 0.25f || decalsThisFrame >= 300) return;
+            Smear(a, p, n, width, amount);
+            quadAnchors[key] = p;
+        }
+
+        public void EndSmear(object key)
+        {
+            if (key == null) return;
+            quadAnchors.Remove(key);
+            anchorTime.Remove(key);
+            liveTrails.Remove(key);
+        }
+
+        private void RibbonPoint(object key, Vector3 p, Vector3 n, float width, float amount)
+        {
+            Vector3 at = p + n * (0.01f + (trailSerial % 7) * 0.0005f);
+            if (!liveTrails.TryGetValue(key, out Trail tr))
+            {
+                tr = NewTrail(width);
+                tr.last = at;
+                liveTrails[key] = tr;
+                return;
+            }
+            Vector3 seg = at - tr.last;
+            float len = seg.magnitude;
+            // A jump of over a metre starts a new ribbon; short moves wait to build up.
+            if (len > 1f) { liveTrails.Remove(key); RibbonPoint(key, p, n, width, amount); return; }
+            if (len < Mathf.Max(0.03f, tr.width * 0.3f)) return;
+            Vector3 side = Vector3.Cross(n, seg / len);
+            if (side.sqrMagnitude < 1e-4f) return;
+            side = side.normalized * (tr.width * 0.5f);
+            float shade = multiply ? 1f : BloodLight.Surface(at, n);
+            Color c = tr.tint;
+            c.r *= shade; c.g *= shade; c.b *= shade;
+            if (tr.v.Count == 0)
+            {
+                // The ribbon starts faded in at its first point.
+                Color c0 = c; c0.a = 0f;
+                tr.v.Add(tr.last - side); tr.v.Add(tr.last + side);
+                tr.uv.Add(new Vector2(0f, 0f)); tr.uv.Add(new Vector2(1f, 0f));
+                tr.col.Add(c0); tr.col.Add(c0);
+            }
+            tr.dist += len;
+            c.a = Mathf.Clamp(0.4f + amount * 0.55f, 0.35f, 0.95f);
+            tr.v.Add(at - side); tr.v.Add(at + side);
+            // The strip texture repeats every four widths along the drag.
+            float vv = tr.dist / Mathf.Max(0.01f, tr.width * 4f);
+            tr.uv.Add(new Vector2(0f, vv)); tr.uv.Add(new Vector2(1f, vv));
+            tr.col.Add(c); tr.col.Add(c);
+            int b = tr.v.Count - 4;
+            tr.tri.Add(b); tr.tri.Add(b + 2); tr.tri.Add(b + 3);
+            tr.tri.Add(b); tr.tri.Add(b + 3); tr.tri.Add(b + 1);
+            tr.mesh.SetVertices(tr.v);
+            tr.mesh.SetUVs(0, tr.uv);
+            tr.mesh.SetColors(tr.col);
+            tr.mesh.SetTriangles(tr.tri, 0);
+            tr.mesh.RecalculateBounds();
+            tr.last = at;
+            // Long ribbons are closed off; the drag goes on in a fresh one from here.
+            if (tr.v.Count >= 256)
+            {
+                Trail next = NewTrail(tr.width);
+                next.last = at;
+                next.dist = tr.dist;
+                liveTrails[key] = next;
+            }
+        }
+
+        private Trail NewTrail(float width)
+        {
+            // At most 96 ribbons stay on the map; the oldest goes first.
+            if (trails.Count >= 96)
+            {
+                Trail old = trails[0];
+                trails.RemoveAt(0);
+                if (old.mesh != null) UnityEngine.Object.Destroy(old.mesh);
+                if (old.go != null) UnityEngine.Object.Destroy(old.go);
+            }
+            var tr = new Trail { width = Mathf.Max(0.02f, width), serial = ++trailSerial, tint = DecalTint(0.65f, 0.95f) };
+            tr.go = new GameObject("CO_SmearRibbon");
+            tr.go.transform.SetParent(decalRoot, false);
+            tr.mesh = new Mesh { name = "CO_SmearRibbon" };
+            tr.mesh.MarkDynamic();
+            tr.go.AddComponent<MeshFilter>().sharedMesh = tr.mesh;
+            var mr = tr.go.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = trailMat;
+            mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            mr.receiveShadows = false;
+            trails.Add(tr);
+            return tr;
+        }
+
+        // Drip runs planted without the fluid layer lengthen down their wall over their duration.
+        private void UpdateGrowing(float now)
+        {
+            for (int i = growing.Count - 1; i >= 0; i--)
+            {
+                Growing g = growing[i];
+                if (!g.d.Alive) { growing.RemoveAt(i); continue; }
+                float k = Mathf.Clamp01((now - g.start) / Mathf.Max(0.01f, g.duration));
+                // Eased out, so a run slows as it thins.
+                g.d.scale = Vector3.Lerp(g.from, g.to, 1f - (1f - k) * (1f - k));
+                WriteQuad(g.d);
+                if (k >= 1f) growing.RemoveAt(i);
+            }
         }
     }
 }

@@ -699,5 +699,215 @@ namespace CinematicOverhaul
             }
             fWatch.Stop();
         }
+        /// <summary>
+        /// Hands a dirty tile to a bake job: the heights of it and its neighbours, the stamps of
+        /// every splat reaching it and the light are copied in, so the job never touches the tile.
+        /// It runs on a worker with ThreadedBlood, otherwise right here; FinishBakes applies it.
+        /// </summary>
+        private void ScheduleBake(FTile t, float now, float life)
+        {
+            BakeJob j;
+            if (bakePool.Count > 0) j = bakePool.Pop();
+            else { j = new BakeJob(); bakersMade++; }
+            // A pending resolution change is painted at the new size; FinishBakes swaps the
+            // texture when the result comes in.
+            int N = t.wantRes > 0 ? t.wantRes : t.res, S = t.sim;
+            j.Prepare(N, S);
+            j.tile = t; j.serial = t.serial; j.N = N; j.S = S;
+            j.ou = t.iu * TileSize; j.ov = t.iv * TileSize;
+            j.cell = TileSize / N; j.cs = TileSize / S;
+            j.smooth = fq.smooth;
+            j.done = false; j.error = null; j.nothing = false; j.anyPx = false; j.subCount = 0;
+            // The span painted last time is cleared by this bake; a texture about to be swapped
+            // for another size is blank, so then there is none.
+            if (N == t.res) { j.oldX0 = t.bx0; j.oldX1 = t.bx1; j.oldY0 = t.by0; j.oldY1 = t.by1; }
+            else { j.oldX0 = 1048576; j.oldX1 = -1; j.oldY0 = 1048576; j.oldY1 = -1; }
+            Array.Copy(t.h, j.h, S * S);
+            for (int dv = -1; dv <= 1; dv++)
+                for (int du = -1; du <= 1; du++)
+                {
+                    if (du == 0 && dv == 0) continue;
+                    FTile nb = Neighbour(t, du, dv);
+                    if (nb == null) continue;
+                    // The same slot order as BakeJob.NbIndex: row by row, skipping the middle.
+                    int slot = (dv + 1) * 3 + (du + 1);
+                    if (slot > 4) slot--;
+                    Array.Copy(nb.h, j.nbH[slot], S * S);
+                    j.nbHas[slot] = true;
+                }
+
+            Color fresh = BloodPalette.Fresh;
+            j.fresh = fresh;
+            j.vc = fresh;
+            // Blood counts as fully aged after its lifetime, or two minutes when it never fades.
+            float span = life > 0f ? life : 120f;
+            j.age00 = CornerAge(t, 0, 0, now, span);
+            j.age10 = CornerAge(t, 1, 0, now, span);
+            j.age01 = CornerAge(t, 0, 1, now, span);
+            j.age11 = CornerAge(t, 1, 1, now, span);
+            j.vAge = (j.age00 + j.age10 + j.age01 + j.age11) * 0.25f;
+
+            // Splats of this tile and of its neighbours whose footprint reaches over the edge.
+            bakePrims.Clear(); bakeSeen.Clear();
+            float x0 = j.ou - 0.5f, x1 = j.ou + TileSize + 0.5f, y0 = j.ov - 0.5f, y1 = j.ov + TileSize + 0.5f;
+            for (int dv = -1; dv <= 1; dv++)
+                for (int du = -1; du <= 1; du++)
+                {
+                    FTile src = du == 0 && dv == 0 ? t : TileAt(t.plane, t.iu + du, t.iv + dv, t.depth, false);
+                    if (src == null) continue;
+                    for (int i = 0; i < src.prims.Count; i++)
+                    {
+                        Prim p = src.prims[i];
+                        if (!p.d.Alive || !bakeSeen.Add(p)) continue;
+                        if (p.maxU < x0 || p.minU > x1 || p.maxV < y0 || p.minV > y1) continue;
+                        bakePrims.Add(p);
+                    }
+                }
+            // Stamps never get thinner than most of a texel, so small drops still show.
+            float minR = j.cell * 0.75f;
+            for (int i = 0; i < bakePrims.Count; i++)
+            {
+                Prim p = bakePrims[i];
+                float fade = PrimFade(p, now, life);
+                if (fade <= 0.001f) continue;
+                if (p.cacheDirty || p.cache == null || p.cacheMinR != minR)
+                {
+                    int n = Expand(p, minR);
+                    if (p.cache == null || p.cache.Length < n) p.cache = new Sub[Math.Max(8, n)];
+                    Array.Copy(subs, p.cache, n);
+                    p.cacheN = n; p.cacheMinR = minR; p.cacheDirty = false;
+                }
+                Color c = p.d.batch.col[p.d.slot];
+                float age = Mathf.Clamp01((now - p.d.born) / span);
+                for (int k = 0; k < p.cacheN; k++)
+                {
+                    Sub s = p.cache[k];
+                    SubC sc = new SubC
+                    {
+                        cx = s.cx, cz = s.cz, ux = s.ux, uz = s.uz, a = s.a, b = s.b,
+                        fade = fade, cr = c.r, cg = c.g, cb = c.b, ca = c.a, age = age,
+                    };
+                    j.AddSub(ref sc);
+                }
+            }
+            bakePrims.Clear(); bakeSeen.Clear();
+
+            SetupLit(j, t);
+            t.baking = true;
+            t.lastBuild = now;
+            t.dirty = false;
+            bakeLive.Add(j);
+            if (!Threaded || !System.Threading.ThreadPool.QueueUserWorkItem(RunBake, j)) j.Run();
+        }
+
+        private static readonly System.Threading.WaitCallback RunBake = o => ((BakeJob)o).Run();
+
+        // How dried the blood at a tile corner is: the mean over the tiles sharing that corner of
+        // the time since each was last wet.
+        private float CornerAge(FTile t, int cx, int cy, float now, float span)
+        {
+            float sum = 0f; int n = 0;
+            for (int dv = cy - 1; dv <= cy; dv++)
+                for (int du = cx - 1; du <= cx; du++)
+                {
+                    FTile o = du == 0 && dv == 0 ? t : TileAt(t.plane, t.iu + du, t.iv + dv, t.depth, false);
+                    if (o == null) continue;
+                    sum += Mathf.Clamp01((now - o.lastWet) / span);
+                    n++;
+                }
+            return n > 0 ? sum / n : 0f;
+        }
+
+        // ---------------- pools under bodies ----------------
+
+        private float nextPoolScan;
+
+        /// <summary>
+        /// A corpse that has lain still for a moment bleeds a pool under it. If it is dragged off
+        /// its pool and settles again it starts another, smaller one, up to four.
+        /// </summary>
+        private void UpdatePools(float now)
+        {
+            if (poolTracks.Count > 0) UpdatePoolTracks(now);
+            if (Cfg.BloodPools == null || !Cfg.BloodPools.Value || !Cfg.BloodEnabled.Value || now < nextPoolScan) return;
+            nextPoolScan = now + 0.25f;
+            var all = OverhaulUnit.All;
+            for (int i = 0; i < all.Count; i++)
+            {
+                OverhaulUnit u = all[i];
+                if (u == null || u.data == null || !u.data.Dead || u.torso == null || u.Bloodless) continue;
+                if (now - u.DeathTime < 0.8f) continue;
+                // Still means the chest moves slower than 0.6 m/s per unit of scale.
+                float sc = Mathf.Max(0.5f, u.Scale);
+                if (u.torso.velocity.sqrMagnitude > 0.36f * sc * sc) { u.SettledTime = 0f; continue; }
+                if (u.SettledTime <= 0f) { u.SettledTime = now; continue; }
+                if (now - u.SettledTime < 0.6f || u.PoolCount >= 4) continue;
+                Vector3 body = BodyPoint(u);
+                if (u.PoolSpawned)
+                {
+                    Vector3 off = body - u.LastPoolCenter; off.y = 0f;
+                    if (off.magnitude < 0.7f * sc) continue;
+                }
+                if (!GroundBelow(body + Vector3.up * 0.3f * sc, 1.5f * sc, out Vector3 g, out Vector3 n)) continue;
+                SpawnPool(u, g, n, now);
+            }
+        }
+
+        private void SpawnPool(OverhaulUnit u, Vector3 at, Vector3 n, float now)
+        {
+            if (!EnsureReady()) return;
+            // Each later pool is smaller: the body has less left to lose.
+            float left = 1f / (1f + u.PoolCount * 0.6f);
+            float dia = 0.9f * Mathf.Max(0.5f, u.Scale) * Mathf.Clamp(Cfg.PoolSize.Value, 0.1f, 5f) * left;
+            float dur = UnityEngine.Random.Range(7f, 12f) * Mathf.Lerp(0.6f, 1f, left);
+            u.PoolSpawned = true;
+            u.LastPoolCenter = at;
+            u.PoolCount++;
+            // With PoolFlow the pool is liquid in the fluid layer and runs downhill; without it
+            // (or with blood surfaces off) it is a round stain that grows in place.
+            if (!SurfacesOff && (Cfg.PoolFlow == null || Cfg.PoolFlow.Value))
+            {
+                AddSource(u, at, n, dia, dur);
+                return;
+            }
+            var d = Alloc(Pick(Kind.Pool), true);
+            d.pos = at + n * 0.011f;
+            float spin = UnityEngine.Random.Range(0f, 360f);
+            d.rot = Quaternion.FromToRotation(Vector3.up, n) * Quaternion.AngleAxis(spin, Vector3.up);
+            float aspect = UnityEngine.Random.Range(0.75f, 1.25f);
+            d.scale = new Vector3(0.05f, 1f, 0.05f * aspect);
+            d.color = DecalTint(0.75f, 1f);
+            d.color.a = UnityEngine.Random.Range(0.88f, 0.98f);
+            Commit(d);
+            if (!d.Alive) return;
+            livePools.Add(d);
+            poolTracks.Add(new PoolTrack
+            {
+                u = u, d = d, start = now, growTime = dur, target = dia, dia = 0.05f, aspect = aspect, spin = spin,
+                center = at, normal = n, lastMove = now, nextRay = now + 0.5f,
+            });
+        }
+
+        private void UpdatePoolTracks(float now)
+        {
+            for (int i = poolTracks.Count - 1; i >= 0; i--)
+            {
+                PoolTrack p = poolTracks[i];
+                if (!p.d.Alive) { poolTracks.RemoveAt(i); livePools.Remove(p.d); continue; }
+                // A body dragged off its pool stops feeding it.
+                if (p.u != null && p.u.torso != null && now >= p.nextRay)
+                {
+                    p.nextRay = now + 0.5f;
+                    Vector3 off = BodyPoint(p.u) - p.center; off.y = 0f;
+                    if (off.magnitude > 0.8f * Mathf.Max(0.5f, p.u.Scale)) { poolTracks.RemoveAt(i); continue; }
+                }
+                float k = Mathf.Clamp01((now - p.start) / Mathf.Max(0.5f, p.growTime));
+                // Eased out: fastest at first, like the fluid sources.
+                p.dia = Mathf.Lerp(0.05f, p.target, 1f - (1f - k) * (1f - k));
+                p.d.scale = new Vector3(p.dia, 1f, p.dia * p.aspect);
+                WriteQuad(p.d);
+                if (k >= 1f) poolTracks.RemoveAt(i);
+            }
+        }
     }
 }

@@ -306,6 +306,8 @@ namespace CinematicOverhaul
         private readonly List<Decal> livePools = new List<Decal>();
         private readonly Dictionary<object, Trail> liveTrails = new Dictionary<object, Trail>();
         private readonly Dictionary<object, Vector3> quadAnchors = new Dictionary<object, Vector3>();
+        // When each drag key last left a mark, so a drag resumed much later starts afresh.
+        private readonly Dictionary<object, float> anchorTime = new Dictionary<object, float>();
         private readonly List<Trail> trails = new List<Trail>();
         private readonly List<PendingSplat> pending = new List<PendingSplat>(256);
         private readonly Dictionary<Material, DecalBatch> batches = new Dictionary<Material, DecalBatch>();

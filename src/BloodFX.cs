@@ -218,7 +218,7 @@ namespace CinematicOverhaul
             if (UnityEngine.Random.value < 0.08f) size *= 2f;
             // Order decides the kind. A glancing hit (less than 0.82 aligned with the normal)
             // faster than 1.5 becomes a wall run before any speed or size checks apply.
-            Kind kind = (hitSpeed > 0.01f && Mathf.Abs(Vector3.Dot(hitVel / hitSpeed, norm)) < 0.82f && hitSpeed > 1.5f) ? Kind.WallRun :
+            Kind kind = (hitSpeed > 0.01f && Mathf.Abs(Vector3.Dot(hitVel / hitSpeed, norm)) < 0.82f && hitSpeed > 1.5f) ? Kind.DripRun :
                         hitSpeed > 5f && UnityEngine.Random.value < 0.4f ? Kind.Spray :
                         size < 0.08f && UnityEngine.Random.value < 0.3f ? Kind.Spatter :
                         UnityEngine.Random.value < 0.35f ? Kind.Directional : Kind.Blob;
@@ -350,6 +350,99 @@ namespace CinematicOverhaul
             HitClassifier.Clear();
             // Additive loads keep existing decals; only a single load wipes them.
             if (m == LoadSceneMode.Single) Clear();
+        }
+
+        /// <summary>
+        /// Straight-down probe for static ground that takes blood, the same test SurfaceRay makes:
+        /// the nearest surface within dist below from.
+        /// </summary>
+        public static bool GroundBelow(Vector3 from, float dist, out Vector3 point, out Vector3 normal)
+        {
+            if (SurfaceRay(from, Vector3.down, dist, out RaycastHit hit))
+            {
+                point = hit.point;
+                normal = hit.normal;
+                return true;
+            }
+            point = from;
+            normal = Vector3.up;
+            return false;
+        }
+
+        /// <summary>
+        /// The middle of a body: halfway between chest and hips when both are known.
+        /// </summary>
+        internal static Vector3 BodyPoint(OverhaulUnit u)
+        {
+            if (u.torso == null) return u.transform.position;
+            return u.hip != null ? (u.torso.position + u.hip.position) * 0.5f : u.torso.position;
+        }
+
+        // Everything planted during the frame's physics and updates is flushed, grown, simulated
+        // and uploaded here, after all of it, and the per-frame decal budget starts over.
+        void LateUpdate()
+        {
+            float now = Time.time;
+            try
+            {
+                UpdatePools(now);
+                if (ready)
+                {
+                    FlushPending();
+                    UpdateGrowing(now);
+                    UpdateFluid(now);
+                    UpdateDrips(now);
+                    UploadDecals();
+                }
+            }
+            catch (Exception e)
+            {
+                if (fWarn++ < 3) Plugin.Log.LogWarning("Blood update: " + e);
+            }
+            decalsThisFrame = 0;
+        }
+
+        /// <summary>
+        /// Wipes all blood: splats and their batches, pending landings, growing runs, the fluid
+        /// layer with its sources and slides, drips, smears and ribbons, streams and pools.
+        /// </summary>
+        public void Clear()
+        {
+            pending.Clear();
+            growing.Clear();
+            dripSources.Clear();
+            poolTracks.Clear();
+            livePools.Clear();
+            quadAnchors.Clear();
+            anchorTime.Clear();
+            liveTrails.Clear();
+            for (int i = 0; i < trails.Count; i++)
+            {
+                if (trails[i].mesh != null) UnityEngine.Object.Destroy(trails[i].mesh);
+                if (trails[i].go != null) UnityEngine.Object.Destroy(trails[i].go);
+            }
+            trails.Clear();
+            for (int i = 0; i < recentSplats.Length; i++) recentSplats[i] = default(Recent);
+            // Batches keep their meshes; every slot version is bumped so no old handle stays
+            // alive, and the chunks upload empty on the next frame.
+            foreach (var b in batches.Values)
+            {
+                for (int s = 0; s < b.cap; s++) { b.ver[s]++; b.born[s] = -1f; }
+                b.cursor = 0;
+                b.count = 0;
+                for (int c = 0; c < b.chunks.Count; c++)
+                {
+                    var ch = b.chunks[c];
+                    Array.Clear(ch.v, 0, ch.v.Length);
+                    Array.Clear(ch.c, 0, ch.c.Length);
+                    ch.dirtyV = ch.dirtyC = true;
+                }
+            }
+            ClearFluid();
+            BloodStreams.ClearAll();
+            if (droplets != null) { droplets.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear); droplets.Play(); }
+            if (mist != null) { mist.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear); mist.Play(); }
+            decalsThisFrame = 0;
         }
 
         bool EnsureReady()
@@ -592,7 +685,7 @@ namespace CinematicOverhaul
             droplets.Emit(emit, 1);
         }
 
-        public void Spurt(Vector3 point, Vector3 dir, Vector3 outward, float frac, bool explosive)
+        public void Spurt(Vector3 point, Vector3 dir, Vector3 outward, float frac, bool explosive = false)
         {
             if (!EnsureReady()) return;
             // With a zero shot direction the blood sprays along the surface normal.

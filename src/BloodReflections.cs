@@ -17,7 +17,7 @@ namespace CinematicOverhaul
         /// <summary>
         /// The failed flag is never cleared, so one exception disables reflections until restart.
         /// </summary>
-        static bool Allowed => !failed && Cfg.LiquidReflections != null && Cfg.LiquidReflections.Value && Cfg.Graphics != null && Cfg.Graphics.Value >= Graphic.Reflections;
+        static bool Allowed => !failed && Cfg.LiquidReflections != null && Cfg.LiquidReflections.Value && Cfg.Graphics != null && Cfg.Graphics.Value >= GraphicsPreset.High;
 
         public static void Want()
         {
@@ -49,7 +49,7 @@ namespace CinematicOverhaul
             probe.timeSlicingMode = ReflectionProbeTimeSlicingMode.IndividualFaces;
             // Higher graphics tier doubles cubemap resolution, which quadruples per-face render
             // cost.
-            probe.resolution = Cfg.Graphics.Value >= Graphic.Liquids ? 256 : 128;
+            probe.resolution = Cfg.Graphics.Value >= GraphicsPreset.Ultra ? 256 : 128;
             probe.size = new Vector3(220f, 90f, 220f);
             probe.importance = 100;
             probe.hdr = true;
@@ -90,7 +90,7 @@ namespace CinematicOverhaul
                     renderId = probe.RenderProbe();
                     // Unscaled time keeps refreshes going during slow motion or pause; 0.2 s on
                     // the higher tier, 0.45 s otherwise.
-                    nextRender = now + (Cfg.Graphics.Value >= Graphic.Liquids ? 0.2f : 0.45f);
+                    nextRender = now + (Cfg.Graphics.Value >= GraphicsPreset.Ultra ? 0.2f : 0.45f);
                 }
             }
             catch (System.Exception e)

@@ -12,7 +12,8 @@ namespace CinematicOverhaul
         /// </summary>
         public static ConfigEntry<bool> Deformation, Crushing, SkullTrauma, LimbBends, BladeClefts, ColliderSquash, TearingSevers, Sinews, CrushingBlows, DuelFreeze, AnyUnitDuels, BurnDropWeapon, BurnPhases, BurnSurvivors;
         public static ConfigEntry<float> DeformStrength, CrushSensitivity, CrushingBlowSpeed, DuelStandoffSeconds, DuelCameraChance, FireLength, FireVisualLength, BurnDropChance, BurnViolence, DustOpacity, DazeRange, SmokeOpacity, SmoulderTime, BurnSurvivorDecay,
-            GunpowderFires, GunpowderFireChance, FireSpread, FireSpreadChance;
+            GunpowderFireChance, FireSpreadChance;
+        public static ConfigEntry<bool> GunpowderFires, FireSpread;
         public static ConfigEntry<int> MaxDeformedUnits, DeformsPerFrame;
         public static ConfigEntry<KeyCode> DuelKey;
         public static ConfigEntry<string> GunpowderNames, NotGunpowderNames, SettingsVersion;

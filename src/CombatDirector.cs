@@ -179,6 +179,7 @@ namespace CinematicOverhaul
         }
 
         static readonly List<Vector3> slots = new List<Vector3>(16);
+        static readonly List<OverhaulUnit> free = new List<OverhaulUnit>(16);
 
         static void Shape(List<OverhaulUnit> g, bool ranged, float now)
         {
@@ -266,16 +267,16 @@ namespace CinematicOverhaul
                 }
                 // Each soldier takes the nearest free slot, so nobody crosses the
                 // whole formation just to reach theirs.
-                pool.Clear(); pool.AddRange(g);
+                free.Clear(); free.AddRange(g);
                 for (int s = 0; s < slots.Count; s++)
                 {
                     int best = -1; float bd = float.MaxValue;
-                    for (int i = 0; i < pool.Count; i++)
+                    for (int i = 0; i < free.Count; i++)
                     {
-                        float d = OverhaulUnit.Flat(pool[i].Position - slots[s]).sqrMagnitude;
+                        float d = OverhaulUnit.Flat(free[i].Position - slots[s]).sqrMagnitude;
                         if (d < bd) { bd = d; best = i; }
                     }
-                    if (best >= 0) { Assign(pool[best], slots[s], fwd, now); pool.RemoveAt(best); }
+                    if (best >= 0) { Assign(free[best], slots[s], fwd, now); free.RemoveAt(best); }
                 }
             }
 

@@ -251,7 +251,7 @@ namespace CinematicOverhaul
             // The first matching rule below decides; the user's lists come before the built-in
             // words, and "no" before "yes".
             string why = "no gunpowder word";
-            if (HitClassifier.ElementOf(n) != AttackElement.None) { known = false; why = "fire/electric blast (the game handles it)"; }
+            if (HitClassifier.ElementOf(n) != 0) { known = false; why = "fire/electric blast (the game handles it)"; }
             else if (Any(n, extraNoWords)) { known = false; why = "NotGunpowderNames"; }
             else if (Any(n, extraYesWords)) { known = true; why = "GunpowderNames"; }
             else if (n.Contains("rocket") || n.Contains("missile")) { known = true; why = "rocket"; }

@@ -97,6 +97,8 @@ namespace CinematicOverhaul
         public static void ClearGibs()
         {
             GoreFX.ClearChunks();
+            // A new battle may have loaded the game's bone models; search for them again.
+            GameBones.Reset();
             for (int i = 0; i < gibs.Count; i++)
                 if (gibs[i] != null) UnityEngine.Object.Destroy(gibs[i].gameObject);
             gibs.Clear();

@@ -129,7 +129,7 @@ namespace CinematicOverhaul
         // Spontaneous chatter, throttled, only when someone's around to hear it.
         internal static void Chatter(OverhaulUnit who, string[] lines, float chance)
         {
-            if (who == null || !On || !Cfg.BattleChatter.Value || Time.unscaledTime < nextChatter) return;
+            if (who == null || who.Mute || !On || !Cfg.BattleChatter.Value || Time.unscaledTime < nextChatter) return;
             // A chance of 1 always passes, and a chance of 0 passes only if Random.value returns
             // exactly 0.
             if (Random.value > chance) return;
@@ -180,6 +180,7 @@ namespace CinematicOverhaul
 
         internal static void Say(OverhaulUnit who, string[] lines)
         {
+            if (who != null && who.Mute) return;   // AnimalsSilent: animals say nothing
             // Random.Range with ints excludes the upper bound, so every index is reachable. Each
             // bank must be non-empty.
             SquadCommander.SayAt(who, lines[Random.Range(0, lines.Length)]);

@@ -6,5 +6,5 @@ namespace CinematicOverhaul
     /// Advance is the default value.
     /// </summary>
     public enum SquadOrder { Advance, Flank, Hold, Charge, FallBack, Engage }
-    public enum UnitRole { Melee, Ranged, Artillery }
+    public enum UnitRole { None, Melee, Ranged, Artillery }
 }

@@ -59,7 +59,7 @@ namespace CinematicOverhaul
                     TeamCache.Clear();
                 }
                 // TeamCache is cleared on entry and on every non-battle change.
-                if (s != GameState.Battle) { CombatDirector.Clear(); TeamCache.Clear(); OverhaulUnit.ClearBlockedWeapons(); }
+                if (s != GameState.Battle) { CombatDirector.Clear(); TeamCache.Clear(); OverhaulUnit.ClearBlockedWeapons(); OverhaulUnit.ClearGuns(); if (ImpactFX.Instance != null) ImpactFX.Instance.Clear(); }
                 if (s != GameState.Battle) { Moments.Clear(); booms.Clear(); }
                 lastState = s;
             }
@@ -71,6 +71,7 @@ namespace CinematicOverhaul
             SmokeFade.Tick();
             FireStarter.Tick();
             FireKeepAlive.Tick();
+            Diag.Tick();
 
             float now = Time.unscaledTime;
             // Moments expire after 6 s of unscaled time, booms after 1 s of scaled game time; the
@@ -86,7 +87,7 @@ namespace CinematicOverhaul
             }
             if (Input.GetKeyDown(Cfg.KeyClearBlood.Value) && BloodFX.Instance != null)
             {
-                BloodFX.Instance.Clear(); Toast("Blood cleared");
+                BloodFX.Instance.Clear(); GroundScars.ClearPrints(); Toast("Blood cleared");
             }
         }
 

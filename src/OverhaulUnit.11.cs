@@ -746,7 +746,7 @@ namespace CinematicOverhaul
             {
                 case HitKind.HeavyMelee: pick = roll < 0.55f ? Throw.Blowback : roll < 0.85f ? Throw.Twist : Throw.SpinOut; break;
                 case HitKind.Bullet:
-                case HitKind.Blast:
+                case HitKind.Explosion:
                     // Bullets and blasts that hit well off-centre favour SpinOut, which also fills
                     // the remaining 12% of rolls.
                     pick = Mathf.Abs(spin) > 0.04f * Scale && roll < 0.45f ? Throw.SpinOut : roll < 0.7f ? Throw.Blowback : roll < 0.88f ? Throw.Crumple : Throw.SpinOut;

@@ -401,7 +401,7 @@ namespace CinematicOverhaul
             Vector3 axis = Vector3.Cross(up, dir);
 
             HitKind kind = HitContext.Has ? HitContext.Kind : HitKind.Unknown;
-            bool propose = Cfg.DeathThrows.Value && HitContext.Has && !HitContext.BleedTick && (style == DeathStyle.Blowback || style == DeathStyle.Stumble);
+            bool propose = Cfg.DeathThrows.Value && HitContext.Has && !HitContext.BleedTick && (style == DeathStyle.Reel || style == DeathStyle.Stumble);
             bool forceful = kind == HitKind.Bullet || kind == HitKind.Pierce || kind == HitKind.Melee || kind == HitKind.HeavyMelee;
             // A forceful hit has up to a 30% chance, scaled by configuration and by drama strength
             // capped at 1.6, to turn a mortal blow into a blowback. That path returns early and

@@ -45,7 +45,7 @@ namespace CinematicOverhaul
                     o.Flinch(Flat(pos - o.torso.position), 0.5f + 0.5f * kForce);
 
                 // steady ones near the impact may hit the deck; the first one calls it out
-                if (Cfg.Stances.Value && Cfg.ProneChance.Value > 0f && o.mood == Mood.Steady
+                if (Cfg.Stances.Value && Cfg.ProneChance.Value > 0f && o.mood == Mood.None
                     && kForce > 0.2f && d > radius * 1.1f
                     && UnityEngine.Random.value < Mathf.Clamp01((0.25f + 0.6f * kForce) * Cfg.ProneChance.Value * o.ProneMul * Mathf.Lerp(1f, 0.35f, o.Confidence)))
                 {
@@ -165,7 +165,7 @@ namespace CinematicOverhaul
             torso.AddForce(Vector3.down * 3f * s, ForceMode.Acceleration);
             torso.AddTorque(Vector3.Cross(Vector3.up, -d) * 4f * s, ForceMode.Acceleration);
             // the free hand goes to the face while he remains on his feet
-            if (mood == Mood.Steady && Act == HeroAct.Hold && !IsArtillery)
+            if (mood == Mood.None && Act == HeroAct.None && !IsArtillery)
             {
                 var hand = FreeL() ? handL : FreeR() ? handR : null;
                 if (hand != null) Pull(hand, head.position + d * 0.22f * Scale + Vector3.down * 0.05f * Scale, 55f * s);

@@ -503,7 +503,7 @@ namespace CinematicOverhaul
                     move = toTarget * 0.01f;
                     pace = 0f;
                     sprint = false;
-                    if (posture == Posture.None && BodyFree && Cfg.Stances.Value) SetPosture(Posture.Crouch, 1f);
+                    if (posture == Posture.Stand && BodyFree && Cfg.Stances.Value) SetPosture(Posture.Crouch, 1f);
                     else if (posture == Posture.Crouch) postureUntil = now + 1f;
                     return true;
                 }
@@ -513,7 +513,7 @@ namespace CinematicOverhaul
             }
             if (ambushState == 2)
             {
-                if (posture != Posture.None) EndPosture();
+                if (posture != Posture.Stand) EndPosture();
                 // Once close, ambush steering gives up for good and normal combat takes over.
                 if (dist < 3f * Scale) { ambushState = 3; return false; }
                 move = toTarget;

@@ -307,7 +307,7 @@ namespace CinematicOverhaul
 
                 OverhaulUnit target = TeamCache.NearestEnemy(this, out float npDist);
                 bool busy = InAct || artyLaying || mood != Mood.None || staggerTimer > 0f || Downed
-                            || wPhase != WPhase.Idle || nmL == NmLower.Airborne || nmL == NmLower.LedgeHang
+                            || wPhase != WallPhase.None || nmL == NmLower.Airborne || nmL == NmLower.LedgeHang
                             || data.ragdollControl < 0.35f || !data.isGrounded;
                 // an axe or a greatsword is legitimately silent for 10-20s between strikes, and
                 // the movement of a careful attack does not count as a sign of life either - so
@@ -361,7 +361,7 @@ namespace CinematicOverhaul
 
             // get them mobile: a post they cannot leave must not be why they keep freezing
             DropSpot();
-            if (posture != Posture.None) EndPosture();
+            if (posture != Posture.Stand) EndPosture();
             // Rescue, Heal and Comfort are kept, because these acts are deliberately still.
             if (Act != HeroAct.None && Act != HeroAct.Rescue && Act != HeroAct.Heal && Act != HeroAct.Comfort) EndAct();
             ClearPath();                                                                // and let the plumbing back on

@@ -14,14 +14,14 @@ namespace CinematicOverhaul
                 case NmLower.Windmill:
                     Windmill(t, 1f * e, fwd, side);
                     var up = Flat(BodyUp());
-                    if (up.magnitude > 0.12f) SetDrive(up.normalized, 0.9f, fwd, 90f, 0.12f, hips: true);
+                    if (up.magnitude > 0.12f) SetDrive(up.normalized, 0.9f, fwd, 90f, 0.12f, always: true);
                     break;
                 case NmLower.Woozy:
                 {
                     float nf = Mathf.PerlinNoise(t * 0.6f, nmLSeed) - 0.5f;
                     float ns = Mathf.PerlinNoise(nmLSeed, t * 0.9f) - 0.5f;
                     var dwz = Turn(fwd, nf * 260f);
-                    SetDrive(dwz, (0.25f + Mathf.Abs(ns) * 0.9f) * e, Turn(fwd, nf * 90f), 55f, 0.12f, hips: true);
+                    SetDrive(dwz, (0.25f + Mathf.Abs(ns) * 0.9f) * e, Turn(fwd, nf * 90f), 55f, 0.12f, always: true);
                     var bzc = torso.position;
                     if (FreeL() && !HasGrip(handL)) Pull(handL, bzc - side * 0.55f * kk + Vector3.up * (0.05f + ns * 0.2f) * kk + fwd * 0.1f * kk, 22f * e);
                     if (FreeR() && !HasGrip(handR)) Pull(handR, bzc + side * 0.55f * kk + Vector3.up * (0.05f - ns * 0.2f) * kk + fwd * 0.1f * kk, 22f * e);
@@ -34,7 +34,7 @@ namespace CinematicOverhaul
                 {
                     // big push from somewhere: lean with it, then windmill to sell the catch
                     float u = Mathf.Clamp01(t / Mathf.Max(0.1f, total));
-                    SetDrive(nmLDir, Mathf.Lerp(1.2f, 0.35f, u), nmLDir * -1f, 220f, 0.12f, hips: true);
+                    SetDrive(nmLDir, Mathf.Lerp(1.2f, 0.35f, u), nmLDir * -1f, 220f, 0.12f, always: true);
                     Windmill(t, e, fwd, side);
                     break;
                 }
@@ -371,7 +371,7 @@ namespace CinematicOverhaul
                     // * scale.
                     if (tgt == null || !tgt.IsAlive) tgt = HeroDirector.NearestEnemy(this, Position, 40f * Scale);
                     if (tgt != null) { var d = Flat(tgt.Position - Position); if (d.sqrMagnitude > 0.01f) face = d.normalized; }
-                    SetDrive(driveDir, driveSpeed * 0.4f, face, 260f, 0.1f, hips: true);
+                    SetDrive(driveDir, driveSpeed * 0.4f, face, 260f, 0.1f, always: true);
                     AimHands(face);
                     // knees keep its balance long enough to stay upright;
                     // the AI weapon handler is gated off until this ends.

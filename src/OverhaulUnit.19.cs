@@ -459,7 +459,7 @@ namespace CinematicOverhaul
             if (mood != Mood.None)
                 return "Mood: " + mood + " (" + UnityEngine.Mathf.Max(0f, moodUntil - now).ToString("0.0") + "s)"
                     + (mood == Mood.HelpUp && helpTarget != null ? " -> " + Short(helpTarget) : "");
-            if (wPhase != Ledge.None) return "Bracing on a wall (" + wPhase + ")";
+            if (wPhase != WallPhase.None) return "Bracing on a wall (" + wPhase + ")";
             if (climbUntil > now) return "Climbing";
             if (staggerTimer > 0f) return "Staggering";
 
@@ -467,7 +467,7 @@ namespace CinematicOverhaul
             if (hunting != null) return hunting + (navPath != null ? " | route " + UnityEngine.Mathf.Max(0, navPath.Count - navIndex) + " pts" : "");
 
             StringBuilder sb = new StringBuilder(64);
-            if (guard != Guard.None)
+            if (guard != GuardKind.None)
             {
                 sb.Append("Defending: ").Append(guard);
                 if (guardAttacker != null) sb.Append(" vs ").Append(Short(guardAttacker));
@@ -493,7 +493,7 @@ namespace CinematicOverhaul
             }
             else sb.Append("Looking for a target");
 
-            if (posture != Posture.None) sb.Append(" | ").Append(posture);
+            if (posture != Posture.Stand) sb.Append(" | ").Append(posture);
             if (navPath != null) sb.Append(" | route ").Append(UnityEngine.Mathf.Max(0, navPath.Count - navIndex)).Append(" pts");
             if (NavUnreachable) sb.Append(" | goal unreachable");
             // Steering provenance: which call last moved this unit. Empty when nothing has

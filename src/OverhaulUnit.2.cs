@@ -151,7 +151,7 @@ namespace CinematicOverhaul
 
         bool BodyFree
             => !data.Dead && !Mortal && Act == HeroAct.None && mood == Mood.None
-               && staggerTimer <= 0f && wPhase == WindPhase.None && DraggedBy == null
+               && staggerTimer <= 0f && wPhase == WallPhase.None && DraggedBy == null
                && !LegsGone && !Maimed
                && !(unit != null && unit.IsRider)
                && pendingFallAt <= 0f;
@@ -698,7 +698,7 @@ namespace CinematicOverhaul
                     BodyWounds.Add(this, rig, point, -tearOut, .85f,
                         HitKind.Melee, false, false, WoundStyle.Split);
                     AddWound(rig, point, .5f, HitKind.Melee);
-                    if (BloodFXFor != null) BloodFXFor.Spurt(point, tearOut, tearOut, .5f);
+                    if (BloodFXFor != null) BloodFXFor.Spurt(point, tearOut, tearOut, .5f, false);
                 }
                 Sfx.Play(Sfx.Kind.Meat, point, .6f);
                 // The bleed tick is pulled to within half a second so the new bleeding shows right

@@ -41,7 +41,7 @@ namespace CinematicOverhaul
             goal = Position; pace = 0f; hold = false; face = Vector3.zero;
             // Any failed condition ends an active hunt, so a unit never keeps hunting state it can
             // no longer act on.
-            if (!HuntOn || !HasTarget || !BodyFree || Act != HeroAct.Idle || mood != Mood.Normal
+            if (!HuntOn || !HasTarget || !BodyFree || Act != HeroAct.None || mood != Mood.None
                 || tacHas || Scale > 1.8f)   // big units keep their own playstyle, and a unit that's decided to fight has given up on hunting
             {
                 if (hunt != HuntMode.None) EndHunt(null);
@@ -66,7 +66,7 @@ namespace CinematicOverhaul
                     hold = true;
                     // A ranged unit may crouch only when more than 2s of holding are left, and
                     // then only rarely, with a 2% chance per call.
-                    if (brain.IsRanged && posture == Posture.Standing && Cfg.Stances.Value
+                    if (brain.IsRanged && posture == Posture.Stand && Cfg.Stances.Value
                         && now - huntUntil < -2f && UnityEngine.Random.value < 0.02f)
                         SetPosture(Posture.Crouch, Mathf.Max(1f, huntUntil - now));
                     return true;
@@ -259,8 +259,8 @@ namespace CinematicOverhaul
 
         private bool AimStateOk()
         {
-            if (Mortal || mood != Mood.Normal || staggerTimer > 0f || wPhase != WPhase.None || DraggedBy != null || LegsGone || downed) return false;
-            if (Act != HeroAct.Idle && Act != HeroAct.Retreat && Act != HeroAct.Cover && Act != HeroAct.LastStand) return false;
+            if (Mortal || mood != Mood.None || staggerTimer > 0f || wPhase != WallPhase.None || DraggedBy != null || LegsGone || downed) return false;
+            if (Act != HeroAct.None && Act != HeroAct.Retreat && Act != HeroAct.Cover && Act != HeroAct.LastStand) return false;
             if (nmL == NmLower.Airborne || nmL == NmLower.LedgeHang || nmL == NmLower.Topple || nmL == NmLower.Roll
                 || nmL == NmLower.Windmill || nmL == NmLower.Woozy || nmL == NmLower.Shoved) return false;
             if (nmU == NmUpper.DuckCover || nmU == NmUpper.Burning || nmU == NmUpper.Spasm) return false;
@@ -546,7 +546,7 @@ namespace CinematicOverhaul
                 // the crew calls out when it has a long way to traverse
                 if (Vector3.Angle(FacingNow(), TargetFace) > 35f) HeroDirector.Chatter(this, SayArtyLaying, 0.2f);
             }
-            if (posture != Posture.Standing) EndPosture(true);
+            if (posture != Posture.Stand) EndPosture(true);
             // hands off the walking, so the body holds and only traverses
             SetDrive(Vector3.zero, 0f, TargetFace, Mathf.Max(20f, Cfg.ArtilleryTurnRate.Value), 0.2f, true, false);
 
@@ -612,7 +612,7 @@ namespace CinematicOverhaul
                 return;
             }
 
-            if (dodgeUntil > now && BodyFree && posture == Posture.Standing)
+            if (dodgeUntil > now && BodyFree && posture == Posture.Stand)
             {
                 bool take = brain.IsRanged || !EngagedClose(out enemy, out d); // a melee body stepping off its own fight is worse than the line it made
                 if (take)

@@ -401,7 +401,7 @@ namespace CinematicOverhaul
             float scale = Mathf.Max(0.3f, Scale);
             bool commanded = data.isGrounded && data.ragdollControl > 0.55f
                 && !Downed && !IsCrawling && posture != Posture.Prone
-                && nmL == NmL.None && wPhase == 0 && DraggedBy == null
+                && nmL == NmLower.None && wPhase == 0 && DraggedBy == null
                 && !LegsGone && v5KickPhase == 0 && staggerTimer <= 0.0f
                 && spd > 0.55f * scale;
             string kind = NameText;

@@ -525,7 +525,7 @@ namespace CinematicOverhaul
             get
             {
                 return torso != null && data != null && !data.Dead && !Mortal && IsAlive && !Downed
-                    && Act == Action.None && mood == Mood.Calm && staggerTimer <= 0f
+                    && Act == HeroAct.None && mood == Mood.None && staggerTimer <= 0f
                     && DraggedBy == null && !LegsGone && !Maimed && pendingFallAt <= 0f
                     && !v5Burning && !brain.IsPossessed && wPhase == WallPhase.None;
             }

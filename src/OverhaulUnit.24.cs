@@ -5,30 +5,6 @@ namespace CinematicOverhaul
 {
 public partial class OverhaulUnit : MonoBehaviour
 {
-    // Skin meshes get BONE-WEIGHTED displacement (the mesh strains like real
-    // soft tissue); exploded pieces are plain MeshRenderers and get the simpler
-    // rigid cage. Anything unreadable is left alone.
-    private sealed class DMesh
-    {
-        public SkinnedMeshRenderer smr;   // standing body is a SkinnedMeshRenderer
-        public MeshFilter mf;             // exploded/ragdoll part is a plain MeshRenderer
-        public Transform tr;
-        public Mesh orig, copy;
-        public Transform[] bones;
-        public Rigidbody[] boneRig;
-        public Matrix4x4[] bind;
-        public Matrix4x4[] m;             // rig worldToLocal * bindprod, refreshed each deform frame
-        public Matrix4x4[] mi;            // rig localToWorld * boneWorld
-        public BoneWeight[] bw;           // weights copied out so dents stop re-reading the mesh
-        public Vector3[] baseV;           // one-time original vertices
-        public Vector3[] acc;             // accumulated displacement
-        public Vector3[] work;            // reused scratch for the capped result
-        public List<int>[] tris;          // per-submesh triangle index lists, built lazily on first cut
-        public Dictionary<Rigidbody, int[]> byRig;   // skinned: owner-weighted verts per part; rigid: everything -> owning rig
-        public Rigidbody owner;           // non-skinned: the part it belongs to
-        public float size;
-    }
-
     internal bool DeformActive { get { return dfMeshes != null && dfMeshes.Count > 0; } }
 
     private bool DfEnsure()
@@ -231,20 +207,6 @@ public partial class OverhaulUnit : MonoBehaviour
         dfOwners.Remove(this);
     }
 
-    private sealed class DRig
-    {
-        public Collider[] cols;
-        /// <summary>
-        /// Smallest of the part's collider sizes, clamped to between 0.04 and 0.7 of Scale. 0.18 *
-        /// Scale is used when the part has no usable collider.
-        /// </summary>
-        public float thick;            // soft-tissue thickness: smallest collider size
-        public float used;             // damage so far / thickness
-        public float lastDent;
-        public float crushK;           // cumulative flatten fraction
-        public bool opened, bent;
-    }
-
     private DRig DfRig(Rigidbody r)
     {
         DRig d;
@@ -287,16 +249,6 @@ public partial class OverhaulUnit : MonoBehaviour
         d.cols = cc.ToArray();
         if (best == float.MaxValue) best = 0.18f * Scale;
         return Mathf.Clamp(best, 0.04f * Scale, 0.7f * Scale);
-    }
-
-    internal sealed class DOp
-    {
-        public int kind;                 // 0 dent, 1 cleft, 2 crush, 3 bend, 4 hole
-        public Rigidbody rig;
-        public Vector3 c, d, e;          // point, direction, blade edge / limb axis
-        public float r, w, thick;        // radius, cleft width
-        public float depth;
-        public float a, b;
     }
 
     // is this rigidbody part of OUR body (not the ragdoll carcass)?

@@ -160,7 +160,7 @@ namespace CinematicOverhaul
                 wh.StopAttacksFor(UnityEngine.Random.Range(0.9f, 1.6f));
             }
 
-            if (o.guard != Guard.None)
+            if (o.guard != GuardKind.None)
             {
                 o.EndGuard();
             }
@@ -457,12 +457,12 @@ namespace CinematicOverhaul
         // Clears the reactions a standing beast does not play, then runs the regular alive step
         private void BeastAliveFixed(float dt)
         {
-            if (mood != Mood.Calm)
+            if (mood != Mood.None)
             {
                 EndMood(true, true);
             }
 
-            if (posture != Posture.None)
+            if (posture != Posture.Stand)
             {
                 EndPosture();
             }
@@ -479,13 +479,13 @@ namespace CinematicOverhaul
             {
                 staggerTimer = 0f;
                 wPending = false;
-                if (wPhase == WPhase.None)
+                if (wPhase == WallPhase.None)
                 {
                     StopDrive();
                 }
             }
 
-            if (wPhase != WPhase.None)
+            if (wPhase != WallPhase.None)
             {
                 EndWall();
             }
@@ -502,12 +502,12 @@ namespace CinematicOverhaul
                 ClearClutch();
             }
 
-            if (guard != Guard.None)
+            if (guard != GuardKind.None)
             {
                 EndGuard();
             }
 
-            if (Act != Act.None)
+            if (Act != HeroAct.None)
             {
                 EndAct();
             }
@@ -980,7 +980,7 @@ namespace CinematicOverhaul
 
         private void StandDownOnLand()
         {
-            if (dThrow != DThrow.None)
+            if (dThrow != Throw.None)
             {
                 EndThrow();
             }
@@ -995,12 +995,12 @@ namespace CinematicOverhaul
                 EndKneel();
             }
 
-            if (wPhase != WPhase.None)
+            if (wPhase != WallPhase.None)
             {
                 EndWall();
             }
 
-            if (cPhase != CPhase.None)
+            if (cPhase != CrawlPhase.None)
             {
                 EndDeathCrawl();
             }

@@ -15,11 +15,9 @@ namespace CinematicOverhaul
     {
         // ---- K. Clutching at wounds and failed limbs --------------------------
 
-        private enum ClutchKind { None, Wound, Bone, Stump }
 
         // ---- L. Crawling ------------------------------------------------------
 
-        private enum CrawlPhase { None, Beat, Braced, Drive, Crawl, Settle }
 
         // ---- accessors --------------------------------------------------------
 

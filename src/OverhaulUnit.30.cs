@@ -194,7 +194,7 @@ namespace CinematicOverhaul
                 // guarding, postured, climbing, taunting or on kick cooldown.
                 if (!BodyFree || !data.isGrounded || data.ragdollControl <= 0.7f || nmL != NmLower.None) return false;
                 if (nmU != NmUpper.None && nmU != NmUpper.Shock) return false;
-                if (guard != GuardKind.None || posture != Posture.None || IsBeast || hip == null) return false;
+                if (guard != GuardKind.None || posture != Posture.Stand || IsBeast || hip == null) return false;
                 return climbUntil <= Time.time && v5TauntUntil <= 0f && wdKickUntil <= Time.time;
             }
         }

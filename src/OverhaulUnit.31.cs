@@ -318,8 +318,8 @@ namespace CinematicOverhaul
             if (Act != HeroAct.None) EndAct();
             // Runs every step, so none of these states can persist on a special unit.
             staggerTimer = 0f;
-            if (mood != Mood.Normal) EndMood(true);
-            if (posture != Posture.Normal) EndPosture();
+            if (mood != Mood.None) EndMood(true);
+            if (posture != Posture.Stand) EndPosture();
         }
 
         internal bool SpecialLook(out Vector3 dir)
@@ -522,7 +522,6 @@ namespace CinematicOverhaul
             // the result is about 0.47. It is held between 0.12 and 1.6.
             return Mathf.Clamp(Mathf.Pow(Toughness, -exponent * s), 0.12f, 1.6f);
         }
-        internal enum HitSource { Unknown, Self, Enemy, Ally }
 
         internal HitSource SourceOfHit()
         {

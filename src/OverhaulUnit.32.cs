@@ -89,9 +89,7 @@ private readonly List<Grip> grips = new List<Grip>();
         private int v51FlailMode = -1;
         private float v52TorsoHeight = 1f;
         private float v52CamHeight = -1f, v52CamHeadR = -1f, v52CamMeasuredAt = -10f;
-        private int v521HeadFrame = -1;
         private readonly List<Transform> v521Eyes = new List<Transform>(2);
-        private float v521EyesAt = -10f;
         private int v521NoFreezeKnown = -1;
         private float v52LastCrushBlow = -10f;
         private readonly Dictionary<Rigidbody, DRig> dfRigs = new Dictionary<Rigidbody, DRig>();
@@ -143,7 +141,7 @@ private readonly List<Grip> grips = new List<Grip>();
             bool xr = Cfg5.XRaySkeleton.Value && nmU == NmUpper.Spasm && !data.Dead && !IsBeast && !IsSkeleton && Time.time < nmUUntil;
             // The X-ray keeps ticking for one more pass after it was in use. That gives ShockXRay
             // the chance to switch it off.
-            if (xr || v5XRayUsed) v5XRayUsed = xr || ShockXRay.Tick(this, xr);
+            if (xr || v5XRayUsed) v5XRayUsed = ShockXRay.Tick(this, xr);
 
             if (now >= v5NextGrime) { v5NextGrime = now + UnityEngine.Random.Range(0.35f, 0.55f); GrimeTick(); }
             V51Always(dt);

@@ -100,8 +100,6 @@ namespace CinematicOverhaul
 
         public static readonly string[] SayDuck = new string[] { "Reloading!", "Changing!", "Cover me!", "Ducking!", "Taking fire, getting down!" };
 
-        private static readonly List<OverhaulUnit> tacNear = new List<OverhaulUnit>(32);
-
         public static readonly string[] SayHighGround = new string[] { "Taking the high ground!", "Get up top!", "Going up!", "I'll take the high ground!", "Up the stairs, go!", "Getting eyes from up there!" };
 
         public static readonly string[] SayToCover = new string[] { "Moving to cover!", "Behind that wall!", "Getting behind cover!", "Cover over there!", "Moving up to cover!" };
@@ -252,12 +250,6 @@ namespace CinematicOverhaul
         internal static readonly string[] SayGoRight = new string[] { "I'll go round the right!", "Right side, with me!", "Going around right!", "Swing right!" };
 
         internal static readonly string[] SayGoWide = new string[] { "This way, around them!", "Other way, cut through here!", "Follow me, we'll come in behind!", "Round the back!" };
-
-        /// <summary>
-        /// A string-keyed cache like heavyShots. The same rule applies: an exact, case-sensitive
-        /// key.
-        /// </summary>
-        private static readonly Dictionary<string, bool> v51GliderKinds = new Dictionary<string, bool>();
 
         private static readonly string[] SayBurnScream = new string[] { "AAAAAAAH!", "AAGH! AAGH!", "IT BURNS!", "HELP ME!", "MAKE IT STOP!", "*screaming*", "GET IT OFF! GET IT OFF!", "AAAAH- *cough*" };
 

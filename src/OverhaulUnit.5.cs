@@ -143,7 +143,7 @@ namespace CinematicOverhaul
             // The wound counts as on the left when it is on the left arm, or when its world point
             // lies at negative x in torso space.
             bool leftOfHeading = worst != null && worst.rig != null
-                && (worst.rig == armL || torso.InverseTransformPoint(
+                && (worst.rig == armL || torso.transform.InverseTransformPoint(
                     worst.rig.transform.TransformPoint(worst.local)).x < 0f);
             // The right hand reaches across to a wound on the left; the left hand is used
             // otherwise, and whichever hand exists is taken when the other is missing.

@@ -485,7 +485,7 @@ namespace CinematicOverhaul
                     Sfx.Play(Sfx.Kind.Squish, point, lvl * 0.85f);
                     break;
                 case HitKind.Pierce:
-                    Sfx.Play(stab ? Sfx.Kind.Pierce : Sfx.Kind.Arrow, point, lvl);
+                    Sfx.Play(stab ? Sfx.Kind.Stab : Sfx.Kind.Squish, point, lvl);
                     break;
                 case HitKind.Heavy:
                     Sfx.Play(Sfx.Kind.Thud, point, 1f);
@@ -495,7 +495,7 @@ namespace CinematicOverhaul
                     break; // the explosion carries its own sound
                 default:
                     // Falls play at a fixed 0.8 regardless of damage.
-                    Sfx.Play(stab ? Sfx.Kind.Pierce : sharp ? Sfx.Kind.Metal : Sfx.Kind.Wood, point, fall ? 0.8f : lvl);
+                    Sfx.Play(stab ? Sfx.Kind.Stab : sharp ? Sfx.Kind.Slice : Sfx.Kind.Thud, point, fall ? 0.8f : lvl);
                     break;
             }
         }

@@ -460,11 +460,11 @@ namespace CinematicOverhaul {
                 EuphoriaFixed(dt);
                 CombatFixed(dt);
                 V5Alive(dt);
-                if (Cfg.WoundClutch.Value && !IsArtillery && !Flailing && !NmHandsBusy && !InAct && mood == Mood.Normal && wPhase == WallPhase.None && (Time.time - lastHitTime < 4f || staggerTimer > 0f || (clutchKind != ClutchKind.None && clutchKind != ClutchKind.Wound))) {
+                if (Cfg.WoundClutch.Value && !IsArtillery && !Flailing && !NmHandsBusy && !InAct && mood == Mood.None && wPhase == WallPhase.None && (Time.time - lastHitTime < 4f || staggerTimer > 0f || (clutchKind != ClutchKind.None && clutchKind != ClutchKind.Wound))) {
                     ClutchWounds(staggerTimer > 0f ? 0.75f : 0.5f);
                 }
                 if (gestureTimer > 0f) { gestureTimer -= dt; DoGesture(); }
-                if (InAct && staggerTimer <= 0f && mood == Mood.Normal) HeroStep(dt);
+                if (InAct && staggerTimer <= 0f && mood == Mood.None) HeroStep(dt);
                 AimFixed(dt);
             } else {
                 if (downPending) {

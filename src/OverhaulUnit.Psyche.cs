@@ -74,7 +74,7 @@ namespace CinematicOverhaul
 			// Some units shy away from the winning pile-on, the rest get their arms up.
 			bool shy = (Character == Persona.Rookie || Character == Persona.Caretaker || Stress > 0.6f)
 				&& UnityEngine.Random.value < 0.6f;
-			StartMood(shy ? Mood.Relief : Mood.Victory, UnityEngine.Random.Range(2.5f, 4f));
+			StartMood(shy ? Mood.Relief : Mood.Cheer, UnityEngine.Random.Range(2.5f, 4f));
 			Voice(Line.Victory, SayVictory, 0.8f);
 		}
 
@@ -400,7 +400,7 @@ namespace CinematicOverhaul
 		// on the last step.
 		private void PsycheGuard()
 		{
-			if (posture != Posture.None && (data.Dead || Mortal))
+			if (posture != Posture.Stand && (data.Dead || Mortal))
 			{
 				EndPosture(true);
 			}

@@ -57,7 +57,7 @@ namespace CinematicOverhaul
             bool ranged = brain.IsRanged;
             if (imOverride)
             {
-                float r = MyReach;
+                float r = Reach;
                 if (!ranged)
                 {
                     // Melee units stop at the larger of the game's preferred distance and three
@@ -83,7 +83,7 @@ namespace CinematicOverhaul
             }
             else if (ranged && !IsArtillery && Cfg59.RangedSpacing && speed > 0f
                 && HasTarget && data.CanSeeTarget
-                && data.distanceToTarget <= MyReach * imPref)
+                && data.distanceToTarget <= Reach * imPref)
             {
                 speed = 0f;
             }
@@ -95,7 +95,7 @@ namespace CinematicOverhaul
             Vector3 n = tgt.Position - Position;
             // Surface distance rather than torso to torso.
             imDist = UnityEngine.Mathf.Max(0f, Flat(n).magnitude - 0.35f * tgt.Scale);
-            imInRange = imDist <= MyReach;
+            imInRange = imDist <= Reach;
             // Line of sight is costly, so it is recomputed every 0.25 to 0.45 seconds, or at once
             // when the target changes.
             if (imSeeOf != tgt || time >= imNextSee)
@@ -119,7 +119,7 @@ namespace CinematicOverhaul
                 return;
             }
             Minds.RefreshCounts();
-            float sc = Scale, r = MyReach;
+            float sc = Scale, r = Reach;
             bool ranged = brain.IsRanged, artillery = IsArtillery;
             // Speed thresholds grow with the square root of scale, and are ignored in the first
             // seconds of battle while top speed is still being sampled.
@@ -357,13 +357,99 @@ namespace CinematicOverhaul
             if (imRethinkAt < 0f)
                 imRethinkAt = UnityEngine.Time.time + imReact;
         }
+
+        // --- the mind's gates, traits and target bias ---
+
+        // The mind runs only while minds are on, the body is set up and alive, and no player
+        // possesses the unit.
+        private bool MindUsable
+        {
+            get
+            {
+                return Minds.On && initialized && data != null && unit != null && torso != null
+                    && IsAlive && !brain.IsPossessed;
+            }
+        }
+
+        // A new target is picked only with own targeting on and nothing else owning the body: no
+        // act, mood, stagger, wall catch or drag.
+        private bool MindCanRetarget
+        {
+            get
+            {
+                return Minds.TargetsOn && Act == HeroAct.None && mood == Mood.None
+                    && staggerTimer <= 0f && wPhase == WallPhase.None && DraggedBy == null;
+            }
+        }
+
+        // Rolls the unit's lasting tendencies once. Unpredictability sets how far each strays from
+        // the middle (0 = all alike), and the persona leans a few of them.
+        private void MindInit()
+        {
+            imInit = true;
+            float u = UnityEngine.Mathf.Clamp(Cfg59.Unpredict, 0f, 2f);
+            float lean = UnityEngine.Mathf.Min(1f, u);
+            imAggro = MindTrait(0.5f, u); imCaution = MindTrait(0.5f, u); imCoop = MindTrait(0.5f, u);
+            imFlank = MindTrait(0.4f, u); imFinish = MindTrait(0.5f, u); imThreatW = MindTrait(0.6f, u);
+            imEye = MindTrait(0.5f, u);
+            switch (Character)
+            {
+                case Persona.Hothead: imAggro += 0.3f * lean; imCaution -= 0.3f * lean; break;
+                case Persona.Rookie: imCaution += 0.3f * lean; imAggro -= 0.2f * lean; imEye -= 0.2f * lean; break;
+                case Persona.Veteran: imEye += 0.3f * lean; imFinish += 0.2f * lean; break;
+                case Persona.Caretaker: imCoop += 0.3f * lean; break;
+                case Persona.Leader: imCoop += 0.2f * lean; imThreatW += 0.2f * lean; break;
+                case Persona.Stoic: imCaution -= 0.1f * lean; imThreatW -= 0.2f * lean; break;
+            }
+            imAggro = UnityEngine.Mathf.Clamp01(imAggro); imCaution = UnityEngine.Mathf.Clamp01(imCaution);
+            imCoop = UnityEngine.Mathf.Clamp01(imCoop); imEye = UnityEngine.Mathf.Clamp01(imEye);
+            imFinish = UnityEngine.Mathf.Clamp01(imFinish); imThreatW = UnityEngine.Mathf.Clamp01(imThreatW);
+            // Flanker or brawler leaning to one side, -1 to 1.
+            imSide = UnityEngine.Random.Range(-1f, 1f) * lean;
+            // Friends it is happy to share a foe with: team players take two, loners one.
+            imTol = imCoop >= 0.5f ? 2 : 1;
+            // Ranged hold as a share of reach: careful shooters stay near the edge of range.
+            imPref = UnityEngine.Mathf.Clamp(0.6f + 0.3f * imCaution + UnityEngine.Random.Range(-0.05f, 0.05f) * u, 0.5f, 0.95f);
+            // Seconds between rethinks, how long a new pick is held, and how fast a hit is noticed.
+            imEvery = UnityEngine.Mathf.Lerp(2.2f, 1.2f, imEye) * UnityEngine.Random.Range(0.9f, 1.1f);
+            imCommit = UnityEngine.Mathf.Lerp(2f, 4.5f, imAggro);
+            imReact = UnityEngine.Mathf.Lerp(0.8f, 0.25f, imEye);
+            // Health share below which a unit left alone with attackers backs out.
+            imRetreatHp = UnityEngine.Mathf.Lerp(0.2f, 0.45f, imCaution);
+            // The first evaluation is spread over one interval so units do not all think at once.
+            imNextEval = UnityEngine.Time.time + UnityEngine.Random.Range(0f, imEvery);
+        }
+
+        private static float MindTrait(float mid, float spread)
+        {
+            return UnityEngine.Mathf.Clamp01(mid + UnityEngine.Random.Range(-0.5f, 0.5f) * spread);
+        }
+
+        // Hands targeting back to the game; a given reason is kept as a thought.
+        private void MindDrop(string reason)
+        {
+            if (reason != null && imOverride && Dbg) Thought("Back to the game's pick: " + reason);
+            imOverride = false; imTarget = null; imInRange = false; imSeeOf = null;
+        }
+
+        // This unit's lasting liking for one foe, -1 (favoured) to 1 (avoided). The same pair
+        // always gets the same value, so it does not flicker between evaluations.
+        private float Fancy(OverhaulUnit o)
+        {
+            unchecked
+            {
+                int h = GetInstanceID() * 73856093 ^ o.GetInstanceID() * 19349663;
+                h ^= h >> 13; h *= 1274126177; h ^= h >> 16;
+                return (h & 0xffff) / 32767.5f - 1f;
+            }
+        }
         
         // --- moves: interrupts and advice, never a hold on the joints ---
         private void DecideMoves(float time, bool ranged)
         {
             // Moves run only while confident and with no act under way; otherwise all pending
             // moves are cancelled.
-            if (mood != MoraleMood.Confident || Act != ActMove.None)
+            if (mood != Mood.None || Act != HeroAct.None)
             {
                 imDodgeUntil = 0f; imDisengageUntil = 0f; imRepositionUntil = 0f;
                 return;
@@ -420,7 +506,7 @@ namespace CinematicOverhaul
                 imNextReposition = time + UnityEngine.Random.Range(0.9f, 1.6f);
                 float dist = data.distanceToTarget;
                 // Spacing is considered only once the target is within 105% of reach.
-                if (dist <= MyReach * 1.05f)
+                if (dist <= Reach * 1.05f)
                     MaybeReposition(time, data.targetMainRig.position - Position, dist, sc);
             }
         }
@@ -433,7 +519,7 @@ namespace CinematicOverhaul
             // An inactive Directive tells the manager to keep its normal movement.
             Directive none = new Directive { };
             if (!imInit || !MindUsable) return none;
-            if (mood != MoraleMood.Confident || Act != ActMove.None) return none;
+            if (mood != Mood.None || Act != HeroAct.None) return none;
             float n = UnityEngine.Time.time, scale = Scale;
             if (imDodgeUntil > n)
                 return new Directive { active = true,
@@ -661,7 +747,7 @@ namespace CinematicOverhaul
         }
 
         // ---- properties ----
-        public bool InAct { get { return Act != ActMove.None; } }
+        public bool InAct { get { return Act != HeroAct.None; } }
         internal OverhaulUnit ActAlly { get { return actAlly; } }
         internal bool Kneeling { get { return kneeling; } }
         // Down only while mortal.
@@ -690,7 +776,7 @@ namespace CinematicOverhaul
             }
         }
 
-        internal bool WallCatching { get { return wPhase != WFall.None; } }
+        internal bool WallCatching { get { return wPhase != WallPhase.None; } }
 
         public Persona Character
         {

@@ -34,9 +34,9 @@ namespace CinematicOverhaul
             {
                 // Scenes are spaced at least 6 s apart whatever the configured interval.
                 nextStage = Time.time + Mathf.Max(6f, Cfg.TestInterval.Value);
-                HeroAct act = (step % 2 == 0) ? HeroAct.Carry : HeroAct.Comfort;
-                // The step only advances on success, so Carry and Comfort alternate across staged
-                // scenes, not attempts.
+                HeroAct act = (step % 2 == 0) ? HeroAct.Rescue : HeroAct.Comfort;
+                // The step only advances on success, so Rescue (a drag or shoulder carry) and
+                // Comfort alternate across staged scenes, not attempts.
                 if (Stage(act)) step++;
                 else nextStage = Time.time + 2f; // retry soon when no scene could be staged
             }

@@ -1,0 +1,96 @@
+// The host's part: loads the plug-in as the mod loader does, then plays the game's part
+// (map, camera, services, two teams, the battle) through the stand-ins in stubs/.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using CinematicOverhaul;
+using Landfall.TABS;
+using Landfall.TABS.AI;
+using Landfall.TABS.GameState;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Host
+    {
+        public static Plugin Plugin;
+        public static string ConfigFile;
+        public static readonly List<DataHandler> Red = new List<DataHandler>(), Blue = new List<DataHandler>();
+
+        // As the loader: point the config folder, create a GameObject and add the plug-in to it.
+        public static Plugin Load(string configDir)
+        {
+            Paths.ConfigPath = configDir;
+            var go = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            Plugin = go.AddComponent<Plugin>();
+            ConfigFile = Plugin.Config.ConfigFilePath;
+            return Plugin;
+        }
+
+        // As the game: map, camera, light, services, then the two teams facing each other.
+        public static void Battle(string red, string blue, bool possess)
+        {
+            GameWorld.Setup();
+            Red.Clear(); Blue.Clear();
+            Red.AddRange(SpawnTeam(Team.Red, red, -8f));
+            Blue.AddRange(SpawnTeam(Team.Blue, blue, 8f));
+            if (possess && Red.Count > 0) Red[0].GetComponentInParent<UnitAPI>().IsPossessed = true;
+            GameWorld.SetState(GameState.Battle);
+        }
+
+        // "melee:4,ranged:2,explosive:1,animal:1": rows across the field at z.
+        public static List<DataHandler> SpawnTeam(Team team, string spec, float z)
+        {
+            var list = new List<DataHandler>();
+            Vector3 facing = new Vector3(0f, 0f, -Mathf.Sign(z));
+            foreach (string part in (spec ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] kv = part.Split(':');
+                var kind = (UnitKind)Enum.Parse(typeof(UnitKind), kv[0].Trim(), true);
+                int n = kv.Length > 1 ? int.Parse(kv[1]) : 1;
+                for (int i = 0; i < n; i++)
+                {
+                    float x = (list.Count - 3) * 1.8f;
+                    float zz = z + (kind == UnitKind.Ranged || kind == UnitKind.Explosive ? Mathf.Sign(z) * 3f : 0f);
+                    list.Add(GameWorld.Spawn(kind, team, new Vector3(x, 0f, zz), facing));
+                }
+            }
+            return list;
+        }
+
+        public static Camera ActiveCamera => Cinematics.ActiveCamera;
+
+        // The text drawn on screen this frame, one line per label.
+        public static string ScreenText()
+        {
+            return string.Join("\n", GUI.Drawn.Where(d => !string.IsNullOrEmpty(d.Text)).Select(d => d.Text));
+        }
+
+        // The plug-in's objects by name, with counts.
+        public static SortedDictionary<string, int> PluginObjects()
+        {
+            var counts = new SortedDictionary<string, int>();
+            foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            {
+                string n = go.name;
+                if (n.StartsWith("CO_") || n.StartsWith("Blood") || n.StartsWith("CinematicOverhaul")) Add(counts, n);
+                foreach (Component c in go.GetComponents<Component>())
+                    if (c != null && c.GetType().Namespace == "CinematicOverhaul") Add(counts, c.GetType().FullName);
+            }
+            return counts;
+        }
+
+        // Particles emitted per particle system, by the system's object name.
+        public static SortedDictionary<string, long> ParticlesEmitted()
+        {
+            var counts = new SortedDictionary<string, long>();
+            foreach (ParticleSystem ps in Resources.FindObjectsOfTypeAll<ParticleSystem>())
+                if (ps.emittedCount > 0) { counts.TryGetValue(ps.name, out long n); counts[ps.name] = n + ps.emittedCount; }
+            return counts;
+        }
+
+        static void Add(SortedDictionary<string, int> d, string k) { d.TryGetValue(k, out int n); d[k] = n + 1; }
+    }
+}

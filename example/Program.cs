@@ -1,0 +1,87 @@
+// The start: loads the plug-in, runs a small battle frame by frame and prints what happens.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Landfall.TABS;
+using Landfall.TABS.GameState;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string config = Path.Combine(Directory.GetCurrentDirectory(), "config");
+            string red = "melee:4,ranged:2", blue = "melee:5";
+            int frames = 3600, seed = 1;
+            bool possess = false;
+            var keys = new Dictionary<int, List<KeyCode>>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string v = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--config": config = v; i++; break;
+                    case "--red": red = v; i++; break;
+                    case "--blue": blue = v; i++; break;
+                    case "--frames": frames = int.Parse(v); i++; break;
+                    case "--seed": seed = int.Parse(v); i++; break;
+                    case "--possess": possess = true; break;
+                    case "--keys":
+                        foreach (string k in v.Split(','))
+                        {
+                            string[] p = k.Split('@');
+                            int f = int.Parse(p[1]);
+                            if (!keys.TryGetValue(f, out var l)) keys[f] = l = new List<KeyCode>();
+                            l.Add((KeyCode)Enum.Parse(typeof(KeyCode), p[0], true));
+                        }
+                        i++; break;
+                    default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+                }
+            }
+
+            UnityEngine.Random.InitState(seed);
+            Host.Load(config);
+            Host.Battle(red, blue, possess);
+
+            string lastScreen = "";
+            int nextSecond = 1;
+            for (int f = 1; f <= frames; f++)
+            {
+                if (keys.TryGetValue(f, out var press))
+                    foreach (KeyCode k in press) { Console.WriteLine("[key] " + k + " at frame " + f); EngineLoop.PressKey(k); }
+                EngineLoop.Frame();
+                string screen = Host.ScreenText();
+                if (screen != lastScreen)
+                {
+                    lastScreen = screen;
+                    if (screen.Length > 0) Console.WriteLine("[screen] " + screen.Replace("\n", " | "));
+                }
+                if (Time.time >= nextSecond)
+                {
+                    nextSecond = Mathf.FloorToInt(Time.time) + 1;
+                    Camera cam = Host.ActiveCamera;
+                    Console.WriteLine(string.Format("[status] t={0:0.0}s red={1} blue={2} timeScale={3:0.00} camera={4} at {5}",
+                        Time.time, GameWorld.Alive(Team.Red), GameWorld.Alive(Team.Blue), Time.timeScale,
+                        cam != null ? cam.name : "none", cam != null ? cam.transform.position.ToString() : "-"));
+                }
+            }
+            Team? winner = GameWorld.Winner();
+            Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " wins" : "no winner yet") + " after " + Time.time.ToString("0.0") + "s");
+            GameWorld.SetState(GameState.Inactive);
+            EngineLoop.Frame();
+
+            Console.WriteLine("[summary] plug-in objects:");
+            foreach (var kv in Host.PluginObjects()) Console.WriteLine("  " + kv.Key + " x" + kv.Value);
+            Console.WriteLine("[summary] particles emitted per system:");
+            foreach (var kv in Host.ParticlesEmitted()) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
+            Console.WriteLine("[summary] sounds played per clip:");
+            foreach (var kv in AudioSource.PlayedByClip().OrderBy(k => k.Key)) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
+            Console.WriteLine("[summary] config file: " + Host.ConfigFile);
+            foreach (Exception e in EngineLoop.Errors.Take(5)) Console.WriteLine("[engine error] " + e.GetType().Name + ": " + e.Message);
+            return 0;
+        }
+    }
+}

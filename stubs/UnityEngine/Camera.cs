@@ -1,0 +1,249 @@
+// Stand-in for the game engine (UnityEngine): Camera (perspective projection, no rendering), GeometryUtility and GL (draws nothing).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum OpaqueSortMode { Default = 0, FrontToBack = 1, NoDistanceSort = 2 }
+    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
+
+    public partial class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPreRender;
+        public static CameraCallback onPostRender;
+
+        private static readonly List<Camera> cameras = new List<Camera>();
+
+        public float fieldOfView = 60f;
+        public float nearClipPlane = 0.3f;
+        public float farClipPlane = 1000f;
+        public float depth;
+        public bool orthographic;
+        public float orthographicSize = 5f;
+        public bool allowHDR = true;
+        public bool allowMSAA = true;
+        public bool allowDynamicResolution;
+        public bool useOcclusionCulling = true;
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
+        public int cullingMask = -1;
+        public int eventMask = -1;
+        public DepthTextureMode depthTextureMode;
+        public RenderTexture targetTexture;
+        public Rect rect = new Rect(0f, 0f, 1f, 1f);
+        public CameraType cameraType = CameraType.Game;
+        public bool stereoEnabled => false;
+        public float[] layerCullDistances = new float[32];
+        public bool layerCullSpherical;
+        public OpaqueSortMode opaqueSortMode;
+        public TransparencySortMode transparencySortMode;
+        public int targetDisplay;
+        private float m_Aspect = -1f;
+        private Matrix4x4? m_Projection;
+
+        internal override void OnAddedInternal() { cameras.Add(this); }
+        internal override void OnDestroyedInternal() { cameras.Remove(this); }
+
+        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
+        public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / Math.Max(1, pixelHeight); set => m_Aspect = value; }
+        public void ResetAspect() { m_Aspect = -1f; }
+        public int pixelWidth => (int)(TargetWidth * rect.width);
+        public int pixelHeight => (int)(TargetHeight * rect.height);
+        public Rect pixelRect => new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight);
+        public Vector3 velocity => Vector3.zero;
+        private int TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        private int TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
+
+        /// <summary>The enabled camera tagged MainCamera on an active object.</summary>
+        public static Camera main
+        {
+            get
+            {
+                foreach (Camera c in cameras) if (IsAlive(c) && c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+        public static Camera current { get; internal set; }
+        public static Camera[] allCameras
+        {
+            get
+            {
+                var l = new List<Camera>();
+                foreach (Camera c in cameras) if (IsAlive(c) && c.isActiveAndEnabled) l.Add(c);
+                l.Sort((a, b) => a.depth.CompareTo(b.depth));
+                return l.ToArray();
+            }
+        }
+        public static int allCamerasCount => allCameras.Length;
+        internal static void ResetStatics() { cameras.Clear(); onPreCull = null; onPreRender = null; onPostRender = null; current = null; }
+
+        public void CopyFrom(Camera other)
+        {
+            if (other == null) return;
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
+            useOcclusionCulling = other.useOcclusionCulling; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
+            renderingPath = other.renderingPath; cullingMask = other.cullingMask; depthTextureMode = other.depthTextureMode;
+            targetTexture = other.targetTexture; rect = other.rect; m_Aspect = other.m_Aspect; m_Projection = other.m_Projection;
+            layerCullDistances = (float[])other.layerCullDistances.Clone(); layerCullSpherical = other.layerCullSpherical;
+            // The engine copies the transform too.
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
+
+        /// <summary>Runs the render callbacks (nothing is drawn).</summary>
+        public void Render() => EngineLoop.RenderCamera(this);
+        public void RenderWithShader(Shader shader, string replacementTag) => EngineLoop.RenderCamera(this);
+
+        // ---- projection ----
+        public Matrix4x4 projectionMatrix
+        {
+            get => m_Projection ?? (orthographic
+                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
+            set => m_Projection = value;
+        }
+        public void ResetProjectionMatrix() { m_Projection = null; }
+        /// <summary>World to camera space (camera looks down -z, as in the engine).</summary>
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get
+            {
+                Matrix4x4 flip = Matrix4x4.Scale(new Vector3(1f, 1f, -1f));
+                return flip * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            }
+        }
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+
+        private Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
+        private Vector3 FromLocal(Vector3 local) => transform.position + transform.rotation * local;
+        private float TanHalf => (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+
+        /// <summary>Viewport (0..1, 0..1) and z = distance along the view direction.</summary>
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 l = ToLocal(position);
+            if (orthographic)
+                return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
+            float z = l.z;
+            float dz = Math.Abs(z) < 1e-6f ? 1e-6f : z;
+            float t = TanHalf;
+            return new Vector3(0.5f + 0.5f * l.x / (dz * t * aspect), 0.5f + 0.5f * l.y / (dz * t), z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 v = WorldToViewportPoint(position);
+            return ViewportToScreenPoint(v);
+        }
+        public Vector3 ViewportToScreenPoint(Vector3 v)
+        {
+            Rect pr = pixelRect;
+            return new Vector3(pr.x + v.x * pr.width, pr.y + v.y * pr.height, v.z);
+        }
+        public Vector3 ScreenToViewportPoint(Vector3 s)
+        {
+            Rect pr = pixelRect;
+            return new Vector3((s.x - pr.x) / pr.width, (s.y - pr.y) / pr.height, s.z);
+        }
+        /// <summary>The world point at viewport (x, y) and distance z in front of the camera.</summary>
+        public Vector3 ViewportToWorldPoint(Vector3 v)
+        {
+            if (orthographic)
+                return FromLocal(new Vector3((v.x - 0.5f) * 2f * orthographicSize * aspect, (v.y - 0.5f) * 2f * orthographicSize, v.z));
+            float t = TanHalf;
+            return FromLocal(new Vector3((v.x * 2f - 1f) * t * aspect * v.z, (v.y * 2f - 1f) * t * v.z, v.z));
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
+        public Ray ViewportPointToRay(Vector3 v)
+        {
+            if (orthographic)
+            {
+                Vector3 o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
+                return new Ray(o, transform.forward);
+            }
+            float t = TanHalf;
+            Vector3 local = new Vector3((v.x * 2f - 1f) * t * aspect, (v.y * 2f - 1f) * t, 1f);
+            Vector3 dir = transform.rotation * local;
+            return new Ray(transform.position + dir * nearClipPlane, dir);
+        }
+        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
+    }
+
+    public static class GeometryUtility
+    {
+        /// <summary>Left, right, bottom, top, near, far planes of the camera frustum, normals pointing inwards.</summary>
+        public static Plane[] CalculateFrustumPlanes(Camera camera)
+        {
+            var planes = new Plane[6];
+            CalculateFrustumPlanes(camera, planes);
+            return planes;
+        }
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) => CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
+        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
+        {
+            var planes = new Plane[6];
+            CalculateFrustumPlanes(worldToProjectionMatrix, planes);
+            return planes;
+        }
+        public static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)
+        {
+            Vector4 r0 = m.GetRow(0), r1 = m.GetRow(1), r2 = m.GetRow(2), r3 = m.GetRow(3);
+            planes[0] = Make(r3 + r0);
+            planes[1] = Make(r3 - r0);
+            planes[2] = Make(r3 + r1);
+            planes[3] = Make(r3 - r1);
+            planes[4] = Make(r3 + r2);
+            planes[5] = Make(r3 - r2);
+        }
+        private static Plane Make(Vector4 v)
+        {
+            Vector3 n = new Vector3(v.x, v.y, v.z);
+            float mag = n.magnitude;
+            return mag > 0f ? new Plane(n / mag, v.w / mag) : new Plane(Vector3.up, 0f);
+        }
+        /// <summary>False when the box lies wholly outside one of the planes.</summary>
+        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+        {
+            Vector3 c = bounds.center, e = bounds.extents;
+            foreach (Plane p in planes)
+            {
+                Vector3 n = p.normal;
+                float r = e.x * Math.Abs(n.x) + e.y * Math.Abs(n.y) + e.z * Math.Abs(n.z);
+                if (Vector3.Dot(n, c) + p.distance + r < 0f) return false;
+            }
+            return true;
+        }
+    }
+
+    /// <summary>Immediate-mode drawing: there is no renderer, so every call does nothing.</summary>
+    public static class GL
+    {
+        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
+        public static void LoadOrtho() { }
+        public static void LoadIdentity() { }
+        public static void LoadPixelMatrix() { }
+        public static void LoadProjectionMatrix(Matrix4x4 m) { }
+        public static void MultMatrix(Matrix4x4 m) { }
+        public static void Begin(int mode) { }
+        public static void End() { }
+        public static void Vertex(Vector3 v) { }
+        public static void Vertex3(float x, float y, float z) { }
+        public static void TexCoord(Vector3 v) { }
+        public static void TexCoord2(float x, float y) { }
+        public static void Color(Color c) { }
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
+        public static void Flush() { }
+        public static bool sRGBWrite { get; set; }
+        public static bool invertCulling { get; set; }
+        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
+    }
+}

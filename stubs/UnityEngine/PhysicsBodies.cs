@@ -1,0 +1,435 @@
+// Stand-in for the game engine (UnityEngine): Rigidbody and the plain physics step (velocities, gravity, drag, stops at static colliders, collision and trigger messages).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+        private Vector3 m_Velocity, m_AngularVelocity;
+        private float m_Mass = 1f;
+        private bool m_Sleeping;
+        internal bool m_Registered;
+        public float drag;
+        public float angularDrag = 0.05f;
+        public bool useGravity = true;
+        public bool isKinematic;
+        public bool detectCollisions = true;
+        public float maxAngularVelocity = 7f;
+        public float maxDepenetrationVelocity = 1e10f;
+        public float sleepThreshold = 0.005f;
+        public int solverIterations = 6;
+        public int solverVelocityIterations = 1;
+        public RigidbodyInterpolation interpolation;
+        public CollisionDetectionMode collisionDetectionMode;
+        public RigidbodyConstraints constraints;
+        public Vector3 centerOfMass;
+        private Vector3 m_Inertia;
+        private bool m_InertiaSet;
+        /// <summary>Set explicitly, or 0.1 * mass on each axis.</summary>
+        public Vector3 inertiaTensor
+        {
+            get => m_InertiaSet ? m_Inertia : new Vector3(0.1f, 0.1f, 0.1f) * m_Mass;
+            set { m_Inertia = value; m_InertiaSet = true; }
+        }
+        public Quaternion inertiaTensorRotation = Quaternion.identity;
+
+        public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
+        public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
+        public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+
+        public Vector3 position { get => transform.position; set { transform.position = value; Physics.Invalidate(); } }
+        public Quaternion rotation { get => transform.rotation; set { transform.rotation = value; Physics.Invalidate(); } }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public void MovePosition(Vector3 position) { this.position = position; }
+        public void MoveRotation(Quaternion rot) { rotation = rot; }
+        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
+        public void ResetInertiaTensor() { m_InertiaSet = false; }
+
+        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
+        public void WakeUp() { m_Sleeping = false; }
+        public bool IsSleeping() => m_Sleeping;
+
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
+        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
+
+        // A force changes velocity at once, as the step would over one fixed step.
+        private Vector3 DeltaV(Vector3 f, ForceMode mode)
+        {
+            float dt = Time.fixedDeltaTime;
+            switch (mode)
+            {
+                case ForceMode.Force: return f * (dt / m_Mass);
+                case ForceMode.Acceleration: return f * dt;
+                case ForceMode.Impulse: return f / m_Mass;
+                default: return f;
+            }
+        }
+        // One scalar inertia (the mean of the tensor's axes), enough for plain spins.
+        private Vector3 DeltaW(Vector3 t, ForceMode mode)
+        {
+            Vector3 it = inertiaTensor;
+            float dt = Time.fixedDeltaTime, i = Mathf.Max(1e-6f, (it.x + it.y + it.z) / 3f);
+            switch (mode)
+            {
+                case ForceMode.Force: return t * (dt / i);
+                case ForceMode.Acceleration: return t * dt;
+                case ForceMode.Impulse: return t / i;
+                default: return t;
+            }
+        }
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic || !IsFinite(force)) return;
+            m_Velocity += DeltaV(force, mode);
+            m_Sleeping = false;
+        }
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+        public void AddRelativeForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddRelativeForce(new Vector3(x, y, z), mode);
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic || !IsFinite(torque)) return;
+            m_AngularVelocity += DeltaW(torque, mode);
+            m_Sleeping = false;
+        }
+        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic || !IsFinite(force)) return;
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+        /// <summary>Force along the line from the explosion to the body, fading linearly to zero at the radius
+        /// (radius 0: full force at any distance); upwardsModifier lowers the explosion point.</summary>
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            Vector3 com = worldCenterOfMass;
+            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
+            Vector3 d = com - from;
+            float dist = (com - explosionPosition).magnitude;
+            if (explosionRadius > 0f && dist > explosionRadius) return;
+            float k = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
+            Vector3 dir = d.sqrMagnitude > 1e-8f ? d.normalized : Vector3.up;
+            AddForce(dir * (explosionForce * k), mode);
+        }
+
+        internal static bool IsFinite(Vector3 v) => !(float.IsNaN(v.x) || float.IsNaN(v.y) || float.IsNaN(v.z) || float.IsInfinity(v.x) || float.IsInfinity(v.y) || float.IsInfinity(v.z));
+
+        internal override void OnAddedInternal() { m_Registered = false; Physics.RegisterBody(this); }
+
+        // ---- step state ----
+        internal int m_ColVersion = -1;
+        internal readonly List<Collider> m_Colliders = new List<Collider>(4);
+        internal void RefreshColliders()
+        {
+            if (m_ColVersion == Object.WorldVersion) return;
+            m_ColVersion = Object.WorldVersion;
+            m_Colliders.Clear();
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+                if (ReferenceEquals(c.attachedRigidbody, this)) m_Colliders.Add(c);
+        }
+        internal override void ResetEngineStateInternal() { m_ColVersion = -1; }
+    }
+
+    public static partial class Physics
+    {
+        private static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+        private const float Skin = 0.002f, ContactSlop = 0.02f;
+
+        internal static void RegisterBody(Rigidbody rb)
+        {
+            if (rb.m_Registered) return;
+            rb.m_Registered = true;
+            bodies.Add(rb);
+        }
+
+        public static bool Simulate(float step) { StepInternal(step); return true; }
+
+        // Contacts of the last step, by collider pair (body collider first).
+        private struct ContactKey : IEquatable<ContactKey>
+        {
+            public Collider a, b;
+            public bool Equals(ContactKey o) => ReferenceEquals(a, o.a) && ReferenceEquals(b, o.b);
+            public override bool Equals(object o) => o is ContactKey k && Equals(k);
+            public override int GetHashCode() => (a?.GetInstanceID() ?? 0) * 7919 ^ (b?.GetInstanceID() ?? 0);
+        }
+        private sealed class ContactInfo
+        {
+            public Collider a, b;            // a: the moving body's collider; b: the other
+            public Rigidbody ra, rb;
+            public Vector3 point, normal;    // normal points from b toward a
+            public Vector3 relVel;           // velocity of a relative to b before the contact
+            public float impulse;
+            public float separation;
+        }
+        private static Dictionary<ContactKey, ContactInfo> contacts = new Dictionary<ContactKey, ContactInfo>();
+        private static Dictionary<ContactKey, ContactInfo> prevContacts = new Dictionary<ContactKey, ContactInfo>();
+        private static HashSet<ContactKey> triggers = new HashSet<ContactKey>();
+        private static HashSet<ContactKey> prevTriggers = new HashSet<ContactKey>();
+        private static readonly Vector3[] pts = new Vector3[8];
+        private static readonly List<Entry> obstacles = new List<Entry>(64);
+
+        /// <summary>One physics step, run by the frame loop at each fixed step: joints, then each non-kinematic body
+        /// integrates gravity, drag and velocity, stops at static colliders (and kinematic ones) in its path,
+        /// then collision and trigger messages go to both sides.</summary>
+        internal static void StepInternal(float dt)
+        {
+            if (dt <= 0f) return;
+            // Prune dead bodies.
+            int w = 0;
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                Rigidbody b = bodies[i];
+                if (b.m_Destroyed || b.m_GameObject == null) { b.m_Registered = false; continue; }
+                bodies[w++] = b;
+            }
+            bodies.RemoveRange(w, bodies.Count - w);
+
+            StepJoints(dt);
+
+            List<Entry> snap = Snapshot();
+            obstacles.Clear();
+            for (int i = 0; i < snap.Count; i++)
+            {
+                Entry e = snap[i];
+                if (e.trigger) continue;
+                if (e.body == null || e.body.isKinematic) obstacles.Add(e);
+            }
+
+            var tmp = prevContacts; prevContacts = contacts; contacts = tmp; contacts.Clear();
+
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                Rigidbody rb = bodies[i];
+                if (rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
+                StepBody(rb, dt);
+            }
+
+            Invalidate();
+            SendContacts();
+            StepTriggers();
+        }
+
+        private static void StepBody(Rigidbody rb, float dt)
+        {
+            Vector3 v = rb.velocity, wv = rb.angularVelocity;
+            Vector3 v0 = v;
+            if (rb.useGravity) v += gravity * dt;
+            if (rb.drag > 0f) v *= 1f / (1f + rb.drag * dt);
+            if (rb.angularDrag > 0f) wv *= 1f / (1f + rb.angularDrag * dt);
+            if (wv.magnitude > rb.maxAngularVelocity) wv = wv.normalized * rb.maxAngularVelocity;
+            RigidbodyConstraints k = rb.constraints;
+            if ((k & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+            if ((k & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            if ((k & RigidbodyConstraints.FreezeRotationX) != 0) wv.x = 0f;
+            if ((k & RigidbodyConstraints.FreezeRotationY) != 0) wv.y = 0f;
+            if ((k & RigidbodyConstraints.FreezeRotationZ) != 0) wv.z = 0f;
+            if (!Rigidbody.IsFinite(v)) v = Vector3.zero;
+            if (!Rigidbody.IsFinite(wv)) wv = Vector3.zero;
+            if (rb.IsSleeping()) { v = Vector3.zero; wv = Vector3.zero; }
+
+            Transform t = rb.transform;
+            rb.RefreshColliders();
+            bool collide = rb.detectCollisions && rb.m_Colliders.Count > 0 && obstacles.Count > 0;
+
+            // Sweep: the body's support points move along v*dt; the earliest hit stops the motion,
+            // the velocity into the surface is removed and the rest slides on (three passes).
+            Vector3 pos = t.position;
+            float remaining = dt;
+            for (int pass = 0; pass < 3 && remaining > 0f; pass++)
+            {
+                Vector3 delta = v * remaining;
+                float len = delta.magnitude;
+                if (len < 1e-7f) break;
+                Vector3 dir = delta / len;
+                float bestT = len;
+                Vector3 bestN = Vector3.zero;
+                if (collide)
+                {
+                    Vector3 offset = pos - t.position;
+                    for (int c = 0; c < rb.m_Colliders.Count; c++)
+                    {
+                        Collider col = rb.m_Colliders[c];
+                        if (!col.enabled || col.isTrigger || !col.gameObject.activeInHierarchy) continue;
+                        PhysShape s = col.WorldShape();
+                        int np = s.SupportPoints(pts, out float rad);
+                        for (int p = 0; p < np; p++)
+                        {
+                            Vector3 o = pts[p] + offset;
+                            for (int j = 0; j < obstacles.Count; j++)
+                            {
+                                Entry e = obstacles[j];
+                                if (ReferenceEquals(e.body, rb) || !e.col.enabled || !LayersCollide(col, e.col)) continue;
+                                if (e.shape.Raycast(o, dir, bestT + Skin, rad, out float ht, out Vector3 hn) && ht - Skin < bestT)
+                                {
+                                    bestT = Mathf.Max(0f, ht - Skin);
+                                    bestN = hn;
+                                }
+                            }
+                        }
+                    }
+                }
+                pos += dir * bestT;
+                if (bestN == Vector3.zero) break;
+                remaining *= 1f - bestT / len;
+                float into = Vector3.Dot(v, bestN);
+                if (into < 0f) v -= bestN * into;
+            }
+            t.position = pos;
+
+            // Rotation by the angular velocity.
+            float ang = wv.magnitude;
+            if (ang > 1e-7f) t.rotation = Quaternion.AngleAxis(ang * dt * Mathf.Rad2Deg, wv / ang) * t.rotation;
+
+            // Contacts and push-out: any support point within the slop of an obstacle touches it.
+            if (collide)
+            {
+                bool grounded = false;
+                for (int c = 0; c < rb.m_Colliders.Count; c++)
+                {
+                    Collider col = rb.m_Colliders[c];
+                    if (!col.enabled || col.isTrigger || !col.gameObject.activeInHierarchy) continue;
+                    PhysShape s = col.WorldShape();
+                    for (int j = 0; j < obstacles.Count; j++)
+                    {
+                        Entry e = obstacles[j];
+                        if (ReferenceEquals(e.body, rb) || !e.col.enabled || !LayersCollide(col, e.col)) continue;
+                        if (s.max.x + ContactSlop < e.shape.min.x || s.min.x - ContactSlop > e.shape.max.x ||
+                            s.max.y + ContactSlop < e.shape.min.y || s.min.y - ContactSlop > e.shape.max.y ||
+                            s.max.z + ContactSlop < e.shape.min.z || s.min.z - ContactSlop > e.shape.max.z) continue;
+                        int np = s.SupportPoints(pts, out float rad);
+                        float deepest = float.PositiveInfinity;
+                        Vector3 cp = Vector3.zero, cn = Vector3.up;
+                        for (int p = 0; p < np; p++)
+                        {
+                            float d = e.shape.SignedDistance(pts[p], out Vector3 n) - rad;
+                            if (d < deepest) { deepest = d; cn = n; cp = pts[p] - n * (d + rad); }
+                        }
+                        if (deepest > ContactSlop) continue;
+                        grounded = true;
+                        if (deepest < 0f)
+                        {
+                            Vector3 push = cn * Mathf.Min(-deepest, rb.maxDepenetrationVelocity * dt);
+                            t.position += push;
+                            s.c += push; s.a += push; s.b += push; s.min += push; s.max += push;
+                        }
+                        float into = Vector3.Dot(v, cn);
+                        if (into < 0f) v -= cn * into;
+                        var key = new ContactKey { a = col, b = e.col };
+                        if (!contacts.ContainsKey(key))
+                        {
+                            Vector3 rel = v0 - (e.body != null ? e.body.velocity : Vector3.zero);
+                            contacts[key] = new ContactInfo
+                            {
+                                a = col, b = e.col, ra = rb, rb = e.body, point = cp, normal = cn, relVel = rel,
+                                impulse = rb.mass * Mathf.Max(0f, -Vector3.Dot(rel, cn)), separation = deepest
+                            };
+                        }
+                    }
+                }
+                // Resting contact slows sliding a little, so a landed body comes to rest.
+                if (grounded)
+                {
+                    v *= Mathf.Max(0f, 1f - 4f * dt);
+                    wv *= Mathf.Max(0f, 1f - 4f * dt);
+                }
+            }
+            rb.velocity = v;
+            rb.angularVelocity = wv;
+        }
+
+        // Every layer collides with every other; only pairs given to IgnoreCollision are skipped.
+        private static bool LayersCollide(Collider a, Collider b) => ignoredPairs.Count == 0 || !ignoredPairs.Contains(PairKey(a, b));
+
+        private static readonly List<KeyValuePair<ContactKey, ContactInfo>> sendBuf = new List<KeyValuePair<ContactKey, ContactInfo>>();
+
+        private static void SendContacts()
+        {
+            sendBuf.Clear();
+            sendBuf.AddRange(contacts);
+            foreach (var kv in sendBuf)
+                SendCollision(kv.Value, prevContacts.ContainsKey(kv.Key) ? "OnCollisionStay" : "OnCollisionEnter");
+            sendBuf.Clear();
+            foreach (var kv in prevContacts) if (!contacts.ContainsKey(kv.Key)) sendBuf.Add(kv);
+            foreach (var kv in sendBuf) SendCollision(kv.Value, "OnCollisionExit");
+        }
+
+        private static void SendCollision(ContactInfo ci, string msg)
+        {
+            if (ci.a == null || ci.b == null) return;
+            bool exit = msg == "OnCollisionExit";
+            var toA = new Collision
+            {
+                m_Collider = ci.b, m_Rigidbody = ci.rb, m_RelativeVelocity = -ci.relVel, m_Impulse = ci.normal * ci.impulse,
+                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = ci.normal, m_This = ci.a, m_Other = ci.b, m_Separation = ci.separation } }
+            };
+            var toB = new Collision
+            {
+                m_Collider = ci.a, m_Rigidbody = ci.ra, m_RelativeVelocity = ci.relVel, m_Impulse = -ci.normal * ci.impulse,
+                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = -ci.normal, m_This = ci.b, m_Other = ci.a, m_Separation = ci.separation } }
+            };
+            SendTo(ci.a, ci.ra, msg, toA);
+            SendTo(ci.b, ci.rb, msg, toB);
+        }
+
+        /// <summary>The message goes to the collider's object and, if different, its rigidbody's object.</summary>
+        private static void SendTo(Collider c, Rigidbody body, string msg, object arg)
+        {
+            if (c == null) return;
+            GameObject go = c.gameObject;
+            EngineLoop.Send(go, msg, arg);
+            if (body != null && body.gameObject != go) EngineLoop.Send(body.gameObject, msg, arg);
+        }
+
+        // ---- triggers ----
+
+        private static readonly List<ContactKey> trigBuf = new List<ContactKey>();
+
+        private static void StepTriggers()
+        {
+            var tmp = prevTriggers; prevTriggers = triggers; triggers = tmp; triggers.Clear();
+            List<Entry> snap = Snapshot();
+            for (int i = 0; i < snap.Count; i++)
+            {
+                Entry tr = snap[i];
+                if (!tr.trigger || !tr.col.enabled) continue;
+                for (int j = 0; j < snap.Count; j++)
+                {
+                    if (i == j) continue;
+                    Entry o = snap[j];
+                    if (!o.col.enabled || (o.trigger && j < i)) continue;
+                    if (tr.body == null && o.body == null) continue;
+                    if (o.body != null && ReferenceEquals(o.body, tr.body)) continue;
+                    if (tr.shape.max.x < o.shape.min.x || tr.shape.min.x > o.shape.max.x ||
+                        tr.shape.max.y < o.shape.min.y || tr.shape.min.y > o.shape.max.y ||
+                        tr.shape.max.z < o.shape.min.z || tr.shape.min.z > o.shape.max.z) continue;
+                    triggers.Add(new ContactKey { a = tr.col, b = o.col });
+                }
+            }
+            trigBuf.Clear();
+            trigBuf.AddRange(triggers);
+            foreach (ContactKey k in trigBuf) SendTrigger(k, prevTriggers.Contains(k) ? "OnTriggerStay" : "OnTriggerEnter");
+            trigBuf.Clear();
+            foreach (ContactKey k in prevTriggers) if (!triggers.Contains(k)) trigBuf.Add(k);
+            foreach (ContactKey k in trigBuf) if (k.a != null && k.b != null) SendTrigger(k, "OnTriggerExit");
+        }
+
+        private static void SendTrigger(ContactKey k, string msg)
+        {
+            if (k.a == null || k.b == null) return;
+            SendTo(k.a, k.a.attachedRigidbody, msg, k.b);
+            SendTo(k.b, k.b.attachedRigidbody, msg, k.a);
+        }
+    }
+}
