@@ -806,6 +806,7 @@ namespace CinematicOverhaul
         // heavy gouts landing under the cut a moment later.
         public void GoreBurst(Vector3 point, Vector3 dir, float power)
         {
+            ScreenFX.GoreNear(point, dir, power);
             if (power <= 0f || !EnsureReady()) return;
             if (dir.sqrMagnitude < 0.0001f) dir = Vector3.up;
             dir.Normalize();

@@ -15,9 +15,7 @@ namespace CinematicOverhaul
     {
         // ---- K. Clutching at wounds and failed limbs --------------------------
 
-
         // ---- L. Crawling ------------------------------------------------------
-
 
         // ---- accessors --------------------------------------------------------
 
