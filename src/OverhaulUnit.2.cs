@@ -321,12 +321,12 @@ namespace CinematicOverhaul
         internal bool InWater => inWater;
 
         // Animals behave differently: by default they do not take bone
-        // fractures. Detected once, cached.
+        // fractures. Detected once the unit is set up, then cached.
         public bool IsBeast
         {
             get
             {
-                if (beast < 0) beast = DetectBeast() ? 1 : 0;
+                if (beast < 0) { if (!Init()) return false; beast = DetectBeast() ? 1 : 0; }
                 return beast == 1;
             }
         }

@@ -1,0 +1,407 @@
+// One test per unit job (J04-J25 of the jobs list), each through the plug-in as the program joins it:
+// the game's own hit paths (ProjectileHit.DoGameplayEffects, Explosion.Explode, Unit.Attack), the battle
+// loop ticking frames, and the OverhaulUnit the DataHandler.Start hook attached.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using Example;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace CinematicOverhaul.Tests
+{
+    [Collection("plugin")]
+    public class UnitJobTests
+    {
+        // ---- small helpers: the game's own hit paths, settings restored after use, private state ----
+
+        sealed class Restore<T> : IDisposable
+        {
+            readonly ConfigEntry<T> e; readonly T old;
+            public Restore(ConfigEntry<T> e, T v) { this.e = e; old = e.Value; e.Value = v; }
+            public void Dispose() { e.Value = old; }
+        }
+        static IDisposable With<T>(ConfigEntry<T> e, T v) => new Restore<T>(e, v);
+
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        static object Get(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, All | BindingFlags.DeclaredOnly);
+                if (f != null) return f.GetValue(o);
+                PropertyInfo p = t.GetProperty(name, All | BindingFlags.DeclaredOnly);
+                if (p != null) return p.GetValue(o);
+            }
+            throw new MissingMemberException(o.GetType().Name, name);
+        }
+        static T Get<T>(object o, string name) => (T)Get(o, name);
+
+        static Rigidbody Rig(Transform t) => t.GetComponent<Rigidbody>();
+
+        // A projectile of the given name lands on a rig, as MoveTransform lands one: the game's
+        // ProjectileHit.DoGameplayEffects deals the damage, the plug-in's hooks around it react.
+        static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f)
+        {
+            dir = dir.normalized;
+            Vector3 at = rig.worldCenterOfMass - dir * 0.08f;
+            var go = new GameObject(name);
+            go.transform.position = at - dir * 0.3f;
+            go.transform.rotation = Quaternion.LookRotation(dir);
+            var mt = go.AddComponent<MoveTransform>();
+            mt.velocity = dir * speed;
+            mt.enabled = false;
+            var th = go.AddComponent<TeamHolder>();
+            th.team = target.unit.Team == Team.Red ? Team.Blue : Team.Red;
+            var ph = go.AddComponent<ProjectileHit>();
+            ph.damage = damage;
+            ph.force = force;
+            ph.DoGameplayEffects(new HitData { point = at, normal = -dir, rigidbody = rig, collider = rig.GetComponent<Collider>(), transform = rig.transform }, mt.velocity);
+            UnityEngine.Object.Destroy(go);
+        }
+
+        // A blast of the game's Explosion at a point, set off at once.
+        static void Blast(Vector3 at, float damage, float radius, string name = "Explosion")
+        {
+            var go = new GameObject(name);
+            go.transform.position = at;
+            var e = go.AddComponent<Explosion>();
+            e.automatic = false;
+            e.damage = damage;
+            e.radius = radius;
+            e.Explode();
+            UnityEngine.Object.Destroy(go);
+        }
+
+        static int Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g != null && g.name == name);
+
+        static long Emitted(string name) => Resources.FindObjectsOfTypeAll<ParticleSystem>().Where(p => p != null && p.name == name).Sum(p => p.emittedCount);
+
+        static bool HasActiveChild(Transform root, string name) =>
+            root.GetComponentsInChildren<Transform>(true).Any(t => t.name == name && t.gameObject.activeInHierarchy);
+
+        static DataHandler NearestEnemy(DataHandler d)
+        {
+            DataHandler best = null; float bd = float.MaxValue;
+            foreach (DataHandler e in Landfall.TABS.TeamManagement.TeamSystem.Units)
+            {
+                if (e == null || e.Dead || e.unit.Team == d.unit.Team) continue;
+                float dd = (e.mainRig.position - d.mainRig.position).sqrMagnitude;
+                if (dd < bd) { bd = dd; best = e; }
+            }
+            return best;
+        }
+
+        // ---- J04-J25 ----
+
+        [Fact]
+        public void J04_HitReactions_HeadshotMultipliesDamageAndTheUnitStaggers()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            d.maxHealth = d.health = 1000f;
+            int reactions = Diag.Reactions;
+            using (With(Cfg.HeadshotMultiplier, 2f))
+                Shoot(d, Rig(d.head), "Arrow", 40f, Vector3.right);
+            Assert.Equal(1000f - 80f, d.health, 2);              // 40 x HeadshotMultiplier 2
+            Assert.True(Diag.Reactions > reactions);
+            Assert.True(Get<float>(World.Unit(d), "staggerTimer") > 0f);
+        }
+
+        [Fact]
+        public void J05_Wounds_AnArrowWoundKeepsBleedingHealthAway()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            Shoot(d, d.mainRig, "Arrow", 40f, Vector3.right);
+            float afterHit = d.health;
+            Assert.True(Get<float>(World.Unit(d), "woundBleed") > 0f);
+            World.Frames(60);
+            Assert.True(d.health < afterHit - 0.5f, "health " + d.health + " after the hit " + afterHit);
+        }
+
+        [Fact]
+        public void J06_Fractures_ABrokenLegSoftensItsJoint()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            Rigidbody leg = Rig(d.legLeft);
+            ConfigurableJoint joint = leg.GetComponent<ConfigurableJoint>();
+            float spring = joint.slerpDrive.positionSpring;
+            using (With(Cfg.BoneBreakChance, 1000f))
+            using (With(Cfg.GoreEnabled, false))
+                Shoot(d, leg, "Arrow", 40f, Vector3.right);
+            OverhaulUnit ou = World.Unit(d);
+            Assert.True(ou.BrokenLegL || ou.BrokenLegR);
+            Assert.True(joint.slerpDrive.positionSpring < spring * 0.1f, "spring " + joint.slerpDrive.positionSpring);
+        }
+
+        [Fact]
+        public void J07_Dismemberment_AHeavyShotTearsALimbOffIntoAGib()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            int gibs = Named("CO_Gib");
+            using (With(Cfg.DismemberChance, 50f))
+                Shoot(d, Rig(d.leftArm), "Boulder", 90f, Vector3.right, 30f);
+            OverhaulUnit ou = World.Unit(d);
+            // The limb tears for a moment before it comes off.
+            Assert.True(World.Until(() => ou.LostArmL || ou.LostArmR, 120), "no arm lost");
+            Assert.True(Named("CO_Gib") > gibs);
+        }
+
+        [Fact]
+        public void J08_Dying_AKillingArrowStagesADyingActThenDeath()
+        {
+            using (With(Cfg.DyingMin, 1f))
+            using (With(Cfg.DyingMax, 1f))
+            using (With(Cfg.DownedMin, 1f))
+            using (With(Cfg.DownedMax, 1f))
+            {
+                World.Battle("melee:1", "melee:1");
+                DataHandler d = Host.Red[0];
+                OverhaulUnit ou = World.Unit(d);
+                Shoot(d, d.mainRig, "Arrow", 500f, Vector3.right);
+                Assert.False(d.Dead);                              // still on its feet...
+                Assert.True(ou.Mortal);                            // ...in its dying act
+                Assert.True(World.Until(() => d.Dead, 600), "never died");
+                World.Frames(3);
+                Assert.True(ou.DeathHandled);
+                Assert.True(d.health <= 0f);
+            }
+        }
+
+        [Fact]
+        public void J09_Psyche_ABlastNearbyRaisesStress()
+        {
+            World.Battle("melee:1", "melee:1", 20);
+            DataHandler d = Host.Red[0];
+            OverhaulUnit ou = World.Unit(d);
+            ou.Stress = 0f;
+            float health = d.health;
+            Blast(d.mainRig.position + new Vector3(3f, 0f, 0f), 150f, 0.5f);
+            Assert.Equal(health, d.health);                        // out of the blast's reach
+            Assert.True(ou.Stress > 0.05f, "stress " + ou.Stress);
+        }
+
+        [Fact]
+        public void J10_TestMode_StagesADownedUnitAndSendsAFriend()
+        {
+            using (With(Cfg.TestMode, true))
+            {
+                int mark = World.LogMark();
+                World.Battle("melee:2", "");
+                Assert.True(World.Until(() => World.LoggedSince(mark, "[Test] Scene 1:"), 60 * 8), "no scene staged");
+                Assert.Contains(OverhaulUnit.All, o => o != null && o.Downed);
+                Assert.Contains(OverhaulUnit.All, o => o != null && o.Act == HeroAct.Rescue);
+                World.End();
+            }
+        }
+
+        [Fact]
+        public void J11_TacticalSteering_MeleeUnitsChargeTheLastStretch()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            // The game never sprints; the SetMovementSpeed hook's brain sets shift for the charge.
+            Assert.True(World.Until(() => d.input.shift, 300), "never charged");
+        }
+
+        [Fact]
+        public void J12_IndependentMinds_AUnitPicksItsOwnFight()
+        {
+            World.Battle("melee:3", "melee:3");
+            bool own = World.Until(() => OverhaulUnit.All.Any(o => o != null && o.IsAlive && o.MindOverriding
+                && o.data.targetData != null && o.data.targetData != NearestEnemy(o.data)), 900);
+            Assert.True(own, "every unit kept the game's nearest-enemy target");
+        }
+
+        [Fact]
+        public void J13_CombatDirector_AFriendBandagesTheWounded()
+        {
+            using (With(Cfg5.OnlyMedicsHeal, false))
+            {
+                World.Battle("melee:3", "", 20);
+                DataHandler d = Host.Red[1];
+                Shoot(d, d.mainRig, "Arrow", 70f, Vector3.right);
+                float hurt = d.health;
+                Assert.True(World.Until(() => d.GetComponentsInChildren<Transform>().Any(t => t.name == "CO_Bandage"), 60 * 15), "no bandage");
+                Assert.True(d.health > hurt);
+                World.End();
+            }
+        }
+
+        [Fact]
+        public void J14_Squads_OrdersAreGivenAndLinesShownOverHeads()
+        {
+            var spoken = new HashSet<string>(typeof(OverhaulUnit).Assembly.GetTypes()
+                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(f => f.FieldType == typeof(string[]) && f.IsInitOnly)
+                .SelectMany(f => (string[])f.GetValue(null) ?? new string[0]));
+            using (With(Cfg.DebugLog, true))
+            {
+                int mark = World.LogMark();
+                World.Battle("melee:4", "melee:4");
+                bool said = false;
+                World.Until(() => (said |= World.Screen().Split('\n').Any(spoken.Contains)) && World.LoggedSince(mark, "Squad "), 60 * 15);
+                Assert.True(World.LoggedSince(mark, "Squad "), "no squad order");
+                Assert.True(said, "nothing said over a head");
+            }
+        }
+
+        [Fact]
+        public void J15_WeaponPickup_ADisarmedUnitGoesBackForItsWeapon()
+        {
+            World.Battle("melee:2", "", 20);
+            DataHandler d = Host.Red[0];
+            OverhaulUnit ou = World.Unit(d);
+            HoldingHandler hh = d.GetComponent<HoldingHandler>();
+            Holdable sword = hh.rightObject;
+            // The disarm itself (a fumble, a burn) is the psyche's; here it is forced.
+            typeof(OverhaulUnit).GetMethod("LoseWeapon", All).Invoke(ou, new object[] { new Vector3(1.5f, 2f, 0f) });
+            Assert.True(ou.LostWeapon);
+            Assert.Null(hh.rightObject);
+            Assert.True(World.Until(() => hh.rightObject == sword, 60 * 12), "weapon not picked up");
+            Assert.False(ou.LostWeapon);
+            World.End();
+        }
+
+        [Fact]
+        public void J16_SmartAim_ARangedUnitHoldsItsShotUntilItFacesTheTarget()
+        {
+            World.Battle("ranged:1", "melee:1", 30);
+            DataHandler d = Host.Red[0];
+            Rigidbody target = d.targetMainRig;
+            Assert.NotNull(target);
+            var bow = (RangeWeapon)d.weaponHandler.rightWeapon;
+            Vector3 to = target.position - d.mainRig.position; to.y = 0f; to.Normalize();
+            void Face(Vector3 dir)
+            {
+                d.characterForwardObject.rotation = Quaternion.LookRotation(dir);
+                bow.transform.rotation = Quaternion.LookRotation(dir);
+            }
+            Unit unit = d.unit;
+            Face(-to);
+            bow.internalCounter = bow.internalCooldown;
+            unit.attackCounter = unit.lowestAttackTimeOfWeapons + 1f;
+            float armed = unit.attackCounter;
+            unit.Attack(target.position, target, Vector3.zero);
+            Assert.Equal(armed, unit.attackCounter);               // turned away: shot held back
+            Face(to);
+            unit.Attack(target.position, target, Vector3.zero);
+            Assert.Equal(0f, unit.attackCounter);                  // on target: it fires
+        }
+
+        [Fact]
+        public void J17_MeleeDuels_ASwingGetsATechnique()
+        {
+            World.Battle("melee:1", "melee:1");
+            var sword = (MeleeWeapon)Host.Red[0].weaponHandler.rightWeapon;
+            // The game swings straight at the target; only the MeleeWeapon.Attack hook sets a swing direction.
+            Assert.True(World.Until(() => sword.isSwinging && Get<Vector3>(sword, "specificSwingDirection").sqrMagnitude > 0f, 60 * 8),
+                "no swing with a technique");
+        }
+
+        [Fact]
+        public void J18_Fire_AGunpowderBlastSetsAUnitBurning()
+        {
+            using (With(Cfg52.GunpowderFireChance, 1f))
+            {
+                World.Battle("melee:1", "melee:1", 5);
+                DataHandler d = Host.Red[0];
+                Blast(d.mainRig.position + new Vector3(0f, 0f, 0.3f), 30f, 3f, "Grenade");
+                Assert.NotEmpty(d.GetComponentsInChildren<DamageOverTimeEffect>());
+                float h = d.health;
+                World.Frames(30);
+                Assert.True(d.health < h, "no burn damage");
+            }
+        }
+
+        [Fact]
+        public void J19_Water_AUnitFallingIntoThePondSplashesAndFloats()
+        {
+            int mark = World.LogMark();
+            World.Battle("melee:1", "melee:1");
+            Assert.True(World.LoggedSince(mark, "Water: found"), "water zones not found");
+            long splashes = Emitted("CO_SplashDrops");
+            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(0f, 4f, 16f), Vector3.forward);
+            OverhaulUnit ou = World.Unit(d);
+            Assert.True(World.Until(() => ou.InWaterAny, 300), "never in the water");
+            Assert.True(World.Until(() => Emitted("CO_SplashDrops") > splashes, 120), "no splash");
+        }
+
+        [Fact]
+        public void J20_Deformation_AHeavyBlowDentsTheBodyMesh()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            var smr = d.GetComponentInChildren<SkinnedMeshRenderer>();
+            Mesh orig = smr.sharedMesh;
+            Vector3[] before = orig.vertices;
+            Shoot(d, d.mainRig, "Boulder", 40f, Vector3.right, 20f);
+            World.Frames(3);
+            Assert.NotSame(orig, smr.sharedMesh);
+            Vector3[] after = smr.sharedMesh.vertices;
+            Assert.Contains(Enumerable.Range(0, before.Length), i => (after[i] - before[i]).sqrMagnitude > 1e-6f);
+        }
+
+        [Fact]
+        public void J21_Reflexes_AFallingUnitFlailsInTheAirUntilItLands()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-20f, 8f, -20f), Vector3.forward);
+            OverhaulUnit ou = World.Unit(d);
+            Assert.True(World.Until(() => Get(ou, "nmL").ToString() == "Airborne", 120), "no airborne reflex");
+            Assert.True(World.Until(() => Get(ou, "nmL").ToString() != "Airborne", 400), "never landed");
+            Assert.True(d.mainRig.position.y < 3f && !d.Dead);
+        }
+
+        [Fact]
+        public void J22_Animals_StandFirmUnderAHit()
+        {
+            World.Battle("", "melee:1");
+            DataHandler d = GameWorld.Spawn(UnitKind.Animal, Team.Red, new Vector3(0f, 0f, -8f), Vector3.forward);
+            OverhaulUnit ou = World.Unit(d);
+            Assert.True(ou.IsBeast);                               // asked before its first physics step, as a director may
+            World.Frames(2);
+            Assert.True(ou.BeastStands);
+            Shoot(d, d.mainRig, "Arrow", 20f, Vector3.right);
+            World.Frames(3);
+            Assert.Equal(0f, Get<float>(ou, "staggerTimer"));      // a person would still be stumbling
+        }
+
+        [Fact]
+        public void J23_Faces_AHeadshotSpinsTheEyes()
+        {
+            World.Battle("melee:1", "melee:1", 5);
+            DataHandler d = Host.Red[0];
+            d.maxHealth = d.health = 1000f;
+            Shoot(d, Rig(d.head), "Arrow", 20f, Vector3.right);
+            Assert.True(World.Until(() => HasActiveChild(d.head, "CO_Eye_spiral"), 60), "no dazed spiral");
+        }
+
+        [Fact]
+        public void J24_Shock_ALightningHitConvulsesWithXRayBones()
+        {
+            World.Battle("melee:1", "melee:1", 5);
+            DataHandler d = Host.Red[0];
+            Shoot(d, d.mainRig, "Lightning Bolt", 20f, Vector3.right);
+            Assert.True(World.Until(() => d.GetComponent<ShockXRay>() != null, 60), "no x-ray strobe");
+            Assert.NotEmpty(Get<System.Collections.IList>(d.GetComponent<ShockXRay>(), "bones").Cast<GameObject>());
+        }
+
+        [Fact]
+        public void J25_Grime_ABlastNearbyLeavesDirtOnTheBody()
+        {
+            World.Battle("melee:1", "melee:1", 20);
+            DataHandler d = Host.Red[0];
+            Assert.Null(d.transform.Find("CO_Grime"));
+            Blast(d.mainRig.position + new Vector3(1.5f, -0.5f, 0f), 100f, 1f);
+            Assert.NotNull(d.transform.Find("CO_Grime"));
+        }
+    }
+}
