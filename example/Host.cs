@@ -2,7 +2,6 @@
 // (map, camera, services, two teams, the battle) through the stand-ins in stubs/.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx;
 using CinematicOverhaul;
 using Landfall.TABS;
@@ -62,10 +61,14 @@ namespace Example
 
         public static Camera ActiveCamera => Cinematics.ActiveCamera;
 
-        // The text drawn on screen this frame, one line per label.
+        // The text drawn on screen this frame, one line per label; a line equal to the one before it
+        // (the plug-in draws a shadow, then the text) is shown once.
         public static string ScreenText()
         {
-            return string.Join("\n", GUI.Drawn.Where(d => !string.IsNullOrEmpty(d.Text)).Select(d => d.Text));
+            var lines = new List<string>();
+            foreach (GUI.DrawnItem d in GUI.Drawn)
+                if (!string.IsNullOrEmpty(d.Text) && (lines.Count == 0 || lines[lines.Count - 1] != d.Text)) lines.Add(d.Text);
+            return string.Join("\n", lines);
         }
 
         // The plug-in's objects by name, with counts.

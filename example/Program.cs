@@ -46,19 +46,22 @@ namespace Example
             Host.Load(config);
             Host.Battle(red, blue, possess);
 
-            string lastScreen = "";
+            // The screen is shown as the lines that appear on it (a full dump each frame runs to megabytes
+            // once the AI debug view is on); the battle's outcome as soon as one team is wiped out.
+            var onScreen = new HashSet<string>();
+            Team? winner = null;
             int nextSecond = 1;
             for (int f = 1; f <= frames; f++)
             {
                 if (keys.TryGetValue(f, out var press))
                     foreach (KeyCode k in press) { Console.WriteLine("[key] " + k + " at frame " + f); EngineLoop.PressKey(k); }
                 EngineLoop.Frame();
-                string screen = Host.ScreenText();
-                if (screen != lastScreen)
-                {
-                    lastScreen = screen;
-                    if (screen.Length > 0) Console.WriteLine("[screen] " + screen.Replace("\n", " | "));
-                }
+                var screen = new HashSet<string>(Host.ScreenText().Split('\n'));
+                screen.Remove("");
+                foreach (string line in screen) if (!onScreen.Contains(line)) Console.WriteLine("[screen] " + line);
+                onScreen = screen;
+                if (winner == null && (winner = GameWorld.Winner()) != null)
+                    Console.WriteLine("[battle] " + winner.Value + " wins at t=" + Time.time.ToString("0.0") + "s");
                 if (Time.time >= nextSecond)
                 {
                     nextSecond = Mathf.FloorToInt(Time.time) + 1;
@@ -68,8 +71,8 @@ namespace Example
                         cam != null ? cam.name : "none", cam != null ? cam.transform.position.ToString() : "-"));
                 }
             }
-            Team? winner = GameWorld.Winner();
-            Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " wins" : "no winner yet") + " after " + Time.time.ToString("0.0") + "s");
+            Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " won" : "no winner") + "; at the end after " + Time.time.ToString("0.0")
+                + "s red=" + GameWorld.Alive(Team.Red) + " blue=" + GameWorld.Alive(Team.Blue));
             GameWorld.SetState(GameState.Inactive);
             EngineLoop.Frame();
 
@@ -80,6 +83,7 @@ namespace Example
             Console.WriteLine("[summary] sounds played per clip:");
             foreach (var kv in AudioSource.PlayedByClip().OrderBy(k => k.Key)) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);
+            Console.WriteLine("[summary] engine errors: " + EngineLoop.Errors.Count);
             foreach (Exception e in EngineLoop.Errors.Take(5)) Console.WriteLine("[engine error] " + e.GetType().Name + ": " + e.Message);
             return 0;
         }

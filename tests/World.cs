@@ -34,6 +34,15 @@ namespace CinematicOverhaul.Tests
             UnityEngine.Random.InitState(7);
             Host.Load(ConfigDir);
             GameWorld.Setup();
+            // Runs that repeat: blood is painted on the main thread, and the sounds, synthesized
+            // on a worker, are in place before the first test.
+            Cfg.ThreadedBlood.Value = false;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!Log.Any(l => l.Contains("sounds synthesized")) && clock.Elapsed.TotalSeconds < 60)
+            {
+                EngineLoop.Frame();
+                System.Threading.Thread.Sleep(5);
+            }
         }
 
         // Ends any battle, removes its units, spawns the given teams and enters Battle.

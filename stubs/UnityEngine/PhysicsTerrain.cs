@@ -11,8 +11,18 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData;
-        /// <summary>The first terrain on an active object.</summary>
-        public static Terrain activeTerrain => FindObjectOfType<Terrain>();
+        /// <summary>The first terrain on an active object (looked up again only when the world changed).</summary>
+        public static Terrain activeTerrain
+        {
+            get
+            {
+                if (activeVersion != WorldVersion)
+                { active = FindObjectOfType<Terrain>(); activeVersion = WorldVersion; }
+                return active;
+            }
+        }
+        private static Terrain active;
+        private static int activeVersion = -1;
         /// <summary>Height of the terrain surface at the world position, relative to the terrain's own position.</summary>
         public float SampleHeight(Vector3 worldPosition) => 0f;
     }

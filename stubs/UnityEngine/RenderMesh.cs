@@ -115,9 +115,11 @@ namespace UnityEngine
             set
             {
                 if (value == null || value.Length == 0) { col = null; return; }
-                var c = new Color[value.Length];
+                if (value.Length != v.Length) { col = Attr(value) == null ? null : col; return; }
+                // Refills the array in place when the size is unchanged (meshes recoloured every frame).
+                Color[] c = col != null && col.Length == value.Length ? col : new Color[value.Length];
                 for (int i = 0; i < c.Length; i++) c[i] = value[i];
-                col = Attr(c);
+                col = c;
             }
         }
         public BoneWeight[] boneWeights

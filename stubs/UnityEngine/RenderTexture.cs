@@ -90,6 +90,17 @@ namespace UnityEngine
             }
         }
 
+        // The same for 8-bit input, without the round trip through Color.
+        private Color Store(Color32 c)
+        {
+            switch (format)
+            {
+                case TextureFormat.RGB24: case TextureFormat.RGB565: case TextureFormat.DXT1: c.a = 255; return c;
+                case TextureFormat.Alpha8: return new Color(1f, 1f, 1f, c.a / 255f);
+                default: return c;
+            }
+        }
+
         private void CheckReadable() { if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable."); }
 
         public void SetPixel(int x, int y, Color color)
