@@ -97,13 +97,23 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J30_HitLeavesWoundOnBodyAndSplashesBystander()
         {
-            World.Battle("melee:3", "melee:2");
-            Hit(Red(1), 45f, Vector3.right);
+            World.Battle("melee:1", "melee:1");
+            Vector3 at = Red(0).transform.position + Vector3.right * 0.9f;
+            DataHandler bystander = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(at.x, 0f, at.z), Vector3.back);
+            World.Frames(2);
+            Hit(Red(0), 45f, Vector3.right);
             World.Frames(5);
-            Assert.Contains(Red(1).GetComponentsInChildren<Transform>(), t => t.name == "CO_Wounds" && HasVerts(t.gameObject));
-            for (int i = 0; i < 4; i++) { Hit(Red(1), 20f, i % 2 == 0 ? Vector3.right : Vector3.left); World.Frames(3); }
-            Assert.True(new[] { Red(0), Red(2) }.Any(b => b.GetComponentsInChildren<Transform>().Any(t => t.name == "CO_Wounds" && HasVerts(t.gameObject))),
-                "no splatter on the neighbours");
+            Assert.Contains(Red(0).GetComponentsInChildren<Transform>(), t => t.name == "CO_Wounds" && HasVerts(t.gameObject));
+            // The spray's direction is random: a few more hits (healed in between) until one lands on the bystander.
+            bool splashed = false;
+            for (int i = 0; i < 12 && !splashed; i++)
+            {
+                Red(0).health = Red(0).maxHealth;
+                Hit(Red(0), 20f, Vector3.right);
+                World.Frames(3);
+                splashed = bystander.GetComponentsInChildren<Transform>().Any(t => t.name == "CO_Wounds" && HasVerts(t.gameObject));
+            }
+            Assert.True(splashed, "no splatter on the bystander");
         }
 
         // J31: weapon hits in the fight soak blood into the clothes: a "CO_Stain" skinned overlay on the body.

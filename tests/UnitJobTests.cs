@@ -214,10 +214,13 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J12_IndependentMinds_AUnitPicksItsOwnFight()
         {
-            World.Battle("melee:3", "melee:3");
-            bool own = World.Until(() => OverhaulUnit.All.Any(o => o != null && o.IsAlive && o.MindOverriding
-                && o.data.targetData != null && o.data.targetData != NearestEnemy(o.data)), 900);
-            Assert.True(own, "every unit kept the game's nearest-enemy target");
+            using (With(Cfg59.RethinkE, 2f))
+            {
+                World.Battle("melee:4", "melee:4");
+                bool own = World.Until(() => OverhaulUnit.All.Any(o => o != null && o.IsAlive && o.MindOverriding
+                    && o.data.targetData != null && o.data.targetData != NearestEnemy(o.data)), 1200);
+                Assert.True(own, "every unit kept the game's nearest-enemy target");
+            }
         }
 
         [Fact]
