@@ -42,7 +42,7 @@ internal static class UnitBuilder
     {
         bool animal = kind == UnitKind.Animal;
         float s = animal ? 0.8f : 1f;
-        string title = kind == UnitKind.Melee ? "Swordsman" : kind == UnitKind.Ranged ? "Archer" : kind == UnitKind.Explosive ? "Bomb Thrower" : "Wolf";
+        string title = kind == UnitKind.Melee ? "Swordsman" : kind == UnitKind.Ranged ? "Archer" : kind == UnitKind.Explosive ? "Bomb Thrower" : kind == UnitKind.Lightning ? "Storm Caller" : "Wolf";
         facing.y = 0f;
         if (facing.sqrMagnitude < 0.0001f) facing = team == Team.Red ? Vector3.forward : Vector3.back;
 
@@ -151,13 +151,14 @@ internal static class UnitBuilder
             case UnitKind.Melee: weapon = Sword(holding, weapons, rigs[6]); break;
             case UnitKind.Ranged: weapon = Bow(holding, weapons, rigs[6], "Bow", Arrow(), 22f, 2.2f, 38f); unit.m_AttackDistance = 22f; unit.m_PreferedDistance = 16f; break;
             case UnitKind.Explosive: weapon = Bow(holding, weapons, rigs[6], "Bomb Sack", Bomb(), 12f, 3f, 14f); unit.m_AttackDistance = 12f; unit.m_PreferedDistance = 9f; break;
+            case UnitKind.Lightning: weapon = Bow(holding, weapons, rigs[6], "Staff", Bolt(), 14f, 3f, 30f); unit.m_AttackDistance = 14f; unit.m_PreferedDistance = 10f; break;
             case UnitKind.Animal: weapon = Bite(rigs[2], weapons); unit.m_AttackDistance = 1.3f; unit.m_PreferedDistance = 0.9f; break;
         }
         unit.lowestAttackTimeOfWeapons = weapon != null ? weapon.internalCooldown : 1f;
         unit.attackCounter = UnityEngine.Random.Range(0f, unit.lowestAttackTimeOfWeapons);
 
         UnitAPI api = root.AddComponent<UnitAPI>();
-        api.IsRangedUnit = kind == UnitKind.Ranged || kind == UnitKind.Explosive;
+        api.IsRangedUnit = kind == UnitKind.Ranged || kind == UnitKind.Explosive || kind == UnitKind.Lightning;
         api.Bind();
 
         data.Start();
@@ -305,7 +306,7 @@ internal static class UnitBuilder
     }
 
     // Projectile and blast templates: inactive objects the weapons copy.
-    private static GameObject arrow, bomb, blast;
+    private static GameObject arrow, bomb, blast, bolt;
 
     private static GameObject Template(string name, PrimitiveType shape, Vector3 scale)
     {
@@ -337,7 +338,7 @@ internal static class UnitBuilder
     private static GameObject Bomb()
     {
         if (bomb != null) return bomb;
-        blast = new GameObject("Explosion");
+        blast = new GameObject("Bomb Explosion");
         blast.SetActive(false);
         Explosion e = blast.AddComponent<Explosion>();
         e.damage = 110f;
@@ -360,7 +361,29 @@ internal static class UnitBuilder
         return bomb;
     }
 
-    internal static void ForgetTemplates() { arrow = bomb = blast = null; }
+    // A bolt whose strike jumps on to nearby enemies as chain lightning.
+    private static GameObject Bolt()
+    {
+        if (bolt != null) return bolt;
+        GameObject chain = new GameObject("Chain Lightning");
+        chain.SetActive(false);
+        chain.AddComponent<ChainLightning>();
+        chain.AddComponent<RemoveAfterSeconds>().seconds = 1f;
+        chain.AddComponent<TeamHolder>();
+        EngineLoop.MarkAsAsset(chain);
+
+        bolt = Template("Lightning Bolt", PrimitiveType.Sphere, new Vector3(0.15f, 0.15f, 0.15f));
+        bolt.AddComponent<MoveTransform>().gravity = 0f;
+        ProjectileHit ph = bolt.AddComponent<ProjectileHit>();
+        ph.damage = 30f;
+        ph.force = 150f;
+        ph.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = chain, spawnRotation = ObjectToSpawn.Rotation.Identity } };
+        bolt.AddComponent<TeamHolder>();
+        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(bolt);
+        return bolt;
+    }
+
+    internal static void ForgetTemplates() { arrow = bomb = blast = bolt = null; }
 }
 
 /// <summary>
