@@ -73,8 +73,6 @@ namespace Example
             }
             Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " won" : "no winner") + "; at the end after " + Time.time.ToString("0.0")
                 + "s red=" + GameWorld.Alive(Team.Red) + " blue=" + GameWorld.Alive(Team.Blue));
-            GameWorld.SetState(GameState.Inactive);
-            EngineLoop.Frame();
 
             Console.WriteLine("[summary] plug-in objects:");
             foreach (var kv in Host.PluginObjects()) Console.WriteLine("  " + kv.Key + " x" + kv.Value);
@@ -85,6 +83,8 @@ namespace Example
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);
             Console.WriteLine("[summary] engine errors: " + EngineLoop.Errors.Count);
             foreach (Exception e in EngineLoop.Errors.Take(5)) Console.WriteLine("[engine error] " + e.GetType().Name + ": " + e.Message);
+            GameWorld.SetState(GameState.Inactive);
+            EngineLoop.Frame();
             return 0;
         }
     }
