@@ -375,6 +375,17 @@ namespace CinematicOverhaul.Tests
             Shoot(d, d.mainRig, "Arrow", 20f, Vector3.right);
             World.Frames(3);
             Assert.Equal(0f, Get<float>(ou, "staggerTimer"));      // a person would still be stumbling
+
+            // AnimalsSilent: its lines reach no screen; off, they do.
+            HeroDirector.Say(ou, new[] { "Grr!" });
+            World.Frames(1);
+            Assert.DoesNotContain("Grr!", World.Screen());
+            using (With(Cfg56.AnimalsSilent, false))
+            {
+                HeroDirector.Say(ou, new[] { "Grr!" });
+                World.Frames(1);
+                Assert.Contains("Grr!", World.Screen());
+            }
         }
 
         [Fact]
