@@ -302,5 +302,21 @@ namespace CinematicOverhaul.Tests
                 Assert.True(z < 1f || z > 11f, "the route passes through the wall at z " + z);
             }
         }
+
+        // Formations: every cluster of a team's melee units gets its own wedge in the same tick.
+        [Fact]
+        public void EachMeleeClusterFormsItsOwnWedge()
+        {
+            World.Battle("", "melee:1");
+            var red = new List<DataHandler>();
+            foreach (float x in new[] { -12f, -11f, -10f, 10f, 11f, 12f })
+                red.Add(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(x, 0f, -20f), Vector3.forward));
+            bool both = World.Until(() =>
+            {
+                bool[] held = red.Select(d => World.Unit(d).FormationUntil > Time.time).ToArray();
+                return held.Take(3).Any(h => h) && held.Skip(3).Any(h => h);
+            }, 300);
+            Assert.True(both, "only one wedge formed");
+        }
     }
 }
