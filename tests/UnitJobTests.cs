@@ -185,7 +185,7 @@ namespace CinematicOverhaul.Tests
             float health = d.health;
             Blast(d.mainRig.position + new Vector3(3f, 0f, 0f), 150f, 0.5f);
             Assert.Equal(health, d.health);                        // out of the blast's reach
-            Assert.True(ou.Stress > 0.05f, "stress " + ou.Stress);
+            Assert.True(ou.Stress > 0.065f, "stress " + ou.Stress);
         }
 
         [Fact]
@@ -345,7 +345,9 @@ namespace CinematicOverhaul.Tests
             var smr = d.GetComponentInChildren<SkinnedMeshRenderer>();
             Mesh orig = smr.sharedMesh;
             Vector3[] before = orig.vertices;
-            Shoot(d, d.mainRig, "Boulder", 40f, Vector3.right, 20f);
+            d.maxHealth = d.health = 1000f;
+            // On the head: a living skull takes no crush or bent bone, so the dent is the hit's own.
+            Shoot(d, Rig(d.head), "Boulder", 40f, Vector3.right, 20f);
             World.Frames(3);
             Assert.NotSame(orig, smr.sharedMesh);
             Vector3[] after = smr.sharedMesh.vertices;
