@@ -298,7 +298,7 @@ namespace CinematicOverhaul.Tests
             Assert.True(Emitted("CO_Smoke") + Emitted("CO_GunSmoke") + Emitted("CO_SmokeColumn") > smoke, "no smoke");
         }
 
-        // J42: a gunpowder blast scorches the ground; a "Rock" blast does not.
+        // J42: a gunpowder blast scorches the ground; a "Rock" blast does not; footprints, cleared by F6.
         [Fact]
         public void J42_GunpowderBlastScorchesGround()
         {
@@ -310,6 +310,20 @@ namespace CinematicOverhaul.Tests
             Blast("Cannon Shell", new Vector3(-4f, 0.2f, -14f), 300f, 4f);
             World.Frames(5);
             Assert.Contains(Live("CO_Scorch"), HasVerts);
+
+            // A unit walking out of a corpse's blood leaves footprints; F6 clears them with the blood.
+            var scars = UnityEngine.Object.FindObjectsOfType<GroundScars>()[0];
+            var prints = typeof(GroundScars).GetField("pCount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(0f, 0f, -30f), Vector3.forward);
+            Hit(Red(0), 1000f, Vector3.forward);
+            Hit(Red(1), 1000f, Vector3.forward);
+            World.Until(() => Red(0).Dead, 1200);
+            World.Frames(180);
+            Vector3 at = Red(0).mainRig.position;
+            GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(at.x, 0f, at.z), Vector3.back);
+            Assert.True(World.Until(() => (int)prints.GetValue(scars) > 0, 900), "no footprints");
+            World.Press(KeyCode.F6);
+            Assert.Equal(0, (int)prints.GetValue(scars));
         }
 
         // J43: after a team falls the aftermath plays: the "... FALLEN" caption and crows.
