@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using Example;
 using HarmonyLib;
@@ -82,7 +83,7 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J03_BattleStateIsTrackedAndClearedAndHotkeysToast()
         {
-            World.Battle("melee:2", "melee:2", 30);
+            World.Battle("melee:2,ranged:1", "melee:2", 30);
             Assert.True(OverhaulManager.InBattle);
             Assert.True(OverhaulManager.BattleTime > 0.3f);
             Host.Red[0].healthHandler.Die(null);
@@ -100,10 +101,19 @@ namespace CinematicOverhaul.Tests
             World.Press(KeyCode.F6);
             Assert.Contains("Blood cleared", World.Screen());
 
+            // Leaving the battle leaves no facing-weapon cache or impact particles behind.
+            var facing = (System.Collections.IDictionary)typeof(OverhaulUnit).GetField("facingWeapons", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.True(World.Until(() => facing.Count > 0, 600), "no ranged weapon looked at");
+            ParticleSystem puffs = null;
+            Assert.True(World.Until(() => (puffs = Resources.FindObjectsOfTypeAll<ParticleSystem>().FirstOrDefault(p => p.name == "CO_Puffs")) != null
+                && puffs.particleCount > 0, 900), "no impact puffs");
+
             World.End();
             Assert.False(OverhaulManager.InBattle);
             Assert.Equal(0f, OverhaulManager.BattleTime);
             Assert.Empty(OverhaulManager.Moments);
+            Assert.Equal(0, facing.Count);
+            Assert.Equal(0, puffs.particleCount);
         }
     }
 }
