@@ -685,7 +685,7 @@ namespace CinematicOverhaul
             droplets.Emit(emit, 1);
         }
 
-        public void Spurt(Vector3 point, Vector3 dir, Vector3 outward, float frac, bool explosive = false)
+        public void Spurt(Vector3 point, Vector3 dir, Vector3 outward, float frac, bool explosive)
         {
             if (!EnsureReady()) return;
             // With a zero shot direction the blood sprays along the surface normal.
