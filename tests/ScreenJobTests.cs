@@ -208,7 +208,7 @@ namespace CinematicOverhaul.Tests
             Assert.True(World.Until(() => Time.timeScale > 0.99f, 900), "timeScale did not recover");
         }
 
-        // J37: F9 hands the view to the director camera, F10 cuts to a new shot, F9 hands it back.
+        // J37: F9 hands the view to the director camera, F10 cuts to a new shot (gore by it spatters its lens), F9 hands it back.
         [Fact]
         public void J37_F9DirectorCameraF10NextShot()
         {
@@ -226,6 +226,12 @@ namespace CinematicOverhaul.Tests
                 World.Press(KeyCode.F10);
                 Assert.True((dir.transform.position - before).magnitude > 0.5f || Quaternion.Angle(rot, dir.transform.rotation) > 10f,
                     "no cut on F10");
+                // Gore bursting right by the director camera spatters its lens.
+                var drops = (System.Collections.IList)typeof(ScreenFX).GetField("drops", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .GetValue(UnityEngine.Object.FindObjectsOfType<ScreenFX>()[0]);
+                ScreenFX.ClearLens();
+                BloodFX.Instance.GoreBurst(dir.transform.position + dir.transform.forward * 1.2f, dir.transform.forward, 1f);
+                Assert.NotEmpty(drops);
                 World.Press(KeyCode.F9);
                 Assert.Same(MainCam, Cinematics.ActiveCamera);
                 Assert.True(MainCam.enabled);
