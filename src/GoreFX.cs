@@ -522,12 +522,7 @@ namespace CinematicOverhaul
                 }
             }
             for (int i = 0; i < v.Count; i++) v[i] = parent.InverseTransformPoint(v[i]);
-            var mesh = new Mesh { name = "CO_StumpCap" };
-            mesh.SetVertices(v);
-            mesh.SetUVs(0, uv);
-            mesh.SetTriangles(t, 0);
-            mesh.RecalculateNormals();
-            mesh.RecalculateBounds();
+            var mesh = MakeMesh("CO_StumpCap", v, uv, t);
             var go = new GameObject("CO_StumpCap");
             go.transform.SetParent(parent, false);
             go.layer = parent.gameObject.layer;
@@ -547,6 +542,18 @@ namespace CinematicOverhaul
             Vector3 side = Vector3.Cross(dir, Mathf.Abs(dir.y) < 0.9f ? Vector3.up : Vector3.right);
             Quaternion rot = Quaternion.LookRotation(dir, side) * Quaternion.AngleAxis(Rnd(rng, 0f, 360f), Vector3.forward);
             Place(go.transform, parent, basePos, rot, new Vector3(rad, rad, len));
+        }
+
+        // A mesh from built vertices, uvs and one triangle list, with normals and bounds.
+        static Mesh MakeMesh(string name, List<Vector3> v, List<Vector2> uv, List<int> t)
+        {
+            var m = new Mesh { name = name };
+            m.SetVertices(v);
+            m.SetUVs(0, uv);
+            m.SetTriangles(t, 0);
+            m.RecalculateNormals();
+            m.RecalculateBounds();
+            return m;
         }
 
         // A tapered flesh flap along +z, with separate front and back faces.
@@ -581,13 +588,7 @@ namespace CinematicOverhaul
                 Tri(t, v, back + a, back + a + 2, back + a + 3, Vector3.down);
                 Tri(t, v, back + a, back + a + 3, back + a + 1, Vector3.down);
             }
-            var m = new Mesh { name = "CO_FleshStrip" };
-            m.SetVertices(v);
-            m.SetUVs(0, uv);
-            m.SetTriangles(t, 0);
-            m.RecalculateNormals();
-            m.RecalculateBounds();
-            return m;
+            return MakeMesh("CO_FleshStrip", v, uv, t);
         }
 
         // Flaps of flesh hanging off the rim, swinging with the body (Dangle).
@@ -709,13 +710,7 @@ namespace CinematicOverhaul
                 int la = 1 + (rings - 2) * segs + j, lb = 1 + (rings - 2) * segs + nj;
                 Tri(t, v, bottom, la, lb, (v[la] + v[lb]) * 0.5f);
             }
-            var m = new Mesh { name = shard ? "CO_Shard" : "CO_Chunk" };
-            m.SetVertices(v);
-            m.SetUVs(0, uv);
-            m.SetTriangles(t, 0);
-            m.RecalculateNormals();
-            m.RecalculateBounds();
-            return m;
+            return MakeMesh(shard ? "CO_Shard" : "CO_Chunk", v, uv, t);
         }
 
         // Flings n meat chunks (and, with BoneStumps on, some bone shards) from p around dir.
