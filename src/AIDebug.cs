@@ -14,7 +14,7 @@ namespace CinematicOverhaul
         public static int Thoughts;
 
         OverhaulUnit watched;
-        GUIStyle style;
+        GUIStyle style, panelStyle;
         readonly List<OverhaulUnit> near = new List<OverhaulUnit>();
 
         void Awake()
@@ -178,7 +178,9 @@ namespace CinematicOverhaul
                 for (int i = 0; watched.GetThought(i, out OverhaulUnit.ThoughtEntry e); i++)
                     sb.Append("  ").Append(e.t.ToString("0.0")).Append("s  ").Append(e.s).Append('\n');
             }
-            var ps = new GUIStyle(GUI.skin.label) { fontSize = style.fontSize, alignment = TextAnchor.UpperLeft, wordWrap = false };
+            if (panelStyle == null) panelStyle = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.UpperLeft, wordWrap = false };
+            GUIStyle ps = panelStyle;
+            ps.fontSize = style.fontSize;
             string text = sb.ToString();
             Vector2 size = ps.CalcSize(new GUIContent(text));
             GUI.color = new Color(0f, 0f, 0f, 0.6f);
