@@ -256,6 +256,11 @@ namespace CinematicOverhaul.Tests
                 Assert.Contains(screenFx, d => Mathf.Abs(d.Rect.width - d.Rect.height) < 0.5f && d.Rect.width < Screen.height * 0.2f); // drops on the lens
                 CamShaker s = Cinematics.ActiveCamera.GetComponent<CamShaker>();
                 Assert.True(s != null && s.Active, "no view kick");
+                // A blast close by rings in the unit's ears (heard where the view is, at its head).
+                int rings = Plays("CO_Ring");
+                Blast("Grenade", Red(0).mainRig.position + Vector3.right * 2f, 30f, 0.5f);
+                World.Frames(2);
+                Assert.True(Plays("CO_Ring") > rings, "no ringing");
             }
             finally { api.IsPossessed = false; World.Frames(30); }
         }

@@ -60,6 +60,37 @@ public class MainCam : MonoBehaviour
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    private bool following;
+    private Vector3 homePosition;
+    private Quaternion homeRotation;
+
+    // While a unit is possessed the camera sits at its head and looks where it faces; when the
+    // possession ends it goes back to where it stood.
+    private void LateUpdate()
+    {
+        DataHandler d = Possessed();
+        if (d == null)
+        {
+            if (following) transform.SetPositionAndRotation(homePosition, homeRotation);
+            following = false;
+            return;
+        }
+        if (!following) { homePosition = transform.position; homeRotation = transform.rotation; following = true; }
+        Vector3 facing = d.characterForwardObject != null ? d.characterForwardObject.forward : d.head.forward;
+        transform.SetPositionAndRotation(d.head.position, Quaternion.LookRotation(facing));
+    }
+
+    private static DataHandler Possessed()
+    {
+        foreach (DataHandler d in Landfall.TABS.TeamManagement.TeamSystem.Units)
+        {
+            if (d == null || d.head == null) continue;
+            Landfall.TABS.AI.UnitAPI api = d.GetComponentInParent<Landfall.TABS.AI.UnitAPI>();
+            if (api != null && api.IsPossessed) return d;
+        }
+        return null;
+    }
 }
 
 namespace TFBGames
