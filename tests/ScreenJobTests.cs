@@ -145,6 +145,19 @@ namespace CinematicOverhaul.Tests
             Assert.Empty(Live("CO_BloodTile"));
         }
 
+        // J32: the map loads as a scene, as at the start; the scene load wipes the blood.
+        [Fact]
+        public void J32_LoadingTheMapAsASceneClearsBlood()
+        {
+            World.Battle("melee:2", "melee:2");
+            Hit(Red(0), 45f, Vector3.forward);
+            World.Frames(60);
+            Assert.Contains(Live("CO_BloodTile"), HasVerts);
+            GameWorld.LoadMap();
+            World.Frames(1);
+            Assert.Empty(Live("CO_BloodTile"));
+        }
+
         // J33: the film look grades the main camera (grade and tonemap volumes); F8 turns the grade off.
         [Fact]
         public void J33_F8TogglesFilmGrade()

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.SceneManagement;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using Landfall.TABS.AI.Components;
@@ -27,14 +28,25 @@ public static class GameWorld
     public static Light Sun { get; private set; }
     public static GameObject Map { get; private set; }
 
-    /// <summary>Everything at once: services, map, camera, light and the battle loop, in Simulation state.</summary>
+    /// <summary>Everything at once: services, then the map loaded as a scene, in Simulation state.</summary>
     public static void Setup()
     {
         RegisterServices();
-        BuildMap();
-        MakeCamera(new Vector3(0f, 14f, -26f), Vector3.zero);
-        MakeSun();
-        EnsureLoop();
+        LoadMap();
+    }
+
+    /// <summary>Loads the map as a scene, as the game loads each map: the last scene's objects go (units too),
+    /// the map, camera, light and battle loop are built into the new scene, then sceneLoaded is raised.</summary>
+    public static void LoadMap()
+    {
+        SceneManager.AddToBuild("Map", () =>
+        {
+            BuildMap();
+            MakeCamera(new Vector3(0f, 14f, -26f), Vector3.zero);
+            MakeSun();
+            EnsureLoop();
+        });
+        SceneManager.LoadScene("Map");
     }
 
     /// <summary>GameStateManager (Simulation), an offline network service, ParticlePlayer and SoundPlayer.</summary>

@@ -167,7 +167,7 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => m_Handle;
     }
 
-    /// <summary>One active scene; LoadScene unloads the scene's objects (not DontDestroyOnLoad ones) and raises sceneLoaded.</summary>
+    /// <summary>One active scene; LoadScene unloads the scene's objects (not DontDestroyOnLoad ones), builds the new one's and raises sceneLoaded.</summary>
     public static class SceneManager
     {
         private static int nextHandle = 2;
@@ -180,6 +180,10 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => active;
         public static Scene GetSceneAt(int index) => active;
         public static bool SetActiveScene(Scene scene) => scene == active;
+
+        // Stand-in for the scenes in the build: what loading a scene by that name builds into it.
+        private static readonly Dictionary<string, Action> inBuild = new Dictionary<string, Action>();
+        public static void AddToBuild(string sceneName, Action build) { inBuild[sceneName] = build; }
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int buildIndex) => LoadScene("Scene" + buildIndex, LoadSceneMode.Single);
@@ -195,6 +199,8 @@ namespace UnityEngine.SceneManagement
                 Time.levelLoadTime = Time.time;
                 activeSceneChanged?.Invoke(old, active);
             }
+            // The scene's objects are in place (and awake) before sceneLoaded is raised.
+            if (inBuild.TryGetValue(sceneName, out Action build)) build();
             sceneLoaded?.Invoke(active, mode);
         }
 
