@@ -78,6 +78,8 @@ namespace Example
             foreach (var kv in Host.PluginObjects()) Console.WriteLine("  " + kv.Key + " x" + kv.Value);
             Console.WriteLine("[summary] particles emitted per system:");
             foreach (var kv in Host.ParticlesEmitted()) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
+            var faded = Resources.FindObjectsOfTypeAll<Material>().Select(m => m.name).Where(n => n.StartsWith("CO_Faded_")).Distinct().OrderBy(n => n);
+            Console.WriteLine("[summary] smoke drawn see-through: " + (faded.Any() ? string.Join(", ", faded) : "none"));
             Console.WriteLine("[summary] sounds played per clip:");
             foreach (var kv in AudioSource.PlayedByClip().OrderBy(k => k.Key)) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);

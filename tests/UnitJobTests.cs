@@ -325,6 +325,19 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J18_Fire_ABombBlastsSmokeIsSeeThrough()
+        {
+            World.Battle("explosive:1", "melee:1");
+            // The blast the game spawns where a bomb lands.
+            GameObject bomb = ((RangeWeapon)Host.Red[0].weaponHandler.rightWeapon).ObjectToSpawn;
+            GameObject blast = UnityEngine.Object.Instantiate(bomb.GetComponent<ProjectileHit>().objectsToSpawn[0].objectToSpawn, new Vector3(0f, 0.2f, -14f), Quaternion.identity);
+            blast.SetActive(true);
+            ParticleSystemRenderer smoke = blast.GetComponentInChildren<ParticleSystemRenderer>();
+            Assert.NotNull(smoke);
+            Assert.True(World.Until(() => smoke.sharedMaterial.name.StartsWith("CO_Faded_"), 150), "smoke not faded");
+        }
+
+        [Fact]
         public void J19_Water_AUnitFallingIntoThePondSplashesAndFloats()
         {
             int mark = World.LogMark();
