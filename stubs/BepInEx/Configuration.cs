@@ -45,8 +45,7 @@ namespace BepInEx.Configuration
     /// <summary>Limits the values an entry may hold.</summary>
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
@@ -133,8 +132,6 @@ namespace BepInEx.Configuration
             value = Accept(defaultValue);
         }
 
-        public new T DefaultValue => (T)base.DefaultValue;
-
         public T Value
         {
             get => value;
@@ -183,10 +180,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (gate) return entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) { lock (gate) return entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -3,7 +3,7 @@ using System;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     /// <summary>A named log source. Each call writes one line "[Level  :Source] message" to standard output.</summary>
     public class ManualLogSource
@@ -23,12 +23,8 @@ namespace BepInEx.Logging
             lock (Gate) Console.WriteLine(line);
             LineWritten?.Invoke(line);
         }
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -3,11 +3,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+    public enum FogMode { ExponentialSquared = 3 }
+    public enum ShadowQuality { All = 2 }
     public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum ShadowProjection { CloseFit = 0, StableFit = 1 }
-    public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
+    public enum ShadowProjection { StableFit = 1 }
+    public enum AnisotropicFiltering { Enable = 1, ForceEnable = 2 }
 
     public static class RenderSettings
     {
@@ -25,9 +25,6 @@ namespace UnityEngine
         public static float fogDensity = 0.01f;
         public static float fogStartDistance;
         public static float fogEndDistance = 300f;
-        public static Material skybox;
-        public static float reflectionIntensity = 1f;
-        public static int defaultReflectionResolution = 128;
     }
 
     public static class QualitySettings
@@ -45,27 +42,12 @@ namespace UnityEngine
         public static float lodBias = 1f;
         public static bool softParticles;
         public static bool realtimeReflectionProbes = true;
-        public static int vSyncCount = 1;
-        public static int masterTextureLimit;
-        public static int GetQualityLevel() => 3;
-        public static void SetQualityLevel(int index) { }
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
-        public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
     }
 
     public static class SystemInfo
     {
         public static bool supportsComputeShaders => true;
         public static bool supportsMotionVectors => true;
-        public static bool supportsImageEffects => true;
-        public static bool supportsShadows => true;
-        public static bool supportsRenderTextures => true;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-        public static int graphicsMemorySize => 4096;
-        public static int systemMemorySize => 16384;
-        public static int processorCount => System.Environment.ProcessorCount;
-        public static string graphicsDeviceName => "Stand-in graphics device";
-        public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static int graphicsShaderLevel => 50;
     }
 }

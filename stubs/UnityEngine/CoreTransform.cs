@@ -11,16 +11,13 @@ namespace UnityEngine
         internal Vector3 m_LocalScale = Vector3.one;
         internal Transform m_Parent;
         internal readonly List<Transform> children = new List<Transform>();
-        public bool hasChanged = true;
 
         internal Transform() { }
 
         // ---- local pose ----
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; } }
 
         // ---- world pose ----
         public Vector3 position
@@ -36,7 +33,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -58,71 +54,34 @@ namespace UnityEngine
             Vector3 l = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return m_Parent == null ? l : m_Parent.TransformPoint(l);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 l = m_Parent == null ? p : m_Parent.InverseTransformPoint(p);
             return DivScale(Quaternion.Inverse(m_LocalRotation) * (l - m_LocalPosition), m_LocalScale);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v)
         {
             Vector3 l = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
             return m_Parent == null ? l : m_Parent.TransformVector(l);
         }
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 l = m_Parent == null ? v : m_Parent.InverseTransformVector(v);
             return DivScale(Quaternion.Inverse(m_LocalRotation) * l, m_LocalScale);
         }
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
         private static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-
-        // ---- motion ----
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space relativeTo) { position += relativeTo == Space.World ? t : TransformDirection(t); }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 t, Transform relativeTo) { position += relativeTo != null ? relativeTo.TransformDirection(t) : t; }
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
         public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude < 1e-12f) return;
-            rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         // ---- hierarchy ----
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p != null && (p == this || p.IsChildOf(this))) { Debug.LogError("Cannot parent a transform to itself or its child."); return; }
@@ -139,7 +98,6 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 localScale = DivScale(ws, ps);
             }
-            hasChanged = true;
             Object.WorldVersion++;
             EngineLoop.RefreshActivation(m_GameObject);
         }
@@ -166,17 +124,6 @@ namespace UnityEngine
             }
             return cur;
         }
-        public Transform FindChild(string n) => Find(n);
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.children.IndexOf(this);
-        public void SetSiblingIndex(int i)
-        {
-            if (m_Parent == null) return;
-            m_Parent.children.Remove(this);
-            m_Parent.children.Insert(System.Math.Max(0, System.Math.Min(i, m_Parent.children.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }

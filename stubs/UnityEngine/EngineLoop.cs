@@ -24,8 +24,6 @@ namespace UnityEngine
         public static readonly List<Exception> Errors = new List<Exception>();
         /// <summary>True while Frame() runs.</summary>
         public static bool InFrame { get; private set; }
-        /// <summary>The phase Frame() is in ("FixedUpdate", "Update", "LateUpdate", "OnGUI" ...), for diagnostics.</summary>
-        public static string Phase { get; private set; } = "";
 
         // ---------------- host API ----------------
 
@@ -49,30 +47,20 @@ namespace UnityEngine
                     Time.fixedTime += Time.fixedDeltaTime;
                     Time.time = Time.fixedTime;
                     Time.deltaTime = Time.fixedDeltaTime;
-                    Time.inFixedTimeStep = true;
-                    Phase = "FixedUpdate";
                     Broadcast("FixedUpdate");
-                    Phase = "Physics";
                     if (physicsStep != null) Safe(() => physicsStep(Time.fixedDeltaTime));
-                    Time.inFixedTimeStep = false;
                     Coroutines.Resume(Coroutines.Stage.FixedUpdate);
                 }
                 Time.time = frameTime; Time.deltaTime = frameDelta;
 
                 RunStarts();
-                Phase = "Update";
                 Broadcast("Update");
-                Phase = "Coroutines";
                 Coroutines.Resume(Coroutines.Stage.Update);
-                Phase = "Particles";
                 if (particleStep != null) Safe(() => particleStep(Time.deltaTime));
-                Phase = "LateUpdate";
                 Broadcast("LateUpdate");
 
-                Phase = "Render";
                 RenderCameras();
 
-                Phase = "OnGUI";
                 GUI.BeginFrame();
                 Event.current = new Event { type = EventType.Layout };
                 Broadcast("OnGUI");
@@ -80,20 +68,15 @@ namespace UnityEngine
                 Broadcast("OnGUI");
                 Event.current = null;
 
-                Phase = "EndOfFrame";
                 Coroutines.Resume(Coroutines.Stage.EndOfFrame);
                 FlushDestroys(false);
             }
             finally
             {
-                Phase = "";
                 InFrame = false;
                 Input.EndFrame();
             }
         }
-
-        /// <summary>Runs n frames of dt seconds.</summary>
-        public static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) Frame(dt); }
 
         /// <summary>The key is down (GetKeyDown, GetKey) during the next frame only.</summary>
         public static void PressKey(KeyCode key) => Input.Press(key);
@@ -109,35 +92,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and resets Time, Input and the GUI record (between runs).</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in GameObject.all.ToArray()) if (Object.IsAlive(go) && go.transform.m_Parent == null) Safe(() => go.DestroyNow());
-            foreach (GameObject go in GameObject.all.ToArray()) if (Object.IsAlive(go)) Safe(() => go.DestroyNow());
-            GameObject.all.Clear();
-            behaviours.Clear();
-            pendingDestroy.Clear();
-            Coroutines.Clear();
-            Object.ResetAllForTests();
-            Time.Reset();
-            Input.Reset();
-            GUI.Reset();
-            Camera.ResetStatics();
-            SceneManager.ResetForTests();
-            Errors.Clear();
-            Debug.Lines.Clear();
-            Random.InitState(12345);
-            Object.WorldVersion++;
-        }
-
-        /// <summary>Turns a GameObject (and its children) into an asset such as a prefab: outside the scene, never updated,
-        /// not found by FindObjectsOfType, found by Resources.FindObjectsOfTypeAll, and copied by Instantiate.</summary>
-        public static GameObject CreateAsset(string name)
-        {
-            var go = new GameObject(name);
-            go.m_IsAssetRoot = true;
-            return go;
-        }
         public static void MarkAsAsset(GameObject go)
         {
             if (!Object.IsAlive(go)) return;
@@ -178,7 +132,6 @@ namespace UnityEngine
 
         private static void RunStarts()
         {
-            Phase = "Start";
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
                 if (mb.m_Started || !mb.isActiveAndEnabled || !mb.m_Awoken) continue;
@@ -235,16 +188,6 @@ namespace UnityEngine
                     MethodInfo m = Find(mb.GetType(), message);
                     if (m != null) Call(mb, m, noArgs);
                 }
-        }
-
-        internal static void SendAll(GameObject go, string message, bool children, object value)
-        {
-            object[] args = value == null ? noArgs : new[] { value };
-            foreach (Component c in go.components.ToArray())
-                if (c is MonoBehaviour mb && Object.IsAlive(mb) && mb.m_Awoken) Invoke(mb, message, args);
-            if (children)
-                foreach (Transform ch in go.transform.children.ToArray())
-                    if (ch.gameObject.activeSelf) SendAll(ch.gameObject, message, true, value);
         }
 
         private static void Invoke(MonoBehaviour mb, string message, object[] args)
@@ -418,11 +361,9 @@ namespace UnityEngine
         internal enum Stage { Update, FixedUpdate, EndOfFrame }
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
-        internal static void Clear() => running.Clear();
-
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string invokeName = null)
         {
-            var c = new Coroutine { owner = owner, routine = routine, invokeName = invokeName };
+            var c = new Coroutine { owner = owner, routine = routine };
             running.Add(c);
             Step(c);
             return c;
@@ -435,10 +376,6 @@ namespace UnityEngine
             if (c.child != null) Stop(c.child);
             running.Remove(c);
         }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in running.ToArray()) if (c.owner == (object)owner && c.routine == routine) Stop(c);
-        }
         internal static void StopAll(MonoBehaviour owner)
         {
             for (int i = running.Count - 1; i >= 0; i--)
@@ -446,28 +383,6 @@ namespace UnityEngine
                 if (i >= running.Count) continue;
                 Coroutine c = running[i];
                 if (ReferenceEquals(c.owner, owner)) { c.done = true; running.RemoveAt(i); }
-            }
-        }
-        internal static void CancelInvokes(MonoBehaviour owner, string name)
-        {
-            foreach (Coroutine c in running.ToArray())
-                if (ReferenceEquals(c.owner, owner) && c.invokeName != null && (name == null || c.invokeName == name)) Stop(c);
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string name)
-        {
-            foreach (Coroutine c in running) if (ReferenceEquals(c.owner, owner) && c.invokeName == name && !c.done) return true;
-            return false;
-        }
-        internal static IEnumerator InvokeRoutine(MonoBehaviour owner, string name, float time, float repeat)
-        {
-            if (time > 0f) yield return new WaitForSeconds(time);
-            else yield return null;
-            while (true)
-            {
-                MethodInfo m = EngineLoop.Find(owner.GetType(), name);
-                if (m != null) { try { m.Invoke(owner, null); } catch (TargetInvocationException e) { EngineLoop.Report(e.InnerException); } }
-                if (repeat < 0f) yield break;
-                if (repeat > 0f) yield return new WaitForSeconds(repeat); else yield return null;
             }
         }
 
@@ -528,18 +443,11 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float smoothDeltaTime => deltaTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
         public static float timeScale
         {
             get => m_TimeScale;
@@ -549,7 +457,6 @@ namespace UnityEngine
                 m_TimeScale = Math.Min(100f, value);
             }
         }
-        public static int captureFramerate;
 
         internal static void BeginFrame(float dt)
         {
@@ -560,12 +467,6 @@ namespace UnityEngine
             deltaTime = Math.Min(dt, maximumDeltaTime) * m_TimeScale;
             time += deltaTime;
         }
-
-        internal static void Reset()
-        {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTime = realtimeSinceStartup = levelLoadTime = 0f;
-            frameCount = 0; m_TimeScale = 1f; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; inFixedTimeStep = false;
-        }
     }
 
     /// <summary>Input as the host scripts it (Press, SetKey, SetMousePosition, SetMouseButton, SetAxis) before a frame.</summary>
@@ -574,43 +475,16 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
         private static HashSet<KeyCode> frameHeld = new HashSet<KeyCode>(), prevHeld = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> frameDown = new HashSet<KeyCode>(), frameUp = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         private static Vector3 mouse = new Vector3(960f, 540f, 0f);
         public static Vector3 mousePosition => mouse;
-        public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool anyKey => frameHeld.Count > 0;
-        public static bool anyKeyDown => frameDown.Count > 0;
-        public static string inputString => "";
-        public static bool mousePresent => true;
 
         public static bool GetKey(KeyCode key) => frameHeld.Contains(key);
         public static bool GetKeyDown(KeyCode key) => frameDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => frameUp.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out KeyCode k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string name) => false;
-        public static bool GetButtonDown(string name) => false;
-        private static bool TryKey(string name, out KeyCode k)
-        {
-            if (name != null && name.Length == 1 && char.IsLetter(name[0])) name = name.ToUpperInvariant();
-            return Enum.TryParse(name, true, out k);
-        }
 
         // ---- host setters (stand-in only) ----
         /// <summary>Down for the next frame only.</summary>
         public static void Press(KeyCode key) => tapped.Add(key);
-        /// <summary>Held from the next frame on until released (down on the first frame, up on the frame after release).</summary>
-        public static void SetKey(KeyCode key, bool isHeld) { if (isHeld) held.Add(key); else held.Remove(key); }
         public static void SetMousePosition(Vector3 p) { mouse = p; }
-        public static void SetMouseButton(int button, bool isHeld) => SetKey(KeyCode.Mouse0 + button, isHeld);
-        public static void SetAxis(string axisName, float value) { axes[axisName] = value; }
-        public static void SetMouseScroll(Vector2 delta) { mouseScrollDelta = delta; }
 
         internal static void BeginFrame()
         {
@@ -625,12 +499,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             prevHeld = frameHeld;
-            mouseScrollDelta = Vector2.zero;
-        }
-        internal static void Reset()
-        {
-            held.Clear(); tapped.Clear(); frameHeld.Clear(); prevHeld.Clear(); frameDown.Clear(); frameUp.Clear(); axes.Clear();
-            mouse = new Vector3(960f, 540f, 0f);
         }
     }
 }

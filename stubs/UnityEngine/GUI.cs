@@ -4,26 +4,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextClipping { Overflow = 0, Clip = 1 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
-    public enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
+    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
+    public enum FontStyle { Normal = 0, Bold = 1, BoldAndItalic = 3 }
+    public enum TextClipping { Overflow = 0 }
+    public enum ImagePosition { TextOnly = 3 }
 
     public class Event
     {
         public EventType type;
-        public Vector2 mousePosition;
-        public KeyCode keyCode;
         public int button;
-        public bool shift, control, alt;
-        public char character;
         public static Event current { get; set; }
-        public void Use() { type = EventType.Used; }
-        public EventType rawType => type;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
     }
 
     public class RectOffset
@@ -45,15 +36,10 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text = "";
-        public string tooltip = "";
         public Texture image;
         public static GUIContent none => new GUIContent("");
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; tooltip = src.tooltip; image = src.image; }
     }
 
     public class GUIStyle
@@ -86,7 +72,6 @@ namespace UnityEngine
             padding = other.padding.Clone(); margin = other.margin.Clone(); border = other.border.Clone(); overflow = other.overflow.Clone();
         }
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
 
         /// <summary>The font size used when fontSize is 0.</summary>
         public const int DefaultFontSize = 13;
@@ -108,14 +93,6 @@ namespace UnityEngine
             if (fixedHeight > 0f) h = fixedHeight;
             return new Vector2((float)Math.Ceiling(w), (float)Math.Ceiling(h));
         }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            Vector2 s = CalcSize(content);
-            if (!wordWrap || width <= 0f || s.x <= width) return s.y;
-            int wraps = (int)Math.Ceiling((s.x - padding.horizontal) / Math.Max(1f, width - padding.horizontal));
-            return wraps * lineHeight + padding.vertical;
-        }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
 
         internal static string StripTags(string s)
         {
@@ -145,24 +122,7 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { name = "button", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
         public GUIStyle toggle = new GUIStyle { name = "toggle", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
         public GUIStyle textField = new GUIStyle { name = "textfield", normal = { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) } };
-        public GUIStyle textArea = new GUIStyle { name = "textarea", normal = { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) } };
         public GUIStyle window = new GUIStyle { name = "window", normal = { textColor = Color.white } };
-        public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle GetStyle(string styleName)
-        {
-            switch ((styleName ?? "").ToLowerInvariant())
-            {
-                case "box": return box;
-                case "button": return button;
-                case "toggle": return toggle;
-                case "textfield": return textField;
-                case "textarea": return textArea;
-                case "window": return window;
-                default: return label;
-            }
-        }
-        public GUIStyle FindStyle(string styleName) => GetStyle(styleName);
     }
 
     /// <summary>
@@ -180,7 +140,6 @@ namespace UnityEngine
             /// <summary>GUI.color times the style's text colour (labels) or GUI.color (textures).</summary>
             public Color Color;
             public int Depth;
-            public int FontSize;
             public Texture Texture;
             public override string ToString() => Kind + " " + Rect + " " + Color + (Text != null ? " \"" + Text + "\"" : "");
         }
@@ -191,16 +150,10 @@ namespace UnityEngine
         private static GUISkin m_Skin;
         public static GUISkin skin { get => m_Skin ?? (m_Skin = ScriptableObject.CreateInstance<GUISkin>()); set => m_Skin = value; }
         public static Color color = Color.white;
-        public static Color backgroundColor = Color.white;
         public static Color contentColor = Color.white;
         public static int depth;
-        public static bool enabled = true;
-        public static bool changed;
-        public static Matrix4x4 matrix = Matrix4x4.identity;
-        public static string tooltip = "";
 
         internal static void BeginFrame() { Drawn.Clear(); }
-        internal static void Reset() { Drawn.Clear(); color = backgroundColor = contentColor = Color.white; depth = 0; enabled = true; matrix = Matrix4x4.identity; m_Skin = null; }
 
         private static bool Recording => Event.current == null || Event.current.type != EventType.Layout;
         private static void Record(string kind, Rect r, string text, GUIStyle style, Texture tex)
@@ -208,7 +161,7 @@ namespace UnityEngine
             if (!Recording) return;
             Color c = color;
             if (text != null && style != null) c = color * contentColor * style.normal.textColor;
-            Drawn.Add(new DrawnItem { Kind = kind, Text = text, Rect = r, Color = c, Depth = depth, FontSize = style?.EffectiveFontSize ?? 0, Texture = tex });
+            Drawn.Add(new DrawnItem { Kind = kind, Text = text, Rect = r, Color = c, Depth = depth, Texture = tex });
         }
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
@@ -232,17 +185,7 @@ namespace UnityEngine
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { Record("Toggle", position, text ?? "", style ?? skin.toggle, null); return value; }
         public static string TextField(Rect position, string text) { Record("TextField", position, text ?? "", skin.textField, null); return text; }
         public static string TextField(Rect position, string text, GUIStyle style) { Record("TextField", position, text ?? "", style ?? skin.textField, null); return text; }
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { Record("Slider", position, null, null, null); return value; }
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, null, null, image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => Record("Texture", position, null, null, image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Record("Texture", position, null, null, image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => Record("Texture", position, null, null, image);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => Record("Texture", position, null, null, image);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Record("Texture", position, null, null, image);
-        public static void BeginGroup(Rect position) { }
-        public static void EndGroup() { }
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
     }
 
     /// <summary>Automatic layout: controls are stacked top to bottom from the area's corner and recorded like GUI's.</summary>
@@ -250,11 +193,6 @@ namespace UnityEngine
     {
         private static float x = 0f, y = 0f, areaW = 1920f;
         public sealed class GUILayoutOption { }
-        public static GUILayoutOption Width(float w) => new GUILayoutOption();
-        public static GUILayoutOption Height(float h) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption();
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption();
 
         private static Rect Next(string text, GUIStyle style)
         {
@@ -263,30 +201,10 @@ namespace UnityEngine
             if (Event.current == null || Event.current.type != EventType.Layout) y += s.y;
             return r;
         }
-        public static void BeginArea(Rect r) { x = r.x; y = r.y; areaW = r.width; }
-        public static void EndArea() { x = 0f; y = 0f; areaW = Screen.width; }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void Space(float pixels) { y += pixels; }
-        public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(Next(text, GUI.skin.label), text, GUI.skin.label);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(Next(text, style), text, style);
         public static void Box(string text, params GUILayoutOption[] options) => GUI.Box(Next(text, GUI.skin.box), text, GUI.skin.box);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(text, GUI.skin.button), text, GUI.skin.button);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(Next(text, GUI.skin.toggle), value, text);
-    }
-
-    public static class GUIUtility
-    {
-        public static int hotControl;
-        public static int keyboardControl;
-        public static Vector2 GUIToScreenPoint(Vector2 p) => p;
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => p;
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { }
-        public static void RotateAroundPivot(float angle, Vector2 pivot) { }
     }
 }

@@ -10,24 +10,12 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+                DontUnloadUnusedAsset = 32, HideAndDontSave = 61
     }
 
-    public enum Space { World = 0, Self = 1 }
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
+    public enum Space { Self = 1 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
 
     /// <summary>Base of every engine object. A destroyed object compares equal to null.</summary>
     public partial class Object
@@ -121,15 +109,7 @@ namespace UnityEngine
             foreach (Object o in FindAll(typeof(T), includeInactive, false)) res.Add((T)o);
             return res.ToArray();
         }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, false).ToArray();
         public static T FindObjectOfType<T>() where T : Object { var l = FindAll(typeof(T), false, false); return l.Count > 0 ? (T)l[0] : null; }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { var l = FindAll(typeof(T), includeInactive, false); return l.Count > 0 ? (T)l[0] : null; }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static Object FindObjectOfType(Type type) { var l = FindAll(type, false, false); return l.Count > 0 ? l[0] : null; }
 
         internal static List<Object> FindAll(Type type, bool includeInactive, bool includeAssets)
         {
@@ -159,11 +139,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => CloneObject(original, parent, true, position, rotation);
 
         private static Object CloneObject(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -203,11 +178,6 @@ namespace UnityEngine
             o.m_Destroyed = false; o.m_DestroyPending = false; o.m_DontDestroyOnLoad = false;
             WorldVersion++;
             return o;
-        }
-
-        internal static void ResetAllForTests()
-        {
-            assets.Clear();
         }
     }
 
@@ -357,7 +327,6 @@ namespace UnityEngine
         internal bool m_IsAssetRoot;
         public int layer;
         public string tag = "Untagged";
-        public bool isStatic;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
@@ -373,7 +342,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
         {
@@ -399,8 +367,6 @@ namespace UnityEngine
             WorldVersion++;
             EngineLoop.RefreshActivation(this);
         }
-
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -428,28 +394,13 @@ namespace UnityEngine
             foreach (Component c in components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string typeName)
-        {
-            foreach (Component c in components) if (!c.m_Destroyed && c.GetType().Name == typeName) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !IsAlive(o)); }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
             foreach (Component c in components) if (!c.m_Destroyed && c is T tc) results.Add(tc);
         }
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (Component c in components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) l.Add(c);
-            return l.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return null;
@@ -466,7 +417,6 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -479,16 +429,9 @@ namespace UnityEngine
             foreach (Component c in go.components) if (!c.m_Destroyed && c is T tc) results.Add(tc);
             foreach (Transform ch in go.transform.children) CollectChildren(ch.m_GameObject, includeInactive, results, false);
         }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            foreach (Component c in GetComponentsInChildren<Component>(includeInactive)) if (type.IsInstanceOfType(c)) l.Add(c);
-            return l.ToArray();
-        }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = transform; t != null; t = t.m_Parent)
@@ -499,47 +442,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var l = new List<T>();
-            for (Transform t = transform; t != null; t = t.m_Parent)
-            {
-                GameObject g = t.m_GameObject;
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.components) if (!c.m_Destroyed && c is T tc) l.Add(tc);
-            }
-            return l.ToArray();
-        }
-
-        public void SendMessage(string methodName) => EngineLoop.SendAll(this, methodName, false, null);
-        public void SendMessage(string methodName, object value) => EngineLoop.SendAll(this, methodName, false, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => EngineLoop.SendAll(this, methodName, false, value);
-        public void SendMessage(string methodName, SendMessageOptions options) => EngineLoop.SendAll(this, methodName, false, null);
-        public void BroadcastMessage(string methodName) => EngineLoop.SendAll(this, methodName, true, null);
-        public void BroadcastMessage(string methodName, object value) => EngineLoop.SendAll(this, methodName, true, value);
-        public void BroadcastMessage(string methodName, object value, SendMessageOptions options) => EngineLoop.SendAll(this, methodName, true, value);
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject g in all.ToArray())
-                if (IsAlive(g) && !g.IsAsset && g.activeInHierarchy && g.name == name) return g;
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject g in all.ToArray())
-                if (IsAlive(g) && !g.IsAsset && g.activeInHierarchy && g.tag == tag) return g;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (GameObject g in all.ToArray())
-                if (IsAlive(g) && !g.IsAsset && g.activeInHierarchy && g.tag == tag) l.Add(g);
-            return l.ToArray();
         }
 
         internal override void DestroyNow()
@@ -576,14 +478,12 @@ namespace UnityEngine
     }
 
     public class MissingReferenceException : Exception { public MissingReferenceException(string m) : base(m) { } }
-    public class UnityException : Exception { public UnityException() { } public UnityException(string m) : base(m) { } }
 
     public partial class Component : Object
     {
         internal GameObject m_GameObject;
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         internal override string GetNameInternal() => m_GameObject != null ? m_GameObject.name : "";
         internal override void SetNameInternal(string v) { if (m_GameObject != null) m_GameObject.name = v; }
 
@@ -595,32 +495,13 @@ namespace UnityEngine
         internal virtual void ResetEngineStateInternal() { }
 
         public T GetComponent<T>() => m_GameObject == null ? default : m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject?.GetComponent(type);
-        public Component GetComponent(string type) => m_GameObject?.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) { component = default; return m_GameObject != null && m_GameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t, false);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t, false);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
         public bool CompareTag(string t) => m_GameObject.tag == t;
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value);
-        public void BroadcastMessage(string methodName) => m_GameObject.BroadcastMessage(methodName);
-        public void BroadcastMessage(string methodName, object value) => m_GameObject.BroadcastMessage(methodName, value);
 
         internal override void DestroyNow()
         {
@@ -663,7 +544,6 @@ namespace UnityEngine
     {
         internal int m_LoopIndex = -1;
         internal bool m_Awoken, m_Started, m_EnableCalled;
-        public bool useGUILayout = true;
 
         internal override void ResetEngineStateInternal()
         {
@@ -680,25 +560,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (m == null) return null;
-            var r = m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null) as IEnumerator;
-            return r == null ? null : StartCoroutine(r);
-        }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) Coroutines.Stop(this, routine); }
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Coroutines.Start(this, Coroutines.InvokeRoutine(this, methodName, time, repeatRate), methodName);
-        public void CancelInvoke() => Coroutines.CancelInvokes(this, null);
-        public void CancelInvoke(string methodName) => Coroutines.CancelInvokes(this, methodName);
-        public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object
@@ -728,7 +589,6 @@ namespace UnityEngine
     {
         private float until = -1f;
         public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
             get
@@ -743,13 +603,11 @@ namespace UnityEngine
     public sealed class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> pred;
-        public WaitUntil(Func<bool> predicate) { pred = predicate; }
         public override bool keepWaiting => !pred();
     }
     public sealed class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> pred;
-        public WaitWhile(Func<bool> predicate) { pred = predicate; }
         public override bool keepWaiting => pred();
     }
 
@@ -757,7 +615,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour owner;
         internal IEnumerator routine;
-        internal string invokeName;
         internal bool done;
         internal object waitOn;
         internal float waitUntil;
@@ -780,9 +637,7 @@ namespace UnityEngine
 
         private int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] : "";
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;

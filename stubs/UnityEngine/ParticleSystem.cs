@@ -47,28 +47,15 @@ namespace UnityEngine
         public MainModule main => m_Main;
         public EmissionModule emission => m_Emission;
         public ShapeModule shape => m_Shape;
-        public VelocityOverLifetimeModule velocityOverLifetime => m_Vel;
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => m_Limit;
-        public InheritVelocityModule inheritVelocity => m_Inherit;
-        public ForceOverLifetimeModule forceOverLifetime => m_Force;
         public ColorOverLifetimeModule colorOverLifetime => m_Color;
         public SizeOverLifetimeModule sizeOverLifetime => m_Size;
         public RotationOverLifetimeModule rotationOverLifetime => m_Rot;
         public NoiseModule noise => m_Noise;
         public CollisionModule collision => m_Collision;
-        public TrailModule trails => m_Trails;
-        public TextureSheetAnimationModule textureSheetAnimation => m_Sheet;
-        public SubEmittersModule subEmitters => m_Sub;
-        public LightsModule lights => m_Lights;
 
         public int particleCount => m_Particles.Count;
-        public bool isPlaying => m_Playing && !m_Paused;
         public bool isEmitting => m_Playing && m_Emitting && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused;
-        public float time { get => m_Time; set => m_Time = Mathf.Max(0f, value); }
-        public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
 
         // ---------------- life cycle ----------------
 
@@ -115,8 +102,6 @@ namespace UnityEngine
                 Register(ps);
             }
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Family(withChildren))
@@ -127,42 +112,12 @@ namespace UnityEngine
                 else if (ps.m_Particles.Count == 0) ps.m_Playing = false;
             }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (ParticleSystem ps in Family(withChildren)) ps.m_Paused = true; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (ParticleSystem ps in Family(withChildren)) ps.m_Particles.Clear(); }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren)) if (ps.m_Particles.Count > 0 || ps.isEmitting) return true;
-            return false;
-        }
-
-        /// <summary>Advances the system by t seconds at once (in steps of at most 0.02 s), then leaves it paused.</summary>
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                if (restart) { ps.m_Particles.Clear(); ps.m_Time = 0f; ps.m_BurstCycle = 0; ps.m_EmitAccum = 0f; ps.m_Playing = true; ps.m_Emitting = true; }
-                ps.m_Paused = false;
-                float left = Mathf.Max(0f, t);
-                while (left > 1e-6f)
-                {
-                    float dt = Mathf.Min(0.02f, left);
-                    ps.StepOne(dt);
-                    left -= dt;
-                }
-                ps.m_Paused = true;
-            }
-        }
 
         // ---------------- particles ----------------
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
         public int GetParticles(Particle[] particles, int size, int offset)
         {
             if (particles == null) return 0;
@@ -170,7 +125,6 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) particles[i] = m_Particles[offset + i];
             return Math.Max(0, n);
         }
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles?.Length ?? 0, 0);
         public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
         /// <summary>Replaces the live particles with the given ones (those with no life left are dropped).</summary>
         public void SetParticles(Particle[] particles, int size, int offset)
@@ -268,19 +222,16 @@ namespace UnityEngine
                 float speed = m_Main.startSpeed.Evaluate(Rand(), Rand());
                 p.velocity = (World ? t.TransformDirection(dir) : dir) * speed;
             }
-            if (withParams && ep.m_HasSize3D) p.startSize3D = ep.m_StartSize3D;
-            else if (withParams && ep.m_HasSize) p.startSize = ep.m_StartSize;
+            if (withParams && ep.m_HasSize) p.startSize = ep.m_StartSize;
             else p.startSize = m_Main.startSize.Evaluate(Rand(), Rand());
             float life = withParams && ep.m_HasLifetime ? ep.m_StartLifetime : m_Main.startLifetime.Evaluate(Rand(), Rand());
             p.startLifetime = life;
             p.remainingLifetime = life;
-            p.startColor = withParams && ep.m_HasColor ? ep.m_StartColor : (Color32)m_Main.startColor.Evaluate(Rand(), Rand());
             if (withParams && ep.m_HasRotation) p.rotation3D = ep.m_Rotation3D;
             else if (m_Main.startRotation3D)
                 p.rotation3D = new Vector3(m_Main.startRotationX.Evaluate(Rand(), Rand()), m_Main.startRotationY.Evaluate(Rand(), Rand()), m_Main.startRotationZ.Evaluate(Rand(), Rand())) * Mathf.Rad2Deg;
-            else p.rotation = m_Main.startRotation.Evaluate(Rand(), Rand()) * Mathf.Rad2Deg;
+            else p.rotation3D = new Vector3(0f, 0f, m_Main.startRotation.Evaluate(Rand(), Rand()) * Mathf.Rad2Deg);
             if (withParams && ep.m_HasAngular) p.angularVelocity3D = ep.m_AngularVelocity3D;
-            if (withParams && ep.m_HasAxis) p.axisOfRotation = ep.m_Axis;
             p.randomSeed = withParams && ep.m_HasSeed ? ep.m_RandomSeed : (uint)m_Rng.Next();
             if (life <= 0f) return;
             m_Particles.Add(p);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
     public enum GradientMode { Blend = 0, Fixed = 1 }
 
     public struct Keyframe
@@ -19,30 +18,11 @@ namespace UnityEngine
     public class AnimationCurve
     {
         private readonly List<Keyframe> k = new List<Keyframe>();
-        public WrapMode preWrapMode = WrapMode.Clamp, postWrapMode = WrapMode.Clamp;
 
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) { k.AddRange(keys); Sort(); } }
 
-        public Keyframe[] keys
-        {
-            get { return k.ToArray(); }
-            set { k.Clear(); if (value != null) k.AddRange(value); Sort(); }
-        }
-        public int length { get { return k.Count; } }
-        public Keyframe this[int index] { get { return k[index]; } }
-
         private void Sort() { k.Sort((a, b) => a.time.CompareTo(b.time)); }
-
-        public int AddKey(float time, float value) { return AddKey(new Keyframe(time, value)); }
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < k.Count; i++) if (k[i].time == key.time) return -1;
-            k.Add(key); Sort();
-            return k.IndexOf(key);
-        }
-        public int MoveKey(int index, Keyframe key) { k.RemoveAt(index); k.Add(key); Sort(); return k.IndexOf(key); }
-        public void RemoveKey(int index) { k.RemoveAt(index); }
 
         public float Evaluate(float time)
         {
@@ -64,11 +44,6 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
         {
             return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float t = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
         }
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -95,26 +70,10 @@ namespace UnityEngine
         private GradientAlphaKey[] ak = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public GradientMode mode = GradientMode.Blend;
 
-        public GradientColorKey[] colorKeys
-        {
-            get { return (GradientColorKey[])ck.Clone(); }
-            set { ck = value == null ? new GradientColorKey[0] : SortC(value); }
-        }
-        public GradientAlphaKey[] alphaKeys
-        {
-            get { return (GradientAlphaKey[])ak.Clone(); }
-            set { ak = value == null ? new GradientAlphaKey[0] : SortA(value); }
-        }
-
-        private static GradientColorKey[] SortC(GradientColorKey[] v)
-        { var r = (GradientColorKey[])v.Clone(); Array.Sort(r, (a, b) => a.time.CompareTo(b.time)); return r; }
-        private static GradientAlphaKey[] SortA(GradientAlphaKey[] v)
-        { var r = (GradientAlphaKey[])v.Clone(); Array.Sort(r, (a, b) => a.time.CompareTo(b.time)); return r; }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
+            ck = (GradientColorKey[])colorKeys.Clone(); Array.Sort(ck, (p, q) => p.time.CompareTo(q.time));
+            ak = (GradientAlphaKey[])alphaKeys.Clone(); Array.Sort(ak, (p, q) => p.time.CompareTo(q.time));
         }
 
         public Color Evaluate(float time)

@@ -3,35 +3,23 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
 
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
         public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
         public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public int cullingMask { get; set; } = -1;
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
     }
-
-    public sealed class Flare : Object { }
 
     /// <summary>A reflection probe. RenderProbe hands out render ids; a time-sliced render finishes
     /// after a few frames, a whole render in the same frame.</summary>
@@ -47,7 +35,6 @@ namespace UnityEngine
         public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
         public int resolution { get; set; } = 128;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
         public int importance { get; set; } = 1;
         public bool hdr { get; set; } = true;
         public bool boxProjection { get; set; }
@@ -56,10 +43,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float blendDistance { get; set; } = 1f;
         public float intensity { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
-        public Texture texture { get; private set; }
-        public Bounds bounds { get { return new Bounds(transform.position + center, size); } }
         /// <summary>Stand-in only: how many renders were started.</summary>
         public int renderCount { get; private set; }
 
@@ -70,7 +53,6 @@ namespace UnityEngine
             lastId = nextId++;
             lastFrame = Time.frameCount;
             lastSlicing = timeSlicingMode;
-            if (targetTexture != null) texture = targetTexture;
             return lastId;
         }
 

@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public bool isSupported { get { return true; } }
         public int renderQueue { get { return queue; } }
-        public int maximumLOD { get; set; } = -1;
 
         internal Shader(string name, int queue, params string[] properties)
         {
@@ -125,18 +124,6 @@ namespace UnityEngine
             }
         }
 
-        internal static string IDToName(int id)
-        {
-            lock (ids) return id >= 1 && id <= idNames.Count ? idNames[id - 1] : "#" + id;
-        }
-
-        // Global shader values: kept so that code reading them back sees what it set.
-        private static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
-        public static void SetGlobalFloat(string name, float value) { globals[name] = value; }
-        public static void SetGlobalColor(string name, Color value) { globals[name] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) { globals[name] = value; }
-        public static void SetGlobalTexture(string name, Texture value) { globals[name] = value; }
-        public static float GetGlobalFloat(string name) { return globals.TryGetValue(name, out object v) && v is float f ? f : 0f; }
     }
 
     /// <summary>Stand-in compute shader object (nothing runs; it exists for availability checks).</summary>
@@ -181,7 +168,6 @@ namespace UnityEngine
         private int queue = -1;
 
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
         public Material(Shader shader)
@@ -240,23 +226,9 @@ namespace UnityEngine
             get { return queue >= 0 ? queue : m_Shader != null ? m_Shader.renderQueue : 2000; }
             set { queue = value; }
         }
-
-        public string[] shaderKeywords
-        {
-            get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; }
-            set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); }
-        }
-        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
 
         public void SetOverrideTag(string tag, string val) { tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            return tags.TryGetValue(tag, out string v) ? v : defaultValue;
-        }
-
-        public int passCount { get { return 1; } }
         /// <summary>Nothing is drawn; reports the pass as ready.</summary>
         public bool SetPass(int pass) { return pass == 0; }
 
@@ -273,7 +245,6 @@ namespace UnityEngine
 
         // A property exists when the shader declares it or this material was given a value for it.
         public bool HasProperty(string name) { return (m_Shader != null && m_Shader.props.Contains(name)) || bag.Has(name); }
-        public bool HasProperty(int nameID) { return HasProperty(Shader.IDToName(nameID)); }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
@@ -289,68 +260,25 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) { bag.Set(name, value); }
-        public void SetFloat(int nameID, float value) { SetFloat(Shader.IDToName(nameID), value); }
-        public float GetFloat(string name) { return bag.Get(name, 0f); }
-        public float GetFloat(int nameID) { return GetFloat(Shader.IDToName(nameID)); }
         public void SetInt(string name, int value) { bag.Set(name, (float)value); }
-        public void SetInt(int nameID, int value) { SetInt(Shader.IDToName(nameID), value); }
         public int GetInt(string name) { return (int)bag.Get(name, 0f); }
-        public int GetInt(int nameID) { return GetInt(Shader.IDToName(nameID)); }
         public void SetColor(string name, Color value) { bag.Set(name, value); }
-        public void SetColor(int nameID, Color value) { SetColor(Shader.IDToName(nameID), value); }
         public Color GetColor(string name) { return bag.Get(name, new Color(0f, 0f, 0f, 0f)); }
-        public Color GetColor(int nameID) { return GetColor(Shader.IDToName(nameID)); }
-        public void SetVector(string name, Vector4 value) { bag.Set(name, value); }
-        public void SetVector(int nameID, Vector4 value) { SetVector(Shader.IDToName(nameID), value); }
-        public Vector4 GetVector(string name) { return bag.Get(name, Vector4.zero); }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.IDToName(nameID)); }
-        public void SetMatrix(string name, Matrix4x4 value) { bag.Set(name, value); }
-        public void SetMatrix(int nameID, Matrix4x4 value) { SetMatrix(Shader.IDToName(nameID), value); }
-        public Matrix4x4 GetMatrix(string name) { return bag.Get(name, Matrix4x4.identity); }
         public void SetTexture(string name, Texture value) { bag.Set(name, value); }
-        public void SetTexture(int nameID, Texture value) { SetTexture(Shader.IDToName(nameID), value); }
         public Texture GetTexture(string name) { return bag.Get<Texture>(name, null); }
-        public Texture GetTexture(int nameID) { return GetTexture(Shader.IDToName(nameID)); }
-        public bool HasTexture(string name) { return GetTexture(name) != null; }
         public void SetTextureScale(string name, Vector2 value) { bag.Set(name + "_ST.scale", value); }
         public Vector2 GetTextureScale(string name) { return bag.Get(name + "_ST.scale", Vector2.one); }
         public void SetTextureOffset(string name, Vector2 value) { bag.Set(name + "_ST.offset", value); }
         public Vector2 GetTextureOffset(string name) { return bag.Get(name + "_ST.offset", Vector2.zero); }
-        public void SetFloatArray(string name, float[] values) { bag.Set(name, values == null ? null : (float[])values.Clone()); }
-        public void SetVectorArray(string name, Vector4[] values) { bag.Set(name, values == null ? null : (Vector4[])values.Clone()); }
     }
 
     [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
     /// <summary>Per-renderer property overrides.</summary>
     public sealed class MaterialPropertyBlock
     {
         internal PropertyBag bag = new PropertyBag();
-
-        public bool isEmpty { get { return bag.values.Count == 0; } }
-        public void Clear() { bag.values.Clear(); }
-
-        public void SetFloat(string name, float value) { bag.Set(name, value); }
-        public void SetFloat(int nameID, float value) { SetFloat(Shader.IDToName(nameID), value); }
-        public float GetFloat(string name) { return bag.Get(name, 0f); }
-        public float GetFloat(int nameID) { return GetFloat(Shader.IDToName(nameID)); }
-        public void SetInt(string name, int value) { bag.Set(name, (float)value); }
-        public int GetInt(string name) { return (int)bag.Get(name, 0f); }
         public void SetColor(string name, Color value) { bag.Set(name, value); }
-        public void SetColor(int nameID, Color value) { SetColor(Shader.IDToName(nameID), value); }
-        public Color GetColor(string name) { return bag.Get(name, new Color(0f, 0f, 0f, 0f)); }
-        public Color GetColor(int nameID) { return GetColor(Shader.IDToName(nameID)); }
-        public void SetVector(string name, Vector4 value) { bag.Set(name, value); }
-        public void SetVector(int nameID, Vector4 value) { SetVector(Shader.IDToName(nameID), value); }
-        public Vector4 GetVector(string name) { return bag.Get(name, Vector4.zero); }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.IDToName(nameID)); }
-        public void SetTexture(string name, Texture value) { bag.Set(name, value); }
-        public void SetTexture(int nameID, Texture value) { SetTexture(Shader.IDToName(nameID), value); }
-        public Texture GetTexture(string name) { return bag.Get<Texture>(name, null); }
-        public void SetMatrix(string name, Matrix4x4 value) { bag.Set(name, value); }
-        public bool HasProperty(string name) { return bag.Has(name); }
-        public bool HasColor(string name) { return bag.values.TryGetValue(name, out object v) && v is Color; }
-        public bool HasFloat(string name) { return bag.values.TryGetValue(name, out object v) && v is float; }
     }
 }

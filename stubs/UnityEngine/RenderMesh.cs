@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Lines = 3 }
 
     public struct BoneWeight : IEquatable<BoneWeight>
     {
@@ -27,7 +27,6 @@ namespace UnityEngine
         public Mesh mesh;
         public int subMeshIndex;
         public Matrix4x4 transform;
-        public Vector4 lightmapScaleOffset, realtimeLightmapScaleOffset;
     }
 
     /// <summary>
@@ -49,8 +48,6 @@ namespace UnityEngine
         private bool readable = true;
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        /// <summary>Stand-in only: MarkDynamic was called.</summary>
-        public bool isDynamic { get; private set; }
         public bool isReadable { get { return readable; } }
         public int vertexCount { get { return v.Length; } }
         public int subMeshCount
@@ -91,11 +88,6 @@ namespace UnityEngine
         {
             get { CheckReadable(); return Copy(n); }
             set { n = Attr(value); }
-        }
-        public Vector4[] tangents
-        {
-            get { CheckReadable(); return Copy(tan); }
-            set { tan = Attr(value); }
         }
         public Color[] colors
         {
@@ -166,9 +158,6 @@ namespace UnityEngine
         }
 
         public Vector2[] uv { get { return UV2(0); } set { SetUV2(0, value); } }
-        public Vector2[] uv2 { get { return UV2(1); } set { SetUV2(1, value); } }
-        public Vector2[] uv3 { get { return UV2(2); } set { SetUV2(2, value); } }
-        public Vector2[] uv4 { get { return UV2(3); } set { SetUV2(3, value); } }
 
         public int[] triangles
         {
@@ -222,12 +211,8 @@ namespace UnityEngine
         }
 
         public void SetTriangles(int[] triangles, int submesh) { SetSub(triangles, submesh, true, 0, MeshTopology.Triangles); }
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0) { SetSub(triangles, submesh, calculateBounds, baseVertex, MeshTopology.Triangles); }
         public void SetTriangles(List<int> triangles, int submesh) { SetSub(triangles, submesh, true, 0, MeshTopology.Triangles); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) { SetSub(triangles, submesh, calculateBounds, baseVertex, MeshTopology.Triangles); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetSub(indices, submesh, true, 0, topology); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0) { SetSub(indices, submesh, calculateBounds, baseVertex, topology); }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) { SetSub(indices, submesh, calculateBounds, baseVertex, topology); }
 
         public int[] GetTriangles(int submesh)
         {
@@ -235,44 +220,12 @@ namespace UnityEngine
             if (submesh < 0 || submesh >= subs.Length) throw new IndexOutOfRangeException("GetTriangles: submesh index out of range.");
             return topo[submesh] == MeshTopology.Triangles ? (int[])subs[submesh].Clone() : new int[0];
         }
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh)
-        {
-            CheckReadable();
-            if (submesh < 0 || submesh >= subs.Length) throw new IndexOutOfRangeException("GetIndices: submesh index out of range.");
-            return (int[])subs[submesh].Clone();
-        }
-        public MeshTopology GetTopology(int submesh) { return topo[submesh]; }
-        public uint GetIndexCount(int submesh) { return (uint)subs[submesh].Length; }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices == null ? null : inVertices.ToArray(); }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals == null ? null : inNormals.ToArray(); }
-        public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-        public void SetTangents(List<Vector4> inTangents) { tangents = inTangents == null ? null : inTangents.ToArray(); }
-        public void SetTangents(Vector4[] inTangents) { tangents = inTangents; }
         public void SetColors(List<Color> inColors) { colors = inColors == null ? null : inColors.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
         public void SetColors(List<Color32> inColors) { colors32 = inColors == null ? null : inColors.ToArray(); }
-        public void SetColors(Color32[] inColors) { colors32 = inColors; }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUV2(channel, uvs); }
-        public void SetUVs(int channel, Vector2[] uvs) { SetUV2(channel, uvs); }
-        public void SetUVs(int channel, List<Vector3> uvs) { SetUV4(channel, uvs, x => new Vector4(x.x, x.y, x.z, 0f)); }
-        public void SetUVs(int channel, List<Vector4> uvs) { SetUV4(channel, uvs, x => x); }
-        public void SetUVs(int channel, Vector4[] uvs) { SetUV4(channel, uvs, x => x); }
-        private void SetUV4<T>(int ch, IList<T> a, Func<T, Vector4> f)
-        {
-            if (a == null || a.Count == 0) { SetCh(ch, null); return; }
-            var r = new Vector4[a.Count];
-            for (int i = 0; i < r.Length; i++) r[i] = f(a[i]);
-            SetCh(ch, Attr(r));
-        }
-
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); CheckReadable(); vertices.AddRange(v); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); CheckReadable(); if (n != null) normals.AddRange(n); }
-        public void GetColors(List<Color> colors) { colors.Clear(); CheckReadable(); if (col != null) colors.AddRange(col); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(UV2(channel)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); CheckReadable(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
 
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout)
@@ -283,9 +236,7 @@ namespace UnityEngine
             b = new Bounds(Vector3.zero, Vector3.zero);
         }
 
-        public void MarkDynamic() { isDynamic = true; }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) readable = false; }
-        public void Optimize() { }
+        public void MarkDynamic() { }
         public void RecalculateTangents() { tan = Tangents(); }
 
         public void RecalculateBounds()
@@ -344,9 +295,6 @@ namespace UnityEngine
             }
             return r;
         }
-
-        public void CombineMeshes(CombineInstance[] combine) { CombineMeshes(combine, true, true, false); }
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) { CombineMeshes(combine, mergeSubMeshes, true, false); }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) { CombineMeshes(combine, mergeSubMeshes, useMatrices, false); }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
         {

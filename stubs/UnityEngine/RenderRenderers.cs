@@ -5,10 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
+    public enum SkinQuality { Auto = 0 }
 
     /// <summary>Holds materials, a property block and the draw flags. Nothing is drawn.</summary>
     public class Renderer : Component
@@ -28,15 +25,8 @@ namespace UnityEngine
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public Transform probeAnchor { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
 
         public Material sharedMaterial
         {
@@ -54,48 +44,19 @@ namespace UnityEngine
             set { mats = value == null ? new Material[0] : (Material[])value.Clone(); instanced = new bool[mats.Length]; }
         }
 
-        // Reading material(s) gives this renderer its own copies, as the engine does.
-        private Material Instance(int i)
-        {
-            if (i >= mats.Length || mats[i] == null) return null;
-            if (!instanced[i])
-            {
-                Material src = mats[i];
-                var m = new Material(src) { name = src.name.EndsWith(" (Instance)", StringComparison.Ordinal) ? src.name : src.name + " (Instance)" };
-                mats = (Material[])mats.Clone(); instanced = (bool[])instanced.Clone();
-                mats[i] = m; instanced[i] = true;
-            }
-            return mats[i];
-        }
-        public Material material
-        {
-            get { return Instance(0); }
-            set { sharedMaterial = value; if (instanced.Length > 0) instanced[0] = true; }
-        }
-        public Material[] materials
-        {
-            get { var r = new Material[mats.Length]; for (int i = 0; i < r.Length; i++) r[i] = Instance(i); return r; }
-            set { sharedMaterials = value; for (int i = 0; i < instanced.Length; i++) instanced[i] = true; }
-        }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
             block = new MaterialPropertyBlock { bag = properties.bag.Copy() };
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { SetPropertyBlock(properties); }
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             if (dest == null) throw new ArgumentNullException(nameof(dest));
             dest.bag = block != null ? block.bag.Copy() : new PropertyBag();
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) { GetPropertyBlock(dest); }
-        public bool HasPropertyBlock() { return block != null && !block.isEmpty; }
 
         public Bounds bounds { get { return WorldBoundsInternal(); } }
         public Bounds localBounds { get { return LocalBoundsInternal(); } set { SetLocalBoundsInternal(value); } }
-        public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
-        public Matrix4x4 worldToLocalMatrix { get { return transform.worldToLocalMatrix; } }
 
         internal virtual Bounds LocalBoundsInternal() { return new Bounds(Vector3.zero, Vector3.zero); }
         internal virtual void SetLocalBoundsInternal(Bounds b) { }
@@ -127,30 +88,12 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         private Mesh shared;
-        private bool owned;
 
-        public Mesh sharedMesh { get { return shared; } set { shared = value; owned = false; } }
-        /// <summary>Reading mesh gives this filter its own copy of the shared mesh, as the engine does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared != null && !owned)
-                {
-                    string n = shared.name;
-                    shared = Instantiate(shared);
-                    shared.name = n.EndsWith(" Instance", StringComparison.Ordinal) ? n : n + " Instance";
-                    owned = true;
-                }
-                return shared;
-            }
-            set { shared = value; owned = true; }
-        }
+        public Mesh sharedMesh { get { return shared; } set { shared = value; } }
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
 
         internal override Bounds LocalBoundsInternal()
         {
@@ -175,8 +118,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
 
         internal override Bounds LocalBoundsInternal()
         {
@@ -257,34 +198,6 @@ namespace UnityEngine
             q += mats[bone].MultiplyVector(n) * w;
             sum += w;
         }
-
-        public void BakeMesh(Mesh mesh) { BakeMesh(mesh, false); }
-        /// <summary>Writes the posed mesh in this renderer's space (its scale removed unless useScale).</summary>
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            if (this.mesh == null) { mesh.Clear(); return; }
-            Matrix4x4 toLocal = useScale ? transform.worldToLocalMatrix
-                : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            Vector3[] v, n;
-            if (CanSkin()) v = Skin(out n, toLocal);
-            else
-            {
-                Matrix4x4 m = toLocal * transform.localToWorldMatrix;
-                v = this.mesh.vertices; n = this.mesh.normals;
-                for (int i = 0; i < v.Length; i++) v[i] = m.MultiplyPoint3x4(v[i]);
-                for (int i = 0; i < n.Length; i++) n[i] = m.MultiplyVector(n[i]).normalized;
-                if (n.Length == 0) n = null;
-            }
-            mesh.Clear();
-            mesh.vertices = v;
-            if (n != null) mesh.normals = n;
-            Vector2[] uv = this.mesh.uv; if (uv.Length == v.Length) mesh.uv = uv;
-            Color[] c = this.mesh.colors; if (c.Length == v.Length) mesh.colors = c;
-            mesh.subMeshCount = this.mesh.subMeshCount;
-            for (int s = 0; s < this.mesh.subMeshCount; s++) mesh.SetTriangles(this.mesh.GetTriangles(s), s, false);
-            mesh.RecalculateBounds();
-        }
     }
 
     /// <summary>A polyline with widths and colours; positions are kept, nothing is drawn.</summary>
@@ -293,15 +206,11 @@ namespace UnityEngine
         private Vector3[] pts = new Vector3[0];
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public float widthMultiplier { get; set; } = 1f;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public bool generateLightingData { get; set; }
 
         public float startWidth
         {
@@ -342,19 +251,11 @@ namespace UnityEngine
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(pts, p, Math.Min(pts.Length, p.Length)); pts = p; }
         }
         internal override void ResetEngineStateInternal() { pts = (Vector3[])pts.Clone(); }
-        public void SetPosition(int index, Vector3 position) { pts[index] = position; }
-        public Vector3 GetPosition(int index) { return pts[index]; }
         /// <summary>Copies as many points as both positionCount and the array allow.</summary>
         public void SetPositions(Vector3[] positions)
         {
             if (positions == null) return;
             Array.Copy(positions, pts, Math.Min(positions.Length, pts.Length));
-        }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, pts.Length);
-            Array.Copy(pts, positions, n);
-            return n;
         }
 
         internal override Bounds WorldBoundsInternal()
@@ -377,26 +278,9 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public float widthMultiplier { get; set; } = 1f;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int positionCount { get { return 0; } }
-
-        public float startWidth
-        {
-            get { return widthCurve.Evaluate(0f) * widthMultiplier; }
-            set { float e = endWidth; widthMultiplier = 1f; widthCurve = new AnimationCurve(new Keyframe(0f, value), new Keyframe(1f, e)); }
-        }
-        public float endWidth
-        {
-            get { return widthCurve.Evaluate(1f) * widthMultiplier; }
-            set { float s = startWidth; widthMultiplier = 1f; widthCurve = new AnimationCurve(new Keyframe(0f, s), new Keyframe(1f, value)); }
-        }
         public Color startColor
         {
             get { return colorGradient.Evaluate(0f); }
@@ -414,7 +298,6 @@ namespace UnityEngine
                 new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) });
             return g;
         }
-        public void Clear() { }
 
         internal override Bounds WorldBoundsInternal() { return new Bounds(transform.position, Vector3.zero); }
     }

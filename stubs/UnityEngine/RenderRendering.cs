@@ -3,22 +3,22 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
     public enum BlendMode
     {
-        Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5,
-        OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10
+        One = 1, SrcAlpha = 5,
+        OneMinusSrcAlpha = 10
     }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum CullMode { Off = 0 }
+    public enum CompareFunction { Always = 8 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
-    public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1, ViaScripting = 2 }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1, NoTimeSlicing = 2 }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2 }
+    public enum ReflectionProbeMode { Baked = 0, Realtime = 1 }
+    public enum ReflectionProbeRefreshMode { OnAwake = 0, ViaScripting = 2 }
+    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1 }
+    public enum ReflectionProbeClearFlags { Skybox = 1 }
     public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
 
     /// <summary>Second-order spherical harmonics for red, green and blue (9 coefficients each),
@@ -28,12 +28,6 @@ namespace UnityEngine.Rendering
         private float[] c;   // 27 values: channel * 9 + coefficient; null means all zero
 
         private float[] C { get { if (c == null) c = new float[27]; return c; } }
-
-        public float this[int rgb, int coefficient]
-        {
-            get { return c == null ? 0f : c[rgb * 9 + coefficient]; }
-            set { Own(); C[rgb * 9 + coefficient] = value; }
-        }
 
         // Copy on write: a struct copy must not share its coefficients with the original.
         private void Own() { if (c != null) c = (float[])c.Clone(); }
@@ -98,16 +92,6 @@ namespace UnityEngine.Rendering
         {
             var r = new SphericalHarmonicsL2();
             if (lhs.c != null) { r.c = new float[27]; for (int i = 0; i < 27; i++) r.c[i] = lhs.c[i] * rhs; }
-            return r;
-        }
-        public static SphericalHarmonicsL2 operator *(float lhs, SphericalHarmonicsL2 rhs) { return rhs * lhs; }
-
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
-        {
-            var r = new SphericalHarmonicsL2();
-            if (lhs.c == null && rhs.c == null) return r;
-            r.c = new float[27];
-            for (int i = 0; i < 27; i++) r.c[i] = (lhs.c != null ? lhs.c[i] : 0f) + (rhs.c != null ? rhs.c[i] : 0f);
             return r;
         }
 

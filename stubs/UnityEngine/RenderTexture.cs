@@ -5,18 +5,15 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
-        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63
+        Alpha8 = 1, RGB24 = 3, RGBA32 = 4, RGB565 = 7, DXT1 = 10,         RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20
     }
     public enum RenderTextureFormat
     {
-        ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7,
-        ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16,
-        RGB111110Float = 22
+        RGB565 = 4, Default = 7,
+                RGB111110Float = 22
     }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -24,13 +21,9 @@ namespace UnityEngine
         public virtual int width { get { return w; } set { w = value; } }
         public virtual int height { get { return h; } set { h = value; } }
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get { return wrapMode; } set { wrapMode = value; } }
-        public TextureWrapMode wrapModeV { get { return wrapMode; } set { wrapMode = value; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount { get { return 1; } }
-        public Vector2 texelSize { get { return new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f); } }
 
         internal static int MipCount(int w, int h)
         {
@@ -48,7 +41,6 @@ namespace UnityEngine
         private bool readable = true;
 
         public TextureFormat format { get; private set; }
-        public bool isReadable { get { return readable; } }
         public override int mipmapCount { get { return mips ? MipCount(w, h) : 1; } }
         /// <summary>Stand-in only: how many times Apply was called (the upload count).</summary>
         public int applyCount { get; private set; }
@@ -63,9 +55,8 @@ namespace UnityEngine
             name = "";
         }
 
-        private static Texture2D white, black;
+        private static Texture2D white;
         public static Texture2D whiteTexture { get { if (white == null) white = Filled("UnityWhite", Color.white); return white; } }
-        public static Texture2D blackTexture { get { if (black == null) black = Filled("UnityBlack", new Color(0f, 0f, 0f, 0f)); return black; } }
         private static Texture2D Filled(string n, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n };
@@ -110,30 +101,6 @@ namespace UnityEngine
             px[y * w + x] = Store(color);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            x = Wrap(x, w); y = Wrap(y, h);
-            return px[y * w + x];
-        }
-
-        private int Wrap(int i, int n)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { i %= n; return i < 0 ? i + n : i; }
-            return i < 0 ? 0 : i >= n ? n - 1 : i;
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
-
         public void SetPixels(Color[] colors) { SetPixels(colors, 0); }
         public void SetPixels(Color[] colors, int miplevel)
         {
@@ -141,16 +108,6 @@ namespace UnityEngine
             if (miplevel != 0) return;
             if (colors == null || colors.Length < px.Length) throw new ArgumentException("SetPixels: array has the wrong size.");
             for (int i = 0; i < px.Length; i++) px[i] = Store(colors[i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) { SetPixels(x, y, blockWidth, blockHeight, colors, 0); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
-        {
-            CheckReadable();
-            if (miplevel != 0) return;
-            Block(x, y, blockWidth, blockHeight, colors == null ? -1 : colors.Length);
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    px[(y + j) * w + x + i] = Store(colors[j * blockWidth + i]);
         }
 
         public void SetPixels32(Color32[] colors) { SetPixels32(colors, 0); }
@@ -178,18 +135,6 @@ namespace UnityEngine
                 throw new ArgumentException("Block is outside the texture.");
             if (len < bw * bh) throw new ArgumentException("Block array has the wrong size.");
         }
-
-        public Color[] GetPixels() { CheckReadable(); return (Color[])px.Clone(); }
-        public Color[] GetPixels(int miplevel) { return GetPixels(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            Block(x, y, blockWidth, blockHeight, blockWidth * blockHeight);
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = px[(y + j) * w + x + i];
-            return r;
-        }
         public Color32[] GetPixels32() { return GetPixels32(0); }
         public Color32[] GetPixels32(int miplevel)
         {
@@ -207,17 +152,6 @@ namespace UnityEngine
             applyCount++;
             if (makeNoLongerReadable) readable = false;
         }
-
-        public bool Resize(int width, int height)
-        {
-            if (width <= 0 || height <= 0) return false;
-            w = width; h = height; px = new Color[w * h];
-            return true;
-        }
-        public bool Reinitialize(int width, int height) { return Resize(width, height); }
-
-        /// <summary>Copies from the active render texture's stored pixels (what was cleared into it).</summary>
-        public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             CheckReadable();
@@ -237,39 +171,16 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-
-        private bool created;
         internal Color clear = new Color(0f, 0f, 0f, 0f);
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            w = width; h = height; this.depth = depth; this.format = format;
+            w = width; h = height;
             name = "";
         }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(width, height, depth, format) { }
 
-        public bool Create() { created = true; return true; }
-        public bool IsCreated() { return created; }
-        public void Release() { created = false; }
-        public void DiscardContents() { }
+        public bool Create() { return true; }
+        public void Release() { }
 
         internal Color Pixel(int x, int y) { return clear; }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            var r = new RenderTexture(width, height, depthBuffer, format);
-            r.Create();
-            return r;
-        }
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 }
