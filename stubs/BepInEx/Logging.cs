@@ -23,6 +23,7 @@ namespace BepInEx.Logging
             lock (Gate) Console.WriteLine(line);
             LineWritten?.Invoke(line);
         }
+
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public enum FogMode { ExponentialSquared = 3 }
     public enum ShadowQuality { All = 2 }
-    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+    public enum ShadowResolution { Medium = 1, High = 2, VeryHigh = 3 }
     public enum ShadowProjection { StableFit = 1 }
     public enum AnisotropicFiltering { Enable = 1, ForceEnable = 2 }
 

@@ -8,12 +8,10 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
     public enum FontStyle { Normal = 0, Bold = 1, BoldAndItalic = 3 }
     public enum TextClipping { Overflow = 0 }
-    public enum ImagePosition { TextOnly = 3 }
 
     public class Event
     {
         public EventType type;
-        public int button;
         public static Event current { get; set; }
     }
 
@@ -36,9 +34,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text = "";
-        public Texture image;
-        public static GUIContent none => new GUIContent("");
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
@@ -51,21 +46,19 @@ namespace UnityEngine
         public bool wordWrap;
         public bool richText = true;
         public TextClipping clipping;
-        public ImagePosition imagePosition;
         public float fixedWidth, fixedHeight;
         public bool stretchWidth = true, stretchHeight;
         public Vector2 contentOffset;
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
         public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
         public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
-        public static GUIStyle none => new GUIStyle();
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
             name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            richText = other.richText; clipping = other.clipping; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; contentOffset = other.contentOffset;
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
             onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
@@ -118,11 +111,6 @@ namespace UnityEngine
     public class GUISkin : ScriptableObject
     {
         public GUIStyle label = new GUIStyle { name = "label", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, wordWrap = true, padding = new RectOffset(3, 3, 2, 2) };
-        public GUIStyle box = new GUIStyle { name = "box", normal = { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) }, alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle button = new GUIStyle { name = "button", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
-        public GUIStyle toggle = new GUIStyle { name = "toggle", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
-        public GUIStyle textField = new GUIStyle { name = "textfield", normal = { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) } };
-        public GUIStyle window = new GUIStyle { name = "window", normal = { textColor = Color.white } };
     }
 
     /// <summary>
@@ -166,45 +154,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text ?? "", style ?? skin.label, null);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
-        {
-            if (content?.image != null) Record("Texture", position, null, null, content.image);
-            Record("Label", position, content?.text ?? "", style ?? skin.label, null);
-        }
-        public static void Label(Rect position, Texture image) => Record("Texture", position, null, null, image);
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text ?? "", style ?? skin.box, null);
-        public static void Box(Rect position, GUIContent content) => Box(position, content?.text, skin.box);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Box(position, content?.text, style);
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) { Record("Button", position, text ?? "", style ?? skin.button, null); return false; }
-        public static bool Button(Rect position, GUIContent content) => Button(position, content?.text, skin.button);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
-        public static bool Toggle(Rect position, bool value, string text) { Record("Toggle", position, text ?? "", skin.toggle, null); return value; }
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { Record("Toggle", position, text ?? "", style ?? skin.toggle, null); return value; }
-        public static string TextField(Rect position, string text) { Record("TextField", position, text ?? "", skin.textField, null); return text; }
-        public static string TextField(Rect position, string text, GUIStyle style) { Record("TextField", position, text ?? "", style ?? skin.textField, null); return text; }
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, null, null, image);
     }
 
-    /// <summary>Automatic layout: controls are stacked top to bottom from the area's corner and recorded like GUI's.</summary>
-    public static class GUILayout
-    {
-        private static float x = 0f, y = 0f, areaW = 1920f;
-        public sealed class GUILayoutOption { }
-
-        private static Rect Next(string text, GUIStyle style)
-        {
-            Vector2 s = style.CalcSize(new GUIContent(text));
-            var r = new Rect(x, y, Math.Min(s.x, areaW), s.y);
-            if (Event.current == null || Event.current.type != EventType.Layout) y += s.y;
-            return r;
-        }
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(Next(text, GUI.skin.label), text, GUI.skin.label);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(Next(text, style), text, style);
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Box(Next(text, GUI.skin.box), text, GUI.skin.box);
-        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(text, GUI.skin.button), text, GUI.skin.button);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(Next(text, GUI.skin.toggle), value, text);
-    }
 }

@@ -6,10 +6,10 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32,
-                        Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53,         Equals = 61,                 A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, L = 108, M = 109,
-        N = 110, Q = 113, R = 114, S = 115, T = 116, W = 119,                                 UpArrow = 273, DownArrow = 274,         F2 = 283, F3 = 284, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292,         LeftShift = 304, RightControl = 305, LeftControl = 306,
-        LeftAlt = 308,                 Mouse6 = 329
+        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53,
+        Equals = 61, A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, L = 108, M = 109, N = 110, Q = 113, R = 114,
+        S = 115, T = 116, W = 119, UpArrow = 273, DownArrow = 274, F2 = 283, F3 = 284, F5 = 286, F6 = 287, F7 = 288, F8 = 289,
+        F9 = 290, F10 = 291, F11 = 292, LeftShift = 304, RightControl = 305, LeftControl = 306, LeftAlt = 308, Mouse6 = 329
     }
 
     public enum LogType { Error = 0, Log = 3, Exception = 4 }
@@ -173,7 +173,6 @@ namespace Unity.Entities
     {
         public int Index;
         public int Version;
-        public static Entity Null => default;
         public static bool operator ==(Entity a, Entity b) => a.Index == b.Index && a.Version == b.Version;
         public static bool operator !=(Entity a, Entity b) => !(a == b);
         public bool Equals(Entity o) => this == o;

@@ -10,13 +10,13 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Local = 1, Shape = 2 }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
     public enum ParticleSystemCollisionMode { Collision3D = 0 }
-    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
-    public enum ParticleSystemSortMode { Distance = 1, OldestInFront = 2 }
+    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1 }
+    public enum ParticleSystemSortMode { OldestInFront = 2 }
     public enum ParticleSystemRenderSpace { View = 0, World = 1 }
     public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
 
     public partial class ParticleSystem
     {
@@ -60,27 +60,13 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode;
-            public Color colorMin, colorMax;
-            public Gradient gradientMin, gradientMax;
-            public Color color { get => colorMax; set => colorMax = value; }
+            public Color colorMax;
+            public Gradient gradientMax;
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.Gradient:
-                    case ParticleSystemGradientMode.RandomColor:
-                        return gradientMax != null ? gradientMax.Evaluate(mode == ParticleSystemGradientMode.RandomColor ? lerpFactor : time) : Color.white;
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(colorMin, colorMax, lerpFactor);
-                    case ParticleSystemGradientMode.TwoGradients:
-                        return Color.Lerp(gradientMin != null ? gradientMin.Evaluate(time) : Color.white, gradientMax != null ? gradientMax.Evaluate(time) : Color.white, lerpFactor);
-                    default: return colorMax;
-                }
-            }
         }
 
         public struct Burst
@@ -152,7 +138,6 @@ namespace UnityEngine
             public MinMaxCurve startSize = 1f;
             public bool startRotation3D;
             public MinMaxCurve startRotation = 0f, startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
-            public MinMaxGradient startColor = Color.white;
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public float simulationSpeed = 1f;
@@ -214,7 +199,7 @@ namespace UnityEngine
         public sealed class SizeOverLifetimeModule : Module
         {
             public bool enabled;
-            public MinMaxCurve size = 1f, x = 1f;
+            public MinMaxCurve size = 1f;
         }
 
         public sealed class RotationOverLifetimeModule : Module

@@ -32,12 +32,11 @@ namespace UnityEngine.Rendering.PostProcessing
     [Serializable] public sealed class IntParameter : ParameterOverride<int> { }
     [Serializable] public sealed class BoolParameter : ParameterOverride<bool> { }
     [Serializable] public sealed class ColorParameter : ParameterOverride<Color> { }
-    [Serializable] public sealed class TextureParameter : ParameterOverride<Texture> { }
 
     public enum Tonemapper { None = 0, Neutral = 1, ACES = 2 }
     public enum GradingMode { HighDefinitionRange = 1 }
     public enum AmbientOcclusionMode { ScalableAmbientObscurance = 0, MultiScaleVolumetricObscurance = 1 }
-    public enum AmbientOcclusionQuality { Low = 1, Medium = 2, High = 3, Ultra = 4 }
+    public enum AmbientOcclusionQuality { Medium = 2, High = 3 }
 
     [Serializable] public sealed class TonemapperParameter : ParameterOverride<Tonemapper> { }
     [Serializable] public sealed class GradingModeParameter : ParameterOverride<GradingMode> { }
@@ -73,7 +72,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public ColorParameter color = new ColorParameter { value = new Color(0f, 0f, 0f, 1f) };
         public FloatParameter intensity = new FloatParameter { value = 0f };
         public FloatParameter smoothness = new FloatParameter { value = 0.2f };
-        public TextureParameter mask = new TextureParameter();
     }
 
     public sealed class Grain : PostProcessEffectSettings
@@ -101,7 +99,6 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public FloatParameter intensity = new FloatParameter { value = 0f };
         public FloatParameter threshold = new FloatParameter { value = 1f };
-        public ColorParameter color = new ColorParameter { value = Color.white };
     }
 
     public sealed class DepthOfField : PostProcessEffectSettings
@@ -232,7 +229,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public Antialiasing antialiasingMode = Antialiasing.None;
         public TemporalAntialiasing temporalAntialiasing = new TemporalAntialiasing();
         public SubpixelMorphologicalAntialiasing subpixelMorphologicalAntialiasing = new SubpixelMorphologicalAntialiasing();
-        public Fog fog = new Fog();
 
         // Read by name (reflection) by code that copies a layer's resources.
         private PostProcessResources m_Resources;
@@ -261,12 +257,8 @@ namespace UnityEngine.Rendering.PostProcessing
     [Serializable]
     public sealed class SubpixelMorphologicalAntialiasing
     {
-        public enum Quality { Low = 0, Medium = 1, High = 2 }
+        public enum Quality { Medium = 1, High = 2 }
         public Quality quality = Quality.High;
     }
 
-    [Serializable]
-    public sealed class Fog
-    {
-    }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
     {
         private readonly List<Keyframe> k = new List<Keyframe>();
 
-        public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) { k.AddRange(keys); Sort(); } }
 
         private void Sort() { k.Sort((a, b) => a.time.CompareTo(b.time)); }

@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Lines = 3 }
+    public enum MeshTopology { Triangles = 0 }
 
     public struct BoneWeight : IEquatable<BoneWeight>
     {

@@ -14,12 +14,12 @@ namespace UnityEngine.Rendering
     public enum CompareFunction { Always = 8 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2 }
+    public enum ReflectionProbeUsage { BlendProbes = 1, BlendProbesAndSkybox = 2 }
     public enum ReflectionProbeMode { Baked = 0, Realtime = 1 }
     public enum ReflectionProbeRefreshMode { OnAwake = 0, ViaScripting = 2 }
     public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1 }
     public enum ReflectionProbeClearFlags { Skybox = 1 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+    public enum LightShadowResolution { FromQualitySettings = -1, VeryHigh = 3 }
 
     /// <summary>Second-order spherical harmonics for red, green and blue (9 coefficients each),
     /// evaluated as irradiance seen by a surface with the given normal.</summary>

@@ -9,8 +9,7 @@ namespace UnityEngine
     }
     public enum RenderTextureFormat
     {
-        RGB565 = 4, Default = 7,
-                RGB111110Float = 22
+        RGB565 = 4, Default = 7
     }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
