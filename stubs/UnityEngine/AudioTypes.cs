@@ -49,13 +49,11 @@ namespace UnityEngine
 
         /// <summary>Plays started per clip name (Play, PlayDelayed, PlayOneShot, PlayClipAtPoint), as a copy.</summary>
         public static Dictionary<string, int> PlayedByClip() { return new Dictionary<string, int>(plays); }
-        public static int TotalPlays { get; private set; }
 
         private static void Record(AudioClip c, float delay, float volume, float pitch, bool oneShot, Vector3 pos)
         {
             string n = c.name;
             plays[n] = plays.TryGetValue(n, out int k) ? k + 1 : 1;
-            TotalPlays++;
         }
 
         // ---- settings ----

@@ -74,7 +74,6 @@ namespace UnityEngine
             finally
             {
                 InFrame = false;
-                Input.EndFrame();
             }
         }
 
@@ -361,7 +360,7 @@ namespace UnityEngine
         internal enum Stage { Update, FixedUpdate, EndOfFrame }
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string invokeName = null)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             var c = new Coroutine { owner = owner, routine = routine };
             running.Add(c);
@@ -469,36 +468,22 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Input as the host scripts it (Press, SetKey, SetMousePosition, SetMouseButton, SetAxis) before a frame.</summary>
+    /// <summary>Input as the host scripts it (Press, SetMousePosition) before a frame.</summary>
     public static class Input
     {
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> frameHeld = new HashSet<KeyCode>(), prevHeld = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> frameDown = new HashSet<KeyCode>(), frameUp = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> tapped = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> down = new HashSet<KeyCode>();
         private static Vector3 mouse = new Vector3(960f, 540f, 0f);
         public static Vector3 mousePosition => mouse;
 
-        public static bool GetKey(KeyCode key) => frameHeld.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => frameDown.Contains(key);
+        public static bool GetKey(KeyCode key) => down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
         // ---- host setters (stand-in only) ----
         /// <summary>Down for the next frame only.</summary>
         public static void Press(KeyCode key) => tapped.Add(key);
         public static void SetMousePosition(Vector3 p) { mouse = p; }
 
-        internal static void BeginFrame()
-        {
-            frameHeld = new HashSet<KeyCode>(held);
-            frameHeld.UnionWith(tapped);
-            frameDown.Clear(); frameUp.Clear();
-            frameDown.UnionWith(tapped);
-            tapped.Clear();
-            foreach (KeyCode k in frameHeld) if (!prevHeld.Contains(k)) frameDown.Add(k);
-            foreach (KeyCode k in prevHeld) if (!frameHeld.Contains(k)) frameUp.Add(k);
-        }
-        internal static void EndFrame()
-        {
-            prevHeld = frameHeld;
-        }
+        internal static void BeginFrame() { down = new HashSet<KeyCode>(tapped); tapped.Clear(); }
     }
 }

@@ -109,16 +109,15 @@ namespace UnityEngine
         {
             internal Vector3 m_Position, m_Velocity, m_Rotation3D, m_AngularVelocity3D;
             internal float m_StartSize, m_StartLifetime;
-            internal Color32 m_StartColor;
             internal uint m_RandomSeed;
-            internal bool m_HasPosition, m_HasVelocity, m_HasRotation, m_HasAngular, m_HasSize, m_HasLifetime, m_HasColor, m_HasSeed;
+            internal bool m_HasPosition, m_HasVelocity, m_HasRotation, m_HasAngular, m_HasSize, m_HasLifetime, m_HasSeed;
             internal bool m_ApplyShape;
 
             public Vector3 position { get => m_Position; set { m_Position = value; m_HasPosition = true; } }
             public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; m_HasVelocity = true; } }
             public float startSize { get => m_StartSize; set { m_StartSize = value; m_HasSize = true; } }
             public float startLifetime { get => m_StartLifetime; set { m_StartLifetime = value; m_HasLifetime = true; } }
-            public Color32 startColor { get => m_StartColor; set { m_StartColor = value; m_HasColor = true; } }
+            public Color32 startColor { get; set; }
             public float rotation { get => m_Rotation3D.z; set { m_Rotation3D = new Vector3(0f, 0f, value); m_HasRotation = true; } }
             public Vector3 rotation3D { get => m_Rotation3D; set { m_Rotation3D = value; m_HasRotation = true; } }
             /// <summary>When false (the default), a given position is used as is; when true the shape's offset is added to it.</summary>

@@ -6,11 +6,6 @@ namespace UnityEngine
 {
     public partial class ParticleSystem : Component
     {
-        /// <summary>Particles emitted by all systems since start (stand-in counter for the host).</summary>
-        public static long EmittedTotal;
-        /// <summary>Particle hits of colliders by all systems since start (stand-in counter for the host).</summary>
-        public static long CollisionsTotal;
-
         private MainModule m_Main = new MainModule();
         private EmissionModule m_Emission = new EmissionModule();
         private ShapeModule m_Shape = new ShapeModule();
@@ -30,10 +25,8 @@ namespace UnityEngine
 
         private List<Particle> m_Particles = new List<Particle>();
         internal Dictionary<GameObject, List<ParticleCollisionEvent>> m_Events = new Dictionary<GameObject, List<ParticleCollisionEvent>>();
-        internal int m_EventCount;
         private bool m_Playing, m_Emitting, m_Paused;
         private float m_Time, m_EmitAccum;
-        private int m_BurstCycle;
         private Vector3 m_LastPos;
         private bool m_HasLastPos;
         private System.Random m_Rng = new System.Random(12345);
@@ -41,8 +34,6 @@ namespace UnityEngine
 
         /// <summary>Particles this system has emitted (stand-in counter for the host).</summary>
         public long emittedCount { get; private set; }
-        /// <summary>Particle hits of colliders by this system (stand-in counter for the host).</summary>
-        public long collisionCount { get; private set; }
 
         public MainModule main => m_Main;
         public EmissionModule emission => m_Emission;
@@ -79,11 +70,10 @@ namespace UnityEngine
             m_Sheet = (TextureSheetAnimationModule)m_Sheet.Copy(); m_Sub = (SubEmittersModule)m_Sub.Copy(); m_Lights = (LightsModule)m_Lights.Copy();
             m_Particles = new List<Particle>();
             m_Events = new Dictionary<GameObject, List<ParticleCollisionEvent>>();
-            m_EventCount = 0;
             m_Rng = new System.Random(m_Rng.Next());
-            m_Time = 0f; m_EmitAccum = 0f; m_BurstCycle = 0; m_HasLastPos = false;
+            m_Time = 0f; m_EmitAccum = 0f; m_HasLastPos = false;
             m_Playing = m_Main.playOnAwake; m_Emitting = m_Playing; m_Paused = false;
-            emittedCount = 0; collisionCount = 0;
+            emittedCount = 0;
         }
 
         private IEnumerable<ParticleSystem> Family(bool withChildren)
@@ -97,7 +87,7 @@ namespace UnityEngine
         {
             foreach (ParticleSystem ps in Family(withChildren))
             {
-                if (!ps.m_Playing) { ps.m_Time = 0f; ps.m_BurstCycle = 0; ps.m_EmitAccum = 0f; ps.m_HasLastPos = false; }
+                if (!ps.m_Playing) { ps.m_Time = 0f; ps.m_EmitAccum = 0f; ps.m_HasLastPos = false; }
                 ps.m_Playing = true; ps.m_Emitting = true; ps.m_Paused = false;
                 Register(ps);
             }
@@ -236,7 +226,6 @@ namespace UnityEngine
             if (life <= 0f) return;
             m_Particles.Add(p);
             emittedCount++;
-            EmittedTotal++;
             Register(this);
         }
 
@@ -282,7 +271,6 @@ namespace UnityEngine
             if (m_Events.Count > 64) m_Events.Clear();
             foreach (var kv in m_Events) kv.Value.Clear();
             m_Struck.Clear();
-            m_EventCount = 0;
             if (dt <= 0f) return;
             Transform t = transform;
 
@@ -311,7 +299,7 @@ namespace UnityEngine
                 }
                 if (m_Time >= dur)
                 {
-                    if (m_Main.loop) { m_Time -= dur; m_BurstCycle++; }
+                    if (m_Main.loop) m_Time -= dur;
                     else m_Emitting = false;
                 }
             }
@@ -384,9 +372,6 @@ namespace UnityEngine
                         if (!m_Events.TryGetValue(other, out List<ParticleCollisionEvent> list)) m_Events[other] = list = new List<ParticleCollisionEvent>();
                         if (list.Count == 0) m_Struck.Add(other);
                         list.Add(new ParticleCollisionEvent { m_Intersection = hit.point, m_Normal = n, m_Velocity = wv, m_Collider = hit.collider });
-                        m_EventCount++;
-                        collisionCount++;
-                        CollisionsTotal++;
                         // Bounce and dampen along the surface; lifetime loss; kill speeds.
                         Vector3 vn = n * Vector3.Dot(wv, n), vt = wv - vn;
                         Vector3 nv = vt * (1f - Mathf.Clamp01(m_Collision.dampen.Evaluate(age, lerp))) - vn * m_Collision.bounce.Evaluate(age, lerp);

@@ -43,13 +43,10 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float blendDistance { get; set; } = 1f;
         public float intensity { get; set; } = 1f;
-        /// <summary>Stand-in only: how many renders were started.</summary>
-        public int renderCount { get; private set; }
 
         public int RenderProbe() { return RenderProbe(null); }
         public int RenderProbe(RenderTexture targetTexture)
         {
-            renderCount++;
             lastId = nextId++;
             lastFrame = Time.frameCount;
             lastSlicing = timeSlicingMode;

@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public override int mipmapCount { get { return mips ? MipCount(w, h) : 1; } }
-        /// <summary>Stand-in only: how many times Apply was called (the upload count).</summary>
-        public int applyCount { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -148,7 +146,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) { Apply(updateMipmaps, false); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            applyCount++;
             if (makeNoLongerReadable) readable = false;
         }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
