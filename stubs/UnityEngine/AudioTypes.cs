@@ -1,5 +1,5 @@
 // Stand-in for the game engine (UnityEngine, UnityEngine.Audio): audio clips with their samples, sources that
-// track play state over unscaled time, listeners, filters and mixer groups. Nothing is heard; every play is logged.
+// track play state over unscaled time, listeners, a low-pass filter and mixer groups. Nothing is heard; every play is counted.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -47,7 +47,7 @@ namespace UnityEngine
         // ---- stand-in only: the play log the host reads ----
         private static readonly Dictionary<string, int> plays = new Dictionary<string, int>();
 
-        /// <summary>Plays started per clip name (Play, PlayDelayed, PlayOneShot, PlayClipAtPoint), as a copy.</summary>
+        /// <summary>Plays started per clip name (Play, PlayDelayed), as a copy.</summary>
         public static Dictionary<string, int> PlayedByClip() { return new Dictionary<string, int>(plays); }
 
         private static void Record(AudioClip c, float delay, float volume, float pitch, bool oneShot, Vector3 pos)

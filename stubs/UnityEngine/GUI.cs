@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, Event). Draw calls are recorded in GUI.Drawn.
+// Stand-in for the game engine (UnityEngine): immediate-mode GUI (GUI, GUIStyle, GUIContent, GUISkin, Event). Draw calls are recorded in GUI.Drawn.
 using System;
 using System.Collections.Generic;
 
@@ -121,14 +121,13 @@ namespace UnityEngine
     {
         public sealed class DrawnItem
         {
-            /// <summary>"Label", "Box", "Button", "Toggle", "Texture", "TextField".</summary>
+            /// <summary>"Label" or "Texture".</summary>
             public string Kind;
             public string Text;
             public Rect Rect;
             /// <summary>GUI.color times the style's text colour (labels) or GUI.color (textures).</summary>
             public Color Color;
             public int Depth;
-            public Texture Texture;
             public override string ToString() => Kind + " " + Rect + " " + Color + (Text != null ? " \"" + Text + "\"" : "");
         }
 
@@ -144,17 +143,16 @@ namespace UnityEngine
         internal static void BeginFrame() { Drawn.Clear(); }
 
         private static bool Recording => Event.current == null || Event.current.type != EventType.Layout;
-        private static void Record(string kind, Rect r, string text, GUIStyle style, Texture tex)
+        private static void Record(string kind, Rect r, string text, GUIStyle style)
         {
             if (!Recording) return;
             Color c = color;
             if (text != null && style != null) c = color * contentColor * style.normal.textColor;
-            Drawn.Add(new DrawnItem { Kind = kind, Text = text, Rect = r, Color = c, Depth = depth, Texture = tex });
+            Drawn.Add(new DrawnItem { Kind = kind, Text = text, Rect = r, Color = c, Depth = depth });
         }
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
-        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text ?? "", style ?? skin.label, null);
-        public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, null, null, image);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text ?? "", style ?? skin.label);
+        public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, null, null);
     }
-
 }

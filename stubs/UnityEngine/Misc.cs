@@ -12,19 +12,14 @@ namespace UnityEngine
         F9 = 290, F10 = 291, F11 = 292, LeftShift = 304, RightControl = 305, LeftControl = 306, LeftAlt = 308, Mouse6 = 329
     }
 
-    public enum LogType { Error = 0, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Exception = 4 }
 
-    /// <summary>Log output goes to the console; each line is also kept in Debug.Lines for the host.</summary>
+    /// <summary>Log output goes to the console's error stream.</summary>
     public static class Debug
     {
-        public static readonly List<string> Lines = new List<string>();
-        public static bool WriteToConsole = true;
         private static void Write(LogType type, object message)
         {
-            string s = (type == LogType.Log ? "" : "[" + type + "] ") + (message?.ToString() ?? "Null");
-            if (Lines.Count > 10000) Lines.RemoveRange(0, 5000);
-            Lines.Add(s);
-            if (WriteToConsole) { if (type == LogType.Log) Console.WriteLine(s); else Console.Error.WriteLine(s); }
+            Console.Error.WriteLine("[" + type + "] " + (message?.ToString() ?? "Null"));
             Application.RaiseLog(message?.ToString() ?? "Null", type == LogType.Exception && message is Exception e ? e.StackTrace : "", type);
         }
         public static void LogError(object message) => Write(LogType.Error, message);
@@ -38,11 +33,11 @@ namespace UnityEngine
         internal static void RaiseLog(string c, string st, LogType t) => logMessageReceived?.Invoke(c, st, t);
     }
 
-    /// <summary>A fixed 1920x1080 screen (SetResolution changes it).</summary>
+    /// <summary>A fixed 1920x1080 screen.</summary>
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
     public static class Cursor
     {
