@@ -18,8 +18,6 @@ namespace UnityEngine
         }
         public override bool Equals(object obj) { return obj is BoneWeight b && Equals(b); }
         public override int GetHashCode() { return boneIndex0 ^ (boneIndex1 << 8) ^ weight0.GetHashCode(); }
-        public static bool operator ==(BoneWeight a, BoneWeight b) { return a.Equals(b); }
-        public static bool operator !=(BoneWeight a, BoneWeight b) { return !a.Equals(b); }
     }
 
     public struct CombineInstance
