@@ -158,12 +158,10 @@ namespace UnityEngine
     {
         public float cutoffFrequency { get; set; } = 5000f;
     }
-
 }
 
 namespace UnityEngine.Audio
 {
-
     public class AudioMixerGroup : Object
     {
     }

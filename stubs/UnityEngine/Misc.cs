@@ -54,7 +54,6 @@ namespace UnityEngine
             return l.ToArray();
         }
     }
-
 }
 
 namespace UnityEngine.SceneManagement

@@ -64,7 +64,6 @@ namespace UnityEngine.Rendering.PostProcessing
                 return list;
             }
         }
-
     }
 
     public sealed class Vignette : PostProcessEffectSettings
@@ -260,5 +259,4 @@ namespace UnityEngine.Rendering.PostProcessing
         public enum Quality { Medium = 1, High = 2 }
         public Quality quality = Quality.High;
     }
-
 }

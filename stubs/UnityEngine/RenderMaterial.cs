@@ -123,7 +123,6 @@ namespace UnityEngine
                 return id;
             }
         }
-
     }
 
     /// <summary>Stand-in compute shader object (nothing runs; it exists for availability checks).</summary>

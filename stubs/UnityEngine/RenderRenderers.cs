@@ -94,7 +94,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-
         internal override Bounds LocalBoundsInternal()
         {
             MeshFilter mf = GetComponent<MeshFilter>();
