@@ -332,7 +332,7 @@ namespace CinematicOverhaul.Tests
             GameObject bomb = ((RangeWeapon)Host.Red[0].weaponHandler.rightWeapon).ObjectToSpawn;
             GameObject blast = UnityEngine.Object.Instantiate(bomb.GetComponent<ProjectileHit>().objectsToSpawn[0].objectToSpawn, new Vector3(0f, 0.2f, -14f), Quaternion.identity);
             blast.SetActive(true);
-            ParticleSystemRenderer smoke = blast.GetComponentInChildren<ParticleSystemRenderer>();
+            ParticleSystemRenderer smoke = blast.GetComponentInChildren<ParticleSystemRenderer>(false);
             Assert.NotNull(smoke);
             Assert.True(World.Until(() => smoke.sharedMaterial.name.StartsWith("CO_Faded_"), 150), "smoke not faded");
         }

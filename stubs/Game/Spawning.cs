@@ -348,18 +348,16 @@ internal static class UnitBuilder
         e.ignoreTeamMates = true;
         blast.AddComponent<RemoveAfterSeconds>().seconds = 3f;
         blast.AddComponent<TeamHolder>();
-        // The blast's smoke: one burst of dark puffs that drift up and thin out.
+        // The blast's smoke: a second of dark puffs that drift up and thin out.
         GameObject smoke = new GameObject("Smoke");
         smoke.transform.SetParent(blast.transform, false);
         ParticleSystem ps = smoke.AddComponent<ParticleSystem>();
         ParticleSystem.MainModule main = ps.main;
         main.duration = 1f; main.loop = false;
         main.startLifetime = 2.5f; main.startSpeed = 1.5f; main.startSize = 2f; main.gravityModifier = -0.05f;
-        main.startColor = new Color(0.24f, 0.23f, 0.22f, 0.9f);
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         ParticleSystem.EmissionModule emission = ps.emission;
-        emission.rateOverTime = 0f;
-        emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 24) });
+        emission.rateOverTime = 24f;
         smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = "Smoke", color = new Color(0.3f, 0.29f, 0.28f) };
         EngineLoop.MarkAsAsset(blast);
 
