@@ -125,7 +125,9 @@ public class DamageOverTimeEffect : MonoBehaviour
         float dt = Time.deltaTime;
         if (currentTime >= effectDuration || target == null)
         {
-            if (colorHandler != null && color != null) { colorHandler.colors.Remove(color); colorHandler.UpdateColors(); }
+            if (colorHandler != null && color != null && colorHandler.colors.Remove(color)) colorHandler.UpdateColors();
+            // A spent effect whose object has its own remover waits for it (its flames may still show).
+            if (target != null && GetComponent<RemoveAfterSeconds>() != null) return;
             if (target != null && gameObject == target.gameObject) Destroy(this); else Destroy(gameObject);
             return;
         }

@@ -11,7 +11,7 @@ using Landfall.TABS.TeamManagement;
 using Landfall.TABS.Environment;
 
 /// <summary>The kinds of unit the stand-in game can spawn.</summary>
-public enum UnitKind { Melee, Ranged, Explosive, Animal, Lightning }
+public enum UnitKind { Melee, Ranged, Explosive, Animal, Lightning, Gun, Medic, Artillery, Fire }
 
 /// <summary>
 /// Stand-in-only API for the host program: build the map, register the services, spawn units,

@@ -36,13 +36,17 @@ internal static class UnitBuilder
         };
     }
 
+    private static readonly string[] Titles = { "Swordsman", "Archer", "Bomb Thrower", "Wolf", "Storm Caller", "Musketeer", "Medic", "Cannon Crew", "Fire Thrower" };
+    // Rig masses by kind: archers, healers and throwers are slight, gun crews burly.
+    private static readonly float[] Heft = { 1f, 0.85f, 0.95f, 1f, 0.85f, 0.95f, 0.8f, 1.25f, 0.9f };
+
     private static Material weaponMaterial;
 
     public static DataHandler Build(UnitKind kind, Team team, Vector3 position, Vector3 facing)
     {
         bool animal = kind == UnitKind.Animal;
         float s = animal ? 0.8f : 1f;
-        string title = kind == UnitKind.Melee ? "Swordsman" : kind == UnitKind.Ranged ? "Archer" : kind == UnitKind.Explosive ? "Bomb Thrower" : kind == UnitKind.Lightning ? "Storm Caller" : "Wolf";
+        string title = Titles[(int)kind];
         facing.y = 0f;
         if (facing.sqrMagnitude < 0.0001f) facing = team == Team.Red ? Vector3.forward : Vector3.back;
 
@@ -55,7 +59,7 @@ internal static class UnitBuilder
         unit.unitBlueprint = new UnitBlueprint
         {
             name = title,
-            cost = kind == UnitKind.Melee ? 120 : kind == UnitKind.Ranged ? 160 : kind == UnitKind.Explosive ? 220 : 140
+            cost = kind == UnitKind.Melee ? 120 : kind == UnitKind.Ranged ? 160 : kind == UnitKind.Explosive ? 220 : kind == UnitKind.Artillery ? 400 : 140
         };
         DataHandler data = root.AddComponent<DataHandler>();
         GeneralInput input = root.AddComponent<GeneralInput>();
@@ -95,7 +99,7 @@ internal static class UnitBuilder
                     break;
             }
             Rigidbody rb = go.AddComponent<Rigidbody>();
-            rb.mass = p.mass * s;
+            rb.mass = p.mass * s * Heft[(int)kind];
             rb.angularDrag = 2f;
             rigs[i] = rb;
         }
@@ -153,12 +157,17 @@ internal static class UnitBuilder
             case UnitKind.Explosive: weapon = Bow(holding, weapons, rigs[6], "Bomb Sack", Bomb(), 12f, 3f, 14f); unit.m_AttackDistance = 12f; unit.m_PreferedDistance = 9f; break;
             case UnitKind.Lightning: weapon = Bow(holding, weapons, rigs[6], "Staff", Bolt(), 14f, 3f, 30f); unit.m_AttackDistance = 14f; unit.m_PreferedDistance = 10f; break;
             case UnitKind.Animal: weapon = Bite(rigs[2], weapons); unit.m_AttackDistance = 1.3f; unit.m_PreferedDistance = 0.9f; break;
+            case UnitKind.Gun: weapon = Bow(holding, weapons, rigs[6], "Musket", MusketBall(), 24f, 1.6f, 120f); ((RangeWeapon)weapon).spread = 3f; unit.m_AttackDistance = 24f; unit.m_PreferedDistance = 18f; break;
+            case UnitKind.Artillery: weapon = Bow(holding, weapons, rigs[6], "Cannon", Cannonball(), 30f, 5f, 26f); unit.m_AttackDistance = 30f; unit.m_PreferedDistance = 26f; break;
+            case UnitKind.Fire: weapon = Bow(holding, weapons, rigs[6], "Fire Pot Sling", FirePot(), 12f, 2.5f, 15f); unit.m_AttackDistance = 12f; unit.m_PreferedDistance = 9f; break;
+            // A healer carries no weapon: it keeps its distance behind the fighting.
+            case UnitKind.Medic: unit.m_PreferedDistance = 9f; break;
         }
         unit.lowestAttackTimeOfWeapons = weapon != null ? weapon.internalCooldown : 1f;
         unit.attackCounter = UnityEngine.Random.Range(0f, unit.lowestAttackTimeOfWeapons);
 
         UnitAPI api = root.AddComponent<UnitAPI>();
-        api.IsRangedUnit = kind == UnitKind.Ranged || kind == UnitKind.Explosive || kind == UnitKind.Lightning;
+        api.IsRangedUnit = weapon is RangeWeapon;
         api.Bind();
 
         data.Start();
@@ -306,7 +315,7 @@ internal static class UnitBuilder
     }
 
     // Projectile and blast templates: inactive objects the weapons copy.
-    private static GameObject arrow, bomb, blast, bolt;
+    private static GameObject arrow, bomb, blast, bolt, musketBall, cannonball, firePot;
 
     private static GameObject Template(string name, PrimitiveType shape, Vector3 scale)
     {
@@ -383,7 +392,59 @@ internal static class UnitBuilder
         return bolt;
     }
 
-    internal static void ForgetTemplates() { arrow = bomb = blast = bolt = null; }
+    // A musket ball: small and fast.
+    private static GameObject MusketBall()
+    {
+        if (musketBall != null) return musketBall;
+        musketBall = Template("Musket Ball", PrimitiveType.Sphere, new Vector3(0.05f, 0.05f, 0.05f));
+        musketBall.AddComponent<MoveTransform>().gravity = 0.2f;
+        ProjectileHit ph = musketBall.AddComponent<ProjectileHit>();
+        ph.damage = 55f;
+        ph.force = 250f;
+        musketBall.AddComponent<TeamHolder>();
+        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(musketBall);
+        return musketBall;
+    }
+
+    // A cannonball: a heavy iron ball that hits hard.
+    private static GameObject Cannonball()
+    {
+        if (cannonball != null) return cannonball;
+        cannonball = Template("Cannonball", PrimitiveType.Sphere, new Vector3(0.3f, 0.3f, 0.3f));
+        cannonball.AddComponent<MoveTransform>().gravity = 1f;
+        ProjectileHit ph = cannonball.AddComponent<ProjectileHit>();
+        ph.damage = 150f;
+        ph.force = 1500f;
+        Rigidbody rb = cannonball.AddComponent<Rigidbody>();
+        rb.isKinematic = true;
+        rb.mass = 20f;
+        cannonball.AddComponent<TeamHolder>();
+        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(cannonball);
+        return cannonball;
+    }
+
+    // A fire pot: breaks where it lands and sets the game's fire on whoever stands there.
+    private static GameObject FirePot()
+    {
+        if (firePot != null) return firePot;
+        GameObject splash = new GameObject("Fire Splash");
+        splash.SetActive(false);
+        splash.AddComponent<SetOnFire>().effect = FireEffect.Asset();
+        splash.AddComponent<TeamHolder>();
+        EngineLoop.MarkAsAsset(splash);
+
+        firePot = Template("Fire Pot", PrimitiveType.Sphere, new Vector3(0.2f, 0.2f, 0.2f));
+        firePot.AddComponent<MoveTransform>().gravity = 1f;
+        ProjectileHit ph = firePot.AddComponent<ProjectileHit>();
+        ph.damage = 15f;
+        ph.force = 100f;
+        ph.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = splash, spawnRotation = ObjectToSpawn.Rotation.Identity } };
+        firePot.AddComponent<TeamHolder>();
+        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(firePot);
+        return firePot;
+    }
+
+    internal static void ForgetTemplates() { arrow = bomb = blast = bolt = musketBall = cannonball = firePot = null; FireEffect.Forget(); }
 }
 
 /// <summary>
