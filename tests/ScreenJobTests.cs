@@ -304,6 +304,23 @@ namespace CinematicOverhaul.Tests
             Assert.True(Emitted("CO_Smoke") + Emitted("CO_GunSmoke") + Emitted("CO_SmokeColumn") > smoke, "no smoke");
         }
 
+        // J40, J41: a musket shot flashes a light and puffs gun smoke at the muzzle.
+        [Fact]
+        public void J41_GunFireFlashesAndSmokesAtTheMuzzle()
+        {
+            World.Battle("gun:1", "melee:1");
+            var musket = (RangeWeapon)Example.Host.Red[0].weaponHandler.rightWeapon;
+            Rigidbody target = Example.Host.Blue[0].mainRig;
+            long smoke = Emitted("CO_GunSmoke");
+            musket.internalCounter = musket.internalCooldown;
+            musket.Attack(target.position, target, Vector3.zero);
+            World.Frames(1);
+            Assert.Contains(Resources.FindObjectsOfTypeAll<Light>(), l => l.name.StartsWith("CO_FxLight") && l.enabled
+                && l.gameObject.activeInHierarchy && l.intensity > 0.5f && (l.transform.position - musket.transform.position).magnitude < 1.5f);
+            World.Frames(5);
+            Assert.True(Emitted("CO_GunSmoke") > smoke, "no muzzle smoke");
+        }
+
         // J42: a gunpowder blast scorches the ground; a "Rock" blast does not; footprints, cleared by F6.
         [Fact]
         public void J42_GunpowderBlastScorchesGround()

@@ -113,6 +113,22 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J04_HitReactions_AMusketBallToTheHeadKillsOutright()
+        {
+            World.Battle("gun:1", "melee:1");
+            DataHandler d = Host.Blue[0];
+            d.maxHealth = d.health = 1000f;
+            var musket = (RangeWeapon)Host.Red[0].weaponHandler.rightWeapon;
+            Rigidbody head = Rig(d.head);
+            GameObject ball = UnityEngine.Object.Instantiate(musket.ObjectToSpawn);
+            musket.SetProjectileStats(ball, Vector3.right, 1f);
+            Vector3 v = ball.GetComponent<MoveTransform>().velocity;
+            ball.GetComponent<ProjectileHit>().DoGameplayEffects(new HitData { point = head.position, normal = Vector3.left, rigidbody = head, collider = head.GetComponent<Collider>(), transform = head.transform }, v);
+            UnityEngine.Object.Destroy(ball);
+            Assert.True(d.health <= 0f, "health " + d.health);
+        }
+
+        [Fact]
         public void J05_Wounds_AnArrowWoundKeepsBleedingHealthAway()
         {
             World.Battle("melee:1", "melee:1");
@@ -203,6 +219,24 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J10_Heroics_AHeavierFriendSometimesCarriesTheDownedOnHisShoulder()
+        {
+            World.Battle("melee:1,ranged:1", "", 5);
+            OverhaulUnit swordsman = World.Unit(Host.Red[0]), archer = World.Unit(Host.Red[1]);
+            Assert.True(archer.ForceDowned());
+            // The carry is a chance at each grab; every rescue that drags is started again.
+            bool carried = false;
+            for (int i = 0; i < 25 && !carried && archer.Downed; i++)
+            {
+                swordsman.StartAct(HeroAct.Rescue, archer, null, 9f);
+                World.Until(() => Get<int>(swordsman, "actPhase") == 1 || swordsman.Act != HeroAct.Rescue, 60 * 8);
+                carried = Get<bool>(swordsman, "carrying");
+            }
+            Assert.True(carried, "only ever dragged");
+            World.End();
+        }
+
+        [Fact]
         public void J11_TacticalSteering_MeleeUnitsChargeTheLastStretch()
         {
             World.Battle("melee:1", "melee:1");
@@ -224,18 +258,15 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
-        public void J13_CombatDirector_AFriendBandagesTheWounded()
+        public void J13_CombatDirector_AMedicBandagesTheWounded()
         {
-            using (With(Cfg5.OnlyMedicsHeal, false))
-            {
-                World.Battle("melee:3", "", 20);
-                DataHandler d = Host.Red[1];
-                Shoot(d, d.mainRig, "Arrow", 70f, Vector3.right);
-                float hurt = d.health;
-                Assert.True(World.Until(() => d.GetComponentsInChildren<Transform>().Any(t => t.name == "CO_Bandage"), 60 * 15), "no bandage");
-                Assert.True(d.health > hurt);
-                World.End();
-            }
+            World.Battle("melee:2,medic:1", "", 20);
+            DataHandler d = Host.Red[1];
+            Shoot(d, d.mainRig, "Arrow", 70f, Vector3.right);
+            float hurt = d.health;
+            Assert.True(World.Until(() => d.GetComponentsInChildren<Transform>().Any(t => t.name == "CO_Bandage"), 60 * 15), "no bandage");
+            Assert.True(d.health > hurt);
+            World.End();
         }
 
         [Fact]
@@ -300,6 +331,19 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J16_Artillery_TheCrewLaysItsGunAndAFriendProtectsIt()
+        {
+            World.Battle("artillery:1,melee:1", "", 5);
+            OverhaulUnit gun = World.Unit(Host.Red[0]), friend = World.Unit(Host.Red[1]);
+            Assert.True(gun.IsArtillery, gun.RoleWhy);
+            // An enemy swordsman turns up a few metres from the gun.
+            GameWorld.Spawn(UnitKind.Melee, Team.Blue, Host.Red[0].mainRig.position + new Vector3(1f, -1.35f, 6f), Vector3.back);
+            Assert.True(World.Until(() => gun.ArtilleryLaying && Get(friend, "guardGunThreat") != null, 60 * 5),
+                "laying " + gun.ArtilleryLaying + ", guarded " + (Get(friend, "guardGunThreat") != null));
+            World.End();
+        }
+
+        [Fact]
         public void J17_MeleeDuels_ASwingGetsATechnique()
         {
             World.Battle("melee:1", "melee:1");
@@ -321,6 +365,39 @@ namespace CinematicOverhaul.Tests
                 float h = d.health;
                 World.Frames(30);
                 Assert.True(d.health < h, "no burn damage");
+            }
+        }
+
+        [Fact]
+        public void J18_Fire_TheGameFireOutlastsItsBurnAndLightsSmallFires()
+        {
+            using (With(Cfg5.BurnDuration, 0.25f))
+            using (With(Cfg52.FireLength, 1f))
+            using (With(Cfg52.FireVisualLength, 1f))
+            using (With(Cfg52.GunpowderFireChance, 1f))
+            {
+                World.Battle("fire:1", "melee:2", 5);
+                DataHandler a = Host.Blue[0], b = Host.Blue[1];
+                // The fire thrower's pot lands on a: the game's fire effect burns it.
+                GameObject pot = UnityEngine.Object.Instantiate(((RangeWeapon)Host.Red[0].weaponHandler.rightWeapon).ObjectToSpawn);
+                pot.GetComponent<TeamHolder>().team = Team.Red;
+                pot.GetComponent<ProjectileHit>().DoGameplayEffects(new HitData { point = a.mainRig.position, normal = Vector3.back, rigidbody = a.mainRig }, Vector3.forward);
+                UnityEngine.Object.Destroy(pot);
+                World.Frames(1);
+                DamageOverTimeEffect fire = a.GetComponentsInChildren<DamageOverTimeEffect>().Single();
+                ParticleSystem[] flames = fire.GetComponentsInChildren<ParticleSystem>();
+                Assert.NotEmpty(flames);
+                // Its burn is spent in under a second; its own remover would take it at 4 s, the
+                // plug-in keeps the flames going past that.
+                float lit = Time.time;
+                World.Until(() => Time.time > lit + 4.5f, 60 * 10);
+                Assert.True(fire != null && V5Hooks.BurnLeft(fire) <= 0f, "the burn never ended");
+                Assert.All(flames, f => Assert.True(f != null && f.isEmitting, "flames out"));
+                // A gunpowder blast on b: the plug-in's small fire is a copy of the game's effect.
+                Blast(b.mainRig.position + new Vector3(0f, 0f, 0.3f), 30f, 3f, "Grenade");
+                var prefab = (DamageOverTimeEffect)typeof(FireStarter).GetField("prefab", All).GetValue(null);
+                Assert.True(prefab != null && prefab.transform.parent == null && !prefab.gameObject.scene.IsValid(), "no game fire effect found");
+                Assert.Contains(b.GetComponentsInChildren<DamageOverTimeEffect>(), d => d.name == prefab.name);
             }
         }
 
