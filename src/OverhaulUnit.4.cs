@@ -354,7 +354,7 @@ namespace CinematicOverhaul
 
         // --- AI movement drive ----------------------------------------
 
-        private void SetDrive(Vector3 dir, float speed, Vector3 face, float faceDegPerSec, float seconds,
+        private void SetDrive(Vector3 dir, float speed, Vector3 face, float faceDegPerSec, float seconds = 0.15f,
                               bool always = false, bool sprint = false)
         {
             if (!(Cfg.StaggerSteps.Value || always)) return;

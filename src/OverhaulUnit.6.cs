@@ -333,26 +333,26 @@ namespace CinematicOverhaul
                 case DeathStyle.Reel:
                     if (p < 0.35f) // backwards recoil that decelerates into a stumble
                         SetDrive(deathDir, Mathf.Lerp(1.15f, 0.6f, p / 0.35f) * Mathf.Max(0.4f, lurch),
-                                 -deathDir, 90f, 0.15f);
+                                 -deathDir, 90f);
                     else if (p < 0.8f) // off-balance, still shuffling
                     {
                         Vector3 outDir = Turn(deathDir, drift * 85f);
                         SetDrive(outDir, (0.35f + 0.35f * lurch) * Mathf.Lerp(1f, 0.6f, p),
-                                 Turn(deathDir, drift * 50f), 45f, 0.15f);
+                                 Turn(deathDir, drift * 50f), 45f);
                     }
                     else // final fall-over: release the drive
-                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f, 0.15f);
+                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f);
                     break;
 
                 case DeathStyle.Stumble:
                     if (p < 0.8f)
                     {
                         Vector3 outDir = Turn(deathDir, drift * 35f);
-                        SetDrive(outDir, Mathf.Lerp(1f, 0.45f, p) * lurch, outDir, 70f, 0.15f);
+                        SetDrive(outDir, Mathf.Lerp(1f, 0.45f, p) * lurch, outDir, 70f);
                     }
                     else
                     {
-                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f, 0.15f);
+                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f);
                         torso.AddTorque(Vector3.Cross(Vector3.up, deathDir) * 10f, ForceMode.Acceleration);
                     }
                     break;
@@ -365,15 +365,15 @@ namespace CinematicOverhaul
                         // window.
                         Vector3 pathfind = Turn(deathDir, spinSign * 300f * p); // goal orbits around
                         bool coast = p < 0.8f;
-                        SetDrive(pathfind, (coast ? 0.55f : 0f) * lurch, facing, yaw * 1.6f, 0.15f);
+                        SetDrive(pathfind, (coast ? 0.55f : 0f) * lurch, facing, yaw * 1.6f);
                         break;
                     }
 
                 case DeathStyle.Knees:
-                    if (p < 0.18f) SetDrive(deathDir, 0.5f, -deathDir, 60f, 0.15f); // brief stumble first
+                    if (p < 0.18f) SetDrive(deathDir, 0.5f, -deathDir, 60f); // brief stumble first
                     else
                     {
-                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f, 0.15f);
+                        SetDrive(Vector3.zero, 0f, FacingNow(), 0f);
                         if (p < 0.8f)
                         {
                             if (!kneeling) BeginKneel();
@@ -408,7 +408,7 @@ namespace CinematicOverhaul
                         bool holding = reachHand != null && HasGrip(reachHand);
                         // The drive stops once the hand has a grip, so the grip itself holds the
                         // body against the ally.
-                        SetDrive(to, holding ? 0f : 0.9f * Mathf.Max(0.4f, lurch), to, 120f, 0.15f);
+                        SetDrive(to, holding ? 0f : 0.9f * Mathf.Max(0.4f, lurch), to, 120f);
                     }
                     break;
             }
@@ -426,10 +426,10 @@ namespace CinematicOverhaul
             Vector3 to = Flat(-wallNormal).normalized;
             if (wPhase != WallPhase.None) return;                  // the wall catch owns it now
             if (wDone)
-            { SetDrive(Vector3.zero, 0f, to, 0f, 0.15f); return; }
+            { SetDrive(Vector3.zero, 0f, to, 0f); return; }
             if (!wallContact)                                     // ---- reaching ----
             {
-                SetDrive(to, Mathf.Lerp(1.1f, 0.7f, p) * Mathf.Max(0.5f, lurch), to, 120f, 0.15f);
+                SetDrive(to, Mathf.Lerp(1.1f, 0.7f, p) * Mathf.Max(0.5f, lurch), to, 120f);
                 // The hand reaches between 0.85 and 1.8 scale units from the wall plane. At 0.85
                 // the body makes contact.
                 if (a < 1.8f * Scale && a >= 0.85f * Scale)        // hand comes up a moment before the body does
@@ -456,13 +456,13 @@ namespace CinematicOverhaul
                     OverhaulManager.ReportDrama(Position, 3f);
                 }
                 else if (p > 0.85f)                                // nothing within reach this close to the end
-                    SetDrive(Vector3.zero, 0f, to, 0f, 0.15f);
+                    SetDrive(Vector3.zero, 0f, to, 0f);
                 return;
             }
             // ---- in contact: hold on, then slide down ----
             float t = Mathf.Clamp01((now - wallContactStart) / Mathf.Max(0.3f, mortalUntil - wallContactStart));
-            if (wallBackTo) SetDrive(to, t < 0.4f ? 0.3f : 0f, -to, 140f, 0.15f);
-            else SetDrive(to, t < 0.3f ? 0.2f : 0f, to, 120f, 0.15f);
+            if (wallBackTo) SetDrive(to, t < 0.4f ? 0.3f : 0f, -to, 140f);
+            else SetDrive(to, t < 0.3f ? 0.2f : 0f, to, 120f);
             Vector3 across = Vector3.Cross(Vector3.up, wallNormal).normalized;
             float up = Mathf.Lerp(0.25f, -0.3f, t) * Scale;       // reaches up, then hangs down onto it
             Vector3 left = WallPointNear(torso.position + Vector3.up * up - across * 0.32f * Scale),
