@@ -521,7 +521,9 @@ namespace CinematicOverhaul
             if (now < v5NextFinisher || brain.IsRanged || IsBeast || !BodyFree || InDuel || v5KickPhase > 0) return;
             if (!(MainWeapon is MeleeWeapon) || HeroDirector.NearestEnemy(this, Position, 3.5f * Scale) != null) return;
             v5Scan.Clear();
-            OverhaulManager.Query(Position, 7f * Scale, v5Scan);
+            // The grid holds only the living and a downed body is mortal, so every unit is looked at;
+            // those within 7 m (scaled) count.
+            v5Scan.AddRange(All);
             OverhaulUnit v = null;
             float vd = float.MaxValue;
             for (int i = 0; i < v5Scan.Count; i++)
@@ -534,7 +536,7 @@ namespace CinematicOverhaul
                 if (u.V5FinishedBy != null && u.V5FinishedBy.Act == HeroAct.Execute && u.V5FinishedBy.IsAlive) continue;
                 if (u.torso == null || u.IsBeast) continue;
                 float d = Flat(u.Position - Position).magnitude;
-                if (d < vd) { vd = d; v = u; }
+                if (d < vd && d <= 7f * Scale) { vd = d; v = u; }
             }
             if (v == null) return;
             // A failed roll waits 4 to 7 s. A committed finisher waits 14 to 24 s.

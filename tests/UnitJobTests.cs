@@ -310,6 +310,20 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J17_MeleeDuels_ADownedEnemyAloneGetsAFinisher()
+        {
+            using (With(Cfg5.FinisherChance, 1f))
+            {
+                World.Battle("melee:1", "melee:1");
+                OverhaulUnit ou = World.Unit(Host.Red[0]);
+                DataHandler v = GameWorld.Spawn(UnitKind.Melee, Team.Blue, Host.Red[0].transform.position + new Vector3(5f, 0f, 0f), Vector3.left);
+                World.Frames(2);
+                Assert.True(World.Unit(v).ForceDowned());
+                Assert.True(World.Until(() => ou.Act == HeroAct.Execute, 60 * 3), "no finisher");
+            }
+        }
+
+        [Fact]
         public void J18_Fire_AGunpowderBlastSetsAUnitBurning()
         {
             using (With(Cfg52.GunpowderFireChance, 1f))
