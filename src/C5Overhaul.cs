@@ -217,13 +217,15 @@ internal static class V5Hooks
         if (!extendedBurns.Contains(id))
         {
             extendedBurns.Add(id);
+            // Noted as the template before its time is stretched, so a fire cloned from it is
+            // stretched once, on its own first ping.
+            StretchFireVisuals(d);
             // The two clamped factors multiply, e.g. a duration of 2 and a fire length of 1.5 give
             // 3x effectTime. The full range is 0.0625..80.
             float burnScale = Mathf.Clamp(Cfg5.BurnDuration.Value, 0.25f, 10f)
                             * Mathf.Clamp(Cfg52.FireLength != null ? Cfg52.FireLength.Value : 1f, 0.25f, 8f);
             // Scales that are within 1% of 1 are skipped, as is a non-positive effectTime.
             if (Mathf.Abs(burnScale - 1f) > 0.01f && d.effectTime > 0f) d.effectTime *= burnScale;
-            StretchFireVisuals(d);
         }
         u.NoteBurn(d);
     }

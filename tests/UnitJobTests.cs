@@ -329,12 +329,18 @@ namespace CinematicOverhaul.Tests
             using (With(Cfg52.GunpowderFireChance, 1f))
             {
                 World.Battle("melee:1", "melee:1", 5);
+                // As at a start: no fire seen yet, so the first is the plug-in's own and kept as the template.
+                typeof(FireStarter).GetField("template", All).SetValue(null, null);
                 DataHandler d = Host.Red[0];
                 Blast(d.mainRig.position + new Vector3(0f, 0f, 0.3f), 30f, 3f, "Grenade");
                 Assert.NotEmpty(d.GetComponentsInChildren<DamageOverTimeEffect>());
                 float h = d.health;
                 World.Frames(30);
                 Assert.True(d.health < h, "no burn damage");
+                // A second fire, copied from the first, burns as long as the first.
+                DataHandler e = Host.Blue[0];
+                Blast(e.mainRig.position + new Vector3(0f, 0f, -0.3f), 30f, 3f, "Grenade");
+                Assert.Equal(d.GetComponentInChildren<DamageOverTimeEffect>().effectTime, e.GetComponentInChildren<DamageOverTimeEffect>().effectTime);
             }
         }
 
