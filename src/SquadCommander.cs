@@ -159,10 +159,11 @@ namespace CinematicOverhaul
             squadOf.Clear();
         }
 
+        // Animals keep out of squads: they neither call orders nor take them.
         private static bool Eligible(OverhaulUnit u)
         {
             return u != null && u.IsAlive && u.unit != null && u.torso != null && !u.IsArtillery
-                && !u.unit.IsRider && !u.brain.IsPossessed;
+                && !u.unit.IsRider && !u.brain.IsPossessed && !u.IsBeast;
         }
 
         // Drops the dead and the gone, hands leadership on and dissolves empty squads.
@@ -437,7 +438,7 @@ namespace CinematicOverhaul
                 default: bank = ShoutAdvance; break;
             }
             s.lastShout = now;
-            SayAt(who, bank[Random.Range(0, bank.Length)]);
+            HeroDirector.Say(who, bank);
         }
 
         void OnGUI()

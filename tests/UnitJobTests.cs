@@ -238,6 +238,12 @@ namespace CinematicOverhaul.Tests
             }
         }
 
+        // The lines a squad leader calls its orders with.
+        static readonly HashSet<string> Shouts = new HashSet<string>(new[] { SquadCommander.ShoutAdvance, SquadCommander.ShoutFlank,
+            SquadCommander.ShoutHold, SquadCommander.ShoutCharge, SquadCommander.ShoutFallBack, SquadCommander.ShoutEngage }.SelectMany(b => b));
+
+        static bool ShoutShown() => World.Screen().Split('\n').Any(Shouts.Contains);
+
         [Fact]
         public void J14_Squads_OrdersAreGivenAndLinesShownOverHeads()
         {
@@ -408,6 +414,9 @@ namespace CinematicOverhaul.Tests
                 World.Frames(1);
                 Assert.Contains("Grr!", World.Screen());
             }
+            // Nor do they call squad orders.
+            World.Battle("animal:3", "animal:3");
+            Assert.False(World.Until(ShoutShown, 60 * 2), "an animal called a squad order");
         }
 
         [Fact]
