@@ -247,19 +247,15 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J14_Squads_OrdersAreGivenAndLinesShownOverHeads()
         {
-            var spoken = new HashSet<string>(typeof(OverhaulUnit).Assembly.GetTypes()
-                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Where(f => f.FieldType == typeof(string[]) && f.IsInitOnly)
-                .SelectMany(f => (string[])f.GetValue(null) ?? new string[0]));
-            using (With(Cfg.DebugLog, true))
-            {
-                int mark = World.LogMark();
-                World.Battle("melee:4", "melee:4");
-                bool said = false;
-                World.Until(() => (said |= World.Screen().Split('\n').Any(spoken.Contains)) && World.LoggedSince(mark, "Squad "), 60 * 15);
-                Assert.True(World.LoggedSince(mark, "Squad "), "no squad order");
-                Assert.True(said, "nothing said over a head");
-            }
+            World.Battle("melee:4", "melee:4");
+            var squads = (List<Squad>)Get(typeof(SquadCommander).GetField("inst", All).GetValue(null), "squads");
+            // Squads start on Advance; a member other than the leader takes up a later order.
+            bool Followed() => squads.Any(s => s.order != SquadOrder.Advance
+                && s.members.Any(m => m != s.leader && Get<SquadOrder>(m.brain, "seenOrder") == s.order));
+            bool said = false, followed = false;
+            World.Until(() => (said |= ShoutShown()) & (followed |= Followed()), 60 * 15);
+            Assert.True(followed, "no squad order taken up by a member");
+            Assert.True(said, "no squad order called over a head");
         }
 
         [Fact]
