@@ -104,6 +104,10 @@ namespace CinematicOverhaul.Tests
             // Leaving the battle leaves no facing-weapon cache or impact particles behind.
             var facing = (System.Collections.IDictionary)typeof(OverhaulUnit).GetField("facingWeapons", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             Assert.True(World.Until(() => facing.Count > 0, 600), "no ranged weapon looked at");
+            // A blast behind the red line throws dust whatever the fight has done so far.
+            var shell = new GameObject("Cannon Shell");
+            shell.transform.position = new Vector3(0f, 0.2f, -14f);
+            shell.AddComponent<Explosion>();
             ParticleSystem puffs = null;
             Assert.True(World.Until(() => (puffs = Resources.FindObjectsOfTypeAll<ParticleSystem>().FirstOrDefault(p => p.name == "CO_Puffs")) != null
                 && puffs.particleCount > 0, 900), "no impact puffs");
