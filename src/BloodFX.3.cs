@@ -446,6 +446,11 @@ namespace CinematicOverhaul
                     s.nextRay = now + 0.12f;
                     if (GroundBelow(BodyPoint(s.u) + Vector3.up * 0.3f * s.u.Scale, 1.2f * s.u.Scale, out Vector3 hit, out Vector3 hitNormal))
                     { s.pos = hit; s.normal = hitNormal; }
+                    // The body lies in the blood it bleeds: now and then the hips or chest resting
+                    // in it (within 40 cm of the pool's point) soak some up.
+                    Rigidbody lying = s.u.hip != null && UnityEngine.Random.value < 0.5f ? s.u.hip : s.u.torso;
+                    if (UnityEngine.Random.value < 0.1f && (lying.worldCenterOfMass - s.pos).sqrMagnitude < 0.16f * s.u.Scale * s.u.Scale)
+                        UnitSplatter.Soak(s.u, lying, s.pos, 0.14f);
                 }
                 // Durations below half a second are treated as 0.5 so k cannot jump straight to 1.
                 float k = Mathf.Clamp01((now - s.start) / Mathf.Max(0.5f, s.dur));

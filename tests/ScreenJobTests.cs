@@ -116,6 +116,21 @@ namespace CinematicOverhaul.Tests
             Assert.True(splashed, "no splatter on the bystander");
         }
 
+        // J30: a body lying in the pool it bleeds gets soaked (a soak mark, cell 11, on its hips or chest).
+        [Fact]
+        public void J30_BodyLyingInItsPoolIsSoaked()
+        {
+            World.Battle("melee:1", "");
+            OverhaulUnit u = World.Unit(Red(0));
+            Hit(Red(0), 1000f, Vector3.forward);
+            Assert.True(World.Until(() => u.PoolCount > 0, 1200), "no pool under the body");
+            static IEnumerable<object> Of(object o, string name) =>
+                ((System.Collections.IEnumerable)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o)).Cast<object>();
+            bool Soaked() => u.GetComponent<BodyWounds>() is BodyWounds w
+                && Of(w, "parts").Any(p => Of(p, "marks").Any(m => (int)m.GetType().GetField("cell").GetValue(m) == 11));
+            Assert.True(World.Until(Soaked, 600), "the body lying in its pool is not soaked");
+        }
+
         // J31: weapon hits in the fight soak blood into the clothes: a "CO_Stain" skinned overlay on the body.
         [Fact]
         public void J31_WeaponHitsSoakStainIntoClothes()
