@@ -317,8 +317,9 @@ namespace CinematicOverhaul.Tests
             using (With(Cfg5.FinisherChance, 1f))
             {
                 World.Battle("melee:1", "melee:1");
-                OverhaulUnit ou = World.Unit(Host.Red[0]);
-                DataHandler v = GameWorld.Spawn(UnitKind.Melee, Team.Blue, Host.Red[0].transform.position + new Vector3(5f, 0f, 0f), Vector3.left);
+                // Off to the side, far from the fight, so no other enemy comes near.
+                OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -22f), Vector3.right));
+                DataHandler v = GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-19f, 0f, -22f), Vector3.left);
                 World.Frames(2);
                 Assert.True(World.Unit(v).ForceDowned());
                 Assert.True(World.Until(() => ou.Act == HeroAct.Execute, 60 * 3), "no finisher");
