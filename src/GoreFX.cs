@@ -604,7 +604,7 @@ namespace CinematicOverhaul
                 float len = rim.meanR * Mathf.Lerp(0.6f, 1.6f, brut / 3f) * Rnd(rng, 0.7f, 1.2f);
                 var go = new GameObject("CO_FleshStrip");
                 Show(go, StripMesh(len, rim.meanR * Rnd(rng, 0.25f, 0.4f), rng), mat);
-                Place(go.transform, parent, p, Quaternion.LookRotation(outDir, rim.Dir(ang)), Vector3.one);
+                Place(go.transform, parent, p, Quaternion.LookRotation(outDir, rim.Dir(ang)), Vector3.one * Cfg57.Bits);
                 go.AddComponent<Dangle>();
             }
         }
@@ -621,10 +621,10 @@ namespace CinematicOverhaul
             BuildCap(parent, rim, closes, rng);
             if (closes && Cfg.BoneStumps.Value)
             {
-                float len = rim.meanR * Mathf.Lerp(1.3f, 2.4f, brut / 3f) * Rnd(rng, 0.85f, 1.15f);
+                float len = rim.meanR * Mathf.Lerp(1.3f, 2.4f, brut / 3f) * Rnd(rng, 0.85f, 1.15f) * Cfg57.Bone;
                 Vector3 off = (rim.u * Rnd(rng, -1f, 1f) + rim.v * Rnd(rng, -1f, 1f)) * rim.meanR * 0.12f;
                 Vector3 bdir = (rim.a + rim.u * Rnd(rng, -0.15f, 0.15f) + rim.v * Rnd(rng, -0.15f, 0.15f)).normalized;
-                AddBone(parent, rim.c + off + rim.a * (rim.Top - len * 0.55f), bdir, len, rim.meanR * 0.24f, rng);
+                AddBone(parent, rim.c + off + rim.a * (rim.Top - len * 0.55f), bdir, len, rim.meanR * 0.24f * Cfg57.Bone, rng);
             }
             if (Cfg.DanglingFlesh.Value)
             {
@@ -655,11 +655,11 @@ namespace CinematicOverhaul
             Vector3 outDir = side.sqrMagnitude > 1e-8f ? side.normalized : Vector3.up;
             Vector3 axis = along.sqrMagnitude > 1e-8f ? along.normalized : Vector3.forward;
             Vector3 dir = (outDir * 0.75f + axis * (rng.Next(2) == 0 ? -0.45f : 0.45f)).normalized;
-            float len = 0.16f * scale * Rnd(rng, 0.8f, 1.2f);
-            AddBone(parent, point - dir * len * 0.55f, dir, len, 0.018f * scale, rng);
+            float len = 0.16f * scale * Rnd(rng, 0.8f, 1.2f) * Cfg57.Bone;
+            AddBone(parent, point - dir * len * 0.55f, dir, len, 0.018f * scale * Cfg57.Bone, rng);
             Rim rim = Basis(point + outDir * 0.003f * scale, outDir);
             float total = 0f;
-            for (int b = 0; b < Bins; b++) { rim.radii[b] = 0.035f * scale * Rnd(rng, 0.75f, 1.2f); total += rim.radii[b]; }
+            for (int b = 0; b < Bins; b++) { rim.radii[b] = 0.035f * scale * Rnd(rng, 0.75f, 1.2f) * Cfg57.Bits; total += rim.radii[b]; }
             rim.meanR = total / Bins;
             BuildCap(parent, rim, true, rng);
             if (Cfg.DanglingFlesh.Value && rng.NextDouble() < 0.5)
@@ -738,7 +738,7 @@ namespace CinematicOverhaul
                 var go = new GameObject(shard ? "CO_BoneShard" : "CO_Chunk");
                 go.layer = 9;
                 go.transform.SetPositionAndRotation(p + UnityEngine.Random.insideUnitSphere * size * 0.5f, UnityEngine.Random.rotation);
-                float s = size * UnityEngine.Random.Range(0.5f, 1.1f);
+                float s = size * UnityEngine.Random.Range(0.5f, 1.1f) * (shard ? Cfg57.Bone : Cfg57.Bits);
                 go.transform.localScale = Vector3.one * s;
                 var mr = Show(go, mesh, shard ? BoneMat : flesh);
                 mr.shadowCastingMode = ShadowCastingMode.On;
