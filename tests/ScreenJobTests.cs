@@ -415,8 +415,8 @@ namespace CinematicOverhaul.Tests
             {
                 Cfg.DebugLog.Value = true;
                 Hit(Red(1), 20f, Vector3.forward);
-                World.Frames(2);
-                Assert.True(World.LoggedSince(mark, "Physics (last 20s):"));
+                // Within 20 s, however long ago an earlier test with DebugLog on had its summary.
+                Assert.True(World.Until(() => World.LoggedSince(mark, "Physics (last 20s):"), 60 * 21));
             }
             finally { Cfg.DebugLog.Value = false; }
         }
