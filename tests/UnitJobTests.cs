@@ -269,22 +269,24 @@ namespace CinematicOverhaul.Tests
             World.End();
         }
 
+        // The lines a squad leader calls its orders with.
+        static readonly HashSet<string> Shouts = new HashSet<string>(new[] { SquadCommander.ShoutAdvance, SquadCommander.ShoutFlank,
+            SquadCommander.ShoutHold, SquadCommander.ShoutCharge, SquadCommander.ShoutFallBack, SquadCommander.ShoutEngage }.SelectMany(b => b));
+
+        static bool ShoutShown() => World.Screen().Split('\n').Any(Shouts.Contains);
+
         [Fact]
         public void J14_Squads_OrdersAreGivenAndLinesShownOverHeads()
         {
-            var spoken = new HashSet<string>(typeof(OverhaulUnit).Assembly.GetTypes()
-                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Where(f => f.FieldType == typeof(string[]) && f.IsInitOnly)
-                .SelectMany(f => (string[])f.GetValue(null) ?? new string[0]));
-            using (With(Cfg.DebugLog, true))
-            {
-                int mark = World.LogMark();
-                World.Battle("melee:4", "melee:4");
-                bool said = false;
-                World.Until(() => (said |= World.Screen().Split('\n').Any(spoken.Contains)) && World.LoggedSince(mark, "Squad "), 60 * 15);
-                Assert.True(World.LoggedSince(mark, "Squad "), "no squad order");
-                Assert.True(said, "nothing said over a head");
-            }
+            World.Battle("melee:4", "melee:4");
+            var squads = (List<Squad>)Get(typeof(SquadCommander).GetField("inst", All).GetValue(null), "squads");
+            // Squads start on Advance; a member other than the leader takes up a later order.
+            bool Followed() => squads.Any(s => s.order != SquadOrder.Advance
+                && s.members.Any(m => m != s.leader && Get<SquadOrder>(m.brain, "seenOrder") == s.order));
+            bool said = false, followed = false;
+            World.Until(() => (said |= ShoutShown()) & (followed |= Followed()), 60 * 15);
+            Assert.True(followed, "no squad order taken up by a member");
+            Assert.True(said, "no squad order called over a head");
         }
 
         [Fact]
@@ -354,17 +356,38 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J17_MeleeDuels_ADownedEnemyAloneGetsAFinisher()
+        {
+            using (With(Cfg5.FinisherChance, 1f))
+            {
+                World.Battle("melee:1", "melee:1");
+                // Off to the side, far from the fight, so no other enemy comes near.
+                OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -22f), Vector3.right));
+                DataHandler v = GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-19f, 0f, -22f), Vector3.left);
+                World.Frames(2);
+                Assert.True(World.Unit(v).ForceDowned());
+                Assert.True(World.Until(() => ou.Act == HeroAct.Execute, 60 * 3), "no finisher");
+            }
+        }
+
+        [Fact]
         public void J18_Fire_AGunpowderBlastSetsAUnitBurning()
         {
             using (With(Cfg52.GunpowderFireChance, 1f))
             {
                 World.Battle("melee:1", "melee:1", 5);
+                // As at a start: no fire seen yet, so the first is the plug-in's own and kept as the template.
+                typeof(FireStarter).GetField("template", All).SetValue(null, null);
                 DataHandler d = Host.Red[0];
                 Blast(d.mainRig.position + new Vector3(0f, 0f, 0.3f), 30f, 3f, "Grenade");
                 Assert.NotEmpty(d.GetComponentsInChildren<DamageOverTimeEffect>());
                 float h = d.health;
                 World.Frames(30);
                 Assert.True(d.health < h, "no burn damage");
+                // A second fire, copied from the first, burns as long as the first.
+                DataHandler e = Host.Blue[0];
+                Blast(e.mainRig.position + new Vector3(0f, 0f, -0.3f), 30f, 3f, "Grenade");
+                Assert.Equal(d.GetComponentInChildren<DamageOverTimeEffect>().effectTime, e.GetComponentInChildren<DamageOverTimeEffect>().effectTime);
             }
         }
 
@@ -480,6 +503,9 @@ namespace CinematicOverhaul.Tests
                 World.Frames(1);
                 Assert.Contains("Grr!", World.Screen());
             }
+            // Nor do they call squad orders.
+            World.Battle("animal:3", "animal:3");
+            Assert.False(World.Until(ShoutShown, 60 * 2), "an animal called a squad order");
         }
 
         [Fact]
