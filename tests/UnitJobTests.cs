@@ -186,6 +186,12 @@ namespace CinematicOverhaul.Tests
             Blast(d.mainRig.position + new Vector3(3f, 0f, 0f), 150f, 0.5f);
             Assert.Equal(health, d.health);                        // out of the blast's reach
             Assert.True(ou.Stress > 0.065f, "stress " + ou.Stress);
+
+            // Knocked flat, the unit is shell-shocked once its muscles have come back.
+            d.ragdollControl = 0f;
+            using (With(Cfg.ShellShockChance, 100f))
+                Blast(d.mainRig.position + new Vector3(3.5f, 0f, 0f), 150f, 3f);
+            Assert.True(World.Until(() => Get(ou, "mood").ToString() == "Shock", 60 * 5), "no shell shock");
         }
 
         [Fact]

@@ -269,10 +269,14 @@ public class DataHandler : MonoBehaviour
         health = Mathf.Min(health, maxHealth);
     }
 
+    // How fast a living unit's muscle control comes back after a hit or a fall lowered it, per second.
+    private const float controlRecovery = 0.4f;
+
     private void Update()
     {
         if (dontMoveFor > 0f) dontMoveFor -= Time.deltaTime;
         if (cantFallForSeconds > 0f) cantFallForSeconds -= Time.deltaTime;
+        if (!Dead && ragdollControl < 1f) ragdollControl = Mathf.Min(1f, ragdollControl + controlRecovery * Time.deltaTime);
     }
 }
 
