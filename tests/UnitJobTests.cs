@@ -120,12 +120,20 @@ namespace CinematicOverhaul.Tests
             Shoot(d, d.mainRig, "Arrow", 40f, Vector3.right);
             float afterHit = d.health;
             Assert.True(Get<float>(World.Unit(d), "woundBleed") > 0f);
-            World.Frames(60);
+            // The free (left) hand presses the wound: a joint from it to the body.
+            bool clutched = false;
+            using (With(Cfg.ClutchChance, 5f))
+                for (int i = 0; i < 60; i++)
+                {
+                    World.Frames(1);
+                    clutched |= d.leftHand.GetComponents<SpringJoint>().Any(j => j.connectedBody != null && j.connectedBody.GetComponentInParent<DataHandler>() == d);
+                }
             Assert.True(d.health < afterHit - 0.5f, "health " + d.health + " after the hit " + afterHit);
+            Assert.True(clutched, "no hand on the wound");
         }
 
         [Fact]
-        public void J06_Fractures_ABrokenLegSoftensItsJoint()
+        public void J06_Fractures_ASwordBreaksALegAndItsJointSoftens()
         {
             World.Battle("melee:1", "melee:1");
             DataHandler d = Host.Red[0];

@@ -193,8 +193,8 @@ public class HoldingHandler : MonoBehaviour
 
     public Holdable rightObject;
     public Holdable leftObject;
-    public HandActivity rightHandActivity = HandActivity.NotHolding;
-    public HandActivity leftHandActivity = HandActivity.NotHolding;
+    public HandActivity rightHandActivity = HandActivity.None;
+    public HandActivity leftHandActivity = HandActivity.None;
     public Rigidbody rightHand;
     public Rigidbody leftHand;
     private Joint rightHandJoint;
@@ -258,13 +258,13 @@ public class HoldingHandler : MonoBehaviour
         if (rightObject != null && rightObject.gameObject == weapon)
         {
             Release(rightObject, ref rightHandJoint);
-            if (leftHandActivity == HandActivity.HoldingRightObject) { if (leftHandJoint != null) Destroy(leftHandJoint); leftHandJoint = null; leftHandActivity = HandActivity.NotHolding; }
-            rightObject = null; rightHandActivity = HandActivity.NotHolding; any = true;
+            if (leftHandActivity == HandActivity.HoldingRightObject) { if (leftHandJoint != null) Destroy(leftHandJoint); leftHandJoint = null; leftHandActivity = HandActivity.None; }
+            rightObject = null; rightHandActivity = HandActivity.None; any = true;
         }
         if (leftObject != null && leftObject.gameObject == weapon)
         {
             Release(leftObject, ref leftHandJoint);
-            leftObject = null; leftHandActivity = HandActivity.NotHolding; any = true;
+            leftObject = null; leftHandActivity = HandActivity.None; any = true;
         }
         return any;
     }
@@ -274,7 +274,7 @@ public class HoldingHandler : MonoBehaviour
         if (rightObject != null) LetGoOfWeapon(rightObject.gameObject);
         if (leftObject != null) LetGoOfWeapon(leftObject.gameObject);
         if (leftHandJoint != null) { Destroy(leftHandJoint); leftHandJoint = null; }
-        rightHandActivity = leftHandActivity = HandActivity.NotHolding;
+        rightHandActivity = leftHandActivity = HandActivity.None;
     }
 
     private static void Release(Holdable h, ref Joint joint)
