@@ -1,6 +1,7 @@
 // One test per unit job (J04-J25 of the jobs list), each through the plug-in as the program joins it:
-// the game's own hit paths (ProjectileHit.DoGameplayEffects, Explosion.Explode, Unit.Attack), the battle
-// loop ticking frames, and the OverhaulUnit the DataHandler.Start hook attached.
+// the game's own hit paths (ProjectileHit.DoGameplayEffects, Explosion.Explode, Unit.Attack,
+// MeleeWeapon.Attack), the battle loop ticking frames, and the OverhaulUnit the DataHandler.Start hook
+// attached.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,6 +78,25 @@ namespace CinematicOverhaul.Tests
             UnityEngine.Object.Destroy(go);
         }
 
+        // An enemy swordsman steps up to the target and swings at one part of it through the game's
+        // MeleeWeapon.Attack; the blow lands on whatever part the swing reaches.
+        static void Swing(DataHandler target, Transform part, float damage = 35f)
+        {
+            target.unit.attackCounter = -100f;
+            Vector3 facing = target.characterForwardObject.forward; facing.y = 0f; facing.Normalize();
+            Team team = target.unit.Team == Team.Red ? Team.Blue : Team.Red;
+            DataHandler a = GameWorld.Spawn(UnitKind.Melee, team, target.transform.position + facing * 1.3f, -facing);
+            a.unit.attackCounter = -100f;                          // no swings of its own
+            World.Frames(2);
+            var sword = (MeleeWeapon)a.weaponHandler.rightWeapon;
+            sword.GetComponent<CollisionWeapon>().damage = damage;
+            sword.internalCounter = sword.internalCooldown;
+            sword.SetSpecificSwingDirection(part.position - sword.rigidbody.position);
+            using (With(Cfg.SwingTechniques, false))
+                sword.Attack(part.position, target.mainRig, Vector3.zero);
+            World.Frames(12);
+        }
+
         static int Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g != null && g.name == name);
 
         static long Emitted(string name) => Resources.FindObjectsOfTypeAll<ParticleSystem>().Where(p => p != null && p.name == name).Sum(p => p.emittedCount);
@@ -110,6 +130,12 @@ namespace CinematicOverhaul.Tests
             Assert.Equal(1000f - 80f, d.health, 2);              // 40 x HeadshotMultiplier 2
             Assert.True(Diag.Reactions > reactions);
             Assert.True(Get<float>(World.Unit(d), "staggerTimer") > 0f);
+
+            // A sword swung at the head lands there, as a melee headshot (half the bonus: x21).
+            d.maxHealth = d.health = 10000f;
+            using (With(Cfg.HeadshotMultiplier, 41f))
+                Swing(d, d.head);
+            Assert.True(d.health < 10000f - 400f, "health " + d.health);
         }
 
         [Fact]
@@ -142,20 +168,20 @@ namespace CinematicOverhaul.Tests
             float spring = joint.slerpDrive.positionSpring;
             using (With(Cfg.BoneBreakChance, 1000f))
             using (With(Cfg.GoreEnabled, false))
-                Shoot(d, leg, "Arrow", 40f, Vector3.right);
+                Swing(d, leg.transform);
             OverhaulUnit ou = World.Unit(d);
             Assert.True(ou.BrokenLegL || ou.BrokenLegR);
             Assert.True(joint.slerpDrive.positionSpring < spring * 0.1f, "spring " + joint.slerpDrive.positionSpring);
         }
 
         [Fact]
-        public void J07_Dismemberment_AHeavyShotTearsALimbOffIntoAGib()
+        public void J07_Dismemberment_AKillingSwordBlowTakesAnArmOffIntoAGib()
         {
             World.Battle("melee:1", "melee:1");
             DataHandler d = Host.Red[0];
             int gibs = Named("CO_Gib");
             using (With(Cfg.DismemberChance, 50f))
-                Shoot(d, Rig(d.leftArm), "Boulder", 90f, Vector3.right, 30f);
+                Swing(d, d.leftArm, 400f);
             OverhaulUnit ou = World.Unit(d);
             // The limb tears for a moment before it comes off.
             Assert.True(World.Until(() => ou.LostArmL || ou.LostArmR, 120), "no arm lost");

@@ -73,6 +73,7 @@ public class MeleeWeapon : Weapon
     public float swingTime = 0.35f;
     private Vector3 specificSwingDirection;
     private float swingEnd, strikeAt;
+    private Vector3 swingFrom;
     private Rigidbody swingTarget;
     private bool struck;
 
@@ -87,6 +88,7 @@ public class MeleeWeapon : Weapon
         swingTarget = targetRig;
         swingEnd = Time.time + swingTime;
         strikeAt = Time.time + swingTime * 0.4f;
+        swingFrom = rigidbody != null ? rigidbody.position : transform.position;
         CollisionWeapon cw = GetComponent<CollisionWeapon>();
         if (cw != null) cw.NewSwing();
         Vector3 dir = SwingDirection(targetPosition, forcedDirection);
@@ -113,7 +115,6 @@ public class MeleeWeapon : Weapon
             // The blade reaches the struck body when it is within the weapon's reach of the wielder.
             if (swingTarget != null && connectedData != null && connectedData.mainRig != null && !connectedData.Dead)
             {
-                Vector3 from = rigidbody != null ? rigidbody.position : transform.position;
                 Vector3 closest = swingTarget.position;
                 float reach = Vector3.Distance(connectedData.mainRig.position, closest);
                 CollisionWeapon cw = GetComponent<CollisionWeapon>();
@@ -122,14 +123,51 @@ public class MeleeWeapon : Weapon
                     Vector3 dir = SwingDirection(closest, Vector3.zero);
                     Vector3 weaponVel = dir * swingSpeed;
                     if (rigidbody != null && rigidbody.velocity.sqrMagnitude > weaponVel.sqrMagnitude) weaponVel = rigidbody.velocity;
-                    Collider col = swingTarget.GetComponent<Collider>();
-                    Vector3 point = col != null ? col.ClosestPoint(from) : closest;
-                    Vector3 normal = (from - point).sqrMagnitude > 0.0001f ? (from - point).normalized : -dir;
-                    cw.OnCollisionEnter(GameCollisions.Make(swingTarget, col, point, normal, swingTarget.velocity - weaponVel));
+                    Rigidbody part = StruckPart(dir, out Vector3 point);
+                    Collider col = part.GetComponent<Collider>();
+                    Vector3 normal = (swingFrom - point).sqrMagnitude > 0.0001f ? (swingFrom - point).normalized : -dir;
+                    cw.OnCollisionEnter(GameCollisions.Make(part, col, point, normal, part.velocity - weaponVel));
                 }
             }
         }
         if (now >= swingEnd) { isSwinging = false; specificSwingDirection = Vector3.zero; }
+    }
+
+    // The part of the target's body the swing meets first along its path from where it began;
+    // when the path meets none, the part passing nearest to it.
+    private Rigidbody StruckPart(Vector3 dir, out Vector3 point)
+    {
+        DataHandler target = swingTarget.GetComponentInParent<DataHandler>();
+        Rigidbody[] parts = target != null && target.allRigs != null ? target.allRigs.AllRigs : new[] { swingTarget };
+        float length = maxRange + 1.5f;
+        Ray path = new Ray(swingFrom, dir);
+        Rigidbody best = null;
+        float bestD = float.MaxValue;
+        point = swingTarget.position;
+        for (int i = 0; i < parts.Length; i++)
+        {
+            Collider c = BodyCollider(parts[i], target);
+            if (c != null && c.Raycast(path, out RaycastHit h, length) && h.distance < bestD) { bestD = h.distance; best = parts[i]; point = h.point; }
+        }
+        if (best != null) return best;
+        for (int i = 0; i < parts.Length; i++)
+        {
+            Collider c = BodyCollider(parts[i], target);
+            if (c == null) continue;
+            Vector3 onPath = swingFrom + dir * Mathf.Clamp(Vector3.Dot(parts[i].worldCenterOfMass - swingFrom, dir), 0f, length);
+            Vector3 p = c.ClosestPoint(onPath);
+            float d = (p - onPath).sqrMagnitude;
+            if (d < bestD) { bestD = d; best = parts[i]; point = p; }
+        }
+        return best != null ? best : swingTarget;
+    }
+
+    // A part's collider while the part is still on the target's body (a cut-off limb is not).
+    private static Collider BodyCollider(Rigidbody part, DataHandler target)
+    {
+        if (part == null || (target != null && part.GetComponentInParent<DataHandler>() != target)) return null;
+        Collider c = part.GetComponent<Collider>();
+        return c != null && c.enabled ? c : null;
     }
 }
 
