@@ -104,6 +104,15 @@ namespace CinematicOverhaul.Tests
             // Leaving the battle leaves no facing-weapon cache or impact particles behind.
             var facing = (System.Collections.IDictionary)typeof(OverhaulUnit).GetField("facingWeapons", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             Assert.True(World.Until(() => facing.Count > 0, 600), "no ranged weapon looked at");
+            // A blast kicks up impact puffs (a battle's own impacts may all be over by now: it can be won).
+            var boom = new GameObject("Explosion");
+            boom.transform.position = new Vector3(0f, 0.2f, 0f);
+            var blast = boom.AddComponent<Explosion>();
+            blast.automatic = false;
+            blast.damage = 60f;
+            blast.radius = 2f;
+            blast.Explode();
+            UnityEngine.Object.Destroy(boom);
             ParticleSystem puffs = null;
             Assert.True(World.Until(() => (puffs = Resources.FindObjectsOfTypeAll<ParticleSystem>().FirstOrDefault(p => p.name == "CO_Puffs")) != null
                 && puffs.particleCount > 0, 900), "no impact puffs");
