@@ -46,7 +46,7 @@ namespace CinematicOverhaul.Tests
 
         // A projectile of the given name lands on a rig, as MoveTransform lands one: the game's
         // ProjectileHit.DoGameplayEffects deals the damage, the plug-in's hooks around it react.
-        static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f)
+        static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f, ObjectToSpawn[] spawns = null)
         {
             dir = dir.normalized;
             Vector3 at = rig.worldCenterOfMass - dir * 0.08f;
@@ -61,6 +61,7 @@ namespace CinematicOverhaul.Tests
             var ph = go.AddComponent<ProjectileHit>();
             ph.damage = damage;
             ph.force = force;
+            if (spawns != null) ph.objectsToSpawn = spawns;
             ph.DoGameplayEffects(new HitData { point = at, normal = -dir, rigidbody = rig, collider = rig.GetComponent<Collider>(), transform = rig.transform }, mt.velocity);
             UnityEngine.Object.Destroy(go);
         }
@@ -443,11 +444,16 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J24_Shock_ALightningHitConvulsesWithXRayBones()
         {
-            World.Battle("melee:1", "melee:1", 5);
-            DataHandler d = Host.Red[0];
-            Shoot(d, d.mainRig, "Lightning Bolt", 20f, Vector3.right);
-            Assert.True(World.Until(() => d.GetComponent<ShockXRay>() != null, 60), "no x-ray strobe");
-            Assert.NotEmpty(Get<System.Collections.IList>(d.GetComponent<ShockXRay>(), "bones").Cast<GameObject>());
+            World.Battle("melee:2", "melee:1", 5);
+            DataHandler d = Host.Red[0], next = Host.Red[1];
+            // The bolt's chain jumps on from the struck unit to the one beside it.
+            var chain = new GameObject("Chain Lightning");
+            chain.SetActive(false);
+            chain.AddComponent<ChainLightning>();
+            Shoot(d, d.mainRig, "Lightning Bolt", 20f, Vector3.right, spawns: new[] { new ObjectToSpawn { objectToSpawn = chain } });
+            UnityEngine.Object.Destroy(chain);
+            Assert.True(World.Until(() => d.GetComponent<ShockXRay>() != null && next.GetComponent<ShockXRay>() != null, 60), "no x-ray strobe");
+            Assert.NotEmpty(Get<System.Collections.IList>(next.GetComponent<ShockXRay>(), "bones").Cast<GameObject>());
         }
 
         [Fact]

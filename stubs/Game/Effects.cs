@@ -152,7 +152,8 @@ public class ChainLightning : MonoBehaviour
     public float jumpRange = 4f;
     public int jumps = 3;
 
-    private void Start() { DoEffect(); }
+    // The chain jumps as soon as it is spawned, still inside the projectile hit that spawned it.
+    private void Awake() { DoEffect(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoEffect()
