@@ -1,6 +1,7 @@
 // One test per unit job (J04-J25 of the jobs list), each through the plug-in as the program joins it:
-// the game's own hit paths (ProjectileHit.DoGameplayEffects, Explosion.Explode, Unit.Attack), the battle
-// loop ticking frames, and the OverhaulUnit the DataHandler.Start hook attached.
+// the game's own hit paths (ProjectileHit.DoGameplayEffects, Explosion.Explode, Unit.Attack,
+// MeleeWeapon.Attack), the battle loop ticking frames, and the OverhaulUnit the DataHandler.Start hook
+// attached.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace CinematicOverhaul.Tests
 
         // A projectile of the given name lands on a rig, as MoveTransform lands one: the game's
         // ProjectileHit.DoGameplayEffects deals the damage, the plug-in's hooks around it react.
-        static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f)
+        static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f, ObjectToSpawn[] spawns = null)
         {
             dir = dir.normalized;
             Vector3 at = rig.worldCenterOfMass - dir * 0.08f;
@@ -60,6 +61,7 @@ namespace CinematicOverhaul.Tests
             var ph = go.AddComponent<ProjectileHit>();
             ph.damage = damage;
             ph.force = force;
+            if (spawns != null) ph.objectsToSpawn = spawns;
             ph.DoGameplayEffects(new HitData { point = at, normal = -dir, rigidbody = rig, collider = rig.GetComponent<Collider>(), transform = rig.transform }, mt.velocity);
             UnityEngine.Object.Destroy(go);
         }
@@ -75,6 +77,25 @@ namespace CinematicOverhaul.Tests
             e.radius = radius;
             e.Explode();
             UnityEngine.Object.Destroy(go);
+        }
+
+        // An enemy swordsman steps up to the target and swings at one part of it through the game's
+        // MeleeWeapon.Attack; the blow lands on whatever part the swing reaches.
+        static void Swing(DataHandler target, Transform part, float damage = 35f)
+        {
+            target.unit.attackCounter = -100f;
+            Vector3 facing = target.characterForwardObject.forward; facing.y = 0f; facing.Normalize();
+            Team team = target.unit.Team == Team.Red ? Team.Blue : Team.Red;
+            DataHandler a = GameWorld.Spawn(UnitKind.Melee, team, target.transform.position + facing * 1.3f, -facing);
+            a.unit.attackCounter = -100f;                          // no swings of its own
+            World.Frames(2);
+            var sword = (MeleeWeapon)a.weaponHandler.rightWeapon;
+            sword.GetComponent<CollisionWeapon>().damage = damage;
+            sword.internalCounter = sword.internalCooldown;
+            sword.SetSpecificSwingDirection(part.position - sword.rigidbody.position);
+            using (With(Cfg.SwingTechniques, false))
+                sword.Attack(part.position, target.mainRig, Vector3.zero);
+            World.Frames(12);
         }
 
         static int Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g != null && g.name == name);
@@ -110,6 +131,12 @@ namespace CinematicOverhaul.Tests
             Assert.Equal(1000f - 80f, d.health, 2);              // 40 x HeadshotMultiplier 2
             Assert.True(Diag.Reactions > reactions);
             Assert.True(Get<float>(World.Unit(d), "staggerTimer") > 0f);
+
+            // A sword swung at the head lands there, as a melee headshot (half the bonus: x21).
+            d.maxHealth = d.health = 10000f;
+            using (With(Cfg.HeadshotMultiplier, 41f))
+                Swing(d, d.head);
+            Assert.True(d.health < 10000f - 400f, "health " + d.health);
         }
 
         [Fact]
@@ -136,12 +163,20 @@ namespace CinematicOverhaul.Tests
             Shoot(d, d.mainRig, "Arrow", 40f, Vector3.right);
             float afterHit = d.health;
             Assert.True(Get<float>(World.Unit(d), "woundBleed") > 0f);
-            World.Frames(60);
+            // The free (left) hand presses the wound: a joint from it to the body.
+            bool clutched = false;
+            using (With(Cfg.ClutchChance, 5f))
+                for (int i = 0; i < 60; i++)
+                {
+                    World.Frames(1);
+                    clutched |= d.leftHand.GetComponents<SpringJoint>().Any(j => j.connectedBody != null && j.connectedBody.GetComponentInParent<DataHandler>() == d);
+                }
             Assert.True(d.health < afterHit - 0.5f, "health " + d.health + " after the hit " + afterHit);
+            Assert.True(clutched, "no hand on the wound");
         }
 
         [Fact]
-        public void J06_Fractures_ABrokenLegSoftensItsJoint()
+        public void J06_Fractures_ASwordBreaksALegAndItsJointSoftens()
         {
             World.Battle("melee:1", "melee:1");
             DataHandler d = Host.Red[0];
@@ -150,20 +185,20 @@ namespace CinematicOverhaul.Tests
             float spring = joint.slerpDrive.positionSpring;
             using (With(Cfg.BoneBreakChance, 1000f))
             using (With(Cfg.GoreEnabled, false))
-                Shoot(d, leg, "Arrow", 40f, Vector3.right);
+                Swing(d, leg.transform);
             OverhaulUnit ou = World.Unit(d);
             Assert.True(ou.BrokenLegL || ou.BrokenLegR);
             Assert.True(joint.slerpDrive.positionSpring < spring * 0.1f, "spring " + joint.slerpDrive.positionSpring);
         }
 
         [Fact]
-        public void J07_Dismemberment_AHeavyShotTearsALimbOffIntoAGib()
+        public void J07_Dismemberment_AKillingSwordBlowTakesAnArmOffIntoAGib()
         {
             World.Battle("melee:1", "melee:1");
             DataHandler d = Host.Red[0];
             int gibs = Named("CO_Gib");
             using (With(Cfg.DismemberChance, 50f))
-                Shoot(d, Rig(d.leftArm), "Boulder", 90f, Vector3.right, 30f);
+                Swing(d, d.leftArm, 400f);
             OverhaulUnit ou = World.Unit(d);
             // The limb tears for a moment before it comes off.
             Assert.True(World.Until(() => ou.LostArmL || ou.LostArmR, 120), "no arm lost");
@@ -202,6 +237,12 @@ namespace CinematicOverhaul.Tests
             Blast(d.mainRig.position + new Vector3(3f, 0f, 0f), 150f, 0.5f);
             Assert.Equal(health, d.health);                        // out of the blast's reach
             Assert.True(ou.Stress > 0.065f, "stress " + ou.Stress);
+
+            // Knocked flat, the unit is shell-shocked once its muscles have come back.
+            d.ragdollControl = 0f;
+            using (With(Cfg.ShellShockChance, 100f))
+                Blast(d.mainRig.position + new Vector3(3.5f, 0f, 0f), 150f, 3f);
+            Assert.True(World.Until(() => Get(ou, "mood").ToString() == "Shock", 60 * 5), "no shell shock");
         }
 
         [Fact]
@@ -521,11 +562,16 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J24_Shock_ALightningHitConvulsesWithXRayBones()
         {
-            World.Battle("melee:1", "melee:1", 5);
-            DataHandler d = Host.Red[0];
-            Shoot(d, d.mainRig, "Lightning Bolt", 20f, Vector3.right);
-            Assert.True(World.Until(() => d.GetComponent<ShockXRay>() != null, 60), "no x-ray strobe");
-            Assert.NotEmpty(Get<System.Collections.IList>(d.GetComponent<ShockXRay>(), "bones").Cast<GameObject>());
+            World.Battle("melee:2", "melee:1", 5);
+            DataHandler d = Host.Red[0], next = Host.Red[1];
+            // The bolt's chain jumps on from the struck unit to the one beside it.
+            var chain = new GameObject("Chain Lightning");
+            chain.SetActive(false);
+            chain.AddComponent<ChainLightning>();
+            Shoot(d, d.mainRig, "Lightning Bolt", 20f, Vector3.right, spawns: new[] { new ObjectToSpawn { objectToSpawn = chain } });
+            UnityEngine.Object.Destroy(chain);
+            Assert.True(World.Until(() => d.GetComponent<ShockXRay>() != null && next.GetComponent<ShockXRay>() != null, 60), "no x-ray strobe");
+            Assert.NotEmpty(Get<System.Collections.IList>(next.GetComponent<ShockXRay>(), "bones").Cast<GameObject>());
         }
 
         [Fact]
