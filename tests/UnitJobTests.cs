@@ -335,6 +335,13 @@ namespace CinematicOverhaul.Tests
             OverhaulUnit ou = World.Unit(d);
             Assert.True(World.Until(() => ou.InWaterAny, 300), "never in the water");
             Assert.True(World.Until(() => Emitted("CO_SplashDrops") > splashes, 120), "no splash");
+            // Dead, the body rises to float at the pond's surface instead of lying on its bottom.
+            float top = UnityEngine.Object.FindObjectOfType<Water>().GetComponent<Collider>().bounds.max.y;
+            d.healthHandler.TakeDamage(10000f, Vector3.down);
+            Assert.True(World.Until(() => d.Dead, 600), "never died");
+            Assert.True(World.Until(() => d.mainRig.position.y > top - 0.3f, 240), "the body never rose");
+            World.Frames(120);
+            Assert.True(d.mainRig.position.y > top - 0.3f, "the body did not stay afloat");
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): Rigidbody and the plain physics step (velocities, gravity, drag, stops at static colliders, collision and trigger messages).
+// Stand-in for the game engine (UnityEngine): Rigidbody and the plain physics step (forces, velocities, gravity, drag, stops at static colliders, collision and trigger messages).
 using System;
 using System.Collections.Generic;
 
@@ -52,14 +52,16 @@ namespace UnityEngine
         public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
         public void ResetInertiaTensor() { m_InertiaSet = false; }
 
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
+        public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = m_PendingV = m_PendingW = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; }
         public bool IsSleeping() => m_Sleeping;
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
         public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 
-        // A force changes velocity at once, as the step would over one fixed step.
+        // Forces, torques and impulses wait for the next physics step, whatever the mode: velocity
+        // read before it is the value without them. Kept as the velocity change over one fixed step.
+        internal Vector3 m_PendingV, m_PendingW;
         private Vector3 DeltaV(Vector3 f, ForceMode mode)
         {
             float dt = Time.fixedDeltaTime;
@@ -88,7 +90,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic || !IsFinite(force)) return;
-            m_Velocity += DeltaV(force, mode);
+            m_PendingV += DeltaV(force, mode);
             m_Sleeping = false;
         }
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
@@ -97,7 +99,7 @@ namespace UnityEngine
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic || !IsFinite(torque)) return;
-            m_AngularVelocity += DeltaW(torque, mode);
+            m_PendingW += DeltaW(torque, mode);
             m_Sleeping = false;
         }
         public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
@@ -121,6 +123,15 @@ namespace UnityEngine
             float k = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
             Vector3 dir = d.sqrMagnitude > 1e-8f ? d.normalized : Vector3.up;
             AddForce(dir * (explosionForce * k), mode);
+        }
+
+        /// <summary>The joint solver's impulse at a point, applied to the velocities at once.</summary>
+        internal void ApplyImpulseNow(Vector3 impulse, Vector3 position)
+        {
+            if (isKinematic || !IsFinite(impulse)) return;
+            m_Velocity += impulse / m_Mass;
+            m_AngularVelocity += DeltaW(Vector3.Cross(position - worldCenterOfMass, impulse), ForceMode.Impulse);
+            m_Sleeping = false;
         }
 
         internal static bool IsFinite(Vector3 v) => !(float.IsNaN(v.x) || float.IsNaN(v.y) || float.IsNaN(v.z) || float.IsInfinity(v.x) || float.IsInfinity(v.y) || float.IsInfinity(v.z));
@@ -180,7 +191,7 @@ namespace UnityEngine
         private static readonly List<Entry> obstacles = new List<Entry>(64);
 
         /// <summary>One physics step, run by the frame loop at each fixed step: joints, then each non-kinematic body
-        /// integrates gravity, drag and velocity, stops at static colliders (and kinematic ones) in its path,
+        /// takes the forces added since the last step, integrates gravity, drag and velocity, stops at static colliders (and kinematic ones) in its path,
         /// then collision and trigger messages go to both sides.</summary>
         internal static void StepInternal(float dt)
         {
@@ -222,7 +233,8 @@ namespace UnityEngine
 
         private static void StepBody(Rigidbody rb, float dt)
         {
-            Vector3 v = rb.velocity, wv = rb.angularVelocity;
+            Vector3 v = rb.velocity + rb.m_PendingV, wv = rb.angularVelocity + rb.m_PendingW;
+            rb.m_PendingV = rb.m_PendingW = Vector3.zero;
             Vector3 v0 = v;
             if (rb.useGravity) v += gravity * dt;
             if (rb.drag > 0f) v *= 1f / (1f + rb.drag * dt);

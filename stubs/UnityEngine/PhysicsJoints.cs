@@ -151,8 +151,8 @@ namespace UnityEngine
                     impulse = mEff * Mathf.Max(0f, sep + stretch * 0.5f / dt);
                 }
                 Vector3 J = dir * impulse;
-                if (aMoves) a.AddForceAtPosition(J, wa, ForceMode.Impulse);
-                if (bMoves) b.AddForceAtPosition(-J, wb, ForceMode.Impulse);
+                if (aMoves) a.ApplyImpulseNow(J, wa);
+                if (bMoves) b.ApplyImpulseNow(-J, wb);
                 float force = Mathf.Abs(impulse) / dt;
                 j.currentForce = dir * (impulse / dt);
                 if (force > j.breakForce)
