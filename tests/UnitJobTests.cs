@@ -362,6 +362,25 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J20_Crushing_AUnitThrownAtAnotherDentsIt()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            var smr = d.GetComponentInChildren<SkinnedMeshRenderer>();
+            Mesh orig = smr.sharedMesh;
+            Vector3[] before = orig.vertices;
+            // A unit flung at it, as a blast throws one: its torso, four times the head's mass, strikes the head.
+            Vector3 lift = Vector3.up * (d.head.position.y - d.mainRig.position.y);
+            DataHandler thrown = GameWorld.Spawn(UnitKind.Melee, Team.Red, d.transform.position + Vector3.right * 2f + lift, Vector3.left);
+            Vector3 v = Vector3.ProjectOnPlane(d.head.position - thrown.mainRig.position, Vector3.up).normalized * 20f + Vector3.up * 2f;
+            thrown.fallTime = 1f; thrown.ragdollControl = 0f;   // knocked off its feet
+            foreach (Rigidbody r in thrown.GetComponentsInChildren<Rigidbody>()) r.velocity = v;
+            Assert.True(World.Until(() => !ReferenceEquals(orig, smr.sharedMesh), 60), "no crush dent");
+            Vector3[] after = smr.sharedMesh.vertices;
+            Assert.Contains(Enumerable.Range(0, before.Length), i => (after[i] - before[i]).sqrMagnitude > 1e-6f);
+        }
+
+        [Fact]
         public void J21_Reflexes_AFallingUnitFlailsInTheAirUntilItLands()
         {
             World.Battle("melee:1", "melee:1");

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): Rigidbody and the plain physics step (forces, velocities, gravity, drag, stops at static colliders, collision and trigger messages).
+// Stand-in for the game engine (UnityEngine): Rigidbody and the plain physics step (forces, velocities, gravity, drag, stops at static colliders and at other units' bodies, collision and trigger messages).
 using System;
 using System.Collections.Generic;
 
@@ -62,6 +62,7 @@ namespace UnityEngine
         // Forces, torques and impulses wait for the next physics step, whatever the mode: velocity
         // read before it is the value without them. Kept as the velocity change over one fixed step.
         internal Vector3 m_PendingV, m_PendingW;
+        internal Vector3 m_StepV;   // the velocity going into this step, before any contact
         private Vector3 DeltaV(Vector3 f, ForceMode mode)
         {
             float dt = Time.fixedDeltaTime;
@@ -187,12 +188,22 @@ namespace UnityEngine
         private static Dictionary<ContactKey, ContactInfo> prevContacts = new Dictionary<ContactKey, ContactInfo>();
         private static HashSet<ContactKey> triggers = new HashSet<ContactKey>();
         private static HashSet<ContactKey> prevTriggers = new HashSet<ContactKey>();
-        private static readonly Vector3[] pts = new Vector3[8];
+        private static readonly Vector3[] pts = new Vector3[8], pts2 = new Vector3[8];
         private static readonly List<Entry> obstacles = new List<Entry>(64);
+        // Colliders of moving bodies, grouped by root transform: a unit's parts under its root meet the parts of
+        // other units whose bounds come near them, never each other. Only roots with several colliders (the units'
+        // ragdolls) take part; a lone loose piece (a gib, a dropped weapon) meets static colliders only, which
+        // keeps piles of pieces cheap.
+        private sealed class Group { public Transform root; public Vector3 min, max; public readonly List<Entry> entries = new List<Entry>(16); }
+        private static readonly List<Group> groups = new List<Group>(32);
+        private static readonly Dictionary<Transform, Group> groupOf = new Dictionary<Transform, Group>();
+        private static readonly List<Entry> near = new List<Entry>(64);
+        private static int groupCount;
 
         /// <summary>One physics step, run by the frame loop at each fixed step: joints, then each non-kinematic body
-        /// takes the forces added since the last step, integrates gravity, drag and velocity, stops at static colliders (and kinematic ones) in its path,
-        /// then collision and trigger messages go to both sides.</summary>
+        /// takes the forces added since the last step, integrates gravity, drag and velocity, stops at static
+        /// colliders (and kinematic ones) and at other units' moving parts in its path, then collision and
+        /// trigger messages go to both sides.</summary>
         internal static void StepInternal(float dt)
         {
             if (dt <= 0f) return;
@@ -210,14 +221,28 @@ namespace UnityEngine
 
             List<Entry> snap = Snapshot();
             obstacles.Clear();
+            groupOf.Clear();
+            groupCount = 0;
             for (int i = 0; i < snap.Count; i++)
             {
                 Entry e = snap[i];
                 if (e.trigger) continue;
-                if (e.body == null || e.body.isKinematic) obstacles.Add(e);
+                if (e.body == null || e.body.isKinematic) { obstacles.Add(e); continue; }
+                if (!e.body.detectCollisions) continue;
+                Transform root = e.body.transform.root;
+                if (!groupOf.TryGetValue(root, out Group g))
+                {
+                    if (groupCount == groups.Count) groups.Add(new Group());
+                    g = groups[groupCount++];
+                    g.root = root; g.min = e.shape.min; g.max = e.shape.max; g.entries.Clear();
+                    groupOf[root] = g;
+                }
+                g.min = Vector3.Min(g.min, e.shape.min); g.max = Vector3.Max(g.max, e.shape.max);
+                g.entries.Add(e);
             }
 
             var tmp = prevContacts; prevContacts = contacts; contacts = tmp; contacts.Clear();
+            for (int i = 0; i < bodies.Count; i++) bodies[i].m_StepV = bodies[i].velocity + bodies[i].m_PendingV;
 
             for (int i = 0; i < bodies.Count; i++)
             {
@@ -253,7 +278,8 @@ namespace UnityEngine
 
             Transform t = rb.transform;
             rb.RefreshColliders();
-            bool collide = rb.detectCollisions && rb.m_Colliders.Count > 0 && obstacles.Count > 0;
+            Near(rb, v.magnitude * dt + ContactSlop);
+            bool collide = rb.detectCollisions && rb.m_Colliders.Count > 0 && near.Count > 0;
 
             // Sweep: the body's support points move along v*dt; the earliest hit stops the motion,
             // the velocity into the surface is removed and the rest slides on (three passes).
@@ -267,6 +293,7 @@ namespace UnityEngine
                 Vector3 dir = delta / len;
                 float bestT = len;
                 Vector3 bestN = Vector3.zero;
+                Rigidbody bestB = null;
                 if (collide)
                 {
                     Vector3 offset = pos - t.position;
@@ -279,24 +306,39 @@ namespace UnityEngine
                         for (int p = 0; p < np; p++)
                         {
                             Vector3 o = pts[p] + offset;
-                            for (int j = 0; j < obstacles.Count; j++)
+                            for (int j = 0; j < near.Count; j++)
                             {
-                                Entry e = obstacles[j];
+                                Entry e = near[j];
                                 if (ReferenceEquals(e.body, rb) || !e.col.enabled || !LayersCollide(col, e.col)) continue;
                                 if (e.shape.Raycast(o, dir, bestT + Skin, rad, out float ht, out Vector3 hn) && ht - Skin < bestT)
                                 {
                                     bestT = Mathf.Max(0f, ht - Skin);
                                     bestN = hn;
+                                    bestB = e.body;
                                 }
                             }
+                        }
+                        // A box stands only on its corners, which may miss a sphere: the moving bodies' points
+                        // are tried against it too.
+                        for (int j = obstacles.Count; j < near.Count && s.kind == PhysShape.Box; j++)
+                        {
+                            Entry e = near[j];
+                            if (!e.col.enabled || !LayersCollide(col, e.col)) continue;
+                            int nq = e.shape.SupportPoints(pts2, out float rq);
+                            for (int q = 0; q < nq; q++)
+                                if (s.Raycast(pts2[q] - offset, -dir, bestT + Skin, rq, out float ht, out Vector3 hn) && ht - Skin < bestT)
+                                {
+                                    bestT = Mathf.Max(0f, ht - Skin);
+                                    bestN = -hn;
+                                    bestB = e.body;
+                                }
                         }
                     }
                 }
                 pos += dir * bestT;
                 if (bestN == Vector3.zero) break;
                 remaining *= 1f - bestT / len;
-                float into = Vector3.Dot(v, bestN);
-                if (into < 0f) v -= bestN * into;
+                v = Meet(rb, v, bestB, bestN);
             }
             t.position = pos;
 
@@ -313,9 +355,9 @@ namespace UnityEngine
                     Collider col = rb.m_Colliders[c];
                     if (!col.enabled || col.isTrigger || !col.gameObject.activeInHierarchy) continue;
                     PhysShape s = col.WorldShape();
-                    for (int j = 0; j < obstacles.Count; j++)
+                    for (int j = 0; j < near.Count; j++)
                     {
-                        Entry e = obstacles[j];
+                        Entry e = near[j];
                         if (ReferenceEquals(e.body, rb) || !e.col.enabled || !LayersCollide(col, e.col)) continue;
                         if (s.max.x + ContactSlop < e.shape.min.x || s.min.x - ContactSlop > e.shape.max.x ||
                             s.max.y + ContactSlop < e.shape.min.y || s.min.y - ContactSlop > e.shape.max.y ||
@@ -328,24 +370,37 @@ namespace UnityEngine
                             float d = e.shape.SignedDistance(pts[p], out Vector3 n) - rad;
                             if (d < deepest) { deepest = d; cn = n; cp = pts[p] - n * (d + rad); }
                         }
+                        bool moving = e.body != null && !e.body.isKinematic;
+                        if (moving && s.kind == PhysShape.Box)
+                        {
+                            int nq = e.shape.SupportPoints(pts2, out float rq);
+                            for (int q = 0; q < nq; q++)
+                            {
+                                float d = s.SignedDistance(pts2[q], out Vector3 n) - rq;
+                                if (d < deepest) { deepest = d; cn = -n; cp = pts2[q] - n * (d + rq); }
+                            }
+                        }
                         if (deepest > ContactSlop) continue;
-                        grounded = true;
+                        if (!moving) grounded = true;
                         if (deepest < 0f)
                         {
-                            Vector3 push = cn * Mathf.Min(-deepest, rb.maxDepenetrationVelocity * dt);
+                            // Between two moving bodies each takes the other's share of the push-out.
+                            float share = moving ? e.body.mass / (rb.mass + e.body.mass) : 1f;
+                            Vector3 push = cn * Mathf.Min(-deepest * share, rb.maxDepenetrationVelocity * dt);
                             t.position += push;
                             s.c += push; s.a += push; s.b += push; s.min += push; s.max += push;
                         }
-                        float into = Vector3.Dot(v, cn);
-                        if (into < 0f) v -= cn * into;
+                        Vector3 rel = v0 - (e.body == null ? Vector3.zero : moving ? e.body.m_StepV : e.body.velocity);
+                        v = Meet(rb, v, e.body, cn);
                         var key = new ContactKey { a = col, b = e.col };
-                        if (!contacts.ContainsKey(key))
+                        // A pair of moving bodies is one contact, kept the way round it was first met.
+                        if (!contacts.ContainsKey(key) && !(moving && contacts.ContainsKey(new ContactKey { a = e.col, b = col })))
                         {
-                            Vector3 rel = v0 - (e.body != null ? e.body.velocity : Vector3.zero);
+                            float m = moving ? rb.mass * e.body.mass / (rb.mass + e.body.mass) : rb.mass;
                             contacts[key] = new ContactInfo
                             {
                                 a = col, b = e.col, ra = rb, rb = e.body, point = cp, normal = cn, relVel = rel,
-                                impulse = rb.mass * Mathf.Max(0f, -Vector3.Dot(rel, cn)), separation = deepest
+                                impulse = m * Mathf.Max(0f, -Vector3.Dot(rel, cn)), separation = deepest
                             };
                         }
                     }
@@ -361,19 +416,73 @@ namespace UnityEngine
             rb.angularVelocity = wv;
         }
 
+        /// <summary>The obstacles a body may meet this step: static and kinematic colliders, and for a unit's part the
+        /// colliders of other units' parts whose bounds lie within `reach` of the body's.</summary>
+        private static void Near(Rigidbody rb, float reach)   // static ones first, then the moving ones
+        {
+            near.Clear();
+            near.AddRange(obstacles);
+            if (groupCount == 0 || !rb.detectCollisions || rb.m_Colliders.Count == 0) return;
+            Transform root = rb.transform.root;
+            if (!groupOf.TryGetValue(root, out Group mine) || mine.entries.Count < 2) return;
+            Vector3 mn = Vector3.zero, mx = Vector3.zero;
+            bool any = false;
+            for (int c = 0; c < rb.m_Colliders.Count; c++)
+            {
+                Entry own = EntryOf(rb.m_Colliders[c]);
+                if (own == null) continue;
+                mn = any ? Vector3.Min(mn, own.shape.min) : own.shape.min;
+                mx = any ? Vector3.Max(mx, own.shape.max) : own.shape.max;
+                any = true;
+            }
+            if (!any) return;
+            Vector3 r = new Vector3(reach, reach, reach);
+            mn -= r; mx += r;
+            for (int i = 0; i < groupCount; i++)
+            {
+                Group g = groups[i];
+                if (ReferenceEquals(g.root, root) || g.entries.Count < 2 || !Overlap(mn, mx, g.min, g.max)) continue;
+                for (int j = 0; j < g.entries.Count; j++)
+                    if (Overlap(mn, mx, g.entries[j].shape.min, g.entries[j].shape.max)) near.Add(g.entries[j]);
+            }
+        }
+
+        private static bool Overlap(Vector3 amn, Vector3 amx, Vector3 bmn, Vector3 bmx) =>
+            amx.x >= bmn.x && amn.x <= bmx.x && amx.y >= bmn.y && amn.y <= bmx.y && amx.z >= bmn.z && amn.z <= bmx.z;
+
+        /// <summary>Velocity of a body meeting a surface of normal n: against a static or kinematic one the speed
+        /// into it is removed; against a moving body the two share the closing speed by their masses (no bounce).</summary>
+        private static Vector3 Meet(Rigidbody rb, Vector3 v, Rigidbody other, Vector3 n)
+        {
+            if (other == null || other.isKinematic)
+            {
+                float into = Vector3.Dot(v, n);
+                return into < 0f ? v - n * into : v;
+            }
+            Vector3 vo = other.velocity;
+            float closing = Vector3.Dot(v - vo, n);
+            if (closing >= 0f) return v;
+            float j = -closing * rb.mass * other.mass / (rb.mass + other.mass);
+            other.velocity = vo - n * (j / other.mass);
+            return v + n * (j / rb.mass);
+        }
+
         // Every layer collides with every other; only pairs given to IgnoreCollision are skipped.
         private static bool LayersCollide(Collider a, Collider b) => ignoredPairs.Count == 0 || !ignoredPairs.Contains(PairKey(a, b));
 
         private static readonly List<KeyValuePair<ContactKey, ContactInfo>> sendBuf = new List<KeyValuePair<ContactKey, ContactInfo>>();
+
+        // A pair of moving bodies may be met either way round.
+        private static bool Had(Dictionary<ContactKey, ContactInfo> d, ContactKey k) => d.ContainsKey(k) || d.ContainsKey(new ContactKey { a = k.b, b = k.a });
 
         private static void SendContacts()
         {
             sendBuf.Clear();
             sendBuf.AddRange(contacts);
             foreach (var kv in sendBuf)
-                SendCollision(kv.Value, prevContacts.ContainsKey(kv.Key) ? "OnCollisionStay" : "OnCollisionEnter");
+                SendCollision(kv.Value, Had(prevContacts, kv.Key) ? "OnCollisionStay" : "OnCollisionEnter");
             sendBuf.Clear();
-            foreach (var kv in prevContacts) if (!contacts.ContainsKey(kv.Key)) sendBuf.Add(kv);
+            foreach (var kv in prevContacts) if (!Had(contacts, kv.Key)) sendBuf.Add(kv);
             foreach (var kv in sendBuf) SendCollision(kv.Value, "OnCollisionExit");
         }
 
