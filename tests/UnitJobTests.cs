@@ -491,6 +491,13 @@ namespace CinematicOverhaul.Tests
             OverhaulUnit ou = World.Unit(d);
             Assert.True(World.Until(() => ou.InWaterAny, 300), "never in the water");
             Assert.True(World.Until(() => Emitted("CO_SplashDrops") > splashes, 120), "no splash");
+            // Dead, the body rises to float at the pond's surface instead of lying on its bottom.
+            float top = UnityEngine.Object.FindObjectOfType<Water>().GetComponent<Collider>().bounds.max.y;
+            d.healthHandler.TakeDamage(10000f, Vector3.down);
+            Assert.True(World.Until(() => d.Dead, 600), "never died");
+            Assert.True(World.Until(() => d.mainRig.position.y > top - 0.3f, 240), "the body never rose");
+            World.Frames(120);
+            Assert.True(d.mainRig.position.y > top - 0.3f, "the body did not stay afloat");
         }
 
         [Fact]
@@ -506,6 +513,25 @@ namespace CinematicOverhaul.Tests
             Shoot(d, Rig(d.head), "Boulder", 40f, Vector3.right, 20f);
             World.Frames(3);
             Assert.NotSame(orig, smr.sharedMesh);
+            Vector3[] after = smr.sharedMesh.vertices;
+            Assert.Contains(Enumerable.Range(0, before.Length), i => (after[i] - before[i]).sqrMagnitude > 1e-6f);
+        }
+
+        [Fact]
+        public void J20_Crushing_AUnitThrownAtAnotherDentsIt()
+        {
+            World.Battle("melee:1", "melee:1");
+            DataHandler d = Host.Red[0];
+            var smr = d.GetComponentInChildren<SkinnedMeshRenderer>();
+            Mesh orig = smr.sharedMesh;
+            Vector3[] before = orig.vertices;
+            // A unit flung at it, as a blast throws one: its torso, four times the head's mass, strikes the head.
+            Vector3 lift = Vector3.up * (d.head.position.y - d.mainRig.position.y);
+            DataHandler thrown = GameWorld.Spawn(UnitKind.Melee, Team.Red, d.transform.position + Vector3.right * 2f + lift, Vector3.left);
+            Vector3 v = Vector3.ProjectOnPlane(d.head.position - thrown.mainRig.position, Vector3.up).normalized * 20f + Vector3.up * 2f;
+            thrown.fallTime = 1f; thrown.ragdollControl = 0f;   // knocked off its feet
+            foreach (Rigidbody r in thrown.GetComponentsInChildren<Rigidbody>()) r.velocity = v;
+            Assert.True(World.Until(() => !ReferenceEquals(orig, smr.sharedMesh), 60), "no crush dent");
             Vector3[] after = smr.sharedMesh.vertices;
             Assert.Contains(Enumerable.Range(0, before.Length), i => (after[i] - before[i]).sqrMagnitude > 1e-6f);
         }
