@@ -20,7 +20,7 @@ namespace CinematicOverhaul.Tests
         {
             List<string> log;
             lock (World.Log) log = World.Log.ToList();
-            int loaded = log.FindIndex(l => l.Contains("TABS Cinematic Overhaul 5.9.1 loaded."));
+            int loaded = log.FindIndex(l => l.Contains(Plugin.NAME + " " + Plugin.VERSION + " loaded."));
             Assert.True(loaded >= 0, "no loaded line");
             // Every hook target was found and patched: the start logged no warning or error.
             Assert.DoesNotContain(log.Take(loaded), l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal"));
