@@ -164,7 +164,7 @@ namespace CinematicOverhaul
         public SquadOrder SeenOrder(Squad s)
         {
             if (s != seenSquad) OnJoinSquad(s);
-            if (s.orderSince != seenOrderSince)
+            if (s.orderSince != seenOrderSince || s.order != seenOrder)
             {
                 // The delay is rolled once per order and kept until the order is adopted.
                 if (pendingAt <= 0f)

@@ -256,6 +256,27 @@ namespace CinematicOverhaul.Tests
             }
         }
 
+        // A squad that picks the flank in the very tick it forms goes round: its members take up
+        // the order and head off to the side while the enemy is still far.
+        [Fact]
+        public void J14_Squads_AFlankOrderedAsTheSquadFormsIsFollowed()
+        {
+            using (With(Cfg.FlankChance, 1f))
+            {
+                World.Battle("", "");
+                var red = new List<DataHandler>();
+                foreach (float x in new[] { -27f, -25.5f, -24f })
+                {
+                    red.Add(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(x, 0f, -9f), Vector3.forward));
+                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(x, 0f, 9f), Vector3.back);
+                }
+                float before = red.Average(d => d.mainRig.position.x);
+                World.Frames(90);
+                float aside = Mathf.Abs(red.Average(d => d.mainRig.position.x) - before);
+                Assert.True(aside > 1.5f, "the squad went " + aside.ToString("0.0") + " m aside");
+            }
+        }
+
         [Fact]
         public void J15_WeaponPickup_ADisarmedUnitGoesBackForItsWeapon()
         {
