@@ -46,7 +46,7 @@ namespace CinematicOverhaul
                     var dir = nmLDir.sqrMagnitude > 0.01f ? nmLDir : fwd;
                     var axis = Vector3.Cross(Vector3.up, dir).normalized;
                     torso.AddTorque(axis * 24f * e, ForceMode.VelocityChange);
-                    if (hip != null) { hip.AddTorque(axis * 14f * e, ForceMode.VelocityChange); hip.AddForce(dir * 2f * e, ForceMode.VelocityChange); }
+                    if (hip != null) { hip.AddTorque(axis * 14f * e, ForceMode.VelocityChange); hip.AddForce(dir * 2f * e, ForceMode.Acceleration); }
                     var tp2 = torso.position;
                     if (FreeL()) Pull(handL, tp2 - side * 0.1f * kk, 40f * e);
                     if (FreeR()) Pull(handR, tp2 + side * 0.1f * kk, 40f * e);
@@ -62,13 +62,13 @@ namespace CinematicOverhaul
                     var dir = nmLDir.sqrMagnitude > 0.01f ? nmLDir : fwd;
                     if (Mathf.Clamp01(t / Mathf.Max(0.1f, total)) < 0.6f)
                     {
-                        torso.AddForce((dir * 10f + Vector3.up * 4f) * e, ForceMode.VelocityChange);
-                        if (hip != null) hip.AddForce((Vector3.up * 9f + dir * 3f) * e, ForceMode.VelocityChange);
+                        torso.AddForce((dir * 10f + Vector3.up * 4f) * e, ForceMode.Acceleration);
+                        if (hip != null) hip.AddForce((Vector3.up * 9f + dir * 3f) * e, ForceMode.Acceleration);
                     }
                     var tp = ledgePoint;
                     if (FreeL()) Pull(handL, tp - side * 0.2f * kk + Vector3.up * 0.05f * kk, 55f * e);
                     if (FreeR()) Pull(handR, tp + side * 0.2f * kk + Vector3.up * 0.05f * kk, 55f * e);
-                    if (head != null) head.AddForce((dir * 3f + Vector3.down * 4f) * e, ForceMode.VelocityChange);
+                    if (head != null) head.AddForce((dir * 3f + Vector3.down * 4f) * e, ForceMode.Acceleration);
                     break;
                 }
                 default:
