@@ -33,8 +33,8 @@ namespace Example
         {
             GameWorld.Setup();
             Red.Clear(); Blue.Clear();
-            Red.AddRange(SpawnTeam(Team.Red, red, -8f));
-            Blue.AddRange(SpawnTeam(Team.Blue, blue, 8f));
+            Red.AddRange(SpawnTeam(Team.Red, red, -16f));
+            Blue.AddRange(SpawnTeam(Team.Blue, blue, 16f));
             if (possess && Red.Count > 0) Red[0].GetComponentInParent<UnitAPI>().IsPossessed = true;
             GameWorld.SetState(GameState.Battle);
         }

@@ -284,8 +284,8 @@ namespace CinematicOverhaul.Tests
         public void NavFindsARouteAroundTheWall()
         {
             World.End();
-            // The wall stands at x = -14 from z = 1 to z = 11, 3 m high.
-            Vector3 from = new Vector3(-16.5f, 0f, 6f), to = new Vector3(-11.5f, 0f, 6f);
+            // The wall stands at x = -11 from z = -8 to z = 8, 3 m high.
+            Vector3 from = new Vector3(-13.5f, 0f, 0f), to = new Vector3(-8.5f, 0f, 0f);
             Assert.False(Nav.LineClear(from, to));
             Nav.Search s = Nav.Begin(from, to);
             bool done = false;
@@ -293,13 +293,13 @@ namespace CinematicOverhaul.Tests
             Assert.True(done && s.reached, "no route found");
             List<Vector3> path = s.path;
             Assert.True(Vector3.Distance(path[path.Count - 1], to) < 1.3f);
-            Assert.Contains(path, p => p.z < 1f || p.z > 11f);
+            Assert.Contains(path, p => p.z < -8f || p.z > 8f);
             for (int i = 1; i < path.Count; i++)
             {
                 Vector3 a = path[i - 1], b = path[i];
-                if ((a.x + 14f) * (b.x + 14f) >= 0f) continue;
-                float z = Mathf.Lerp(a.z, b.z, (-14f - a.x) / (b.x - a.x));
-                Assert.True(z < 1f || z > 11f, "the route passes through the wall at z " + z);
+                if ((a.x + 11f) * (b.x + 11f) >= 0f) continue;
+                float z = Mathf.Lerp(a.z, b.z, (-11f - a.x) / (b.x - a.x));
+                Assert.True(z < -8f || z > 8f, "the route passes through the wall at z " + z);
             }
         }
 

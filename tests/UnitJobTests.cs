@@ -352,7 +352,7 @@ namespace CinematicOverhaul.Tests
             World.Battle("melee:1", "melee:1");
             Assert.True(World.LoggedSince(mark, "Water: found"), "water zones not found");
             long splashes = Emitted("CO_SplashDrops");
-            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(0f, 4f, 16f), Vector3.forward);
+            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(10f, 4f, 0f), Vector3.forward);
             OverhaulUnit ou = World.Unit(d);
             Assert.True(World.Until(() => ou.InWaterAny, 300), "never in the water");
             Assert.True(World.Until(() => Emitted("CO_SplashDrops") > splashes, 120), "no splash");

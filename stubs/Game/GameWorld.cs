@@ -170,22 +170,46 @@ namespace Landfall.TABS.Environment
             Material ground = new Material(Shader.Find("Standard")) { color = new Color(0.42f, 0.55f, 0.3f) };
             Material stone = new Material(Shader.Find("Standard")) { color = new Color(0.55f, 0.53f, 0.5f) };
 
-            Block(root, "Ground", new Vector3(0f, -0.5f, 0f), new Vector3(120f, 1f, 120f), map, ground);
-            Block(root, "Wall", new Vector3(-14f, 1.5f, 6f), new Vector3(0.6f, 3f, 10f), map, stone);
-            Block(root, "Ledge", new Vector3(14f, 0.75f, 10f), new Vector3(6f, 1.5f, 6f), map, stone);
+            // Between the spawn rows (red from z < 0, blue from z > 0): a wall west of the fight; a
+            // hill in the middle whose 3 m top drops sheer to the ground on the west and into the pond
+            // on the east, reached from the south by a 38-degree ramp and from the north by a ramp
+            // to a 1.8 m ledge and a 1.2 m climb; and a 1.8 m deep pond in a pit east of the hill.
+            const float pondX0 = 3f, pondX1 = 11f, pondZ0 = -5f, pondZ1 = 5f, pondDepth = 1.8f;
+            Block(root, "Ground", new Vector3((pondX0 - 60f) * 0.5f, -1.5f, 0f), new Vector3(pondX0 + 60f, 3f, 120f), map, ground);
+            Block(root, "Ground", new Vector3((pondX1 + 60f) * 0.5f, -1.5f, 0f), new Vector3(60f - pondX1, 3f, 120f), map, ground);
+            Block(root, "Ground", new Vector3((pondX0 + pondX1) * 0.5f, -1.5f, (pondZ0 - 60f) * 0.5f), new Vector3(pondX1 - pondX0, 3f, pondZ0 + 60f), map, ground);
+            Block(root, "Ground", new Vector3((pondX0 + pondX1) * 0.5f, -1.5f, (pondZ1 + 60f) * 0.5f), new Vector3(pondX1 - pondX0, 3f, 60f - pondZ1), map, ground);
+            Block(root, "Pond Bed", new Vector3((pondX0 + pondX1) * 0.5f, -pondDepth - 0.5f, (pondZ0 + pondZ1) * 0.5f), new Vector3(pondX1 - pondX0, 1f, pondZ1 - pondZ0), map, ground);
+            Block(root, "Wall", new Vector3(-11f, 1.5f, 0f), new Vector3(0.6f, 3f, 16f), map, stone);
+            const float hillX0 = -3f, hillX1 = pondX0, top = 3f, ledge = 1.8f, ramp = 38f, slab = 0.5f;
+            float cx = (hillX0 + hillX1) * 0.5f, wide = hillX1 - hillX0;
+            Block(root, "Hill", new Vector3(cx, top * 0.5f, 0f), new Vector3(wide, top, 4f), map, stone);
+            Block(root, "Ledge", new Vector3(cx, ledge * 0.5f, 3f), new Vector3(wide, ledge, 2f), map, stone);
+            Ramp(root, new Vector3(cx, 0f, -2f), top, -1f, wide, ramp, slab, ground);
+            Ramp(root, new Vector3(cx, 0f, 4f), ledge, 1f, wide, ramp, slab, ground);
 
-            // The pond: a shallow Water trigger volume standing on the ground.
+            // The pond: a Water trigger volume filling the pit to just under the ground's top.
             GameObject pond = GameObject.CreatePrimitive(PrimitiveType.Cube);
             pond.name = "Pond Water";
             pond.transform.SetParent(root.transform, false);
-            pond.transform.position = new Vector3(0f, 0.5f, 16f);
-            pond.transform.localScale = new Vector3(8f, 1f, 8f);
+            pond.transform.position = new Vector3((pondX0 + pondX1) * 0.5f, (-pondDepth - 0.1f) * 0.5f, (pondZ0 + pondZ1) * 0.5f);
+            pond.transform.localScale = new Vector3(pondX1 - pondX0, pondDepth - 0.1f, pondZ1 - pondZ0);
             pond.layer = LayerMask.NameToLayer("Water");
             pond.GetComponent<Collider>().isTrigger = true;
             pond.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { color = new Color(0.2f, 0.4f, 0.7f, 0.6f) };
             Water w = pond.AddComponent<Water>();
             w.waterSinkOffset = 0.5f;
             return root;
+        }
+
+        // A slab sloping down from height `rise` at the edge `edge` (x is its middle) to the ground,
+        // outwards along z in the direction `side` (-1 or 1).
+        private static void Ramp(GameObject root, Vector3 edge, float rise, float side, float wide, float degrees, float slab, Material mat)
+        {
+            float run = rise / Mathf.Tan(degrees * Mathf.Deg2Rad), length = rise / Mathf.Sin(degrees * Mathf.Deg2Rad);
+            Quaternion tilt = Quaternion.Euler(side * degrees, 0f, 0f);
+            Vector3 mid = new Vector3(edge.x, rise * 0.5f, edge.z + side * run * 0.5f);
+            Block(root, "Ramp", mid - tilt * Vector3.up * (slab * 0.5f), new Vector3(wide, slab, length), LayerMask.NameToLayer("Map"), mat).transform.rotation = tilt;
         }
 
         private static GameObject Block(GameObject root, string name, Vector3 position, Vector3 size, int layer, Material mat)
