@@ -85,6 +85,31 @@ namespace Example
             return counts;
         }
 
+        // What of the plug-in's own things is still active: its objects (named CO_ or Blood...),
+        // the particles alive in its particle systems, the blood decals drawn (quads in its
+        // blood meshes) and its gibs.
+        public static string ActiveParts()
+        {
+            int objects = 0, particles = 0, decals = 0;
+            foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            {
+                if (!go.activeInHierarchy || !(go.name.StartsWith("CO_") || go.name.StartsWith("Blood"))) continue;
+                objects++;
+                foreach (ParticleSystem ps in go.GetComponents<ParticleSystem>()) particles += ps.particleCount;
+                // A cleared decal keeps its four vertices, collapsed onto one point.
+                foreach (MeshFilter mf in go.GetComponentsInChildren<MeshFilter>())
+                {
+                    if (!go.name.StartsWith("Blood") || mf.sharedMesh == null) continue;
+                    Vector3[] v = mf.sharedMesh.vertices;
+                    for (int i = 0; i + 3 < v.Length; i += 4) if (v[i] != v[i + 2]) decals++;
+                }
+            }
+            int gibs = 0;
+            foreach (Gib g in Resources.FindObjectsOfTypeAll<Gib>()) if (g != null && g.gameObject.activeInHierarchy) gibs++;
+            return string.Format("InBattle={0} BattleTime={1:0.0}s, {2} CO_/Blood objects active, {3} particles alive, {4} blood decals, {5} gibs",
+                OverhaulManager.InBattle, OverhaulManager.BattleTime, objects, particles, decals, gibs);
+        }
+
         // Particles emitted per particle system, by the system's object name.
         public static SortedDictionary<string, long> ParticlesEmitted()
         {

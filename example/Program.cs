@@ -83,8 +83,12 @@ namespace Example
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);
             Console.WriteLine("[summary] engine errors: " + EngineLoop.Errors.Count);
             foreach (Exception e in EngineLoop.Errors.Take(5)) Console.WriteLine("[engine error] " + e.GetType().Name + ": " + e.Message);
+            // Leaving the battle resets the plug-in's battle state and clears its blood and gibs.
+            string during = Host.ActiveParts();
             GameWorld.SetState(GameState.Inactive);
             EngineLoop.Frame();
+            EngineLoop.Frame();
+            Console.WriteLine("[after battle] left the battle: " + Host.ActiveParts() + " (before leaving: " + during + ")");
             return 0;
         }
     }
