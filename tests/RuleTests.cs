@@ -284,8 +284,8 @@ namespace CinematicOverhaul.Tests
         public void NavFindsARouteAroundTheWall()
         {
             World.End();
-            // The wall stands at x = -11 from z = -8 to z = 8, 3 m high.
-            Vector3 from = new Vector3(-13.5f, 0f, 0f), to = new Vector3(-8.5f, 0f, 0f);
+            // The wall stands at x = -10 from z = -8 to z = 8, 3 m high.
+            Vector3 from = new Vector3(-12.5f, 0f, 0f), to = new Vector3(-7.5f, 0f, 0f);
             Assert.False(Nav.LineClear(from, to));
             Nav.Search s = Nav.Begin(from, to);
             bool done = false;
@@ -297,8 +297,8 @@ namespace CinematicOverhaul.Tests
             for (int i = 1; i < path.Count; i++)
             {
                 Vector3 a = path[i - 1], b = path[i];
-                if ((a.x + 11f) * (b.x + 11f) >= 0f) continue;
-                float z = Mathf.Lerp(a.z, b.z, (-11f - a.x) / (b.x - a.x));
+                if ((a.x + 10f) * (b.x + 10f) >= 0f) continue;
+                float z = Mathf.Lerp(a.z, b.z, (-10f - a.x) / (b.x - a.x));
                 Assert.True(z < -8f || z > 8f, "the route passes through the wall at z " + z);
             }
         }

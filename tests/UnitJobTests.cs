@@ -262,18 +262,19 @@ namespace CinematicOverhaul.Tests
         public void J14_Squads_AFlankOrderedAsTheSquadFormsIsFollowed()
         {
             using (With(Cfg.FlankChance, 1f))
+            using (With(Cfg.DebugLog, true))
             {
+                int mark = World.LogMark();
                 World.Battle("", "");
                 var red = new List<DataHandler>();
                 foreach (float x in new[] { -27f, -25.5f, -24f })
                 {
-                    red.Add(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(x, 0f, -9f), Vector3.forward));
-                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(x, 0f, 9f), Vector3.back);
+                    red.Add(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(x, 0f, -14f), Vector3.forward));
+                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(x, 0f, 14f), Vector3.back);
                 }
-                float before = red.Average(d => d.mainRig.position.x);
-                World.Frames(90);
-                float aside = Mathf.Abs(red.Average(d => d.mainRig.position.x) - before);
-                Assert.True(aside > 1.5f, "the squad went " + aside.ToString("0.0") + " m aside");
+                float before = red.Average(d => d.mainRig.position.x), aside = 0f;
+                World.Until(() => (aside = Mathf.Abs(red.Average(d => d.mainRig.position.x) - before)) > 2f, 150);
+                Assert.True(aside > 2f, "the squad went " + aside.ToString("0.0") + " m aside " + string.Join(" | ", World.LogSince(mark).Where(l => l.Contains("Squad "))));
             }
         }
 
@@ -352,7 +353,7 @@ namespace CinematicOverhaul.Tests
             World.Battle("melee:1", "melee:1");
             Assert.True(World.LoggedSince(mark, "Water: found"), "water zones not found");
             long splashes = Emitted("CO_SplashDrops");
-            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(10f, 4f, 0f), Vector3.forward);
+            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(15f, 4f, 0f), Vector3.forward);
             OverhaulUnit ou = World.Unit(d);
             Assert.True(World.Until(() => ou.InWaterAny, 300), "never in the water");
             Assert.True(World.Until(() => Emitted("CO_SplashDrops") > splashes, 120), "no splash");
@@ -384,6 +385,29 @@ namespace CinematicOverhaul.Tests
             Assert.True(World.Until(() => Get(ou, "nmL").ToString() == "Airborne", 120), "no airborne reflex");
             Assert.True(World.Until(() => Get(ou, "nmL").ToString() != "Airborne", 400), "never landed");
             Assert.True(d.mainRig.position.y < 3f && !d.Dead);
+        }
+
+        // A unit stumbling into something hip-high topples over it and lands there.
+        [Fact]
+        public void J21_Reflexes_AStumbleIntoALowBlockTopplesOverIt()
+        {
+            World.Battle("", "");
+            GameObject block = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            block.layer = LayerMask.NameToLayer("Map");
+            block.transform.position = new Vector3(-25f, 0.6f, -25f);
+            block.transform.localScale = new Vector3(4f, 1.2f, 1f);
+            DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-25f, 0f, -26f), Vector3.forward);
+            OverhaulUnit ou = World.Unit(d);
+            World.Frames(30);
+            foreach (var (name, value) in new (string, object)[] { ("staggerTimer", 1f), ("staggerSpeed", 1f), ("staggerDir", Vector3.forward) })
+                typeof(OverhaulUnit).GetField(name, All).SetValue(ou, value);
+            Assert.True(World.Until(() => Get(ou, "nmL").ToString() == "Topple", 30), "no topple");
+            float fastest = 0f;
+            World.Until(() => { fastest = Mathf.Max(fastest, d.mainRig.velocity.magnitude); return false; }, 90);
+            float away = Vector3.Distance(d.mainRig.position, block.transform.position);
+            UnityEngine.Object.Destroy(block);
+            Assert.True(fastest < 12f, "thrown at " + fastest.ToString("0") + " m/s");
+            Assert.True(away < 2.5f, "ended " + away.ToString("0.0") + " m from the block");
         }
 
         [Fact]
