@@ -66,9 +66,11 @@ namespace Example
                 {
                     nextSecond = Mathf.FloorToInt(Time.time) + 1;
                     Camera cam = Host.ActiveCamera;
-                    Console.WriteLine(string.Format("[status] t={0:0.0}s red={1} blue={2} timeScale={3:0.00} camera={4} at {5}",
+                    // crushed: bodies whose crush sensor is feeling a weight on them now.
+                    Console.WriteLine(string.Format("[status] t={0:0.0}s red={1} blue={2} timeScale={3:0.00} camera={4} at {5} crushed={6}",
                         Time.time, GameWorld.Alive(Team.Red), GameWorld.Alive(Team.Blue), Time.timeScale,
-                        cam != null ? cam.name : "none", cam != null ? cam.transform.position.ToString() : "-"));
+                        cam != null ? cam.name : "none", cam != null ? cam.transform.position.ToString() : "-",
+                        UnityEngine.Object.FindObjectsOfType<CinematicOverhaul.CrushStay>().Length));
                 }
             }
             Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " won" : "no winner") + "; at the end after " + Time.time.ToString("0.0")
