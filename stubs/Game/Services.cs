@@ -21,30 +21,18 @@ public static class ServiceLocator
 /// <summary>Plays the game's particle effects by id.</summary>
 public class ParticlePlayer
 {
-    public int Played;
-
-    public void PlayEffect(int id, Vector3 position, Vector3 direction, SkinnedMeshRenderer skinnedMeshRenderer)
-    {
-        Played++;
-    }
+    public void PlayEffect(int id, Vector3 position, Vector3 direction, SkinnedMeshRenderer skinnedMeshRenderer) { }
 }
 
 public static class SoundEffectVariations
 {
-    public enum MaterialType { Default, Flesh, Metal, Wood, Stone }
+    public enum MaterialType { Default }
 }
 
 /// <summary>Plays the game's sound effects by reference name.</summary>
 public class SoundPlayer
 {
-    public int Played;
-    public string LastSound;
-
-    public void PlaySoundEffect(string soundRef, float volume, Vector3 position, SoundEffectVariations.MaterialType material, Transform parent, float pitch)
-    {
-        Played++;
-        LastSound = soundRef;
-    }
+    public void PlaySoundEffect(string soundRef, float volume, Vector3 position, SoundEffectVariations.MaterialType material, Transform parent, float pitch) { }
 }
 
 /// <summary>The game's main camera holder.</summary>

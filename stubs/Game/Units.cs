@@ -52,20 +52,7 @@ namespace Landfall.TABS
 
         /// <summary>Told when an enemy attacks this unit: the enemy's weapon body and the enemy's torso.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void WasAttacked(Rigidbody attackingWeapon, Rigidbody attackerRig)
-        {
-            if (data == null || data.Dead || attackerRig == null) return;
-            // A unit with no target turns on whoever hit it.
-            if (data.targetData == null || data.targetData.Dead)
-            {
-                DataHandler other = attackerRig.GetComponentInParent<DataHandler>();
-                if (other != null && !other.Dead && other.unit != null && other.unit.Team != Team)
-                {
-                    data.targetData = other;
-                    data.targetMainRig = other.mainRig;
-                }
-            }
-        }
+        public void WasAttacked(Rigidbody attackingWeapon, Rigidbody attackerRig) { }
     }
 
     /// <summary>Marks what a projectile or blast belongs to.</summary>
@@ -111,9 +98,6 @@ namespace Landfall.TABS.AI
         public Vector3 MoveDirection;
         public bool TargetInAttackRange { get; private set; }
         public bool TargetInPreferredRange { get; private set; }
-        public Vector3 TargetPosition { get; private set; }
-
-        private float attackDistance, preferedDistance;
 
         private void Awake() { Bind(); }
 
@@ -122,19 +106,10 @@ namespace Landfall.TABS.AI
             if (m_unitData == null) m_unitData = GetComponent<DataHandler>();
             if (m_input == null) m_input = GetComponent<GeneralInput>();
             if (m_unit == null) m_unit = GetComponent<Unit>();
-            UpdateECSValues();
         }
 
-        /// <summary>Reads the unit's ranges again after they changed.</summary>
-        public void UpdateECSValues()
-        {
-            if (m_unit == null) return;
-            attackDistance = m_unit.m_AttackDistance;
-            preferedDistance = m_unit.m_PreferedDistance;
-        }
-
-        internal float AttackDistance => attackDistance;
-        internal float PreferedDistance => preferedDistance;
+        /// <summary>Told the unit's ranges changed; the AI reads them from the unit, so nothing is kept here.</summary>
+        public void UpdateECSValues() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetAttackTarget(float3 targetPos, Rigidbody mainRig, DataHandler unitData, TargetData targetData, bool canSeeTarget)
@@ -144,7 +119,6 @@ namespace Landfall.TABS.AI
             m_unitData.targetMainRig = mainRig;
             m_unitData.distanceToTarget = targetData.DistanceToTarget;
             m_unitData.CanSeeTarget = canSeeTarget;
-            TargetPosition = new Vector3(targetPos.x, targetPos.y, targetPos.z);
             TargetInAttackRange = targetData.TargetInAttackRange != 0;
             TargetInPreferredRange = targetData.TargetInPreferredRange != 0;
         }
@@ -161,7 +135,6 @@ namespace Landfall.TABS.AI
         {
             localDirection.y = 0f;
             if (m_input == null || m_unitData == null || localDirection.sqrMagnitude < 0.0001f) return;
-            m_unitData.lookDirectionIntent = localDirection.normalized;
             if (!m_input.AllowRotationChange || m_input.Direction == null) return;
             float rate = m_unit != null ? m_unit.turnSpeed : 360f;
             Quaternion target = Quaternion.LookRotation(localDirection.normalized, Vector3.up);
@@ -265,7 +238,6 @@ public class DataHandler : MonoBehaviour
         if (input == null) input = GetComponent<GeneralInput>();
         if (allRigs == null) allRigs = GetComponent<RigidbodyHolder>();
         if (unit != null) unit.data = this;
-        if (mainRig != null) lastPos = mainRig.position;
         health = Mathf.Min(health, maxHealth);
     }
 
@@ -341,7 +313,6 @@ public class GeneralInput : MonoBehaviour
 public class MovementInstance
 {
     public int ID;
-    public float speed = 1f;
 }
 
 public class MovementData
@@ -362,9 +333,9 @@ public class MovementHandler : MonoBehaviour
     {
         if (movementData.moves.Count == 0)
         {
-            movementData.moves.Add(new MovementInstance { ID = 1, speed = 1f });     // run
-            movementData.moves.Add(new MovementInstance { ID = 2, speed = 1.6f });   // sprint
-            movementData.moves.Add(new MovementInstance { ID = 3, speed = 0.5f });   // walk
+            movementData.moves.Add(new MovementInstance { ID = 1 });   // run
+            movementData.moves.Add(new MovementInstance { ID = 2 });   // sprint
+            movementData.moves.Add(new MovementInstance { ID = 3 });   // walk
         }
     }
 

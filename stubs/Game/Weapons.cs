@@ -218,7 +218,6 @@ public class Holdable : MonoBehaviour
 {
     public bool held;
     public Rigidbody rig;
-    public HoldingHandler holder;
 
     private void Awake() { if (rig == null) rig = GetComponent<Rigidbody>(); }
 }
@@ -227,7 +226,7 @@ public class Holdable : MonoBehaviour
 public class HoldingHandler : MonoBehaviour
 {
     public enum HandActivity { None = 0, HoldingRightObject = 1, NotHolding = 2, GrabedOther = 3, NotGrabed = 4 }
-    public enum HandType { rightHand, leftHand }
+    public enum HandType { rightHand }
 
     public Holdable rightObject;
     public Holdable leftObject;
@@ -252,7 +251,6 @@ public class HoldingHandler : MonoBehaviour
         holdable.transform.rotation = hand.transform.rotation;
         Joint j = Attach(holdable, hand);
         holdable.held = true;
-        holdable.holder = this;
         if (right)
         {
             rightObject = holdable; rightHandJoint = j; rightHandActivity = HandActivity.HoldingRightObject;
@@ -320,7 +318,6 @@ public class HoldingHandler : MonoBehaviour
         if (joint != null) Destroy(joint);
         joint = null;
         h.held = false;
-        h.holder = null;
     }
 }
 
@@ -332,7 +329,6 @@ public class HitData
     public Rigidbody rigidbody;
     public Collider collider;
     public Transform transform;
-    public float distance;
 }
 
 /// <summary>Flies a projectile along its velocity (with gravity) and reports the first thing it meets.</summary>
@@ -390,7 +386,7 @@ public class MoveTransform : MonoBehaviour
 [Serializable]
 public class ObjectToSpawn
 {
-    public enum Rotation { Default = 0, AlongDirection = 1, Identity = 2, Random = 3 }
+    public enum Rotation { AlongDirection = 1, Identity = 2, Random = 3 }
 
     public GameObject objectToSpawn;
     public int particleID = -1;
@@ -422,8 +418,7 @@ public class ProjectileHit : MonoBehaviour
             normal = h.normal,
             rigidbody = h.collider != null ? h.collider.attachedRigidbody : null,
             collider = h.collider,
-            transform = h.collider != null ? h.collider.transform : null,
-            distance = h.distance
+            transform = h.collider != null ? h.collider.transform : null
         };
         DoGameplayEffects(hit, velocity);
         Destroy(gameObject);

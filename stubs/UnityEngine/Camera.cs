@@ -4,12 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    public enum OpaqueSortMode { Default = 0, FrontToBack = 1, NoDistanceSort = 2 }
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
+    [Flags] public enum DepthTextureMode { None = 0 }
 
     public partial class Camera : Behaviour
     {
@@ -28,23 +25,17 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public bool allowHDR = true;
         public bool allowMSAA = true;
-        public bool allowDynamicResolution;
         public bool useOcclusionCulling = true;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
         public int cullingMask = -1;
-        public int eventMask = -1;
         public DepthTextureMode depthTextureMode;
         public RenderTexture targetTexture;
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
-        public CameraType cameraType = CameraType.Game;
         public bool stereoEnabled => false;
         public float[] layerCullDistances = new float[32];
         public bool layerCullSpherical;
-        public OpaqueSortMode opaqueSortMode;
-        public TransparencySortMode transparencySortMode;
-        public int targetDisplay;
         private float m_Aspect = -1f;
         private Matrix4x4? m_Projection;
 
@@ -53,11 +44,9 @@ namespace UnityEngine
 
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / Math.Max(1, pixelHeight); set => m_Aspect = value; }
-        public void ResetAspect() { m_Aspect = -1f; }
         public int pixelWidth => (int)(TargetWidth * rect.width);
         public int pixelHeight => (int)(TargetHeight * rect.height);
         public Rect pixelRect => new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight);
-        public Vector3 velocity => Vector3.zero;
         private int TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
         private int TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
@@ -81,8 +70,6 @@ namespace UnityEngine
                 return l.ToArray();
             }
         }
-        public static int allCamerasCount => allCameras.Length;
-        internal static void ResetStatics() { cameras.Clear(); onPreCull = null; onPreRender = null; onPostRender = null; current = null; }
 
         public void CopyFrom(Camera other)
         {
@@ -99,7 +86,6 @@ namespace UnityEngine
 
         /// <summary>Runs the render callbacks (nothing is drawn).</summary>
         public void Render() => EngineLoop.RenderCamera(this);
-        public void RenderWithShader(Shader shader, string replacementTag) => EngineLoop.RenderCamera(this);
 
         // ---- projection ----
         public Matrix4x4 projectionMatrix
@@ -109,7 +95,6 @@ namespace UnityEngine
                 : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => m_Projection = value;
         }
-        public void ResetProjectionMatrix() { m_Projection = null; }
         /// <summary>World to camera space (camera looks down -z, as in the engine).</summary>
         public Matrix4x4 worldToCameraMatrix
         {
@@ -119,7 +104,6 @@ namespace UnityEngine
                 return flip * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             }
         }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         private Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         private Vector3 FromLocal(Vector3 local) => transform.position + transform.rotation * local;
@@ -159,7 +143,6 @@ namespace UnityEngine
             float t = TanHalf;
             return FromLocal(new Vector3((v.x * 2f - 1f) * t * aspect * v.z, (v.y * 2f - 1f) * t * v.z, v.z));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
         public Ray ViewportPointToRay(Vector3 v)
         {
             if (orthographic)
@@ -177,20 +160,7 @@ namespace UnityEngine
 
     public static class GeometryUtility
     {
-        /// <summary>Left, right, bottom, top, near, far planes of the camera frustum, normals pointing inwards.</summary>
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera, planes);
-            return planes;
-        }
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) => CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(worldToProjectionMatrix, planes);
-            return planes;
-        }
         public static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)
         {
             Vector4 r0 = m.GetRow(0), r1 = m.GetRow(1), r2 = m.GetRow(2), r3 = m.GetRow(3);
@@ -224,26 +194,15 @@ namespace UnityEngine
     /// <summary>Immediate-mode drawing: there is no renderer, so every call does nothing.</summary>
     public static class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
+        public const int QUADS = 7;
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadProjectionMatrix(Matrix4x4 m) { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
-        public static void Vertex(Vector3 v) { }
         public static void Vertex3(float x, float y, float z) { }
-        public static void TexCoord(Vector3 v) { }
         public static void TexCoord2(float x, float y) { }
         public static void Color(Color c) { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
-        public static void Flush() { }
-        public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
     }
 }

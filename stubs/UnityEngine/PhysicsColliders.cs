@@ -95,8 +95,6 @@ namespace UnityEngine
             return p - n * d;
         }
 
-        public bool Contains(Vector3 p) => SignedDistance(p, out _) <= 0f;
-
         /// <summary>Ray (origin o, unit direction d) against the shape grown by `grow` (a sphere cast when grow > 0).
         /// A ray starting inside the shape does not hit it.</summary>
         public bool Raycast(Vector3 o, Vector3 d, float maxDist, float grow, out float t, out Vector3 n)
@@ -232,7 +230,6 @@ namespace UnityEngine
         private bool m_IsTrigger;
         private int m_RbVersion = -1;
         private Rigidbody m_Rb;
-        internal int m_ShapeVersion;
         internal bool m_Registered;
 
         public bool enabled { get => m_Enabled; set { if (m_Enabled != value) { m_Enabled = value; Object.WorldVersion++; } } }
@@ -260,7 +257,6 @@ namespace UnityEngine
         public Bounds bounds => m_GameObject == null ? default : WorldShape().bounds;
 
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -274,7 +270,7 @@ namespace UnityEngine
         /// <summary>The shape in world space from the current transform.</summary>
         internal virtual PhysShape WorldShape() => default;
 
-        internal void ShapeChanged() { m_ShapeVersion++; Physics.Invalidate(); }
+        internal void ShapeChanged() { Physics.Invalidate(); }
 
         internal static float MaxAbs(float a, float b) => Mathf.Max(Mathf.Abs(a), Mathf.Abs(b));
 
@@ -359,7 +355,6 @@ namespace UnityEngine
     public class TerrainCollider : Collider
     {
         private TerrainData m_Data;
-        public TerrainData terrainData { get => m_Data; set { m_Data = value; ShapeChanged(); } }
         internal override void OnAddedInternal()
         {
             base.OnAddedInternal();
