@@ -46,8 +46,7 @@ namespace Landfall.TABS
             wh.Attack(targetPosition, targetRig, forcedDirection);
             // The target sees the blow coming.
             Unit target = targetRig != null ? targetRig.GetComponentInParent<Unit>() : null;
-            Weapon w = wh.rightWeapon != null ? wh.rightWeapon : wh.leftWeapon;
-            if (target != null && target != this) target.WasAttacked(w != null ? w.rigidbody : null, data.mainRig);
+            if (target != null && target != this) target.WasAttacked(wh.rightWeapon != null ? wh.rightWeapon.rigidbody : null, data.mainRig);
         }
 
         /// <summary>Told when an enemy attacks this unit: the enemy's weapon body and the enemy's torso.</summary>
@@ -224,7 +223,7 @@ public class DataHandler : MonoBehaviour
     private float dontMoveFor;
     private bool started;
 
-    internal float DontMoveSeconds { get => dontMoveFor; set => dontMoveFor = value; }
+    internal float DontMoveSeconds => dontMoveFor;
 
     /// <summary>Links the unit's parts together; every unit passes through here once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

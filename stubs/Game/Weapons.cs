@@ -22,14 +22,13 @@ public class WeaponHandler : MonoBehaviour
 
     public void SetWeapon(Weapon weapon, HoldingHandler.HandType hand)
     {
-        if (hand == HoldingHandler.HandType.rightHand) rightWeapon = weapon; else leftWeapon = weapon;
+        rightWeapon = weapon;
         if (weapon != null) weapon.Connect(GetComponent<DataHandler>());
     }
 
     public void Attack(Vector3 targetPosition, Rigidbody targetRig, Vector3 forcedDirection)
     {
         if (rightWeapon != null) rightWeapon.Attack(targetPosition, targetRig, forcedDirection);
-        if (leftWeapon != null) leftWeapon.Attack(targetPosition, targetRig, forcedDirection);
     }
 }
 
@@ -178,16 +177,12 @@ public class CollisionWeapon : MonoBehaviour
     public float onImpactForce = 4f;
     private Unit ownUnit;
     private DataHandler connectedData;
-    private Rigidbody rig;
     private readonly HashSet<int> hitThisSwing = new HashSet<int>();
-
-    private void Awake() { rig = GetComponent<Rigidbody>(); }
 
     internal void Connect(DataHandler owner)
     {
         connectedData = owner;
         ownUnit = owner != null ? owner.unit : null;
-        if (rig == null) rig = GetComponent<Rigidbody>();
     }
 
     internal void NewSwing() { hitThisSwing.Clear(); }
@@ -237,30 +232,22 @@ public class HoldingHandler : MonoBehaviour
     private Joint rightHandJoint;
     private Joint leftHandJoint;
 
-    /// <summary>Takes an object into the right hand (or left), the other hand joining when two-handed.</summary>
+    /// <summary>Takes an object into the right hand (every caller asks for it), the left hand joining when two-handed.</summary>
     public void GrabObject(Holdable holdable, bool twoHanded, bool right)
     {
-        if (holdable == null) return;
+        if (holdable == null || rightHand == null) return;
         if (holdable.rig == null) holdable.rig = holdable.GetComponent<Rigidbody>();
-        Rigidbody hand = right ? rightHand : leftHand;
-        if (hand == null) return;
-        if (right) { if (rightObject != null) LetGoOfWeapon(rightObject.gameObject); }
-        else if (leftObject != null) LetGoOfWeapon(leftObject.gameObject);
-
-        holdable.transform.position = hand.position + hand.transform.up * -0.1f;
-        holdable.transform.rotation = hand.transform.rotation;
-        Joint j = Attach(holdable, hand);
+        if (rightObject != null) LetGoOfWeapon(rightObject.gameObject);
+        holdable.transform.position = rightHand.position + rightHand.transform.up * -0.1f;
+        holdable.transform.rotation = rightHand.transform.rotation;
+        rightHandJoint = Attach(holdable, rightHand);
         holdable.held = true;
-        if (right)
+        rightObject = holdable; rightHandActivity = HandActivity.HoldingRightObject;
+        if (twoHanded && leftHand != null)
         {
-            rightObject = holdable; rightHandJoint = j; rightHandActivity = HandActivity.HoldingRightObject;
-            if (twoHanded && leftHand != null && leftObject == null)
-            {
-                leftHandJoint = Attach(holdable, leftHand);
-                leftHandActivity = HandActivity.HoldingRightObject;
-            }
+            leftHandJoint = Attach(holdable, leftHand);
+            leftHandActivity = HandActivity.HoldingRightObject;
         }
-        else { leftObject = holdable; leftHandJoint = j; leftHandActivity = HandActivity.GrabedOther; }
         IgnoreOwnBody(holdable);
     }
 
@@ -289,26 +276,16 @@ public class HoldingHandler : MonoBehaviour
     /// <summary>Drops the held object on this GameObject; true when something was let go.</summary>
     public bool LetGoOfWeapon(GameObject weapon)
     {
-        bool any = false;
-        if (weapon == null) return false;
-        if (rightObject != null && rightObject.gameObject == weapon)
-        {
-            Release(rightObject, ref rightHandJoint);
-            if (leftHandActivity == HandActivity.HoldingRightObject) { if (leftHandJoint != null) Destroy(leftHandJoint); leftHandJoint = null; leftHandActivity = HandActivity.None; }
-            rightObject = null; rightHandActivity = HandActivity.None; any = true;
-        }
-        if (leftObject != null && leftObject.gameObject == weapon)
-        {
-            Release(leftObject, ref leftHandJoint);
-            leftObject = null; leftHandActivity = HandActivity.None; any = true;
-        }
-        return any;
+        if (weapon == null || rightObject == null || rightObject.gameObject != weapon) return false;
+        Release(rightObject, ref rightHandJoint);
+        if (leftHandActivity == HandActivity.HoldingRightObject) { if (leftHandJoint != null) Destroy(leftHandJoint); leftHandJoint = null; leftHandActivity = HandActivity.None; }
+        rightObject = null; rightHandActivity = HandActivity.None;
+        return true;
     }
 
     public void LetGoOfAll()
     {
         if (rightObject != null) LetGoOfWeapon(rightObject.gameObject);
-        if (leftObject != null) LetGoOfWeapon(leftObject.gameObject);
         if (leftHandJoint != null) { Destroy(leftHandJoint); leftHandJoint = null; }
         rightHandActivity = leftHandActivity = HandActivity.None;
     }
@@ -386,7 +363,7 @@ public class MoveTransform : MonoBehaviour
 [Serializable]
 public class ObjectToSpawn
 {
-    public enum Rotation { AlongDirection = 1, Identity = 2, Random = 3 }
+    public enum Rotation { Identity = 2 }
 
     public GameObject objectToSpawn;
     public int particleID = -1;
@@ -447,9 +424,7 @@ public class ProjectileHit : MonoBehaviour
             if (o == null) continue;
             if (o.particleID != -1) { ParticlePlayer pp = ServiceLocator.GetService<ParticlePlayer>(); if (pp != null) pp.PlayEffect(o.particleID, hit.point, hit.normal, null); }
             if (o.objectToSpawn == null) continue;
-            Quaternion rot = o.spawnRotation == ObjectToSpawn.Rotation.AlongDirection ? Quaternion.LookRotation(dir)
-                : o.spawnRotation == ObjectToSpawn.Rotation.Random ? UnityEngine.Random.rotation : Quaternion.identity;
-            GameObject spawned = Instantiate(o.objectToSpawn, hit.point, rot);
+            GameObject spawned = Instantiate(o.objectToSpawn, hit.point, Quaternion.identity);
             spawned.name = o.objectToSpawn.name;
             TeamHolder sth = spawned.GetComponent<TeamHolder>();
             if (sth == null) sth = spawned.AddComponent<TeamHolder>();

@@ -11,10 +11,6 @@ namespace UnityEngine
         public const int AllLayers = -1;
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true;
-        /// <summary>When true, every query re-reads the colliders' transforms (slow); otherwise queries see them as of the
-        /// last physics step, particle step or SyncTransforms, and as of any object created, destroyed or moved through a Rigidbody.</summary>
-        public static bool autoSyncTransforms;
 
         // ---------------- the collider snapshot ----------------
 
@@ -30,7 +26,6 @@ namespace UnityEngine
 
         private static readonly List<Collider> registry = new List<Collider>();
         private static readonly List<Entry> entries = new List<Entry>();
-        private static readonly Dictionary<Collider, Entry> byCollider = new Dictionary<Collider, Entry>();
         private static int snapWorldVersion = -1;
         private static bool snapDirty = true;
 
@@ -44,9 +39,8 @@ namespace UnityEngine
         /// or after a physics step / particle step / SyncTransforms.</summary>
         internal static List<Entry> Snapshot()
         {
-            if (!snapDirty && snapWorldVersion == Object.WorldVersion && !autoSyncTransforms) return entries;
+            if (!snapDirty && snapWorldVersion == Object.WorldVersion) return entries;
             entries.Clear();
-            byCollider.Clear();
             int w = 0;
             for (int i = 0; i < registry.Count; i++)
             {
@@ -58,7 +52,6 @@ namespace UnityEngine
                 var e = new Entry { col = c, shape = c.WorldShape(), layerBit = 1 << (go.layer & 31), trigger = c.isTrigger, body = c.attachedRigidbody };
                 if (e.shape.kind == PhysShape.None) continue;
                 entries.Add(e);
-                byCollider[c] = e;
             }
             registry.RemoveRange(w, registry.Count - w);
             snapWorldVersion = Object.WorldVersion;
@@ -77,12 +70,7 @@ namespace UnityEngine
         private static bool Accept(Entry e, int mask, QueryTriggerInteraction q)
         {
             if ((e.layerBit & mask) == 0 || !e.col.enabled) return false;
-            if (e.trigger)
-            {
-                if (q == QueryTriggerInteraction.Ignore) return false;
-                if (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers) return false;
-            }
-            return true;
+            return !(e.trigger && q == QueryTriggerInteraction.Ignore);
         }
 
         // ---------------- core casts ----------------
