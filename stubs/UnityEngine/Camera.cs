@@ -20,9 +20,6 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public float depth;
-        public bool orthographic;
-        public float orthographicSize = 5f;
         public bool allowHDR = true;
         public bool allowMSAA = true;
         public bool useOcclusionCulling = true;
@@ -32,21 +29,14 @@ namespace UnityEngine
         public int cullingMask = -1;
         public DepthTextureMode depthTextureMode;
         public RenderTexture targetTexture;
-        public Rect rect = new Rect(0f, 0f, 1f, 1f);
         public bool stereoEnabled => false;
-        public float[] layerCullDistances = new float[32];
-        public bool layerCullSpherical;
         private float m_Aspect = -1f;
-        private Matrix4x4? m_Projection;
 
         internal override void OnAddedInternal() { cameras.Add(this); }
         internal override void OnDestroyedInternal() { cameras.Remove(this); }
 
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
-        public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / Math.Max(1, pixelHeight); set => m_Aspect = value; }
-        public int pixelWidth => (int)(TargetWidth * rect.width);
-        public int pixelHeight => (int)(TargetHeight * rect.height);
-        public Rect pixelRect => new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight);
+        public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)TargetWidth / Math.Max(1, TargetHeight); set => m_Aspect = value; }
         private int TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
         private int TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
@@ -66,7 +56,6 @@ namespace UnityEngine
             {
                 var l = new List<Camera>();
                 foreach (Camera c in cameras) if (IsAlive(c) && c.isActiveAndEnabled) l.Add(c);
-                l.Sort((a, b) => a.depth.CompareTo(b.depth));
                 return l.ToArray();
             }
         }
@@ -74,12 +63,11 @@ namespace UnityEngine
         public void CopyFrom(Camera other)
         {
             if (other == null) return;
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
             useOcclusionCulling = other.useOcclusionCulling; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
             renderingPath = other.renderingPath; cullingMask = other.cullingMask; depthTextureMode = other.depthTextureMode;
-            targetTexture = other.targetTexture; rect = other.rect; m_Aspect = other.m_Aspect; m_Projection = other.m_Projection;
-            layerCullDistances = (float[])other.layerCullDistances.Clone(); layerCullSpherical = other.layerCullSpherical;
+            targetTexture = other.targetTexture; m_Aspect = other.m_Aspect;
             // The engine copies the transform too.
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
@@ -88,13 +76,7 @@ namespace UnityEngine
         public void Render() => EngineLoop.RenderCamera(this);
 
         // ---- projection ----
-        public Matrix4x4 projectionMatrix
-        {
-            get => m_Projection ?? (orthographic
-                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
-            set => m_Projection = value;
-        }
+        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
         /// <summary>World to camera space (camera looks down -z, as in the engine).</summary>
         public Matrix4x4 worldToCameraMatrix
         {
@@ -106,15 +88,12 @@ namespace UnityEngine
         }
 
         private Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
-        private Vector3 FromLocal(Vector3 local) => transform.position + transform.rotation * local;
         private float TanHalf => (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
 
         /// <summary>Viewport (0..1, 0..1) and z = distance along the view direction.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 l = ToLocal(position);
-            if (orthographic)
-                return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
             float z = l.z;
             float dz = Math.Abs(z) < 1e-6f ? 1e-6f : z;
             float t = TanHalf;
@@ -125,31 +104,10 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(position);
             return ViewportToScreenPoint(v);
         }
-        public Vector3 ViewportToScreenPoint(Vector3 v)
-        {
-            Rect pr = pixelRect;
-            return new Vector3(pr.x + v.x * pr.width, pr.y + v.y * pr.height, v.z);
-        }
-        public Vector3 ScreenToViewportPoint(Vector3 s)
-        {
-            Rect pr = pixelRect;
-            return new Vector3((s.x - pr.x) / pr.width, (s.y - pr.y) / pr.height, s.z);
-        }
-        /// <summary>The world point at viewport (x, y) and distance z in front of the camera.</summary>
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            if (orthographic)
-                return FromLocal(new Vector3((v.x - 0.5f) * 2f * orthographicSize * aspect, (v.y - 0.5f) * 2f * orthographicSize, v.z));
-            float t = TanHalf;
-            return FromLocal(new Vector3((v.x * 2f - 1f) * t * aspect * v.z, (v.y * 2f - 1f) * t * v.z, v.z));
-        }
+        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * TargetWidth, v.y * TargetHeight, v.z);
+        public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / TargetWidth, s.y / TargetHeight, s.z);
         public Ray ViewportPointToRay(Vector3 v)
         {
-            if (orthographic)
-            {
-                Vector3 o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
-                return new Ray(o, transform.forward);
-            }
             float t = TanHalf;
             Vector3 local = new Vector3((v.x * 2f - 1f) * t * aspect, (v.y * 2f - 1f) * t, 1f);
             Vector3 dir = transform.rotation * local;
