@@ -26,6 +26,7 @@ namespace UnityEngine
 
         private static readonly List<Collider> registry = new List<Collider>();
         private static readonly List<Entry> entries = new List<Entry>();
+        private static readonly Dictionary<Collider, Entry> byCollider = new Dictionary<Collider, Entry>();
         private static int snapWorldVersion = -1;
         private static bool snapDirty = true;
 
@@ -41,6 +42,7 @@ namespace UnityEngine
         {
             if (!snapDirty && snapWorldVersion == Object.WorldVersion) return entries;
             entries.Clear();
+            byCollider.Clear();
             int w = 0;
             for (int i = 0; i < registry.Count; i++)
             {
@@ -52,6 +54,7 @@ namespace UnityEngine
                 var e = new Entry { col = c, shape = c.WorldShape(), layerBit = 1 << (go.layer & 31), trigger = c.isTrigger, body = c.attachedRigidbody };
                 if (e.shape.kind == PhysShape.None) continue;
                 entries.Add(e);
+                byCollider[c] = e;
             }
             registry.RemoveRange(w, registry.Count - w);
             snapWorldVersion = Object.WorldVersion;
@@ -66,6 +69,8 @@ namespace UnityEngine
             registry.Add(c);
             snapDirty = true;
         }
+
+        internal static Entry EntryOf(Collider c) { Snapshot(); return byCollider.TryGetValue(c, out Entry e) ? e : null; }
 
         private static bool Accept(Entry e, int mask, QueryTriggerInteraction q)
         {
