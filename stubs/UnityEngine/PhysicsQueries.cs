@@ -11,10 +11,6 @@ namespace UnityEngine
         public const int AllLayers = -1;
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true;
-        /// <summary>When true, every query re-reads the colliders' transforms (slow); otherwise queries see them as of the
-        /// last physics step, particle step or SyncTransforms, and as of any object created, destroyed or moved through a Rigidbody.</summary>
-        public static bool autoSyncTransforms;
 
         // ---------------- the collider snapshot ----------------
 
@@ -44,7 +40,7 @@ namespace UnityEngine
         /// or after a physics step / particle step / SyncTransforms.</summary>
         internal static List<Entry> Snapshot()
         {
-            if (!snapDirty && snapWorldVersion == Object.WorldVersion && !autoSyncTransforms) return entries;
+            if (!snapDirty && snapWorldVersion == Object.WorldVersion) return entries;
             entries.Clear();
             byCollider.Clear();
             int w = 0;
@@ -79,12 +75,7 @@ namespace UnityEngine
         private static bool Accept(Entry e, int mask, QueryTriggerInteraction q)
         {
             if ((e.layerBit & mask) == 0 || !e.col.enabled) return false;
-            if (e.trigger)
-            {
-                if (q == QueryTriggerInteraction.Ignore) return false;
-                if (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers) return false;
-            }
-            return true;
+            return !(e.trigger && q == QueryTriggerInteraction.Ignore);
         }
 
         // ---------------- core casts ----------------
@@ -162,8 +153,6 @@ namespace UnityEngine
             => CastNearest(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastNearest(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastNearest(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastNearest(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
@@ -172,8 +161,6 @@ namespace UnityEngine
             CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, hitBuf);
             return hitBuf.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>Fills results with the hits, nearest first; returns how many were stored.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -181,25 +168,17 @@ namespace UnityEngine
             CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, hitBuf);
             return CopyHits(hitBuf, results);
         }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---------------- SphereCast ----------------
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastNearest(origin, direction, Mathf.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastNearest(ray.origin, ray.direction, Mathf.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction, out _);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastNearest(ray.origin, ray.direction, Mathf.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             CastAll(origin, direction, Mathf.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction, hitBuf);
             return CopyHits(hitBuf, results);
         }
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---------------- overlaps ----------------
 
