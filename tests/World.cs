@@ -37,12 +37,14 @@ namespace CinematicOverhaul.Tests
             // Runs that repeat: blood is painted on the main thread, and the sounds, synthesized
             // on a worker, are in place before the first test.
             Cfg.ThreadedBlood.Value = false;
+            // The frames run while waiting don't depend on how fast the worker is: one frame starts
+            // it, the wait is on the clock, and the next frames take up the bank.
+            EngineLoop.Frame();
+            Sfx sfx = UnityEngine.Object.FindObjectOfType<Sfx>();
+            var done = typeof(Sfx).GetField("synthDone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!Log.Any(l => l.Contains("sounds synthesized")) && clock.Elapsed.TotalSeconds < 60)
-            {
-                EngineLoop.Frame();
-                System.Threading.Thread.Sleep(5);
-            }
+            while (!(bool)done.GetValue(sfx) && clock.Elapsed.TotalSeconds < 60) System.Threading.Thread.Sleep(5);
+            for (int i = 0; i < 10 && !Log.Any(l => l.Contains("sounds synthesized")); i++) EngineLoop.Frame();
         }
 
         // Ends any battle, removes its units, spawns the given teams and enters Battle.
