@@ -65,7 +65,6 @@ internal static class FireEffect
         return clip;
     }
 
-    internal static void Forget() { asset = null; }
 }
 
 /// <summary>Where a fire weapon lands: every enemy standing in reach catches the given fire effect.</summary>

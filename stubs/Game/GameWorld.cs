@@ -133,17 +133,6 @@ public static class GameWorld
         if (blue > 0 && red == 0) return Team.Blue;
         return null;
     }
-
-    /// <summary>Forgets units, services and the loop (after EngineLoop.Reset).</summary>
-    public static void Reset()
-    {
-        TeamSystem.Clear();
-        ServiceLocator.Clear();
-        StateManager = null; Particles = null; Sounds = null; Loop = null; MainCamera = null; Sun = null; Map = null;
-        MainCam.instance = null;
-        PirateWaterManager.Instance = null;
-        UnitBuilder.ForgetTemplates();
-    }
 }
 
 namespace Landfall.TABS.TeamManagement

@@ -14,8 +14,6 @@ public static class ServiceLocator
     }
 
     public static void RegisterService<T>(T service) where T : class { services[typeof(T)] = service; }
-
-    public static void Clear() { services.Clear(); }
 }
 
 /// <summary>Plays the game's particle effects by id.</summary>

@@ -455,7 +455,6 @@ internal static class UnitBuilder
         return firePot;
     }
 
-    internal static void ForgetTemplates() { arrow = bomb = blast = bolt = musketBall = cannonball = firePot = null; FireEffect.Forget(); }
 }
 
 /// <summary>
