@@ -82,6 +82,11 @@ namespace Example
             foreach (var kv in Host.ParticlesEmitted()) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
             var faded = Resources.FindObjectsOfTypeAll<Material>().Select(m => m.name).Where(n => n.StartsWith("CO_Faded_")).Distinct().OrderBy(n => n);
             Console.WriteLine("[summary] smoke drawn see-through: " + (faded.Any() ? string.Join(", ", faded) : "none"));
+            // Gore pieces still on the field, by name: how many and their mean longest side (BoneSize, GoreBitSize).
+            var pieces = Resources.FindObjectsOfTypeAll<Renderer>().Where(r => r.gameObject.activeInHierarchy
+                && new[] { "CO_Bone", "CO_BoneShard", "CO_Chunk", "CO_FleshStrip" }.Contains(r.gameObject.name)).GroupBy(r => r.gameObject.name).OrderBy(g => g.Key)
+                .Select(g => g.Key + " x" + g.Count() + " " + g.Average(r => Mathf.Max(r.bounds.size.x, Mathf.Max(r.bounds.size.y, r.bounds.size.z))).ToString("0.000") + " m");
+            Console.WriteLine("[summary] gore pieces: " + (pieces.Any() ? string.Join(", ", pieces) : "none"));
             Console.WriteLine("[summary] sounds played per clip:");
             foreach (var kv in AudioSource.PlayedByClip().OrderBy(k => k.Key)) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);
