@@ -8,56 +8,23 @@ namespace UnityEngine
     {
         private Vector3 m_Velocity, m_AngularVelocity;
         private float m_Mass = 1f;
-        private bool m_Sleeping;
         internal bool m_Registered;
         public float drag;
         public float angularDrag = 0.05f;
-        public bool useGravity = true;
         public bool isKinematic;
         public bool detectCollisions = true;
-        public float maxAngularVelocity = 7f;
-        public float maxDepenetrationVelocity = 1e10f;
-        public float sleepThreshold = 0.005f;
-        public int solverIterations = 6;
-        public int solverVelocityIterations = 1;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
-        public Vector3 centerOfMass;
-        private Vector3 m_Inertia;
-        private bool m_InertiaSet;
-        /// <summary>Set explicitly, or 0.1 * mass on each axis.</summary>
-        public Vector3 inertiaTensor
-        {
-            get => m_InertiaSet ? m_Inertia : new Vector3(0.1f, 0.1f, 0.1f) * m_Mass;
-            set { m_Inertia = value; m_InertiaSet = true; }
-        }
-        public Quaternion inertiaTensorRotation = Quaternion.identity;
 
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
-        public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
-        public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
+        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
+        public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
 
         public Vector3 position { get => transform.position; set { transform.position = value; Physics.Invalidate(); } }
         public Quaternion rotation { get => transform.rotation; set { transform.rotation = value; Physics.Invalidate(); } }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-
-        public void MovePosition(Vector3 position) { this.position = position; }
-        public void MoveRotation(Quaternion rot) { rotation = rot; }
-        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-        public void ResetInertiaTensor() { m_InertiaSet = false; }
-
-        public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = m_PendingV = m_PendingW = Vector3.zero; }
-        public void WakeUp() { m_Sleeping = false; }
-        public bool IsSleeping() => m_Sleeping;
+        public Vector3 worldCenterOfMass => transform.position;
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 
         // Forces, torques and impulses wait for the next physics step, whatever the mode: velocity
         // read before it is the value without them. Kept as the velocity change over one fixed step.
@@ -74,11 +41,11 @@ namespace UnityEngine
                 default: return f;
             }
         }
-        // One scalar inertia (the mean of the tensor's axes), enough for plain spins.
+        // One scalar inertia, 0.1 * mass, enough for plain spins (averaged over three equal axes: the
+        // rounding of the old per-axis tensor, so battles play as before).
         private Vector3 DeltaW(Vector3 t, ForceMode mode)
         {
-            Vector3 it = inertiaTensor;
-            float dt = Time.fixedDeltaTime, i = Mathf.Max(1e-6f, (it.x + it.y + it.z) / 3f);
+            float it = 0.1f * m_Mass, dt = Time.fixedDeltaTime, i = Mathf.Max(1e-6f, (it + it + it) / 3f);
             switch (mode)
             {
                 case ForceMode.Force: return t * (dt / i);
@@ -92,47 +59,24 @@ namespace UnityEngine
         {
             if (isKinematic || !IsFinite(force)) return;
             m_PendingV += DeltaV(force, mode);
-            m_Sleeping = false;
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddRelativeForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddRelativeForce(new Vector3(x, y, z), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic || !IsFinite(torque)) return;
             m_PendingW += DeltaW(torque, mode);
-            m_Sleeping = false;
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic || !IsFinite(force)) return;
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
-        /// <summary>Force along the line from the explosion to the body, fading linearly to zero at the radius
-        /// (radius 0: full force at any distance); upwardsModifier lowers the explosion point.</summary>
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            Vector3 com = worldCenterOfMass;
-            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = com - from;
-            float dist = (com - explosionPosition).magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float k = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Vector3 dir = d.sqrMagnitude > 1e-8f ? d.normalized : Vector3.up;
-            AddForce(dir * (explosionForce * k), mode);
-        }
-
         /// <summary>The joint solver's impulse at a point, applied to the velocities at once.</summary>
         internal void ApplyImpulseNow(Vector3 impulse, Vector3 position)
         {
             if (isKinematic || !IsFinite(impulse)) return;
             m_Velocity += impulse / m_Mass;
             m_AngularVelocity += DeltaW(Vector3.Cross(position - worldCenterOfMass, impulse), ForceMode.Impulse);
-            m_Sleeping = false;
         }
 
         internal static bool IsFinite(Vector3 v) => !(float.IsNaN(v.x) || float.IsNaN(v.y) || float.IsNaN(v.z) || float.IsInfinity(v.x) || float.IsInfinity(v.y) || float.IsInfinity(v.z));
@@ -156,7 +100,7 @@ namespace UnityEngine
     public static partial class Physics
     {
         private static readonly List<Rigidbody> bodies = new List<Rigidbody>();
-        private const float Skin = 0.002f, ContactSlop = 0.02f;
+        private const float Skin = 0.002f, ContactSlop = 0.02f, MaxSpin = 7f;
 
         internal static void RegisterBody(Rigidbody rb)
         {
@@ -164,8 +108,6 @@ namespace UnityEngine
             rb.m_Registered = true;
             bodies.Add(rb);
         }
-
-        public static bool Simulate(float step) { StepInternal(step); return true; }
 
         // Contacts of the last step, by collider pair (body collider first).
         private struct ContactKey : IEquatable<ContactKey>
@@ -182,7 +124,6 @@ namespace UnityEngine
             public Vector3 point, normal;    // normal points from b toward a
             public Vector3 relVel;           // velocity of a relative to b before the contact
             public float impulse;
-            public float separation;
         }
         private static Dictionary<ContactKey, ContactInfo> contacts = new Dictionary<ContactKey, ContactInfo>();
         private static Dictionary<ContactKey, ContactInfo> prevContacts = new Dictionary<ContactKey, ContactInfo>();
@@ -261,20 +202,12 @@ namespace UnityEngine
             Vector3 v = rb.velocity + rb.m_PendingV, wv = rb.angularVelocity + rb.m_PendingW;
             rb.m_PendingV = rb.m_PendingW = Vector3.zero;
             Vector3 v0 = v;
-            if (rb.useGravity) v += gravity * dt;
+            v += gravity * dt;
             if (rb.drag > 0f) v *= 1f / (1f + rb.drag * dt);
             if (rb.angularDrag > 0f) wv *= 1f / (1f + rb.angularDrag * dt);
-            if (wv.magnitude > rb.maxAngularVelocity) wv = wv.normalized * rb.maxAngularVelocity;
-            RigidbodyConstraints k = rb.constraints;
-            if ((k & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationX) != 0) wv.x = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationY) != 0) wv.y = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationZ) != 0) wv.z = 0f;
+            if (wv.magnitude > MaxSpin) wv = wv.normalized * MaxSpin;
             if (!Rigidbody.IsFinite(v)) v = Vector3.zero;
             if (!Rigidbody.IsFinite(wv)) wv = Vector3.zero;
-            if (rb.IsSleeping()) { v = Vector3.zero; wv = Vector3.zero; }
 
             Transform t = rb.transform;
             rb.RefreshColliders();
@@ -386,7 +319,7 @@ namespace UnityEngine
                         {
                             // Between two moving bodies each takes the other's share of the push-out.
                             float share = moving ? e.body.mass / (rb.mass + e.body.mass) : 1f;
-                            Vector3 push = cn * Mathf.Min(-deepest * share, rb.maxDepenetrationVelocity * dt);
+                            Vector3 push = cn * (-deepest * share);
                             t.position += push;
                             s.c += push; s.a += push; s.b += push; s.min += push; s.max += push;
                         }
@@ -400,7 +333,7 @@ namespace UnityEngine
                             contacts[key] = new ContactInfo
                             {
                                 a = col, b = e.col, ra = rb, rb = e.body, point = cp, normal = cn, relVel = rel,
-                                impulse = m * Mathf.Max(0f, -Vector3.Dot(rel, cn)), separation = deepest
+                                impulse = m * Mathf.Max(0f, -Vector3.Dot(rel, cn))
                             };
                         }
                     }
@@ -492,13 +425,13 @@ namespace UnityEngine
             bool exit = msg == "OnCollisionExit";
             var toA = new Collision
             {
-                m_Collider = ci.b, m_Rigidbody = ci.rb, m_RelativeVelocity = -ci.relVel, m_Impulse = ci.normal * ci.impulse,
-                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = ci.normal, m_This = ci.a, m_Other = ci.b, m_Separation = ci.separation } }
+                m_Rigidbody = ci.rb, m_RelativeVelocity = -ci.relVel, m_Impulse = ci.normal * ci.impulse,
+                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = ci.normal, m_Other = ci.b } }
             };
             var toB = new Collision
             {
-                m_Collider = ci.a, m_Rigidbody = ci.ra, m_RelativeVelocity = ci.relVel, m_Impulse = -ci.normal * ci.impulse,
-                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = -ci.normal, m_This = ci.b, m_Other = ci.a, m_Separation = ci.separation } }
+                m_Rigidbody = ci.ra, m_RelativeVelocity = ci.relVel, m_Impulse = -ci.normal * ci.impulse,
+                m_Contacts = exit ? new ContactPoint[0] : new[] { new ContactPoint { m_Point = ci.point, m_Normal = -ci.normal, m_Other = ci.a } }
             };
             SendTo(ci.a, ci.ra, msg, toA);
             SendTo(ci.b, ci.rb, msg, toB);

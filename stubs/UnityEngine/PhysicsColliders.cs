@@ -336,7 +336,6 @@ namespace UnityEngine
     {
         private Mesh m_Mesh;
         public bool convex;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; ShapeChanged(); } }
         internal override void OnAddedInternal()
         {
             base.OnAddedInternal();

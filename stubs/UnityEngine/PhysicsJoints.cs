@@ -4,14 +4,12 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
-    public enum RotationDriveMode { XYAndZ = 0, Slerp = 1 }
 
     public struct JointDrive
     {
         public float positionSpring, positionDamper, maximumForce;
-        public bool useAcceleration;
     }
-    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+    public struct SoftJointLimit { public float limit; }
 
     public class Joint : Component
     {
@@ -21,16 +19,10 @@ namespace UnityEngine
         internal bool m_Configured;
         public Vector3 anchor;
         public Vector3 connectedAnchor;
-        public Vector3 axis = Vector3.right;
         public bool autoConfigureConnectedAnchor = true;
         public float breakForce = Mathf.Infinity;
-        public float breakTorque = Mathf.Infinity;
         public bool enableCollision;
-        public bool enablePreprocessing = true;
-        public float massScale = 1f, connectedMassScale = 1f;
         public Rigidbody connectedBody { get => m_Connected; set { m_Connected = value; m_Configured = false; } }
-        public Vector3 currentForce { get; internal set; }
-        public Vector3 currentTorque { get; internal set; }
 
         internal override void OnAddedInternal() { m_Registered = false; m_Configured = false; Physics.RegisterJoint(this); }
 
@@ -47,22 +39,12 @@ namespace UnityEngine
         public float tolerance = 0.025f;
     }
 
-    public class FixedJoint : Joint
-    {
-        internal override float LinearLimit() => 0f;
-    }
-
     public class ConfigurableJoint : Joint
     {
-        public Vector3 secondaryAxis = Vector3.up;
         public ConfigurableJointMotion xMotion = ConfigurableJointMotion.Free, yMotion = ConfigurableJointMotion.Free, zMotion = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion angularXMotion = ConfigurableJointMotion.Free, angularYMotion = ConfigurableJointMotion.Free, angularZMotion = ConfigurableJointMotion.Free;
         public SoftJointLimit linearLimit, lowAngularXLimit, highAngularXLimit, angularYLimit, angularZLimit;
         public JointDrive xDrive, yDrive, zDrive, angularXDrive, angularYZDrive, slerpDrive;
-        public RotationDriveMode rotationDriveMode;
-        public Quaternion targetRotation = Quaternion.identity;
-        public Vector3 targetPosition, targetVelocity, targetAngularVelocity;
-        public bool configuredInWorldSpace, swapBodies;
 
         internal override float LinearLimit()
         {
@@ -126,10 +108,10 @@ namespace UnityEngine
                 else
                 {
                     float lim = j.LinearLimit();
-                    if (lim < 0f || dist <= lim) { j.currentForce = Vector3.zero; continue; }
+                    if (lim < 0f || dist <= lim) continue;
                     stretch = dist - lim;
                 }
-                if (stretch == 0f || dir == Vector3.zero) { j.currentForce = Vector3.zero; continue; }
+                if (stretch == 0f || dir == Vector3.zero) continue;
 
                 bool aMoves = !a.isKinematic, bMoves = b != null && !b.isKinematic;
                 float invA = aMoves ? 1f / a.mass : 0f, invB = bMoves ? 1f / b.mass : 0f;
@@ -154,7 +136,6 @@ namespace UnityEngine
                 if (aMoves) a.ApplyImpulseNow(J, wa);
                 if (bMoves) b.ApplyImpulseNow(-J, wb);
                 float force = Mathf.Abs(impulse) / dt;
-                j.currentForce = dir * (impulse / dt);
                 if (force > j.breakForce)
                 {
                     j.m_Broken = true;

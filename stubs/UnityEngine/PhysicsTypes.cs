@@ -7,12 +7,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
     public enum RigidbodyInterpolation { Interpolate = 1 }
     public enum CollisionDetectionMode { ContinuousDynamic = 2 }
-    [System.Flags]
-    public enum RigidbodyConstraints
-    {
-        FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, 
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112
-    }
     /// <summary>One hit of a ray or sphere cast.</summary>
     public struct RaycastHit
     {
@@ -29,8 +23,7 @@ namespace UnityEngine
     public struct ContactPoint
     {
         internal Vector3 m_Point, m_Normal;
-        internal Collider m_This, m_Other;
-        internal float m_Separation;
+        internal Collider m_Other;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
         public Collider otherCollider => m_Other;
@@ -39,7 +32,6 @@ namespace UnityEngine
     /// <summary>What OnCollisionEnter/Stay/Exit receive: the other side of a contact.</summary>
     public class Collision
     {
-        internal Collider m_Collider;
         internal Rigidbody m_Rigidbody;
         internal Vector3 m_RelativeVelocity, m_Impulse;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];

@@ -31,7 +31,7 @@ namespace UnityEngine
                 case PrimitiveType.Cylinder:
                     { var c = go.AddComponent<CapsuleCollider>(); c.center = Vector3.zero; c.radius = 0.5f; c.height = 2f; c.direction = 1; break; }
                 default:
-                    go.AddComponent<MeshCollider>().sharedMesh = mesh;
+                    go.AddComponent<MeshCollider>();
                     break;
             }
             return go;
