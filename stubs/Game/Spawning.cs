@@ -119,7 +119,7 @@ internal static class UnitBuilder
             j.highAngularXLimit = new SoftJointLimit { limit = 60f };
             j.angularYLimit = new SoftJointLimit { limit = 40f };
             j.angularZLimit = new SoftJointLimit { limit = 40f };
-            j.slerpDrive = new JointDrive { positionSpring = 300f * s, positionDamper = 10f, maximumForce = float.MaxValue };
+            j.slerpDrive = new JointDrive { positionSpring = 300f * s, positionDamper = 10f };
         }
         for (int i = 0; i < rigs.Length; i++)
             for (int k = i + 1; k < rigs.Length; k++)

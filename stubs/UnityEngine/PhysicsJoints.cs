@@ -7,7 +7,7 @@ namespace UnityEngine
 
     public struct JointDrive
     {
-        public float positionSpring, positionDamper, maximumForce;
+        public float positionSpring, positionDamper;
     }
     public struct SoftJointLimit { public float limit; }
 
