@@ -200,6 +200,13 @@ namespace Landfall.TABS.Environment
             Ramp(root, new Vector3(cx, 0f, -2f), top, -1f, wide, ramp, slab, ground);
             Ramp(root, new Vector3(cx, 0f, 4f), ledge, 1f, wide, ramp, slab, ground);
 
+            // Across the whole field behind the red row (which comes from z = -16; the battles in the
+            // tests come from -8 and 8): a 0.74 m wall, sheer towards the row, which climbs it on the way,
+            // and a 38-degree ramp down towards the fight (a path still leads over it both ways).
+            const float across = 120f, step = 0.74f, wallZ = -14.4f;
+            Block(root, "Low Wall", new Vector3(0f, step * 0.5f, wallZ - 0.4f), new Vector3(across, step, 0.8f), map, stone);
+            Ramp(root, new Vector3(0f, 0f, wallZ), step, 1f, across, ramp, slab, ground);
+
             // The pond: a Water trigger volume filling the pit to just under the ground's top.
             GameObject pond = GameObject.CreatePrimitive(PrimitiveType.Cube);
             pond.name = "Pond Water";
