@@ -49,6 +49,7 @@ namespace Example
             // The screen is shown as the lines that appear on it (a full dump each frame runs to megabytes
             // once the AI debug view is on); the battle's outcome as soon as one team is wiped out.
             var onScreen = new HashSet<string>();
+            var burns = new Dictionary<DamageOverTimeEffect, float>();   // each fire on a unit and the longest burn seen
             Team? winner = null;
             int nextSecond = 1;
             for (int f = 1; f <= frames; f++)
@@ -65,6 +66,8 @@ namespace Example
                 if (Time.time >= nextSecond)
                 {
                     nextSecond = Mathf.FloorToInt(Time.time) + 1;
+                    foreach (DamageOverTimeEffect fire in UnityEngine.Object.FindObjectsOfType<DamageOverTimeEffect>())
+                        if (fire.transform.parent != null) burns[fire] = Mathf.Max(fire.effectTime, burns.TryGetValue(fire, out float t) ? t : 0f);
                     Camera cam = Host.ActiveCamera;
                     // crushed: bodies whose crush sensor is feeling a weight on them now; clutching: hands
                     // of living units held to their own body (a wound pressed, a broken bone cradled).
@@ -90,6 +93,7 @@ namespace Example
                 && new[] { "CO_Bone", "CO_BoneShard", "CO_Chunk", "CO_FleshStrip" }.Contains(r.gameObject.name)).GroupBy(r => r.gameObject.name).OrderBy(g => g.Key)
                 .Select(g => g.Key + " x" + g.Count() + " " + g.Average(r => Mathf.Max(r.bounds.size.x, Mathf.Max(r.bounds.size.y, r.bounds.size.z))).ToString("0.000") + " m");
             Console.WriteLine("[summary] gore pieces: " + (pieces.Any() ? string.Join(", ", pieces) : "none"));
+            Console.WriteLine("[summary] fires on units: " + (burns.Count > 0 ? burns.Count + ", burning " + string.Join(", ", burns.Values.Select(t => t.ToString("0.0") + " s")) : "none"));
             Console.WriteLine("[summary] sounds played per clip:");
             foreach (var kv in AudioSource.PlayedByClip().OrderBy(k => k.Key)) Console.WriteLine("  " + kv.Key + ": " + kv.Value);
             Console.WriteLine("[summary] config file: " + Host.ConfigFile);
