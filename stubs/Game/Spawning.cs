@@ -331,17 +331,25 @@ internal static class UnitBuilder
         return go;
     }
 
+    // A projectile as the game keeps it: flies, hits for damage and force, spawns what it carries
+    // where it lands, and is known to the content database.
+    private static GameObject Projectile(string name, PrimitiveType shape, Vector3 scale, float gravity, float damage, float force, ObjectToSpawn spawn)
+    {
+        GameObject go = Template(name, shape, scale);
+        go.AddComponent<MoveTransform>().gravity = gravity;
+        ProjectileHit ph = go.AddComponent<ProjectileHit>();
+        ph.damage = damage;
+        ph.force = force;
+        if (spawn != null) ph.objectsToSpawn = new[] { spawn };
+        go.AddComponent<TeamHolder>();
+        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(go);
+        return go;
+    }
+
     private static GameObject Arrow()
     {
         if (arrow != null) return arrow;
-        arrow = Template("Arrow", PrimitiveType.Cube, new Vector3(0.04f, 0.04f, 0.6f));
-        arrow.AddComponent<MoveTransform>().gravity = 1f;
-        ProjectileHit ph = arrow.AddComponent<ProjectileHit>();
-        ph.damage = 40f;
-        ph.force = 300f;
-        arrow.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(arrow);
-        return arrow;
+        return arrow = Projectile("Arrow", PrimitiveType.Cube, new Vector3(0.04f, 0.04f, 0.6f), 1f, 40f, 300f, null);
     }
 
     private static GameObject Bomb()
@@ -370,15 +378,8 @@ internal static class UnitBuilder
         smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = "Smoke", color = new Color(0.3f, 0.29f, 0.28f) };
         EngineLoop.MarkAsAsset(blast);
 
-        bomb = Template("Bomb", PrimitiveType.Sphere, new Vector3(0.25f, 0.25f, 0.25f));
-        bomb.AddComponent<MoveTransform>().gravity = 1f;
-        ProjectileHit ph = bomb.AddComponent<ProjectileHit>();
-        ph.damage = 10f;
-        ph.force = 200f;
-        ph.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = blast, particleID = 1, spawnRotation = ObjectToSpawn.Rotation.Identity } };
-        bomb.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(bomb);
-        return bomb;
+        return bomb = Projectile("Bomb", PrimitiveType.Sphere, new Vector3(0.25f, 0.25f, 0.25f), 1f, 10f, 200f,
+            new ObjectToSpawn { objectToSpawn = blast, particleID = 1, spawnRotation = ObjectToSpawn.Rotation.Identity });
     }
 
     // A bolt whose strike jumps on to nearby enemies as chain lightning.
@@ -392,45 +393,25 @@ internal static class UnitBuilder
         chain.AddComponent<TeamHolder>();
         EngineLoop.MarkAsAsset(chain);
 
-        bolt = Template("Lightning Bolt", PrimitiveType.Sphere, new Vector3(0.15f, 0.15f, 0.15f));
-        bolt.AddComponent<MoveTransform>().gravity = 0f;
-        ProjectileHit ph = bolt.AddComponent<ProjectileHit>();
-        ph.damage = 30f;
-        ph.force = 150f;
-        ph.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = chain, spawnRotation = ObjectToSpawn.Rotation.Identity } };
-        bolt.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(bolt);
-        return bolt;
+        return bolt = Projectile("Lightning Bolt", PrimitiveType.Sphere, new Vector3(0.15f, 0.15f, 0.15f), 0f, 30f, 150f,
+            new ObjectToSpawn { objectToSpawn = chain, spawnRotation = ObjectToSpawn.Rotation.Identity });
     }
 
     // A musket ball: small and fast.
     private static GameObject MusketBall()
     {
         if (musketBall != null) return musketBall;
-        musketBall = Template("Musket Ball", PrimitiveType.Sphere, new Vector3(0.05f, 0.05f, 0.05f));
-        musketBall.AddComponent<MoveTransform>().gravity = 0.2f;
-        ProjectileHit ph = musketBall.AddComponent<ProjectileHit>();
-        ph.damage = 55f;
-        ph.force = 250f;
-        musketBall.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(musketBall);
-        return musketBall;
+        return musketBall = Projectile("Musket Ball", PrimitiveType.Sphere, new Vector3(0.05f, 0.05f, 0.05f), 0.2f, 55f, 250f, null);
     }
 
     // A cannonball: a heavy iron ball that hits hard.
     private static GameObject Cannonball()
     {
         if (cannonball != null) return cannonball;
-        cannonball = Template("Cannonball", PrimitiveType.Sphere, new Vector3(0.3f, 0.3f, 0.3f));
-        cannonball.AddComponent<MoveTransform>().gravity = 1f;
-        ProjectileHit ph = cannonball.AddComponent<ProjectileHit>();
-        ph.damage = 150f;
-        ph.force = 1500f;
+        cannonball = Projectile("Cannonball", PrimitiveType.Sphere, new Vector3(0.3f, 0.3f, 0.3f), 1f, 150f, 1500f, null);
         Rigidbody rb = cannonball.AddComponent<Rigidbody>();
         rb.isKinematic = true;
         rb.mass = 20f;
-        cannonball.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(cannonball);
         return cannonball;
     }
 
@@ -444,15 +425,8 @@ internal static class UnitBuilder
         splash.AddComponent<TeamHolder>();
         EngineLoop.MarkAsAsset(splash);
 
-        firePot = Template("Fire Pot", PrimitiveType.Sphere, new Vector3(0.2f, 0.2f, 0.2f));
-        firePot.AddComponent<MoveTransform>().gravity = 1f;
-        ProjectileHit ph = firePot.AddComponent<ProjectileHit>();
-        ph.damage = 15f;
-        ph.force = 100f;
-        ph.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = splash, spawnRotation = ObjectToSpawn.Rotation.Identity } };
-        firePot.AddComponent<TeamHolder>();
-        DM.ContentDatabase.Instance().LandfallContentDatabase.AddProjectile(firePot);
-        return firePot;
+        return firePot = Projectile("Fire Pot", PrimitiveType.Sphere, new Vector3(0.2f, 0.2f, 0.2f), 1f, 15f, 100f,
+            new ObjectToSpawn { objectToSpawn = splash, spawnRotation = ObjectToSpawn.Rotation.Identity });
     }
 
 }
