@@ -70,13 +70,15 @@ namespace Example
                         if (fire.transform.parent != null) burns[fire] = Mathf.Max(fire.effectTime, burns.TryGetValue(fire, out float t) ? t : 0f);
                     Camera cam = Host.ActiveCamera;
                     // crushed: bodies whose crush sensor is feeling a weight on them now; clutching: hands
-                    // of living units held to their own body (a wound pressed, a broken bone cradled).
-                    Console.WriteLine(string.Format("[status] t={0:0.0}s red={1} blue={2} timeScale={3:0.00} camera={4} at {5} crushed={6} clutching={7}",
+                    // of living units held to their own body (a wound pressed, a broken bone cradled);
+                    // carried: hips tied to another unit's torso (a shoulder carry).
+                    SpringJoint[] springs = UnityEngine.Object.FindObjectsOfType<SpringJoint>().Where(j => j.connectedBody != null).ToArray();
+                    Console.WriteLine(string.Format("[status] t={0:0.0}s red={1} blue={2} timeScale={3:0.00} camera={4} at {5} crushed={6} clutching={7} carried={8}",
                         Time.time, GameWorld.Alive(Team.Red), GameWorld.Alive(Team.Blue), Time.timeScale,
                         cam != null ? cam.name : "none", cam != null ? cam.transform.position.ToString() : "-",
                         UnityEngine.Object.FindObjectsOfType<CinematicOverhaul.CrushStay>().Length,
-                        UnityEngine.Object.FindObjectsOfType<SpringJoint>().Count(j => j.connectedBody != null && j.transform.root == j.connectedBody.transform.root
-                            && j.GetComponentInParent<DataHandler>() is DataHandler d && !d.Dead)));
+                        springs.Count(j => j.transform.root == j.connectedBody.transform.root && j.GetComponentInParent<DataHandler>() is DataHandler d && !d.Dead),
+                        springs.Count(j => j.transform.root != j.connectedBody.transform.root && j.name == "Hip" && j.connectedBody.name == "Torso")));
                 }
             }
             Console.WriteLine("[battle] " + (winner.HasValue ? winner.Value + " won" : "no winner") + "; at the end after " + Time.time.ToString("0.0")
