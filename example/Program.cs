@@ -50,6 +50,9 @@ namespace Example
             // once the AI debug view is on); the battle's outcome as soon as one team is wiped out.
             var onScreen = new HashSet<string>();
             var burns = new Dictionary<DamageOverTimeEffect, float>();   // each fire on a unit and the longest burn seen
+            // Each unit's lower-body reflex (topple, roll, ledge hang, airborne, windmill...), printed as it starts.
+            var reflexField = typeof(CinematicOverhaul.OverhaulUnit).GetField("nmL", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var reflexes = new Dictionary<CinematicOverhaul.OverhaulUnit, string>();
             Team? winner = null;
             int nextSecond = 1;
             for (int f = 1; f <= frames; f++)
@@ -61,6 +64,12 @@ namespace Example
                 screen.Remove("");
                 foreach (string line in screen) if (!onScreen.Contains(line)) Console.WriteLine("[screen] " + line);
                 onScreen = screen;
+                foreach (CinematicOverhaul.OverhaulUnit u in UnityEngine.Object.FindObjectsOfType<CinematicOverhaul.OverhaulUnit>())
+                {
+                    string r = reflexField.GetValue(u).ToString();
+                    if (r != "None" && (!reflexes.TryGetValue(u, out string was) || was != r)) Console.WriteLine("[reflex] " + u.name + ": " + r + " at t=" + Time.time.ToString("0.0") + "s");
+                    reflexes[u] = r;
+                }
                 if (winner == null && (winner = GameWorld.Winner()) != null)
                     Console.WriteLine("[battle] " + winner.Value + " wins at t=" + Time.time.ToString("0.0") + "s");
                 if (Time.time >= nextSecond)
