@@ -64,8 +64,9 @@ namespace Example
                 screen.Remove("");
                 foreach (string line in screen) if (!onScreen.Contains(line)) Console.WriteLine("[screen] " + line);
                 onScreen = screen;
-                foreach (CinematicOverhaul.OverhaulUnit u in UnityEngine.Object.FindObjectsOfType<CinematicOverhaul.OverhaulUnit>())
+                foreach (CinematicOverhaul.OverhaulUnit u in CinematicOverhaul.OverhaulUnit.All)
                 {
+                    if (u == null) continue;
                     string r = reflexField.GetValue(u).ToString();
                     if (r != "None" && (!reflexes.TryGetValue(u, out string was) || was != r)) Console.WriteLine("[reflex] " + u.name + ": " + r + " at t=" + Time.time.ToString("0.0") + "s");
                     reflexes[u] = r;
