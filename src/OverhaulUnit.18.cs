@@ -142,7 +142,7 @@ namespace CinematicOverhaul
                 if (kneeL != null && !severed.Contains(kneeL)) Pull(kneeL, hip.position - Vector3.up * 0.5f * s - side * 0.12f * s + (fwd * Mathf.Sin(p) + Vector3.up * Mathf.Cos(p)) * 0.28f * s, 35f);
                 if (kneeR != null && !severed.Contains(kneeR)) Pull(kneeR, hip.position - Vector3.up * 0.5f * s + side * 0.12f * s + (fwd * Mathf.Sin(p + Mathf.PI) + Vector3.up * Mathf.Cos(p + Mathf.PI)) * 0.28f * s, 35f);
             }
-            if (head != null) head.AddForce(Vector3.up * 3f, ForceMode.VelocityChange);
+            if (head != null) head.AddForce(Vector3.up * 3f, ForceMode.Acceleration);
             HoldMuscles(0.25f, 0.1f, 0.3f);
         }
 

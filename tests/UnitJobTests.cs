@@ -559,13 +559,19 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
-        public void J21_Reflexes_AFallingUnitFlailsInTheAirUntilItLands()
+        public void J21_Reflexes_AFallingUnitFlailsInTheAirLandsHardAndRollsOut()
         {
             World.Battle("melee:1", "melee:1");
             DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-20f, 8f, -20f), Vector3.forward);
             OverhaulUnit ou = World.Unit(d);
+            foreach (Rigidbody r in d.GetComponentsInChildren<Rigidbody>()) r.velocity = Vector3.left * 4f;
             Assert.True(World.Until(() => Get(ou, "nmL").ToString() == "Airborne", 120), "no airborne reflex");
-            Assert.True(World.Until(() => Get(ou, "nmL").ToString() != "Airborne", 400), "never landed");
+            float fastest = 0f;
+            Assert.True(World.Until(() => { fastest = Mathf.Max(fastest, -d.mainRig.velocity.y); return Get(ou, "nmL").ToString() != "Airborne"; }, 400), "never landed");
+            // Nothing holds the fall up: from 8 m it lands at more than 10 m/s, and the sideways
+            // speed carries into a roll.
+            Assert.True(fastest > 10f, "fell at " + fastest.ToString("0.0") + " m/s");
+            Assert.Equal("Roll", Get(ou, "nmL").ToString());
             Assert.True(d.mainRig.position.y < 3f && !d.Dead);
         }
 
