@@ -51,7 +51,11 @@ namespace Example
             var onScreen = new HashSet<string>();
             var burns = new Dictionary<DamageOverTimeEffect, float>();   // each fire on a unit and the longest burn seen
             // Each unit's lower-body reflex (topple, roll, ledge hang, airborne, windmill...), printed as it starts.
-            var reflexField = typeof(CinematicOverhaul.OverhaulUnit).GetField("nmL", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            // A downed or dead body sliding down a steep slope is printed as SlopeTumble.
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var reflexField = typeof(CinematicOverhaul.OverhaulUnit).GetField("nmL", flags);
+            var steepField = typeof(CinematicOverhaul.OverhaulUnit).GetField("slopeSteep", flags);
+            var tumbleField = typeof(CinematicOverhaul.OverhaulUnit).GetField("tumbleBudget", flags);
             var reflexes = new Dictionary<CinematicOverhaul.OverhaulUnit, string>();
             Team? winner = null;
             int nextSecond = 1;
@@ -68,6 +72,7 @@ namespace Example
                 {
                     if (u == null) continue;
                     string r = reflexField.GetValue(u).ToString();
+                    if (r == "None" && (float)steepField.GetValue(u) > 0f && (float)tumbleField.GetValue(u) > 0f) r = "SlopeTumble";
                     if (r != "None" && (!reflexes.TryGetValue(u, out string was) || was != r)) Console.WriteLine("[reflex] " + u.name + ": " + r + " at t=" + Time.time.ToString("0.0") + "s");
                     reflexes[u] = r;
                 }
