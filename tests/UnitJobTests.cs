@@ -482,6 +482,7 @@ namespace CinematicOverhaul.Tests
                 pot.GetComponent<TeamHolder>().team = Team.Red;
                 pot.GetComponent<ProjectileHit>().DoGameplayEffects(new HitData { point = a.mainRig.position, normal = Vector3.back, rigidbody = a.mainRig }, Vector3.forward);
                 UnityEngine.Object.Destroy(pot);
+                Host.Red[0].healthHandler.TakeDamage(10000f, Vector3.down);   // no second pot
                 World.Frames(1);
                 DamageOverTimeEffect fire = a.GetComponentsInChildren<DamageOverTimeEffect>().Single();
                 ParticleSystem[] flames = fire.GetComponentsInChildren<ParticleSystem>();
