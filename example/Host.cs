@@ -53,7 +53,9 @@ namespace Example
                 {
                     float x = (list.Count - 3) * 1.8f;
                     float zz = z + (kind == UnitKind.Ranged || kind == UnitKind.Explosive ? Mathf.Sign(z) * 3f : 0f);
-                    list.Add(GameWorld.Spawn(kind, team, new Vector3(x, 0f, zz), facing));
+                    // On the ground there: a unit whose place is on a raised part of the map stands on it.
+                    float y = Physics.Raycast(new Vector3(x, 50f, zz), Vector3.down, out RaycastHit ground, 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ? ground.point.y : 0f;
+                    list.Add(GameWorld.Spawn(kind, team, new Vector3(x, y, zz), facing));
                 }
             }
             return list;

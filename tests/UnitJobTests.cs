@@ -576,6 +576,25 @@ namespace CinematicOverhaul.Tests
             Assert.True(d.mainRig.position.y < 3f && !d.Dead);
         }
 
+        // Units slipping slowly off the terrace's edge may catch it with both hands and hang there.
+        [Fact]
+        public void J21_Reflexes_UnitsSlippingOffTheTerraceCatchItsEdge()
+        {
+            World.Battle("", "");
+            int hung = 0;
+            for (int i = 0; i < 8; i++)
+            {
+                // At the south edge (z = 17), knocked off their feet and drifting back over it.
+                DataHandler d = GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(6.5f + i * 0.7f, 4.5f, 17.15f), Vector3.forward);
+                OverhaulUnit ou = World.Unit(d);
+                World.Frames(20);
+                d.ragdollControl = 0f;
+                foreach (Rigidbody r in d.GetComponentsInChildren<Rigidbody>()) r.velocity = Vector3.back * 0.5f;
+                if (World.Until(() => Get(ou, "nmL").ToString() == "LedgeHang", 120)) hung++;
+            }
+            Assert.True(hung > 0, "no unit caught the edge");
+        }
+
         // A unit stumbling into something hip-high topples over it and lands there.
         [Fact]
         public void J21_Reflexes_AStumbleIntoALowBlockTopplesOverIt()

@@ -189,6 +189,11 @@ namespace Landfall.TABS.Environment
             Ramp(root, new Vector3(cx, 0f, -2f), top, -1f, wide, ramp, slab, ground);
             Ramp(root, new Vector3(cx, 0f, 4f), ledge, 1f, wide, ramp, slab, ground);
 
+            // Under the east end of the blue archers' row (z = 19, x 6..12): a 4.5 m terrace, sheer on
+            // every side and with no way up, that the archers spawned on it shoot from and fall off.
+            const float terrace = 4.5f;
+            Block(root, "Terrace", new Vector3(9f, terrace * 0.5f, 20f), new Vector3(6f, terrace, 6f), map, stone);
+
             // Across the whole field behind the red row (which comes from z = -16; the battles in the
             // tests come from -8 and 8): a 0.74 m wall, sheer towards the row, which climbs it on the way,
             // and a 38-degree ramp down towards the fight (a path still leads over it both ways).
