@@ -172,9 +172,9 @@ namespace Landfall.TABS.Environment
             Material stone = new Material(Shader.Find("Standard")) { color = new Color(0.55f, 0.53f, 0.5f) };
 
             // Between the spawn rows (red from z < 0, blue from z > 0, x -5.4..3.6): a wall west of the
-            // fight; a hill east of it whose 3 m top drops sheer to the ground on the west and into the
+            // fight; a hill east of it whose 4.5 m top drops sheer to the ground on the west and into the
             // pond on the east, reached from the south by a 38-degree ramp and from the north by a ramp
-            // to a 1.8 m ledge and a 1.2 m climb; and a 1.8 m deep pond in a pit east of the hill.
+            // to a 3.3 m ledge and a 1.2 m climb; and a 1.8 m deep pond in a pit east of the hill.
             const float pondX0 = 12f, pondX1 = 18f, pondZ0 = -5f, pondZ1 = 5f, pondDepth = 1.8f;
             Block(root, "Ground", new Vector3((pondX0 - 60f) * 0.5f, -1.5f, 0f), new Vector3(pondX0 + 60f, 3f, 120f), map, ground);
             Block(root, "Ground", new Vector3((pondX1 + 60f) * 0.5f, -1.5f, 0f), new Vector3(60f - pondX1, 3f, 120f), map, ground);
@@ -182,7 +182,7 @@ namespace Landfall.TABS.Environment
             Block(root, "Ground", new Vector3((pondX0 + pondX1) * 0.5f, -1.5f, (pondZ1 + 60f) * 0.5f), new Vector3(pondX1 - pondX0, 3f, 60f - pondZ1), map, ground);
             Block(root, "Pond Bed", new Vector3((pondX0 + pondX1) * 0.5f, -pondDepth - 0.5f, (pondZ0 + pondZ1) * 0.5f), new Vector3(pondX1 - pondX0, 1f, pondZ1 - pondZ0), map, ground);
             Block(root, "Wall", new Vector3(-10f, 1.5f, 0f), new Vector3(0.6f, 3f, 16f), map, stone);
-            const float hillX0 = 6f, hillX1 = pondX0, top = 3f, ledge = 1.8f, ramp = 38f, slab = 0.5f;
+            const float hillX0 = 6f, hillX1 = pondX0, top = 4.5f, ledge = 3.3f, ramp = 38f, slab = 0.5f;
             float cx = (hillX0 + hillX1) * 0.5f, wide = hillX1 - hillX0;
             Block(root, "Hill", new Vector3(cx, top * 0.5f, 0f), new Vector3(wide, top, 4f), map, stone);
             Block(root, "Ledge", new Vector3(cx, ledge * 0.5f, 3f), new Vector3(wide, ledge, 2f), map, stone);
