@@ -59,6 +59,7 @@ namespace Example
             var reflexes = new Dictionary<CinematicOverhaul.OverhaulUnit, string>();
             Team? winner = null;
             int nextSecond = 1;
+            float slowFrom = -1f, slowest = 1f;   // each slow-down (slow motion, hit-stop) is printed as it ends, with its lowest time scale
             for (int f = 1; f <= frames; f++)
             {
                 if (keys.TryGetValue(f, out var press))
@@ -75,6 +76,12 @@ namespace Example
                     if (r == "None" && (float)steepField.GetValue(u) > 0f && (float)tumbleField.GetValue(u) > 0f) r = "SlopeTumble";
                     if (r != "None" && (!reflexes.TryGetValue(u, out string was) || was != r)) Console.WriteLine("[reflex] " + u.name + ": " + r + " at t=" + Time.time.ToString("0.0") + "s");
                     reflexes[u] = r;
+                }
+                if (Time.timeScale < 0.99f) { if (slowFrom < 0f) slowFrom = Time.time; slowest = Mathf.Min(slowest, Time.timeScale); }
+                else if (slowFrom >= 0f)
+                {
+                    Console.WriteLine("[time] slowed to timeScale=" + slowest.ToString("0.00") + " from t=" + slowFrom.ToString("0.0") + "s to " + Time.time.ToString("0.0") + "s");
+                    slowFrom = -1f; slowest = 1f;
                 }
                 if (winner == null && (winner = GameWorld.Winner()) != null)
                     Console.WriteLine("[battle] " + winner.Value + " wins at t=" + Time.time.ToString("0.0") + "s");
