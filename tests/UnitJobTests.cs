@@ -369,6 +369,18 @@ namespace CinematicOverhaul.Tests
             World.End();
         }
 
+        // A swordsman whose target stands on the terrace, where no path leads, goes after another enemy.
+        [Fact]
+        public void J15_Hunting_AMeleeUnitThatCantReachItsTargetGoesAfterAnother()
+        {
+            World.Battle("", "");
+            GameWorld.Spawn(UnitKind.Ranged, Team.Blue, new Vector3(9f, 4.5f, 21f), Vector3.back);
+            GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-40f, 0f, 40f), Vector3.forward);
+            OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(9f, 0f, 8f), Vector3.forward));
+            Assert.True(World.Until(() => ou.Hunting == OverhaulUnit.HuntMode.Other, 60 * 14), "no hunt: " + ou.DebugDoing());
+            World.End();
+        }
+
         [Fact]
         public void J16_SmartAim_ARangedUnitHoldsItsShotUntilItFacesTheTarget()
         {
