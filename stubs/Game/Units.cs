@@ -343,7 +343,7 @@ public class MovementHandler : MonoBehaviour
     {
         if (data == null) data = GetComponent<DataHandler>();
         if (data == null || data.Dead || data.input == null || data.mainRig == null) return;
-        if (data.DontMoveSeconds > 0f || data.ragdollControl < 0.2f || !data.isGrounded) return;
+        if (data.DontMoveSeconds > 0f || data.ragdollControl < 0.2f) return;
         Transform fwd = data.characterForwardObject;
         Vector3 local = data.input.inputDirection;
         Vector3 world = fwd != null ? fwd.TransformDirection(local) : local;
@@ -351,6 +351,7 @@ public class MovementHandler : MonoBehaviour
         if (world.sqrMagnitude > 1f) world.Normalize();
         float speed = movementSpeed * (data.input.shift ? sprintMultiplier : 1f) * data.ragdollControl;
         Vector3 want = world * speed;
+        float grip = data.isGrounded ? 8f : 0f;   // no walking in the air
         Rigidbody[] rigs = data.allRigs != null ? data.allRigs.AllRigs : new[] { data.mainRig };
         for (int i = 0; i < rigs.Length; i++)
         {
@@ -358,7 +359,7 @@ public class MovementHandler : MonoBehaviour
             if (r == null || r.isKinematic) continue;
             Vector3 v = r.velocity;
             Vector3 flat = new Vector3(v.x, 0f, v.z);
-            r.AddForce((want - flat) * 8f, ForceMode.Acceleration);
+            r.AddForce((want - flat) * grip, ForceMode.Acceleration);
         }
         if (fwd != null) fwd.position = data.hip != null ? data.hip.position : data.mainRig.position;
     }
