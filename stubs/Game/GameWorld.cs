@@ -180,7 +180,7 @@ namespace Landfall.TABS.Environment
             Block(root, "Ground", new Vector3((pondX1 + 60f) * 0.5f, -1.5f, 0f), new Vector3(60f - pondX1, 3f, 120f), map, ground);
             Block(root, "Ground", new Vector3((pondX0 + pondX1) * 0.5f, -1.5f, (pondZ0 - 60f) * 0.5f), new Vector3(pondX1 - pondX0, 3f, pondZ0 + 60f), map, ground);
             Block(root, "Ground", new Vector3((pondX0 + pondX1) * 0.5f, -1.5f, (pondZ1 + 60f) * 0.5f), new Vector3(pondX1 - pondX0, 3f, 60f - pondZ1), map, ground);
-            Block(root, "Pond Bed", new Vector3((pondX0 + pondX1) * 0.5f, -pondDepth - 0.5f, (pondZ0 + pondZ1) * 0.5f), new Vector3(pondX1 - pondX0, 1f, pondZ1 - pondZ0), map, ground);
+            Block(root, "Pit Floor", new Vector3((pondX0 + pondX1) * 0.5f, -pondDepth - 0.5f, (pondZ0 + pondZ1) * 0.5f), new Vector3(pondX1 - pondX0, 1f, pondZ1 - pondZ0), map, ground);
             Block(root, "Wall", new Vector3(-10f, 1.5f, 0f), new Vector3(0.6f, 3f, 16f), map, stone);
             const float hillX0 = 6f, hillX1 = pondX0, top = 4.5f, ledge = 3.3f, ramp = 38f, slab = 0.5f;
             float cx = (hillX0 + hillX1) * 0.5f, wide = hillX1 - hillX0;

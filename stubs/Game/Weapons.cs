@@ -177,12 +177,16 @@ public class CollisionWeapon : MonoBehaviour
     public float onImpactForce = 4f;
     private Unit ownUnit;
     private DataHandler connectedData;
+    private Rigidbody rig;
     private readonly HashSet<int> hitThisSwing = new HashSet<int>();
+
+    private void Awake() { rig = GetComponent<Rigidbody>(); }
 
     internal void Connect(DataHandler owner)
     {
         connectedData = owner;
         ownUnit = owner != null ? owner.unit : null;
+        if (rig == null) rig = GetComponent<Rigidbody>();
     }
 
     internal void NewSwing() { hitThisSwing.Clear(); }
