@@ -316,6 +316,29 @@ namespace CinematicOverhaul.Tests
 
         static bool ShoutShown() => World.Screen().Split('\n').Any(Shouts.Contains);
 
+        // A group still forming breaks up under heavy fire: three blasts just ahead of it, hurting none.
+        [Fact]
+        public void J13_CombatDirector_AFormingGroupScattersUnderHeavyFire()
+        {
+            using (With(Cfg.ProneChance, 0f))
+            {
+                World.Battle("", "melee:1");
+                var red = new[] { -1f, 0f, 1f }.Select(x => World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(x, 0f, -20f), Vector3.forward))).ToList();
+                World.Frames(40);
+                Assert.All(red, u => Assert.True(u.ScatterUntil < Time.time, "scattered before the blasts"));
+                for (int i = 0; i < 3; i++)
+                {
+                    var go = new GameObject("Explosion");
+                    go.transform.position = OverhaulUnit.Flat(red[1].Position) + new Vector3(i * 2f - 2f, 0.2f, 5.5f);
+                    var e = go.AddComponent<Explosion>();
+                    e.automatic = false; e.damage = 30f; e.radius = 3.6f;
+                    e.Explode();
+                    UnityEngine.Object.Destroy(go);
+                }
+                Assert.True(World.Until(() => red.All(u => u.ScatterUntil > Time.time), 120), "the group did not scatter");
+            }
+        }
+
         [Fact]
         public void J14_Squads_OrdersAreGivenAndLinesShownOverHeads()
         {
@@ -421,6 +444,21 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J16_Artillery_AGunHoldsItsShotWhileAFriendStandsInItsLine()
+        {
+            World.Battle("artillery:1", "", 5);
+            OverhaulUnit gun = World.Unit(Host.Red[0]);
+            Vector3 at = Host.Red[0].mainRig.position;
+            // A friend held 6 m in front of the gun, an enemy held 20 m out behind it.
+            DataHandler friend = GameWorld.Spawn(UnitKind.Melee, Team.Red, at + new Vector3(0f, -1.35f, 6f), Vector3.forward);
+            DataHandler enemy = GameWorld.Spawn(UnitKind.Melee, Team.Blue, at + new Vector3(0f, -1.35f, 20f), Vector3.back);
+            foreach (Rigidbody r in friend.GetComponentsInChildren<Rigidbody>().Concat(enemy.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+            Assert.True(World.Until(() => Get<string>(gun, "aimState") == "holding fire: friend in the line", 60 * 10),
+                "never held: " + gun.DebugDoing());
+            World.End();
+        }
+
+        [Fact]
         public void J17_MeleeDuels_ASwingGetsATechnique()
         {
             World.Battle("melee:1", "melee:1");
@@ -512,6 +550,26 @@ namespace CinematicOverhaul.Tests
                 var prefab = (DamageOverTimeEffect)typeof(FireStarter).GetField("prefab", All).GetValue(null);
                 Assert.True(prefab != null && prefab.transform.parent == null && !prefab.gameObject.scene.IsValid(), "no game fire effect found");
                 Assert.Contains(b.GetComponentsInChildren<DamageOverTimeEffect>(), d => d.name == prefab.name);
+            }
+        }
+
+        [Fact]
+        public void J18_Fire_ABurningUnitSetsTheOneItTouchesBurning()
+        {
+            using (With(Cfg52.FireSpreadChance, 1f))
+            using (With(Cfg.LogHitTypes, true))
+            {
+                World.Battle("", "", 1);
+                // Two friends side by side, away from any enemy; one catches fire.
+                OverhaulUnit a = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -22f), Vector3.right));
+                OverhaulUnit b = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -21.7f), Vector3.right));
+                // Held pressed together.
+                foreach (Rigidbody r in a.GetComponentsInChildren<Rigidbody>().Concat(b.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+                World.Frames(5);
+                int mark = World.LogMark();
+                Assert.True(FireStarter.Ignite(a, true, "test"));
+                Assert.True(World.Until(() => b.V5Burning, 60 * 3), "the fire did not pass on");
+                Assert.True(World.LoggedSince(mark, "caught fire (touching a burning unit)"));
             }
         }
 
