@@ -327,14 +327,7 @@ namespace CinematicOverhaul.Tests
                 World.Frames(40);
                 Assert.All(red, u => Assert.True(u.ScatterUntil < Time.time, "scattered before the blasts"));
                 for (int i = 0; i < 3; i++)
-                {
-                    var go = new GameObject("Explosion");
-                    go.transform.position = OverhaulUnit.Flat(red[1].Position) + new Vector3(i * 2f - 2f, 0.2f, 5.5f);
-                    var e = go.AddComponent<Explosion>();
-                    e.automatic = false; e.damage = 30f; e.radius = 3.6f;
-                    e.Explode();
-                    UnityEngine.Object.Destroy(go);
-                }
+                    Blast(OverhaulUnit.Flat(red[1].Position) + new Vector3(i * 2f - 2f, 0.2f, 5.5f), 30f, 3.6f);
                 Assert.True(World.Until(() => red.All(u => u.ScatterUntil > Time.time), 120), "the group did not scatter");
             }
         }
