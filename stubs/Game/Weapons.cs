@@ -180,13 +180,11 @@ public class CollisionWeapon : MonoBehaviour
     private Rigidbody rig;
     private readonly HashSet<int> hitThisSwing = new HashSet<int>();
 
-    private void Awake() { rig = GetComponent<Rigidbody>(); }
-
     internal void Connect(DataHandler owner)
     {
         connectedData = owner;
         ownUnit = owner != null ? owner.unit : null;
-        if (rig == null) rig = GetComponent<Rigidbody>();
+        rig = GetComponent<Rigidbody>();
     }
 
     internal void NewSwing() { hitThisSwing.Clear(); }
