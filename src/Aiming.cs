@@ -79,11 +79,12 @@ namespace CinematicOverhaul
                     long_ = (sz.x >= sz.y && sz.x >= sz.z) ? Vector3.right : ((sz.z >= sz.y && sz.z >= sz.x) ? Vector3.forward : Vector3.up);
                     var axes = new Vector3[] { t.right, t.up, t.forward };
                     float best = -1f;
+                    var worldLong = long_;
                     // Bounds are world-aligned, so the transform axis closest to that world
                     // direction is picked to follow the bone's own orientation.
                     for (int a = 0; a < 3; a++)
                     {
-                        float dot = Mathf.Abs(Vector3.Dot(axes[a], long_));
+                        float dot = Mathf.Abs(Vector3.Dot(axes[a], worldLong));
                         if (dot > best) { best = dot; long_ = axes[a]; }
                     }
                 }
