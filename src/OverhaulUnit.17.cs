@@ -198,7 +198,7 @@ namespace CinematicOverhaul
                 Vector3 neckPt = Vector3.Lerp(torso.position, head.position, 0.62f);
                 // Neck needs the point within 0.12*Scale of a spot 62% of the way from torso to
                 // head, and high on the hip-head line.
-                isNeck = (rig == torso || isHeadPart) && Vector3.Distance(point, neckPt) < 0.12f * Scale && segT > 0.68f && segT < BeastMuscleFloor;
+                isNeck = (rig == torso || isHeadPart) && Vector3.Distance(point, neckPt) < 0.12f * Scale && segT > 0.68f && segT < 0.9f;
             }
             bool isChest = rig == torso || rig == hip;
             bool chestLower = isChest && !isNeck && segT < 0.42f;
