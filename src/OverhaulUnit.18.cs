@@ -543,7 +543,7 @@ namespace CinematicOverhaul
                     // overlay object stays.
                     if (src == null) continue;
                     int layer = ov.layer;
-                    r.spiral = Shape("spiral", r, EyeShapes.Spiral, src, r.radius * BeastMuscleFloor, layer);
+                    r.spiral = Shape("spiral", r, EyeShapes.Spiral, src, r.radius * 0.9f, layer);
                     r.arc    = Shape("arc",    r, EyeShapes.Arc,    src, r.radius * 1.05f, layer);
                     r.brow   = Shape("brow",   r, EyeShapes.Brow,   src, r.radius * 1.15f, layer);
                     // The tear material is created once from the first source and shared by every
