@@ -336,13 +336,13 @@ namespace CinematicOverhaul
             }
         }
 
-        // A unit that dies with a fire damage effect on it but without the burn look, and that is not
-        // already smouldering, has that fire burned down and the corpse smoulder started
+        // A unit that dies with a fire damage effect on it but without the burn look, smouldering or
+        // not, has that fire burned down and the corpse smoulder started
         private void DeathFireLook(float time)
         {
-            // This is skipped for bodies already on the burn path, and for bodies whose smoulder
-            // has not yet run out.
-            if (v5Burning || time >= v52SmoulderUntil)
+            // This is skipped for bodies already on the burn path, which burn their flames down
+            // themselves.
+            if (v5Burning)
             {
                 return;
             }

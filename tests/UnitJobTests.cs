@@ -517,6 +517,7 @@ namespace CinematicOverhaul.Tests
             using (With(Cfg52.FireLength, 1f))
             using (With(Cfg52.FireVisualLength, 1f))
             using (With(Cfg52.GunpowderFireChance, 1f))
+            using (With(Cfg52.SmoulderTime, 0f))
             {
                 World.Battle("fire:1", "melee:2", 5);
                 DataHandler a = Host.Blue[0], b = Host.Blue[1];
@@ -536,6 +537,9 @@ namespace CinematicOverhaul.Tests
                 World.Until(() => Time.time > lit + 4.5f, 60 * 10);
                 Assert.True(fire != null && V5Hooks.BurnLeft(fire) <= 0f, "the burn never ended");
                 Assert.All(flames, f => Assert.True(f != null && f.isEmitting, "flames out"));
+                // Once a is dead, with no smoulder after its burn, its flames burn down.
+                using (With(Cfg.MortalWounds, false)) a.healthHandler.TakeDamage(10000f, Vector3.down);
+                Assert.True(World.Until(() => flames.All(f => f == null || !f.isEmitting), 60 * 5), "flames still on the body");
                 // A gunpowder blast on b: the plug-in's small fire is a copy of the game's effect
                 // (found by a search that an earlier fire in this run may have held off).
                 typeof(FireStarter).GetField("nextSearch", All).SetValue(null, 0f);
