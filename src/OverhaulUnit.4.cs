@@ -238,7 +238,7 @@ namespace CinematicOverhaul
 
             // This projects the torso onto the wall plane, so the targets follow the torso
             // sideways along the wall.
-            Vector3 wallPlane = cWallPoint - cWallNormal * Vector3.Dot(cWallPoint - torso.position, cWallNormal);
+            Vector3 wallPlane = torso.position + cWallNormal * Vector3.Dot(cWallPoint - torso.position, cWallNormal);
             Vector3 wallChest = wallPlane + cWallNormal * 0.3f * Scale;
             // The chest slides down from 0.42 to 0.22 scaled units above the ground over the wall
             // phase.
