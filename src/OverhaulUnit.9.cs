@@ -29,9 +29,9 @@ namespace CinematicOverhaul
             float lose = Mathf.Clamp01((0.5f - data.ragdollControl) * 2f);
             if (lose > 0f && FeetOnGround())
             {
-                // Cross of body-up with world up tips the torso further away from upright; the
+                // Cross of world up with body-up tips the torso further away from upright; the
                 // angular velocity term damps it.
-                Vector3 axis = Vector3.Cross(BodyUp(), Vector3.up);
+                Vector3 axis = Vector3.Cross(Vector3.up, BodyUp());
                 torso.AddTorque((axis * 22f - torso.angularVelocity * 2f) * lose * Cfg.StumbleStrength.Value, ForceMode.Acceleration);
             }
             if (head != null) head.AddForce(staggerDir * 4f * s, ForceMode.Acceleration);
