@@ -75,7 +75,7 @@ namespace CinematicOverhaul
         public static void ForceOff(Transform root)
         {
             // Matches by unit root, so every strobe on that root is switched off.
-            for (int i = 0; i < live.Count; i++)
+            for (int i = live.Count - 1; i >= 0; i--)
             {
                 var x = live[i];
                 if (x != null && x.owner != null && x.owner.UnitRoot == root) x.Stop();
