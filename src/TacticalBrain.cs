@@ -565,6 +565,7 @@ namespace CinematicOverhaul
             else
             {
                 if (Cfg.ObstacleAvoidance.Value && pace > 0f) move = Avoid(move, pos, S, dt);
+                else if (avoidTimer > 0f) avoidTimer -= dt;
                 Unstick(speed, engaged || pace < 0.3f, move, S, dt);
                 if (avoidTimer > 0f) move = avoidDir;
             }

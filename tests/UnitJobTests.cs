@@ -287,6 +287,22 @@ namespace CinematicOverhaul.Tests
         }
 
         [Fact]
+        public void J11_TacticalSteering_AUnitHeldStuckSideStepsAndThenGoesOn()
+        {
+            using (With(Cfg.Eyes, false))
+            using (With(Cfg.ObstacleAvoidance, false))
+            {
+                World.Battle("melee:1", "melee:1");
+                TacticalBrain brain = World.Unit(Host.Red[0]).brain;
+                Rigidbody[] rigs = Host.Red[0].GetComponentsInChildren<Rigidbody>();
+                foreach (Rigidbody r in rigs) r.isKinematic = true;
+                Assert.True(World.Until(() => Get<float>(brain, "avoidTimer") > 0f, 60 * 5), "never judged stuck");
+                foreach (Rigidbody r in rigs) r.isKinematic = false;
+                Assert.True(World.Until(() => Get<float>(brain, "avoidTimer") <= 0f, 60 * 3), "the side-step never ends");
+            }
+        }
+
+        [Fact]
         public void J12_IndependentMinds_AUnitPicksItsOwnFight()
         {
             using (With(Cfg59.RethinkE, 2f))
