@@ -44,6 +44,7 @@ namespace CinematicOverhaul
                 Plugin.Log.LogWarning("Water effects unavailable: " + e.Message);
                 // inst may already hold a component from before Build threw; clearing it makes
                 // callers see null.
+                if (inst != null) Destroy(inst.gameObject);
                 inst = null;
             }
             return inst;
