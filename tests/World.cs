@@ -47,10 +47,12 @@ namespace CinematicOverhaul.Tests
             for (int i = 0; i < 10 && !Log.Any(l => l.Contains("sounds synthesized")); i++) EngineLoop.Frame();
         }
 
-        // Ends any battle, removes its units, spawns the given teams and enters Battle.
+        // Ends any battle, removes its units, spawns the given teams from the same random state and
+        // enters Battle.
         public static void Battle(string red, string blue, int frames = 1)
         {
             End();
+            UnityEngine.Random.InitState(7);
             Host.Red.Clear(); Host.Blue.Clear();
             Host.Red.AddRange(Host.SpawnTeam(Team.Red, red, -8f));
             Host.Blue.AddRange(Host.SpawnTeam(Team.Blue, blue, 8f));
