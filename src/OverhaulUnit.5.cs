@@ -506,7 +506,7 @@ namespace CinematicOverhaul
                 return;
             }
             // under heavy fire the rescue is abandoned
-            if (Cfg5.On && (Suppression > BeastMuscleFloor
+            if (Cfg5.On && (Suppression > 0.9f
                 || (Suppression > 0.75f && HealthFrac < 0.55f)
                 || (actPhase == 0 && Suppression > 0.8f && Confidence < 0.35f)))
             {
@@ -726,7 +726,7 @@ namespace CinematicOverhaul
             float hd = head != null ? head.position.y - torso.position.y : 0f;
             // a body measured collapsed falls back on the stance it learned
             // while standing
-            if (healthyHipH > 0f && kneelHipH < healthyHipH * BeastMuscleFloor)
+            if (healthyHipH > 0f && kneelHipH < healthyHipH * 0.9f)
             {
                 kneelHipH = healthyHipH;
                 up = healthyTorsoUp;

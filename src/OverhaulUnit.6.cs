@@ -526,7 +526,7 @@ namespace CinematicOverhaul
                 TryGrip(reachHand, tgt, grabAlly, Random.Range(1.2f, 2.2f));
             }
             else if (reachHand != null && style != DeathStyle.Wall && p > 0.2f
-                     && p < BeastMuscleFloor && !HasGrip(reachHand))
+                     && p < 0.9f && !HasGrip(reachHand))
             {
                 // Otherwise it gropes forward with a small wander until late in the window.
                 float r = age * 11f;              // decorrelates the three axes without a second seed

@@ -320,8 +320,7 @@ namespace CinematicOverhaul
 
         /// <summary>
         /// The least muscle (ragdollControl) a standing beast keeps while alive: hits, burns and
-        /// shocks only rock it. 0.9 is also the share used elsewhere for "nearly all of it" (the
-        /// top of the neck band, the late end of the dying grope, heavy suppression).
+        /// shocks only rock it.
         /// </summary>
         private const float BeastMuscleFloor = 0.9f;
     }
