@@ -405,12 +405,23 @@ namespace CinematicOverhaul.Tests
         [Fact]
         public void J15_Hunting_AMeleeUnitThatCantReachItsTargetGoesAfterAnother()
         {
-            World.Battle("", "");
-            GameWorld.Spawn(UnitKind.Ranged, Team.Blue, new Vector3(9f, 4.5f, 21f), Vector3.back);
-            GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-40f, 0f, 40f), Vector3.forward);
-            OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(9f, 0f, 8f), Vector3.forward));
-            Assert.True(World.Until(() => ou.Hunting == OverhaulUnit.HuntMode.Other, 60 * 14), "no hunt: " + ou.DebugDoing());
-            World.End();
+            // The swordsman goes straight for its target: no ambush, flank or varied approach.
+            using (With(Cfg.Ambushes, false))
+            using (With(Cfg.Flanking, false))
+            using (With(Cfg.VariedApproach, false))
+            {
+                World.Battle("", "");
+                // Its target held on the terrace, and another enemy held 30 m away.
+                DataHandler[] held =
+                {
+                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(9f, 4.5f, 21f), Vector3.back),
+                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-20f, 0f, 30f), Vector3.forward)
+                };
+                foreach (Rigidbody r in held.SelectMany(d => d.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+                OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(9f, 0f, 8f), Vector3.forward));
+                Assert.True(World.Until(() => ou.Hunting == OverhaulUnit.HuntMode.Other, 60 * 14), "no hunt: " + ou.DebugDoing());
+                World.End();
+            }
         }
 
         [Fact]
