@@ -22,13 +22,7 @@ namespace CinematicOverhaul
             float time = Time.time;
             if (artyLaying)
             {
-                text = string.Concat(new string[]
-                {
-                    text,
-                    ", laying the gun (",
-                    (time - artyLayStart).ToString("0.0"),
-                    "s)"
-                });
+                text += ", laying the gun (" + (time - artyLayStart).ToString("0.0") + "s)";
             }
 
             // The aim state stays visible for half a second after both the request and hold
@@ -107,8 +101,8 @@ namespace CinematicOverhaul
             // Threshold for going straight in. For ranged units it is 1.1 times attack range, but
             // at least 10 scale units; for melee it is 2.5 times attack range, but at least 6. For
             // example, melee with attackDist 3 at scale 1 gives max(6, 7.5) = 7.5.
-            float num = ranged ? Mathf.Max(attackDist * 1.1f, 10f * scale) : Mathf.Max(6f * scale, attackDist * 2.5f);
-            if (dist < num)
+            float straightIn = ranged ? Mathf.Max(attackDist * 1.1f, 10f * scale) : Mathf.Max(6f * scale, attackDist * 2.5f);
+            if (dist < straightIn)
             {
                 Finish("close enough to go straight in");
                 return false;
@@ -124,7 +118,7 @@ namespace CinematicOverhaul
                 }
 
                 apNextTry = time + 1.5f;
-                if (dist < num + 4f * scale)
+                if (dist < straightIn + 4f * scale)
                 {
                     return false;
                 }
@@ -228,73 +222,73 @@ namespace CinematicOverhaul
         {
             float scale = Scale;
             Vector3 position = Position;
-            Vector3 vector = Flat(targetPos - position);
+            Vector3 toTarget = Flat(targetPos - position);
             // If the target is at the unit's own position, the current facing is used so apIn is
             // never a zero vector.
-            apIn = vector.sqrMagnitude > 0.0001f ? vector.normalized : FacingNow();
-            Vector3 normalized = Vector3.Cross(Vector3.up, apIn);
+            apIn = toTarget.sqrMagnitude > 0.0001f ? toTarget.normalized : FacingNow();
+            Vector3 lateral = Vector3.Cross(Vector3.up, apIn);
             // ApproachVariety scales every non-direct weight (0..3). FlankChance is normalised so
             // 0.6 gives a factor of 1, capped at 2.
-            float num = Mathf.Clamp(Cfg.ApproachVariety.Value, 0f, 3f);
-            float num2 = Mathf.Clamp(Cfg.FlankChance.Value / 0.6f, 0f, 2f);
-            int num3 = 0;
-            int num4 = 0;
-            int num5 = 0;
-            int num6 = 0;
+            float variety = Mathf.Clamp(Cfg.ApproachVariety.Value, 0f, 3f);
+            float flankFactor = Mathf.Clamp(Cfg.FlankChance.Value / 0.6f, 0f, 2f);
+            int mates = 0;
+            int minusSide = 0;
+            int plusSide = 0;
+            int idle = 0;
             apNear.Clear();
             OverhaulManager.Query(position, 22f * scale, apNear);
             for (int i = 0; i < apNear.Count; i++)
             {
-                OverhaulUnit overhaulUnit = apNear[i];
+                OverhaulUnit mate = apNear[i];
                 // Counts living teammates within 22 scale units whose current target stands within
-                // 12 units of this one. num5 counts those approaching on the +side, num4 those on
-                // the -side, and num6 those not approaching.
-                if (!(overhaulUnit == null) && !(overhaulUnit == this) && overhaulUnit.IsAlive && !(overhaulUnit.unit == null) && !(unit == null) && overhaulUnit.unit.Team == unit.Team
-                    && overhaulUnit.data != null && overhaulUnit.data.targetMainRig != null
-                    && Flat(overhaulUnit.data.targetMainRig.position - targetPos).magnitude < 12f * scale)
+                // 12 units of this one. plusSide counts those approaching on the +side, minusSide
+                // those on the -side, and idle those not approaching.
+                if (mate != null && mate != this && mate.IsAlive && mate.unit != null && unit != null && mate.unit.Team == unit.Team
+                    && mate.data != null && mate.data.targetMainRig != null
+                    && Flat(mate.data.targetMainRig.position - targetPos).magnitude < 12f * scale)
                 {
-                    num3++;
-                    if (overhaulUnit.Approaching)
+                    mates++;
+                    if (mate.Approaching)
                     {
-                        if (Vector3.Dot(overhaulUnit.apAxis, normalized) > 0.2f)
+                        if (Vector3.Dot(mate.apAxis, lateral) > 0.2f)
                         {
-                            num5++;
+                            plusSide++;
                         }
-                        else if (Vector3.Dot(overhaulUnit.apAxis, normalized) < -0.2f)
+                        else if (Vector3.Dot(mate.apAxis, lateral) < -0.2f)
                         {
-                            num4++;
+                            minusSide++;
                         }
                     }
                     else
                     {
-                        num6++;
+                        idle++;
                     }
                 }
             }
 
-            float num7 = 0.3f;
-            float num8 = 0.3f;
+            float directWeight = 0.3f;
+            float laneWeight = 0.3f;
             // Ranged units never flank or sweep wide; only Direct and Lane can be drawn for them.
-            float num9 = ranged ? 0f : 0.28f * num2;
-            float num10 = ranged ? 0f : 0.14f * num2;
+            float flankWeight = ranged ? 0f : 0.28f * flankFactor;
+            float wideWeight = ranged ? 0f : 0.14f * flankFactor;
             switch (Character)
             {
             case Persona.Rookie:
             case Persona.Caretaker:
-                num7 *= 1.6f;
-                num9 *= 0.45f;
-                num10 *= 0.3f;
+                directWeight *= 1.6f;
+                flankWeight *= 0.45f;
+                wideWeight *= 0.3f;
                 break;
             case Persona.Veteran:
             case Persona.Stoic:
             case Persona.Leader:
-                num9 *= 1.4f;
-                num10 *= 1.5f;
+                flankWeight *= 1.4f;
+                wideWeight *= 1.5f;
                 break;
             case Persona.Hothead:
-                num7 *= 2f;
-                num9 *= 0.7f;
-                num10 *= 0.4f;
+                directWeight *= 2f;
+                flankWeight *= 0.7f;
+                wideWeight *= 0.4f;
                 break;
             }
 
@@ -302,34 +296,34 @@ namespace CinematicOverhaul
             // likely.
             if (dist < 14f * scale)
             {
-                num10 = 0f;
-                num9 *= 0.7f;
+                wideWeight = 0f;
+                flankWeight *= 0.7f;
             }
 
-            if (num3 >= 2)
+            if (mates >= 2)
             {
                 // Crowding raises the non-direct weights by 22% per teammate, capped at 8. For
                 // example, 3 teammates give a factor of 1.66 and 8 or more give 2.76.
-                float num11 = 1f + 0.22f * Mathf.Min(num3, 8);
-                num8 *= num11;
-                num9 *= num11;
-                num10 *= num11;
+                float crowding = 1f + 0.22f * Mathf.Min(mates, 8);
+                laneWeight *= crowding;
+                flankWeight *= crowding;
+                wideWeight *= crowding;
             }
 
-            if (num6 >= 3)
+            if (idle >= 3)
             {
-                num7 *= 0.6f;
+                directWeight *= 0.6f;
             }
 
-            num8 *= num;
-            num9 *= num;
-            num10 *= num;
-            float num12 = num7 + num8 + num9 + num10;
+            laneWeight *= variety;
+            flankWeight *= variety;
+            wideWeight *= variety;
+            float totalWeight = directWeight + laneWeight + flankWeight + wideWeight;
             // Weighted draw over the cumulative weights in the order Direct, Lane, Flank, Wide.
             // With the default weights (0.3, 0.3, 0, 0), Direct and Lane are each drawn half the
             // time.
-            float num13 = UnityEngine.Random.value * num12;
-            apMode = ((num13 < num7) ? ApproachMode.Direct : ((num13 < num7 + num8) ? ApproachMode.Lane : ((num13 < num7 + num8 + num9) ? ApproachMode.Flank : ApproachMode.Wide)));
+            float roll = UnityEngine.Random.value * totalWeight;
+            apMode = ((roll < directWeight) ? ApproachMode.Direct : ((roll < directWeight + laneWeight) ? ApproachMode.Lane : ((roll < directWeight + laneWeight + flankWeight) ? ApproachMode.Flank : ApproachMode.Wide)));
             if (apMode == ApproachMode.Direct)
             {
                 return;
@@ -338,13 +332,13 @@ namespace CinematicOverhaul
             // Goes to whichever side has fewer teammates. On a tie it keeps the side the unit is
             // already on relative to the target, then flips with 30% chance so tied groups still
             // split.
-            float num14 = (num4 < num5) ? -1f : ((num5 < num4) ? 1f : ((Vector3.Dot(normalized, position - targetPos) > 0f) ? 1f : -1f));
-            if (num5 == num4 && UnityEngine.Random.value < 0.3f)
+            float sideSign = (minusSide < plusSide) ? -1f : ((plusSide < minusSide) ? 1f : ((Vector3.Dot(lateral, position - targetPos) > 0f) ? 1f : -1f));
+            if (plusSide == minusSide && UnityEngine.Random.value < 0.3f)
             {
-                num14 = 0f - num14;
+                sideSign = -sideSign;
             }
 
-            apAxis = normalized * num14;
+            apAxis = lateral * sideSign;
             switch (apMode)
             {
             case ApproachMode.Lane:
@@ -379,21 +373,9 @@ namespace CinematicOverhaul
 
             if (Dbg)
             {
-                OverhaulUnit overhaulUnit2 = For(data.targetData);
-                Thought(string.Concat(new string[]
-                {
-                    "Picked my way in: ",
-                    ApproachLabel,
-                    " towards ",
-                    (overhaulUnit2 != null) ? Short(overhaulUnit2) : "the enemy",
-                    " (",
-                    num3.ToString(),
-                    " friends going for it, ",
-                    num4.ToString(),
-                    " left / ",
-                    num5.ToString(),
-                    " right already)"
-                }));
+                OverhaulUnit targetUnit = For(data.targetData);
+                Thought("Picked my way in: " + ApproachLabel + " towards " + (targetUnit != null ? Short(targetUnit) : "the enemy")
+                    + " (" + mates + " friends going for it, " + minusSide + " left / " + plusSide + " right already)");
             }
 
             if (apMode == ApproachMode.Wide)
@@ -416,10 +398,10 @@ namespace CinematicOverhaul
         {
             float scale = Scale;
             Vector3 position = Position;
-            float[] array = new float[] { 1f, 0.65f, 0.4f };
-            for (int i = 0; i < array.Length; i++)
+            float[] fractions = new float[] { 1f, 0.65f, 0.4f };
+            for (int i = 0; i < fractions.Length; i++)
             {
-                float lat = apOffset * array[i];
+                float lat = apOffset * fractions[i];
                 Vector3 raw;
                 ApproachMode approachMode = apMode;
                 if (approachMode != ApproachMode.Lane)
@@ -443,8 +425,8 @@ namespace CinematicOverhaul
                 }
                 else
                 {
-                    float num = Mathf.Min(dist * 0.5f, 12f * scale);
-                    raw = targetPos - apIn * num + apAxis * lat;
+                    float shortOf = Mathf.Min(dist * 0.5f, 12f * scale);
+                    raw = targetPos - apIn * shortOf + apAxis * lat;
                 }
 
                 if (Snap(raw, position, targetPos, out Vector3 point))
@@ -466,8 +448,8 @@ namespace CinematicOverhaul
         bool Snap(Vector3 p, Vector3 from, Vector3 to, out Vector3 point)
         {
             float scale = Scale;
-            float num = Mathf.Max(p.y, Mathf.Max(from.y, to.y));
-            if (!Nav.Ground(new Vector3(p.x, num + 6f * scale, p.z), 30f * scale, out point, out Vector3 normal) || normal.y < 0.6f)
+            float top = Mathf.Max(p.y, Mathf.Max(from.y, to.y));
+            if (!Nav.Ground(new Vector3(p.x, top + 6f * scale, p.z), 30f * scale, out point, out Vector3 normal) || normal.y < 0.6f)
             {
                 return false;
             }
@@ -482,7 +464,7 @@ namespace CinematicOverhaul
                 return false;
             }
 
-            if (WaterZones.Any && WaterZones.SurfaceAt(point + Vector3.up * 0.1f, out float num2) && num2 - point.y > 0.9f * scale)
+            if (WaterZones.Any && WaterZones.SurfaceAt(point + Vector3.up * 0.1f, out float surface) && surface - point.y > 0.9f * scale)
             {
                 return false;
             }
@@ -499,7 +481,7 @@ namespace CinematicOverhaul
             get
             {
                 Weapon weapon = MainWeapon;
-                return !(weapon != null) ? null : weapon.rigidbody;
+                return weapon == null ? null : weapon.rigidbody;
             }
         }
 
@@ -526,7 +508,7 @@ namespace CinematicOverhaul
             }
 
             v51NextDotPain = time + UnityEngine.Random.Range(0.45f, 0.8f);
-            float num = v51DotPainAcc;
+            float painTaken = v51DotPainAcc;
             // The accumulator is cleared even when the unit is dead or exempt, so no stored pain
             // carries over into a later tick.
             v51DotPainAcc = 0f;
@@ -537,13 +519,13 @@ namespace CinematicOverhaul
 
             if (PsycheOn)
             {
-                AddStress(0.025f + Mathf.Min(0.2f, num * 2f));
+                AddStress(0.025f + Mathf.Min(0.2f, painTaken * 2f));
             }
 
             if (fire && NmOn && Cfg.PhysicsEnabled.Value && !IsBeast)
             {
-                float num2 = Mathf.Clamp(Cfg5.BurnFlail.Value, 0.3f, 2f);
-                torso.AddTorque(UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(0.6f, 1.4f) * num2, ForceMode.VelocityChange);
+                float flail = Mathf.Clamp(Cfg5.BurnFlail.Value, 0.3f, 2f);
+                torso.AddTorque(UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(0.6f, 1.4f) * flail, ForceMode.VelocityChange);
                 if (head != null)
                 {
                     head.AddForce(UnityEngine.Random.onUnitSphere * 1.2f, ForceMode.VelocityChange);
@@ -553,15 +535,15 @@ namespace CinematicOverhaul
 
         void BurnLookTick(float step)
         {
-            float num = Mathf.Clamp(Cfg5.Charring.Value, 0f, 1.5f);
+            float charSetting = Mathf.Clamp(Cfg5.Charring.Value, 0f, 1.5f);
             float time = Time.time;
-            if (num > 0f)
+            if (charSetting > 0f)
             {
                 float charMax = CharMax;
                 // Dead bodies char 1.6 times faster. Toughness above 1 slows charring, down to 60%
                 // of the rate at toughness 2 and above.
-                float num2 = 0.075f * num * (data.Dead ? 1.6f : 1f) * Mathf.Lerp(1f, 0.6f, Mathf.Clamp01(Toughness - 1f));
-                v5Char = Mathf.Min(charMax, v5Char + step * num2);
+                float charRate = 0.075f * charSetting * (data.Dead ? 1.6f : 1f) * Mathf.Lerp(1f, 0.6f, Mathf.Clamp01(Toughness - 1f));
+                v5Char = Mathf.Min(charMax, v5Char + step * charRate);
                 // Char shading is only re-applied after at least 0.02 of change, to limit material
                 // updates.
                 if (v5Char - v5CharShown > 0.02f)
@@ -584,29 +566,29 @@ namespace CinematicOverhaul
             if (Cfg5.Cauterize.Value && !data.Dead)
             {
                 // Bleeding halves every 1.2 s while burning; maimed bleed rate halves every 3 s.
-                float num3 = Mathf.Pow(0.5f, step / 1.2f);
-                woundBleed *= num3;
+                float halving = Mathf.Pow(0.5f, step / 1.2f);
+                woundBleed *= halving;
                 if (woundBleed < 0.0004f)
                 {
                     woundBleed = 0f;
                 }
 
                 bleedTimer = Mathf.Max(0f, bleedTimer - step * 1.5f);
-                bleedIntensity *= num3;
+                bleedIntensity *= halving;
                 maimBleedRate *= Mathf.Pow(0.5f, step / 3f);
             }
         }
 
         void BurnMark(float c)
         {
-            Rigidbody[] array = BodyRigs;
-            if (array == null || array.Length == 0)
+            Rigidbody[] bodies = BodyRigs;
+            if (bodies == null || bodies.Length == 0)
             {
                 return;
             }
 
-            Rigidbody rigidbody = array[UnityEngine.Random.Range(0, array.Length)];
-            if (rigidbody == null || severed.Contains(rigidbody))
+            Rigidbody part = bodies[UnityEngine.Random.Range(0, bodies.Length)];
+            if (part == null || severed.Contains(part))
             {
                 return;
             }
@@ -630,8 +612,8 @@ namespace CinematicOverhaul
                 mark = ((value < 0.12f) ? 13 : ((value < 0.32f) ? 14 : ((v5Burning && value < 0.7f) ? 15 : 12)));
             }
 
-            Vector3 vector = rigidbody.worldCenterOfMass + UnityEngine.Random.insideUnitSphere * 0.12f * Scale;
-            BodyWounds.Burn(this, rigidbody, vector, vector + UnityEngine.Random.onUnitSphere * 0.3f * Scale, UnityEngine.Random.Range(0.1f, 0.19f) * Scale * Mathf.Lerp(0.9f, 1.35f, c), mark);
+            Vector3 at = part.worldCenterOfMass + UnityEngine.Random.insideUnitSphere * 0.12f * Scale;
+            BodyWounds.Burn(this, part, at, at + UnityEngine.Random.onUnitSphere * 0.3f * Scale, UnityEngine.Random.Range(0.1f, 0.19f) * Scale * Mathf.Lerp(0.9f, 1.35f, c), mark);
         }
 
         void UpdateBurnDeform()
@@ -719,16 +701,16 @@ namespace CinematicOverhaul
         /// </summary>
         static float Noise3(Vector3 p)
         {
-            int num = Mathf.FloorToInt(p.x);
-            int num2 = Mathf.FloorToInt(p.y);
-            int num3 = Mathf.FloorToInt(p.z);
-            float t = Fade(p.x - num);
-            float t2 = Fade(p.y - num2);
-            float t3 = Fade(p.z - num3);
-            float a = Mathf.Lerp(Hash3(num, num2, num3), Hash3(num + 1, num2, num3), t);
-            float b = Mathf.Lerp(Hash3(num, num2 + 1, num3), Hash3(num + 1, num2 + 1, num3), t);
-            float a2 = Mathf.Lerp(Hash3(num, num2, num3 + 1), Hash3(num + 1, num2, num3 + 1), t);
-            float b2 = Mathf.Lerp(Hash3(num, num2 + 1, num3 + 1), Hash3(num + 1, num2 + 1, num3 + 1), t);
+            int ix = Mathf.FloorToInt(p.x);
+            int iy = Mathf.FloorToInt(p.y);
+            int iz = Mathf.FloorToInt(p.z);
+            float t = Fade(p.x - ix);
+            float t2 = Fade(p.y - iy);
+            float t3 = Fade(p.z - iz);
+            float a = Mathf.Lerp(Hash3(ix, iy, iz), Hash3(ix + 1, iy, iz), t);
+            float b = Mathf.Lerp(Hash3(ix, iy + 1, iz), Hash3(ix + 1, iy + 1, iz), t);
+            float a2 = Mathf.Lerp(Hash3(ix, iy, iz + 1), Hash3(ix + 1, iy, iz + 1), t);
+            float b2 = Mathf.Lerp(Hash3(ix, iy + 1, iz + 1), Hash3(ix + 1, iy + 1, iz + 1), t);
             return Mathf.Lerp(Mathf.Lerp(a, b, t2), Mathf.Lerp(a2, b2, t2), t3);
         }
 
@@ -739,9 +721,9 @@ namespace CinematicOverhaul
 
         static float Hash3(int x, int y, int z)
         {
-            int num = x * 374761393 + y * 668265263 + z * 1440662683;
-            int num2 = (num ^ (num >> 13)) * 1274126177;
-            return (float)((num2 ^ (num2 >> 16)) & 65535) / 65535f;
+            int h = x * 374761393 + y * 668265263 + z * 1440662683;
+            int mixed = (h ^ (h >> 13)) * 1274126177;
+            return (float)((mixed ^ (mixed >> 16)) & 65535) / 65535f;
         }
 
         void BurnPanicOther(float time)
@@ -767,16 +749,16 @@ namespace CinematicOverhaul
             if (IsBeast && time >= v51NextBeastPanic && torso != null)
             {
                 v51NextBeastPanic = time + UnityEngine.Random.Range(0.6f, 1.3f);
-                Vector3 normalized = Turn(FacingNow(), UnityEngine.Random.Range(-140f, 140f));
+                Vector3 dir = Turn(FacingNow(), UnityEngine.Random.Range(-140f, 140f));
                 if (v5HasWaterGoal)
                 {
-                    normalized = BurnRunDir(time, normalized);
+                    dir = BurnRunDir(time, dir);
                 }
 
-                SetDrive(normalized, 1f, normalized, 380f, 1.4f, true, true);
-                float num = Mathf.Clamp(Cfg5.BurnFlail.Value, 0.3f, 2f);
-                torso.AddTorque(UnityEngine.Random.onUnitSphere * 1.5f * num, ForceMode.VelocityChange);
-                torso.AddForce(Vector3.up * UnityEngine.Random.Range(0.5f, 1.6f) * num, ForceMode.VelocityChange);
+                SetDrive(dir, 1f, dir, 380f, 1.4f, true, true);
+                float flail = Mathf.Clamp(Cfg5.BurnFlail.Value, 0.3f, 2f);
+                torso.AddTorque(UnityEngine.Random.onUnitSphere * 1.5f * flail, ForceMode.VelocityChange);
+                torso.AddForce(Vector3.up * UnityEngine.Random.Range(0.5f, 1.6f) * flail, ForceMode.VelocityChange);
                 ImpactFX.Embers(torso.position, Scale);
             }
         }
@@ -814,23 +796,23 @@ namespace CinematicOverhaul
                 CacheRigs();
             }
 
-            float num = Mathf.Clamp(Cfg5.BurnFlail.Value, 0f, 2f);
-            float num2 = 26f * num;
-            Rigidbody[] array = new Rigidbody[] { handL, handR, kneeL, kneeR, head };
-            for (int i = 0; i < array.Length; i++)
+            float flail = Mathf.Clamp(Cfg5.BurnFlail.Value, 0f, 2f);
+            float strength = 26f * flail;
+            Rigidbody[] limbs = new Rigidbody[] { handL, handR, kneeL, kneeR, head };
+            for (int i = 0; i < limbs.Length; i++)
             {
-                Rigidbody rigidbody = array[i];
-                if (rigidbody != null && !rigidbody.isKinematic && !severed.Contains(rigidbody))
+                Rigidbody limb = limbs[i];
+                if (limb != null && !limb.isKinematic && !severed.Contains(limb))
                 {
-                    Vector3 vector = new Vector3(
+                    Vector3 wobble = new Vector3(
                         Mathf.PerlinNoise(time * 3.1f, i * 7.3f + noiseSeed) - 0.5f,
                         Mathf.PerlinNoise(i * 3.7f + noiseSeed, time * 2.7f) - 0.35f,
                         Mathf.PerlinNoise(time * 2.9f + noiseSeed, i * 1.9f) - 0.5f);
-                    rigidbody.AddForce(vector * num2 * 2f, ForceMode.Acceleration);
+                    limb.AddForce(wobble * strength * 2f, ForceMode.Acceleration);
                 }
             }
 
-            torso.AddTorque(BodyUp() * Mathf.Sin(time * 4.3f + noiseSeed) * 9f * num, ForceMode.Acceleration);
+            torso.AddTorque(BodyUp() * Mathf.Sin(time * 4.3f + noiseSeed) * 9f * flail, ForceMode.Acceleration);
             if (Time.time >= burnFxAt)
             {
                 burnFxAt = Time.time + 0.14f;
@@ -847,39 +829,39 @@ namespace CinematicOverhaul
 
             // Curl strength ramps from 0 at 30% char to full at 80% of the cap, and over the first
             // 4 s after death. For example, 55% char 2 s after death gives 0.5 × 0.5 = 0.25.
-            float num = Mathf.Clamp01(((v5Char / Mathf.Max(0.05f, CharMax)) - 0.3f) / 0.5f) * Mathf.Clamp01((time - DeathTime) / 4f);
-            if (num <= 0.01f)
+            float curl = Mathf.Clamp01(((v5Char / Mathf.Max(0.05f, CharMax)) - 0.3f) / 0.5f) * Mathf.Clamp01((time - DeathTime) / 4f);
+            if (curl <= 0.01f)
             {
                 return;
             }
 
-            Vector3 normalized = BodyUp();
-            Vector3 normalized2 = torso.transform.forward;
-            Vector3 vector = Vector3.Cross(normalized, normalized2);
-            Vector3 vector2 = torso.position + normalized * 0.12f * Scale;
-            Vector3 vector3 = (head != null) ? head.position : vector2 + normalized * 0.25f * Scale;
-            Vector3 vector4 = Vector3.Lerp(vector2, vector3, 0.55f) + normalized2 * 0.16f * Scale;
+            Vector3 up = BodyUp();
+            Vector3 fwd = torso.transform.forward;
+            Vector3 side = Vector3.Cross(up, fwd);
+            Vector3 chest = torso.position + up * 0.12f * Scale;
+            Vector3 top = (head != null) ? head.position : chest + up * 0.25f * Scale;
+            Vector3 grip = Vector3.Lerp(chest, top, 0.55f) + fwd * 0.16f * Scale;
             if (handL != null && !severed.Contains(handL))
             {
-                Pull(handL, vector4 - vector * 0.07f * Scale, 16f * num);
+                Pull(handL, grip - side * 0.07f * Scale, 16f * curl);
             }
 
             if (handR != null && !severed.Contains(handR))
             {
-                Pull(handR, vector4 + vector * 0.07f * Scale, 16f * num);
+                Pull(handR, grip + side * 0.07f * Scale, 16f * curl);
             }
 
             if (hip != null)
             {
-                Vector3 vector5 = hip.position - normalized * 0.3f * Scale + normalized2 * 0.3f * Scale;
+                Vector3 knees = hip.position - up * 0.3f * Scale + fwd * 0.3f * Scale;
                 if (kneeL != null && !severed.Contains(kneeL))
                 {
-                    Pull(kneeL, vector5 - vector * 0.08f * Scale, 9f * num);
+                    Pull(kneeL, knees - side * 0.08f * Scale, 9f * curl);
                 }
 
                 if (kneeR != null && !severed.Contains(kneeR))
                 {
-                    Pull(kneeR, vector5 + vector * 0.08f * Scale, 9f * num);
+                    Pull(kneeR, knees + side * 0.08f * Scale, 9f * curl);
                 }
             }
         }

@@ -704,7 +704,7 @@ public partial class OverhaulUnit : MonoBehaviour
         if (b != null && b.Length != 0 && ViewCull.Visible(torso.position, 2f * Scale))
         {
             Rigidbody r = b[UnityEngine.Random.Range(0, b.Length)];
-            if (!(r == null) && !severed.Contains(r))
+            if (r != null && !severed.Contains(r))
             {
                 // Flame strength is 0.35 plus a quarter of the burn time left, capped at 1; e.g.
                 // 1.6 s left gives 0.75.
@@ -730,7 +730,7 @@ public partial class OverhaulUnit : MonoBehaviour
         if (b != null && b.Length != 0 && ViewCull.Visible(torso.position, 2f * Scale))
         {
             Rigidbody r = b[UnityEngine.Random.Range(0, b.Length)];
-            if (!(r == null) && !severed.Contains(r))
+            if (r != null && !severed.Contains(r))
             {
                 Vector3 p = r.worldCenterOfMass + UnityEngine.Random.insideUnitSphere * 0.06f * Scale;
                 ImpactFX.Smoulder(p, Scale, k);
@@ -764,7 +764,7 @@ public partial class OverhaulUnit : MonoBehaviour
         for (int i = 0; i < fireNear.Count; i++)
         {
             OverhaulUnit u = fireNear[i];
-            if (u != null && !(u == this) && !u.v5Burning && !(u.torso == null) && !(u.data == null) && !u.IsSpecialUnit && !u.InWaterAny)
+            if (u != null && u != this && !u.v5Burning && u.torso != null && u.data != null && !u.IsSpecialUnit && !u.InWaterAny)
             {
                 // Reach is 0.42 times the mean of both scales; two units at scale 1 must be within
                 // 0.42 of each other.
