@@ -362,7 +362,7 @@ namespace CinematicOverhaul
                         if (head == null) break;
                         GrabAt(handL, FreeL(), head, head.position - side * 0.085f * s + fwd * 0.04f * s + Vector3.up * 0.02f * s, infl);
                         GrabAt(handR, FreeR(), head, head.position + side * 0.085f * s + fwd * 0.04f * s + Vector3.up * 0.02f * s, infl);
-                        head.AddForce((Vector3.down * 4.5f - fwd * 1.5f + Vector3.Cross(fwd, Vector3.up) * Mathf.Sin(t * 5f) * 2f) * infl, (ForceMode)5);
+                        head.AddForce((Vector3.down * 4.5f - fwd * 1.5f + Vector3.Cross(fwd, Vector3.up) * Mathf.Sin(t * 5f) * 2f) * infl, ForceMode.Acceleration);
                         break;
                     }
                 case NmUpper.NeckGrab:
@@ -371,7 +371,7 @@ namespace CinematicOverhaul
                         Vector3 p = Vector3.Lerp(head.position, torso.position, 0.36f) + fwd * 0.07f * s;
                         GrabAt(handL, FreeL(), head, p - side * 0.03f * s, infl);
                         GrabAt(handR, FreeR(), head, p + side * 0.03f * s + Vector3.down * 0.03f * s, infl);
-                        head.AddForce((fwd * 3f * Mathf.Sin(t * 9f) + Vector3.down * 2f) * infl, (ForceMode)5);
+                        head.AddForce((fwd * 3f * Mathf.Sin(t * 9f) + Vector3.down * 2f) * infl, ForceMode.Acceleration);
                         if (Time.time >= nmUNext)
                         {
                             nmUNext = Time.time + UnityEngine.Random.Range(0.5f, 0.9f);
@@ -391,9 +391,9 @@ namespace CinematicOverhaul
                         Vector3 grip = core.position + fwd * 0.13f * s + Vector3.up * 0.08f * s;
                         GrabAt(handL, FreeL(), core, grip - side * 0.06f * s, infl);
                         GrabAt(handR, FreeR(), core, grip + side * 0.06f * s, infl);
-                        torso.AddForce((fwd * 5f + Vector3.down * 3f) * infl, (ForceMode)5);
-                        if (hip != null) hip.AddForce(-fwd * 3.5f * infl, (ForceMode)5);
-                        if (head != null) head.AddForce((fwd * 3f + Vector3.down * 3f) * infl, (ForceMode)5);
+                        torso.AddForce((fwd * 5f + Vector3.down * 3f) * infl, ForceMode.Acceleration);
+                        if (hip != null) hip.AddForce(-fwd * 3.5f * infl, ForceMode.Acceleration);
+                        if (head != null) head.AddForce((fwd * 3f + Vector3.down * 3f) * infl, ForceMode.Acceleration);
                         // Attacks are blocked only during the first 60% of the doubled-over pose.
                         if (t < total * 0.6f) { var wh = data.weaponHandler; if (wh != null) wh.StopAttacksFor(0.2f); }
                         break;
@@ -409,15 +409,15 @@ namespace CinematicOverhaul
                         Vector3 c = torso.position;
                         if (FreeL()) Pull(handL, c - side * 0.38f * s - Vector3.up * 0.22f * s + fwd * 0.12f * s, 45f);
                         if (FreeR()) Pull(handR, c + side * 0.38f * s - Vector3.up * 0.22f * s + fwd * 0.12f * s, 45f);
-                        if (head != null) head.AddForce((-fwd * 2f + Vector3.up * 2f) * infl, (ForceMode)5);	
+                        if (head != null) head.AddForce((-fwd * 2f + Vector3.up * 2f) * infl, ForceMode.Acceleration);	
                         break;
                     }
                 case NmUpper.SpineArch:
                     {
                         Vector3 away = nmUDir.sqrMagnitude > 0.01f ? nmUDir : fwd;
-                        torso.AddForce((away * 7f + Vector3.up * 2f) * infl, (ForceMode)5);
-                        if (head != null) head.AddForce((-away * 6f + Vector3.up * 3f) * infl, (ForceMode)5);
-                        if (hip != null) hip.AddForce(-away * 3f * infl, (ForceMode)5);
+                        torso.AddForce((away * 7f + Vector3.up * 2f) * infl, ForceMode.Acceleration);
+                        if (head != null) head.AddForce((-away * 6f + Vector3.up * 3f) * infl, ForceMode.Acceleration);
+                        if (hip != null) hip.AddForce(-away * 3f * infl, ForceMode.Acceleration);
                         Vector3 arms = torso.position - away * 0.35f * s + Vector3.up * 0.25f * s;
                         if (FreeL()) Pull(handL, arms - side * 0.3f * s, 45f * infl);
                         if (FreeR()) Pull(handR, arms + side * 0.3f * s, 45f * infl);
@@ -431,8 +431,8 @@ namespace CinematicOverhaul
                         SetDrive(away, 0.5f * infl, away, 400f, 0.1f, true, false); // pull straight away from the blast
                         GrabAt(handL, FreeL(), head, head.position - side * 0.07f * s + Vector3.up * 0.07f * s + away * 0.02f * s, infl);
                         GrabAt(handR, FreeR(), head, head.position + side * 0.07f * s + Vector3.up * 0.07f * s + away * 0.02f * s, infl);
-                        head.AddForce(Vector3.down * 5f * infl, (ForceMode)5);
-                        torso.AddForce((Vector3.down * 4f + away * 2f) * infl, (ForceMode)5);
+                        head.AddForce(Vector3.down * 5f * infl, ForceMode.Acceleration);
+                        torso.AddForce((Vector3.down * 4f + away * 2f) * infl, ForceMode.Acceleration);
                         // Re-issued on every frame of the first 0.1 s. The hold lasts about the
                         // rest of the state, but never less than 0.2 s.
                         if (t < 0.1f) HoldMuscles(0.45f, Mathf.Max(0.2f, total - 0.3f), 0.4f);
@@ -452,7 +452,7 @@ namespace CinematicOverhaul
                             Rigidbody r = rigs[i];
                             // Kinematic or severed bodies are skipped so torque never reaches
                             // parts outside the simulation.
-                            if (r != null && !r.isKinematic && !severed.Contains(r)) r.AddTorque(UnityEngine.Random.onUnitSphere * amp, (ForceMode)5);
+                            if (r != null && !r.isKinematic && !severed.Contains(r)) r.AddTorque(UnityEngine.Random.onUnitSphere * amp, ForceMode.Acceleration);
                         }
                         // On about half the frames control is capped at 0.25, which gives the
                         // jerky loss of control.
@@ -540,8 +540,8 @@ namespace CinematicOverhaul
             }
             else
             {
-                hip.AddForce(climbDir * 10f + Vector3.up * 4f, (ForceMode)5);
-                torso.AddForce(climbDir * 9f + Vector3.up * 2f, (ForceMode)5);
+                hip.AddForce(climbDir * 10f + Vector3.up * 4f, ForceMode.Acceleration);
+                torso.AddForce(climbDir * 9f + Vector3.up * 2f, ForceMode.Acceleration);
             }
             if (kneeL != null) Pull(kneeL, climbTop - climbDir * 0.2f * sx + Vector3.up * (ph < 0.55f ? -0.25f : 0.05f) * sx - side * 0.1f * sx, 30f);
             if (kneeR != null) Pull(kneeR, climbTop - climbDir * 0.3f * sx - Vector3.up * 0.35f * sx + side * 0.1f * sx, 25f);
