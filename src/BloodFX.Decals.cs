@@ -88,7 +88,7 @@ namespace CinematicOverhaul
                 if (smear) throwDir += side * UnityEngine.Random.Range(-0.45f, 0.45f);
                 // Every ray is biased downward by a random amount, so the fan always arcs below
                 // dir, even for an upward strike.
-                throwDir.y -= UnityEngine.Random.Range(WetMM, 0.35f);
+                throwDir.y -= UnityEngine.Random.Range(0.05f, 0.35f);
                 throwDir.Normalize();
                 // The ray starts 8 cm out along its own direction, so it begins off the hit point
                 // instead of on it.
@@ -189,7 +189,7 @@ namespace CinematicOverhaul
             if (intensity <= 0.02f || !EnsureReady()) return;
             // Nothing is emitted when the unit's blood is dry or when Wet reports true for this
             // point.
-            if (DryUnitBlood(point) || Wet(point, Mathf.Clamp(intensity * 0.5f, WetMM, 0.8f))) return;
+            if (DryUnitBlood(point) || Wet(point, Mathf.Clamp(intensity * 0.5f, 0.05f, 0.8f))) return;
             // Strong surges become a stream; weaker ones throw loose drops.
             if (Cfg.BloodStreams.Value && intensity > 0.2f)
             {
@@ -205,7 +205,7 @@ namespace CinematicOverhaul
                 // Fan out from the wound, mostly away from the surface, with a jet feel.
                 Vector3 dir = (outward + UnityEngine.Random.insideUnitSphere * 0.15f).normalized + Vector3.up * 0.2f;
                 EmitDrop(point, baseVel + dir * UnityEngine.Random.Range(1f, 1.5f + intensity * 2.5f),
-                    UnityEngine.Random.Range(0.02f, WetMM), UnityEngine.Random.Range(1f, 1.8f));
+                    UnityEngine.Random.Range(0.02f, 0.05f), UnityEngine.Random.Range(1f, 1.8f));
             }
         }
 
@@ -214,7 +214,7 @@ namespace CinematicOverhaul
         public void Jet(Vector3 point, Vector3 dir, Vector3 baseVel, float strength)
         {
             if (strength <= 0.02f || !EnsureReady()) return;
-            if (Wet(point, Mathf.Clamp(strength * 0.4f, WetMM, 0.8f))) return;
+            if (Wet(point, Mathf.Clamp(strength * 0.4f, 0.05f, 0.8f))) return;
             // A zero direction falls back to straight up so that Normalize has something to work
             // on.
             if (dir.sqrMagnitude < 0.0001f) dir = Vector3.up;
@@ -244,7 +244,7 @@ namespace CinematicOverhaul
             if (!EnsureReady()) return;
             if (DryUnitBlood(point)) return;
             EmitDrop(point + UnityEngine.Random.insideUnitSphere * 0.08f, baseVel * 0.5f + Vector3.down * 0.3f,
-                UnityEngine.Random.Range(0.03f, WetMM), 2.5f);
+                UnityEngine.Random.Range(0.03f, 0.05f), 2.5f);
         }
 
         // Droplet particles hitting colliders: water gets a blood cloud, static
@@ -296,7 +296,7 @@ namespace CinematicOverhaul
                     n = back.normal;
                     float speed = vel.magnitude;
                     // Drop size grows with impact speed; now and then a much bigger one.
-                    float size = UnityEngine.Random.Range(WetMM, 0.13f) * Mathf.Clamp(0.6f + speed * 0.1f, 0.6f, 1.6f);
+                    float size = UnityEngine.Random.Range(0.05f, 0.13f) * Mathf.Clamp(0.6f + speed * 0.1f, 0.6f, 1.6f);
                     // About one drop in twelve is doubled in size.
                     if (UnityEngine.Random.value < 0.08f) size *= 2f;
                     DropSound(p, size, speed);
@@ -333,7 +333,7 @@ namespace CinematicOverhaul
                             // A satellite is kept only if a surface lies within 30 cm under it.
                             // Satellites past an edge are dropped.
                             if (!SurfaceRay(sp, -n, 0.3f, out RaycastHit hit2)) continue;
-                            Splat(hit2.point, hit2.normal, vel, size * UnityEngine.Random.Range(ShowMM, 0.35f), Kind.Spatter);
+                            Splat(hit2.point, hit2.normal, vel, size * UnityEngine.Random.Range(0.18f, 0.35f), Kind.Spatter);
                         }
                     }
                 }
@@ -612,7 +612,7 @@ namespace CinematicOverhaul
                     FluidDeposit(point, normal, size0, Mathf.PI * size0 * size0 * Mathf.Lerp(0.26f, 1.5f, eta));
                 // Steep surfaces let the decal slide, except Dots and Spray. Flat Directional and
                 // Spatter hits instead leave a small deposit behind the hit point.
-                if (eta > WetMM && k != Kind.Dots && k != Kind.Spray)
+                if (eta > 0.05f && k != Kind.Dots && k != Kind.Spray)
                     MaybeSlide(d, normal, size);
                 else if (k == Kind.Directional || k == Kind.Spatter)
                     FluidDeposit(point - slope.normalized * size * 0.1f, normal, size0 * 0.8f, Mathf.PI * size0 * size0 * 0.15f);

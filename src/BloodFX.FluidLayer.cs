@@ -87,7 +87,7 @@ namespace CinematicOverhaul
                   minInterval = 0.10f, budgetMs = 3.5f, maxTiles = 200, liteTex = 80, maxAll = 1400 },
                 _ => new QSet
                 { tex = 128, sim = 40, grid = 11, point = false, mips = true, aniso = 2, smooth = true,
-                  minInterval = ShowMM, budgetMs = 1.8f, maxTiles = 240, liteTex = 48, maxAll = 2400 },
+                  minInterval = 0.18f, budgetMs = 1.8f, maxTiles = 240, liteTex = 48, maxAll = 2400 },
             };
             ApplyTileLimits(ref set);
             return set;
@@ -328,7 +328,7 @@ namespace CinematicOverhaul
             // The second axis is flipped when needed so it points the same way as the decal's
             // forward, keeping runs oriented down their length.
             p.ax = au; p.ay = Vector2.Dot(av, tang) < 0 ? -av : av;
-            float rad = Mathf.Max(d.scale.x, d.scale.z) * 0.62f + WetMM;
+            float rad = Mathf.Max(d.scale.x, d.scale.z) * 0.62f + 0.05f;
             float nu0 = p.cu - rad, nu1 = p.cu + rad, nv0 = p.cv - rad, nv1 = p.cv + rad;
             // Tiles are gathered again only when the footprint leaves its previous box; a shrink
             // or a move inside the box keeps the existing tile list.
@@ -358,8 +358,8 @@ namespace CinematicOverhaul
         internal void FluidDeposit(Vector3 point, Vector3 normal, float radius, float litres)
         {
             // Nothing is deposited at points under water. The probe is lifted 4 cm off the
-            // surface, and its radius is 1.5 times the spread, kept between WetMM and 1.
-            if (litres <= 0f || SurfacesOff || Wet(point + normal * 0.04f, Mathf.Clamp(radius * 1.5f, WetMM, 1f), true)) return;
+            // surface, and its radius is 1.5 times the spread, kept between 0.05 and 1.
+            if (litres <= 0f || SurfacesOff || Wet(point + normal * 0.04f, Mathf.Clamp(radius * 1.5f, 0.05f, 1f), true)) return;
             SyncQuality();
             int plane = PlaneOf(normal);
             if (plane < 0) return;
@@ -491,7 +491,7 @@ namespace CinematicOverhaul
                 // on 80% of tries.
                 for (float f = 0.2f; f <= 3f; f += 0.2f)
                     if (WaterZones.Under(d.pos + dir * f + normal * 0.02f, out _))
-                    { left = Mathf.Max(left, f + WetMM); break; }
+                    { left = Mathf.Max(left, f + 0.05f); break; }
             }
             fSlides.Add(new FSlide
             {
@@ -514,7 +514,7 @@ namespace CinematicOverhaul
                 {
                     Vector3 at = s.d.pos;
                     WaterFX.AddInflow(new Vector3(at.x, level, at.z), s.normal,
-                        Mathf.Clamp(s.width * 6f + WetMM, WetMM, 0.45f), UnityEngine.Random.Range(1.5f, 3f));
+                        Mathf.Clamp(s.width * 6f + 0.05f, 0.05f, 0.45f), UnityEngine.Random.Range(1.5f, 3f));
                     // A slide reaching water becomes inflow there, and the decal is removed.
                     Kill(s.d.batch, s.d.slot);
                     fSlides.RemoveAt(i);

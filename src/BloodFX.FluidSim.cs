@@ -250,7 +250,7 @@ namespace CinematicOverhaul
             if (t.sinkAmt > 0.0012f)
             {
                 Vector3 op = t.sinkPos;
-                if (WaterZones.SurfaceAt(op + Vector3.up * WetMM, out float lip))
+                if (WaterZones.SurfaceAt(op + Vector3.up * 0.05f, out float lip))
                     WaterFX.AddInflow(new Vector3(op.x, lip, op.z), t.sinkAway, Mathf.Clamp(t.sinkAmt * 6f, 0.04f, 0.6f), Random.Range(2f, 3.5f));
                 t.sinkAmt = 0;
             }
@@ -289,7 +289,7 @@ namespace CinematicOverhaul
                 if (outward.y < -0.5f && vol > 0.003f) FluidDeposit(below.point, below.normal, 0.04f, vol * 0.5f);
                 return;
             }
-            var src = new DripSource { pos = pos, outward = outward, vol = Mathf.Min(0.25f, vol), next = Time.time + Random.Range(WetMM, 0.3f), born = Time.time };
+            var src = new DripSource { pos = pos, outward = outward, vol = Mathf.Min(0.25f, vol), next = Time.time + Random.Range(0.05f, 0.3f), born = Time.time };
             // sideways outflow with a wall below: run down the wall instead of falling
             if (Mathf.Abs(outward.y) < 0.5f && SurfaceRay(pos + outward * 0.07f - Vector3.up * 0.09f, -outward, 0.16f, out RaycastHit wall) && Vector3.Dot(wall.normal, outward) > 0.55f)
             { src.wall = true; src.wallPoint = wall.point; src.wallNormal = wall.normal; }
@@ -314,7 +314,7 @@ namespace CinematicOverhaul
                     if (d.wall)
                     {
                         float puff2 = Mathf.Min(d.vol, 0.02f); d.vol -= puff2;
-                        DripRun(d.wallPoint + Vector3.down * Random.Range(0.01f, WetMM), d.wallNormal, Mathf.Clamp(0.05f + puff2 * 6f, 0.05f, 0.16f));
+                        DripRun(d.wallPoint + Vector3.down * Random.Range(0.01f, 0.05f), d.wallNormal, Mathf.Clamp(0.05f + puff2 * 6f, 0.05f, 0.16f));
                         d.next = now + Random.Range(0.35f, 0.8f);
                         continue;
                     }
@@ -537,7 +537,7 @@ namespace CinematicOverhaul
                     break;
                 default:                                 // splat: radial hub, lobes, stray rim drops, dusting
                     bool peninsula = p.fk == PoolKind, trickle = p.fk == StreamKind;
-                    float hubR = peninsula ? 0.16f : ShowMM + H01(seed, r++) * 0.04f;
+                    float hubR = peninsula ? 0.16f : 0.18f + H01(seed, r++) * 0.04f;
                     Add(ref n, cx0, cy0, ax, hubR * sx, hubR * sy, minR);
                     {
                         int lobes = 2 + (int)(H01(seed, r++) * 2);                      // rounded offsets off the hub

@@ -776,9 +776,9 @@ namespace CinematicOverhaul
             fill.Clear();
             for (int i = 0; i < count; i++)
             {
-                // Every valid vertex within max(0.3, best + WetMM) of the tile depth starts the
+                // Every valid vertex within max(0.3, best + 0.05) of the tile depth starts the
                 // flood, not just the seed. This keeps disjoint patches on the same floor.
-                if (valid[i] > 0.5f && Mathf.Abs(depth[i] - t.depth) < Mathf.Max(0.3f, best + WetMM))
+                if (valid[i] > 0.5f && Mathf.Abs(depth[i] - t.depth) < Mathf.Max(0.3f, best + 0.05f))
                 {
                     reached[i] = true;
                     fill.Enqueue(i);

@@ -172,7 +172,6 @@ namespace CinematicOverhaul
         const float TileSize = 2f;
         const float FieldT = 0.421875f;
         const float FilmMM = 0.28f;
-        const float ShowMM = 0.18f;
         const float WetMM = 0.05f;
         Transform fRoot;
         int fSimCursor, fCheckCursor, fSerial;
