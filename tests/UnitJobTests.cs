@@ -44,6 +44,12 @@ namespace CinematicOverhaul.Tests
 
         static Rigidbody Rig(Transform t) => t.GetComponent<Rigidbody>();
 
+        // Holds units still (kinematic), or lets them go again.
+        static void Hold(bool held, params Component[] units)
+        {
+            foreach (Rigidbody r in units.SelectMany(u => u.GetComponentsInChildren<Rigidbody>())) r.isKinematic = held;
+        }
+
         // A projectile of the given name lands on a rig, as MoveTransform lands one: the game's
         // ProjectileHit.DoGameplayEffects deals the damage, the plug-in's hooks around it react.
         static void Shoot(DataHandler target, Rigidbody rig, string name, float damage, Vector3 dir, float speed = 40f, float force = 300f, ObjectToSpawn[] spawns = null)
@@ -294,10 +300,9 @@ namespace CinematicOverhaul.Tests
             {
                 World.Battle("melee:1", "melee:1");
                 TacticalBrain brain = World.Unit(Host.Red[0]).brain;
-                Rigidbody[] rigs = Host.Red[0].GetComponentsInChildren<Rigidbody>();
-                foreach (Rigidbody r in rigs) r.isKinematic = true;
+                Hold(true, Host.Red[0]);
                 Assert.True(World.Until(() => Get<float>(brain, "avoidTimer") > 0f, 60 * 5), "never judged stuck");
-                foreach (Rigidbody r in rigs) r.isKinematic = false;
+                Hold(false, Host.Red[0]);
                 Assert.True(World.Until(() => Get<float>(brain, "avoidTimer") <= 0f, 60 * 3), "the side-step never ends");
             }
         }
@@ -412,12 +417,8 @@ namespace CinematicOverhaul.Tests
             {
                 World.Battle("", "");
                 // Its target held on the terrace, and another enemy held 30 m away.
-                DataHandler[] held =
-                {
-                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(9f, 4.5f, 21f), Vector3.back),
-                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-20f, 0f, 30f), Vector3.forward)
-                };
-                foreach (Rigidbody r in held.SelectMany(d => d.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+                Hold(true, GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(9f, 4.5f, 21f), Vector3.back),
+                    GameWorld.Spawn(UnitKind.Melee, Team.Blue, new Vector3(-20f, 0f, 30f), Vector3.forward));
                 OverhaulUnit ou = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(9f, 0f, 8f), Vector3.forward));
                 Assert.True(World.Until(() => ou.Hunting == OverhaulUnit.HuntMode.Other, 60 * 14), "no hunt: " + ou.DebugDoing());
                 World.End();
@@ -472,7 +473,7 @@ namespace CinematicOverhaul.Tests
             // A friend held 6 m in front of the gun, an enemy held 20 m out behind it.
             DataHandler friend = GameWorld.Spawn(UnitKind.Melee, Team.Red, at + new Vector3(0f, -1.35f, 6f), Vector3.forward);
             DataHandler enemy = GameWorld.Spawn(UnitKind.Melee, Team.Blue, at + new Vector3(0f, -1.35f, 20f), Vector3.back);
-            foreach (Rigidbody r in friend.GetComponentsInChildren<Rigidbody>().Concat(enemy.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+            Hold(true, friend, enemy);
             Assert.True(World.Until(() => Get<string>(gun, "aimState") == "holding fire: friend in the line", 60 * 10),
                 "never held: " + gun.DebugDoing());
             World.End();
@@ -588,7 +589,7 @@ namespace CinematicOverhaul.Tests
                 OverhaulUnit a = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -22f), Vector3.right));
                 OverhaulUnit b = World.Unit(GameWorld.Spawn(UnitKind.Melee, Team.Red, new Vector3(-24f, 0f, -21.7f), Vector3.right));
                 // Held pressed together.
-                foreach (Rigidbody r in a.GetComponentsInChildren<Rigidbody>().Concat(b.GetComponentsInChildren<Rigidbody>())) r.isKinematic = true;
+                Hold(true, a, b);
                 World.Frames(5);
                 int mark = World.LogMark();
                 Assert.True(FireStarter.Ignite(a, true, "test"));
